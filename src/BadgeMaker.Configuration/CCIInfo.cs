@@ -1,4 +1,3 @@
-using BadgeMakerShared.Util;
 using CCIParser.Chip;
 using CCIParser.Chip.Classic;
 using CCIParser.Chip.Desfire;

@@ -81,13 +81,6 @@ namespace BadgeMaker.Configuration
 		}
 	}
 
-	public enum StatusCheckBindingSource
-	{
-		Column,
-		StaticValue,
-		Image
-	}
-
 	public class StatusCheckPropertyBinding
 	{
 		public StatusCheckPropertyBinding(string name, ColumnConfiguration column,

@@ -1,5 +1,3 @@
-using BadgeMakerShared.SystemLookups;
-using BadgeMakerShared.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -10,24 +10,21 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
 using BadgeMaker.Configuration;
-using BadgeMaker.Data;
-using BadgeMaker.Data.DataStores;
-using BadgeMaker.Data.DataStores.Querying;
-using BadgeMaker.Data.DataStores.Querying.Commands;
-using BadgeMaker.Data.DataStores.Querying.Definitions;
-using BadgeMaker.Transcoders;
+using Data;
+using Data.DataStores;
+using Data.DataStores.Querying;
+using Data.DataStores.Querying.Commands;
+using Data.DataStores.Querying.Definitions;
 using BMOnlineServices;
 using CCIParser.Data;
 using Common;
 using Common.Extensions;
 using Newtonsoft.Json;
-using IDialogHost = Common.IDialogHost;
 
 namespace BadgeMaker
 {
 	public abstract partial class ProjectBase : IProject, IDisposable
 	{
-		public abstract Task<IProjectDataView> GetDataViewAsync(Operation filter, OrderTerm order);
 
 		private bool SaveStatusCheckConfiguration(IDataStoreTransaction transaction,
 			StatusCheckConfiguration statusCheckConfiguration, ProjectConfiguration oldConfiguration)

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Common.Extensions;
 using BadgeMaker.Configuration;
-using BadgeMaker.ConfigurationServices;
 using BadgeMaker.DigitalIDs;
 using BadgeMaker.StatusCheck;
 using Data;
@@ -18,7 +17,6 @@ using Data.DataStores.Querying.Definitions.Serialization;
 using Data.DataStores.Serialization;
 using Data.FileStores;
 using Newtonsoft.Json.Linq;
-using Security;
 
 namespace BadgeMaker
 {

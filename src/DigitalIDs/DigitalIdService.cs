@@ -12,7 +12,6 @@ using Data.FileStores;
 using Design;
 using Design.Rendering;
 using Design.Rendering.Errors;
-using Design.Rendering.Fonts;
 using Design.Wallet;
 using Logging;
 using Newtonsoft.Json;

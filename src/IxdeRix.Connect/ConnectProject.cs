@@ -6,7 +6,7 @@ using System.Linq;
 using System.Numerics;
 using System.Threading;
 using System.Threading.Tasks;
-using IxdeRix.Configuration;
+using BadgeMaker.Configuration;
 using CCIParser.Data;
 using Common;
 using Common.Extensions;
@@ -18,7 +18,7 @@ using Data.FileStores;
 using Logging;
 using Operation = Data.DataStores.Querying.Operation;
 
-namespace IxdeRix.Connect
+namespace BadgeMaker.Connect
 {
     /// <summary>
     /// Represents a project.
@@ -1239,7 +1239,7 @@ namespace IxdeRix.Connect
         }
 
         /// <inheritdoc />
-        protected override async void OnDigitalIdStatusChanged((long RecordID, IxdeRix.DigitalIDs.DigitalIdType DigitalIdType)[] ids, IxdeRix.DigitalIDs.DigitalIdStatus newStatus)
+        protected override async void OnDigitalIdStatusChanged((long RecordID, BadgeMaker.DigitalIDs.DigitalIdType DigitalIdType)[] ids, BadgeMaker.DigitalIDs.DigitalIdStatus newStatus)
         {
             var dataIndex = await GetDataIndexAsync().ConfigureAwait(false);
             NotifyDataViewsAboutModifiedRecords(dataIndex, ids.Select(id => id.RecordID).ToArray());

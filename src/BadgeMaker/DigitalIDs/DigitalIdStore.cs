@@ -4,7 +4,7 @@ using Design.Rendering.Errors;
 using Data.DataStores;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
-using BadgeMaker.Logging;
+using Logging;
 
 namespace BadgeMaker.DigitalIDs {
 

@@ -1,5 +1,4 @@
 using BadgeMaker.Configuration;
-using BadgeMakerShared;
 using Data;
 using Data.DataStores;
 using Data.DataStores.Querying;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Data.SQLite;
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using BadgeMaker.Utilities;
 using BadgeMaker.Configuration;
 using BadgeMaker.DigitalIDs;
 using Data.Extensions;
@@ -15,11 +14,8 @@ using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
 using Common.Extensions;
-using Common.Data;
-using CCIParser.Data.IO;
 using CCIParser.Data.Elements;
 using CCIParser.Data.Elements.Wiegand;
-using Images;
 using Newtonsoft.Json;
 
 namespace BadgeMaker

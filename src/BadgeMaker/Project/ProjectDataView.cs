@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using BadgeMaker.Configuration;
-using BadgeMaker.ConfigurationServices;
 using Data;
 using Data.DataStores;
 using Data.DataStores.Querying;
@@ -11,7 +10,6 @@ using Data.DataStores.Serialization;
 using Data.FileStores;
 using Data.Utilities;
 using Newtonsoft.Json.Linq;
-using Security;
 
 namespace BadgeMaker
 {

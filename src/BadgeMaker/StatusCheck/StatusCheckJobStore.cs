@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BadgeMaker.Configuration;
-using BadgeMaker.Logging;
+using Logging;
 using BMOnlineServices;
 using Data.DataStores;
 using Data.DataStores.Querying;

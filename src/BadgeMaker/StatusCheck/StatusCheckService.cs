@@ -6,8 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using BadgeMaker.Configuration;
-using BadgeMaker.Data.DataStores.Querying;
-using BadgeMaker.Data.DataStores.Querying.Commands;
+using Data.DataStores.Querying;
+using Data.DataStores.Querying.Commands;
 
 using BMOnlineServices;
 using BMOnlineServices.StatusCheck;

@@ -8,20 +8,16 @@ using System.Data;
 
 using Newtonsoft.Json;
 using Logs = Logging;
-using BMShared = IxdeRixShared;
 using BMOnlineServices;
-using IxdeRix.Data.DataStores;
-using IxdeRix.Data.FileStores;
-using IxdeRix.Configuration;
-using IxdeRix.Triggers;
-using IxdeRix.StatusCheck;
-using IxdeRix.Printing;
-using IxdeRix.DigitalIDs;
-using IxdeRix.CardPackages;
-using IxdeRix.Remoting.ConfigurationExchange;
+using Data.DataStores;
+using Data.FileStores;
+using BadgeMaker.Configuration;
+using BadgeMaker.StatusCheck;
+using BadgeMaker.Printing;
+using BadgeMaker.DigitalIDs;
 
 
-namespace IxdeRix
+namespace BadgeMaker
 {
 	public abstract partial class ProjectBase: IProject, IDisposable
 	{

@@ -13,13 +13,10 @@ using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
 using Design;
-using Design.DataBinding;
-using Design.DesignElements;
 using Design.Rendering;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
-using Utilities;
 
 namespace BadgeMaker
 {

@@ -1,4 +1,4 @@
-using BadgeMaker.Data.DataStores.Querying;
+using Data.DataStores.Querying;
 
 namespace BadgeMaker.Connect
 {

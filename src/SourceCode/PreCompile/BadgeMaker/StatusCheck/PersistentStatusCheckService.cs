@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using BadgeMaker.Configuration;
-using BadgeMakerShared.Printing;
-using BadgeMakerShared.Util;
 using Data.DataStores;
 using Data.DataStores.MasterRecordAccessor;
 using Data.DataStores.Querying;
