@@ -5,7 +5,6 @@ using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
 using Data.FileStores;
-using Logging;
 using System;
 using System.Collections.Generic;
 using System.IO;

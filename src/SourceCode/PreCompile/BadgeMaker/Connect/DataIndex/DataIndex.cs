@@ -9,7 +9,6 @@ using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
 using Data.DataStores.Querying.Variables;
-using Logging;
 
 namespace BadgeMaker.Connect
 {
