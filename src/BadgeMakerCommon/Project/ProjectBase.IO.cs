@@ -14,7 +14,6 @@ using BadgeMaker.DigitalIDs;
 using BadgeMaker.Printing;
 using BadgeMaker.StatusCheck;
 using CCIParser.Chip;
-using Design;
 using Design.Rendering.Errors;
 using Design.Rendering.Utilities;
 
