@@ -37,6 +37,11 @@ namespace BadgeMaker.Configuration
 			return _propertyNameIndices[fullColumnName];
 		}
 
+		public bool TryGetPropertyIndex(string fullColumnName, out int index)
+		{
+			return _propertyNameIndices.TryGetValue(fullColumnName, out index);
+		}
+
 		/// <summary>
 		/// Returns the index of the given column in the data array of <see cref="PersonRecord"/>.
 		/// </summary>

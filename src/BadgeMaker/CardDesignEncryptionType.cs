@@ -1,0 +1,8 @@
+namespace BadgeMaker
+{
+	public enum CardDesignEncryptionType
+	{
+		TDES,
+		AES,
+	}
+}

@@ -1,0 +1,12 @@
+namespace BadgeMaker
+{
+	public class ProjectInfo
+	{
+		public ProjectInfo(string name)
+		{
+			Name = name;
+		}
+
+		public string Name { get; }
+	}
+}
