@@ -384,7 +384,7 @@ namespace BadgeMaker
                     if (column == null)
                     {
                         // Use the default columns
-                        if (imageSource.ImageType == ImageType.Image)
+                        if (imageSource.ImageType == BiometricImageType.PassportPhoto)
                             column = newConfiguration.GetLocalTableConfiguration().Columns.First(localColumn => localColumn.ColumnName == DB.Person_Table.PhotoId_Column);
                         else
                             column = newConfiguration.GetLocalTableConfiguration().Columns.First(localColumn => localColumn.ColumnName == DB.Person_Table.SignatureId_Column);

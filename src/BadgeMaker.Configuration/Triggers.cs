@@ -47,7 +47,7 @@ namespace BadgeMaker.Configuration
 		{
 			if (Column != null)
 			{
-				if (Column.DataType == ColumnType.LongInteger)
+				if (Column.DataType == ColumnType.Integer)
 					return Convert.ToInt64(ConstantValue);
 
 				if (Column.DataType == ColumnType.Numeric)
@@ -78,13 +78,13 @@ namespace BadgeMaker.Configuration
 				case TriggerAction.SetRandomNumber:
 				case TriggerAction.AddValue:
 				case TriggerAction.SetCounterValue:
-					return dataType == ColumnType.LongInteger || dataType == ColumnType.Numeric;
+					return dataType == ColumnType.Integer || dataType == ColumnType.Numeric;
 				case TriggerAction.SetConstantValue:
 					return true;
 				case TriggerAction.SetCardSerialNumber:
 					return (condition == TriggerCondition.AfterEncoding || condition == TriggerCondition.AfterPrinting) && dataType == ColumnType.Text;
 				case TriggerAction.SetCardNumberField:
-					return (condition == TriggerCondition.AfterEncoding || condition == TriggerCondition.AfterPrinting) && (dataType == ColumnType.Text || dataType == ColumnType.LongInteger || dataType == ColumnType.Numeric);
+					return (condition == TriggerCondition.AfterEncoding || condition == TriggerCondition.AfterPrinting) && (dataType == ColumnType.Text || dataType == ColumnType.Integer || dataType == ColumnType.Numeric);
 				case TriggerAction.SetStatusCheckUrl:
 					return condition == TriggerCondition.AfterCreateOrUpdateStatusCheck && dataType == ColumnType.Text;
 				default:

@@ -211,7 +211,7 @@ namespace BadgeMaker {
 			return biometricImageType => {
 				if (!loadedBiometricImages.ContainsKey(biometricImageType)) {
 					try {
-						BiometricImageType imageType = biometricImageType == Design.BiometricImageType.Fingerprint ? BiometricImageType.Fingerprint : BiometricImageType.Face;
+						BiometricImageType imageType = biometricImageType == Design.BiometricImageType.Fingerprint ? BiometricImageType.Signature : BiometricImageType.PassportPhoto;
 						if (!biometricImages.ContainsKey(imageType) || biometricImages[imageType] == null) {
 							loadedBiometricImages[biometricImageType] = null;
 						} else {

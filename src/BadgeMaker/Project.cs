@@ -980,7 +980,7 @@ namespace BadgeMaker
 
 			if (applyAddImageTrigger)
 			{
-				var triggerCondition = imageType == BiometricImageType.PassportPhoto ? TriggerCondition.AfterAddPhoto : TriggerCondition.AfterAddSignature;
+				var triggerCondition = imageType == BiometricImageType.PassportPhoto ? TriggerCondition.AfterAddPassportPhoto : TriggerCondition.AfterAddSignature;
 				await ApplyTriggersToRecordsAsync(triggerCondition, new[] { recordID }).ConfigureAwait(false);
 			}
 
@@ -1015,7 +1015,7 @@ namespace BadgeMaker
 
 			if (applyAddImageTrigger)
 			{
-				var triggerCondition = imageType == BiometricImageType.PassportPhoto ? TriggerCondition.AfterAddPhoto : TriggerCondition.AfterAddSignature;
+				var triggerCondition = imageType == BiometricImageType.PassportPhoto ? TriggerCondition.AfterAddPassportPhoto : TriggerCondition.AfterAddSignature;
 				await ApplyTriggersToRecordsAsync(triggerCondition, new[] { recordID }).ConfigureAwait(false);
 			}
 
@@ -1211,7 +1211,7 @@ namespace BadgeMaker
 			else
 			{
 				object value = null;
-				if (trigger.Action == TriggerAction.IncrementDate)
+				if (trigger.Action == TriggerAction.SetCurrentDate)
 				{
 					var date = DateTime.Now;
 					if (trigger.DateIncrementValue != 0L)
@@ -1452,7 +1452,7 @@ namespace BadgeMaker
 
 			return new ColumnConfiguration((long)index + 1, column.ColumnName,
 				columnName, columnType, column.IsAutoIncrement,
-				ColumnPermission.Hidden, column.IsUnique ? ColumnConstraint.Unique : column.IsRequired ? ColumnConstraint.Required : ColumnConstraint.None, defaultValue,
+				ColumnPermission.Hidden, column.IsUnique ? ColumnConstraint.Unique : column.IsRequired ? ColumnConstraint.Required : ColumnConstraint.Optional, defaultValue,
 				choices, 0L);
 		}
 

@@ -188,7 +188,7 @@ namespace BadgeMaker
 					&& (oldPassportSourceConfig.UrlPrefix != newPassportSourceConfig.UrlPrefix ||
 						oldPassportSourceConfig.UrlPostfix != newPassportSourceConfig.UrlPostfix))
 				{
-					if (oldPassportSourceConfig.SourceType == ImageSourceType.Embedded && newPassportSourceConfig.SourceType == ImageSourceType.Embedded)
+					if (oldPassportSourceConfig.SourceType == ImageSourceType.Local && newPassportSourceConfig.SourceType == ImageSourceType.Local)
 					{
 						// example: I change the settings to disable passport photos; records with passport photos must be checked
 						//   again.
@@ -226,7 +226,7 @@ namespace BadgeMaker
 					&& (oldSignatureSourceConfig.UrlPrefix != newSignatureSourceConfig.UrlPrefix ||
 						oldSignatureSourceConfig.UrlPostfix != newSignatureSourceConfig.UrlPostfix))
 				{
-					if (oldSignatureSourceConfig.SourceType == ImageSourceType.Embedded && newSignatureSourceConfig.SourceType == ImageSourceType.Embedded)
+					if (oldSignatureSourceConfig.SourceType == ImageSourceType.Local && newSignatureSourceConfig.SourceType == ImageSourceType.Local)
 					{
 						// example: I change the settings to disable signatures; records with signatures must be checked
 						//   again.

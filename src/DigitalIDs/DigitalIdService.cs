@@ -654,7 +654,7 @@ namespace BadgeMaker.DigitalIDs
                     DateTimeOffset? updated_validity_end_date = null;
 
                     // If expiration date should be updated, retrieve new validity_end_date for digital ID
-                    if (job.CardDesignInfo.ManagedCredentialUpdateBehavior == UpdateExpirationBehavior.KeepLastCreateDate)
+                    if (job.CardDesignInfo.ManagedCredentialUpdateBehavior == ManagedCredentialUpdateBehavior.ExtendValidityPeriod)
                         updated_validity_end_date = DateTimeOffset.UtcNow.AddValidityPeriod(job.CardDesignInfo.ManagedCredentialValidityPeriod);
 
                     response = await _serviceConnection.UpdateDigitalIDAsync(job.DocumentID, job.DigitalIDPackage, job.JobID, _licenseKey, updated_validity_end_date).ConfigureAwait(false);
@@ -682,7 +682,7 @@ namespace BadgeMaker.DigitalIDs
                     try
                     {
                         // Apply any triggers, such as "After Create PDF Digital ID".
-                        var triggerCondition = job.Type == DigitalIdJobType.CreateDigitalID ? TriggerCondition.AfterCreateDigitalID : TriggerCondition.AfterUpdateDigitalID;
+                        var triggerCondition = job.Type == DigitalIdJobType.CreateDigitalID ? TriggerCondition.AfterCreateNewDigitalID : TriggerCondition.AfterUpdateDigitalID;
                         await _project.ApplyTriggersAsync(triggerCondition, new[] { job.RecordID }).ConfigureAwait(false);
                     }
                     catch (Exception ex)

@@ -200,7 +200,7 @@ namespace BadgeMaker.Connect
                     var dataStoresByIDs = GetDataStoresAsync().Result;
                     var primaryTable = projectConfiguration.PrimaryTable;
                     var allTables = AllLinkedTables(projectConfiguration)
-                        .Where(table => table.Columns.Any(column => column.Permission != ColumnPermissions.Hidden))
+                        .Where(table => table.Columns.Any(column => column.Permission != ColumnPermission.Hidden))
                         .Where(table => table.Permissions.HasFlag(TablePermissions.CreateRows))
                         .ToArray();
                     var dataSources = allTables
@@ -905,7 +905,7 @@ namespace BadgeMaker.Connect
 
                         if (applyAddImageTrigger)
                         {
-                            var triggerCondition = imageType == BiometricImageType.PassportPhoto ? TriggerCondition.AfterAddPortraitImage : TriggerCondition.AfterAddSignatureImage;
+                            var triggerCondition = imageType == BiometricImageType.PassportPhoto ? TriggerCondition.AfterAddPassportPhoto : TriggerCondition.AfterAddSignature;
                             ApplyTriggers(triggerCondition, new[] { recordID });
                         }
 

@@ -91,7 +91,7 @@ namespace BadgeMaker.DigitalIDs {
             switch (status) {
                 case DigitalIdStatus.Available:
                 case DigitalIdStatus.Active:
-                case DigitalIdStatus.Warning:
+                case DigitalIdStatus.NotificationFailure:
                     return true;
                 default:
                     return false;

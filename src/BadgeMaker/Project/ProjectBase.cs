@@ -177,7 +177,7 @@ namespace BadgeMaker
                     var bindingType = (StatusCheckBindingSource)Enum.Parse(typeof(StatusCheckBindingSource), row.Field<string>(DB.StatusCheckBindings_Table.Source_Column));
                     switch (bindingType)
                     {
-                        case StatusCheckBindingSource.DataColumn:
+                        case StatusCheckBindingSource.Column:
                             var columnID = row.Field<long?>(DB.StatusCheckBindings_Table.ColumnId_Column);
                             if (!columnID.HasValue || !columns.TryGetValue(columnID.Value, out var column))
                                 column = null;

@@ -4,10 +4,10 @@ namespace BadgeMaker.StatusCheck
     {
         public static bool IsFailedStatus(this StatusCheckJobStatus status)
         {
-            return status == StatusCheckJobStatus.CreatePdfFailed
-                || status == StatusCheckJobStatus.InvalidCardType
-                || status == StatusCheckJobStatus.BadgeUserFailed
-                || status == StatusCheckJobStatus.Exception;
+            return status == StatusCheckJobStatus.Failed
+                || status == StatusCheckJobStatus.MissingRecord
+                || status == StatusCheckJobStatus.NoTemplateSelected
+                || status == StatusCheckJobStatus.MissingTemplate;
         }
     }
 }

@@ -80,7 +80,7 @@ namespace BadgeMaker.StatusCheck
                 {
                     case StatusCheckJobType.Create:
                     case StatusCheckJobType.UpdateIfOutOfDate:
-                    case StatusCheckJobType.UpdateOrReplace:
+                    case StatusCheckJobType.Update:
                         RegisterJobs(jobs);
                         _ = CreateAndUploadStatusCheckAsync(jobs);
                         break;
@@ -119,7 +119,7 @@ namespace BadgeMaker.StatusCheck
                     {
                         StatusCheckIssuance.ReplaceExisting => StatusCheckJobType.Create,
                         StatusCheckIssuance.UpdateExisting => StatusCheckJobType.UpdateIfOutOfDate,
-                        _ => StatusCheckJobType.UpdateOrReplace
+                        _ => StatusCheckJobType.Update
                     };
                     var previousJob = parentJobID != null ? _statusCheckJobStore.GetChildJobs(parentJobID.Value, jobType).LastOrDefault() : null;
 
@@ -191,7 +191,7 @@ namespace BadgeMaker.StatusCheck
                 {
                     case StatusCheckJobType.Create:
                     case StatusCheckJobType.UpdateIfOutOfDate:
-                    case StatusCheckJobType.UpdateOrReplace:
+                    case StatusCheckJobType.Update:
                         _ = CreateAndUploadStatusCheckAsync(jobTypeGroup.ToArray());
                         break;
                     case StatusCheckJobType.Revoke:
@@ -710,7 +710,7 @@ namespace BadgeMaker.StatusCheck
 
         private static StatusCheckComparisonData CreateComparisonData(long recordID, StatusCheckTemplateConfiguration templateConfiguration, IDictionary<string, string> data, IDictionary<StatusCheckImageType, System.IO.Stream> images)
         {
-            var dataValues = templateConfiguration.Bindings.Values.Where(binding => binding.Source == StatusCheckBindingSource.Column && !binding.IsUnused && binding.Column.Table.DataSource.DatabaseType != DatabaseType.AccessLegacyDB).ToDictionary(binding => binding.Name, binding => data.TryGetValue(binding.Name, out var value) ? value : "");
+            var dataValues = templateConfiguration.Bindings.Values.Where(binding => binding.Source == StatusCheckBindingSource.Column && !binding.IsUnused && binding.Column.Table.DataSource.DatabaseType != DatabaseType.MSAccess).ToDictionary(binding => binding.Name, binding => data.TryGetValue(binding.Name, out var value) ? value : "");
             var passportPhotoData = images.TryGetValue(StatusCheckImageType.PassportPhoto, out var passportPhotoStream) ? new BiometricImageComparisonData(GetImageHash(passportPhotoStream), null) : null;
             var signatureData = images.TryGetValue(StatusCheckImageType.Signature, out var signatureStream) ? new BiometricImageComparisonData(GetImageHash(signatureStream), null) : null;
             return new StatusCheckComparisonData(recordID, dataValues, passportPhotoData, signatureData);

@@ -320,7 +320,7 @@ namespace BadgeMaker
 
 						if (e is DataStoreException)
 						{
-							throw new ProjectException(GetProjectError(e) == ProjectError.DatabaseQueryError ? ProjectError.DatabaseQueryError : ProjectError.DatabaseCorrupted, innerException: e);
+							throw new ProjectException(GetProjectError(e) == ProjectError.DatabaseQueryError ? ProjectError.DatabaseQueryError : ProjectError.ProjectDatabaseCorrupted, innerException: e);
 						}
 						else
 						{
@@ -467,7 +467,7 @@ namespace BadgeMaker
 
 					if (e is DataStoreException)
 					{
-						throw new ProjectException(GetProjectError(e) == ProjectError.DatabaseQueryError ? ProjectError.DatabaseQueryError : ProjectError.DatabaseCorrupted, innerException: e);
+						throw new ProjectException(GetProjectError(e) == ProjectError.DatabaseQueryError ? ProjectError.DatabaseQueryError : ProjectError.ProjectDatabaseCorrupted, innerException: e);
 					}
 					else
 					{

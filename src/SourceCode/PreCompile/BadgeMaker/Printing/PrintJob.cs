@@ -66,7 +66,7 @@ namespace BadgeMaker.Printing
         public async Task<StatusCheckJobInfo> CreateStatusCheckForPrintJobAsync(Guid printJobID)
         {
             var printJobInfo = GetPrintJob(printJobID);
-            var creationResults = await _statusCheckService.CreateStatusChecksAsync(new[] { (recordID: printJobInfo.RecordID, parentJobID: (Guid?)printJobInfo.ID, issuance: printJobInfo.StatusCheckIssuance ?? StatusCheckIssuance.AfterPrinting) }).ConfigureAwait(false);
+            var creationResults = await _statusCheckService.CreateStatusChecksAsync(new[] { (recordID: printJobInfo.RecordID, parentJobID: (Guid?)printJobInfo.ID, issuance: printJobInfo.StatusCheckIssuance ?? StatusCheckIssuance.AskUser) }).ConfigureAwait(false);
             var jobInfo = creationResults.FirstOrDefault();
 
             if (jobInfo == null)

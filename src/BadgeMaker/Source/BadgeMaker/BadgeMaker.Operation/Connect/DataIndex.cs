@@ -152,7 +152,7 @@ namespace BadgeMaker.Connect
             foreach (var table in allTables)
             {
                 var columns = table.Columns
-                    .Where(column => column == table.PrimaryColumn || column.Permission != PersonRecordPropertyPermission.Hidden || table.DataSource.DatabaseType == DatabaseType.LocalProject && column.ColumnName == DB.Person_Table.Version_Column)
+                    .Where(column => column == table.PrimaryColumn || column.Permission != ColumnPermission.Hidden || table.DataSource.DatabaseType == DatabaseType.LocalProject && column.ColumnName == DB.Person_Table.Version_Column)
                     .Select(column => column.ColumnName)
                     .ToArray();
                 var recordIDsForTable = dataIndexRecords.Select(dataIndexRecord => dataIndexRecord[table.PrimaryColumn]).Where(id => id != null).ToArray();
@@ -204,7 +204,7 @@ namespace BadgeMaker.Connect
                         var actualID = usingExternalMapping ? GetActualRecordID(Convert.ToInt64(id)) : id;
                         var record = recordLookup[actualID];
 
-                        foreach (var column in table.Columns.Where(column => column.Permission != PersonRecordPropertyPermission.Hidden))
+                        foreach (var column in table.Columns.Where(column => column.Permission != ColumnPermission.Hidden))
                         {
                             record[column] = row[column.ColumnName];
                         }
