@@ -16,6 +16,7 @@ using Data.DataStores.Querying;
 using Data.DataStores.Querying.Definitions;
 using Data.DataStores.Querying.Commands;
 using IQueryable = Data.DataStores.IQueryable;
+using TriggerCondition = Data.DataStores.Querying.Definitions.TriggerCondition;
 
 namespace BadgeMaker
 {

@@ -1083,10 +1083,10 @@ namespace BadgeMaker
 			}
 		}
 
-		protected override void OnDigitalIdStatusChanged((long recordId, DigitalIdType didType)[] ids,
+		protected override void OnDigitalIdStatusChanged((long recordID, DigitalIdType idType)[] ids,
 		                                                 DigitalIdStatus                           newStatus)
 		{
-			NotifyDataViewsAboutModifiedRecords(ids.Select(id => id.recordId).ToArray());
+			NotifyDataViewsAboutModifiedRecords(ids.Select(id => id.recordID).ToArray());
 		}
 
 		protected override void OnStatusCheckStatusChanged(long[] recordIDs)

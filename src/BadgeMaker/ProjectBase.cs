@@ -470,7 +470,7 @@ namespace BadgeMaker
 		public async Task<IProjectDataView> GetDataViewAsync(IEnumerable<long> recordIDs)
 		{
 			var primaryColumn = (await GetProjectConfigurationAsync())
-				.GetPrimaryTableConfiguration().PrimaryColumn;
+				.PrimaryTable.PrimaryColumn;
 
 			var filter = Operation.In(
 				new Identifier(primaryColumn.Table.TableName, primaryColumn.ColumnName),

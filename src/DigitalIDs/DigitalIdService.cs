@@ -1106,7 +1106,7 @@ namespace BadgeMaker.DigitalIDs
             using (var bitmap = CardDesignRenderer.RenderDigitalIDPages(cardDesign, settings, resourceLoader, 300f, true).FirstOrDefault())
             {
                 var stream = new MemoryStream();
-                bitmap.Save(stream, ImageFormat.Png);
+                bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
                 stream.Seek(0, SeekOrigin.Begin);
                 return stream;
             }

@@ -1239,10 +1239,10 @@ namespace BadgeMaker.Connect
         }
 
         /// <inheritdoc />
-        protected override async void OnDigitalIdStatusChanged((long RecordID, BadgeMaker.DigitalIDs.DigitalIdType DigitalIdType)[] ids, BadgeMaker.DigitalIDs.DigitalIdStatus newStatus)
+        protected override async void OnDigitalIdStatusChanged((long recordID, BadgeMaker.DigitalIDs.DigitalIdType idType)[] ids, BadgeMaker.DigitalIDs.DigitalIdStatus newStatus)
         {
             var dataIndex = await GetDataIndexAsync().ConfigureAwait(false);
-            NotifyDataViewsAboutModifiedRecords(dataIndex, ids.Select(id => id.RecordID).ToArray());
+            NotifyDataViewsAboutModifiedRecords(dataIndex, ids.Select(id => id.recordID).ToArray());
         }
 
         /// <inheritdoc />

@@ -112,7 +112,7 @@ namespace BadgeMaker
 
         public async Task<Stream> GenerateCardDesignPreviewAsync(
             long cardDesignID, bool front, bool digitalID, PersonRecord record,
-            IDictionary<BiometricImageType, Stream> biometricImages, Action<IEnumerable<RenderError>> errorHandler)
+            IDictionary<Configuration.BiometricImageType, Stream> biometricImages, Action<IEnumerable<RenderError>> errorHandler)
         {
             if (record == null)
             {
@@ -188,17 +188,17 @@ namespace BadgeMaker
             }
         }
 
-        protected string GetLocalImageID(object imageID, BiometricImageType imageType, ImageFormat imageFormat)
+        protected string GetLocalImageID(object imageID, Configuration.BiometricImageType imageType, ImageFormat imageFormat)
         {
             string extension = GetExtension(imageFormat);
 
             // Save the image as the index in the record now since using local storage in this project.
             switch (imageType)
             {
-                case BiometricImageType.PassportPhoto:
+                case Configuration.BiometricImageType.PassportPhoto:
                     return $"images\\photos\\{imageID}{extension}";
 
-                case BiometricImageType.Signature:
+                case Configuration.BiometricImageType.Signature:
                     return $"images\\signatures\\{imageID}{extension}";
 
                 default:
@@ -561,7 +561,7 @@ namespace BadgeMaker
 
         public Task<PrintJobInfo> RegisterPrintJobAsync(Guid printJobID, long recordID, StatusCheckIssuance? statusCheckIssuance)
         {
-            var jobInfo = new PrintJobInfo(printJobID, recordID, statusCheckIssuance);
+            var jobInfo = new PrintJobInfo(printJobID, recordID, statusCheckIssuance, null);
 
             _printJobStore.RegisterPrintJob(jobInfo);
 

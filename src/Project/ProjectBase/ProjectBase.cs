@@ -27,7 +27,7 @@ namespace BadgeMaker
 		protected readonly IFileStore _localFileStore;
 		protected readonly string _cardDesignsFolder;
 		protected readonly OnlineServiceConnection _onlineServiceConnection;
-		private readonly string _licenseKey;
+		private string _licenseKey;
 		private readonly string _walletPassTeamIdentifier;
 		private StatusCheckService _statusCheckService;
 		private PrintJobService _printJobStore;

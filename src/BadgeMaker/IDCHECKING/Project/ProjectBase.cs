@@ -230,7 +230,7 @@ namespace BadgeMaker
                            int maximumImageSize = (int)row.Field<long?>(DB.ImageSource_Table.MaxImageSize_Column).GetValueOrDefault();
 
                            return new ImageSourceConfiguration(row.Field<long>(DB.ImageSource_Table.Id_Column),
-                                                               (BiometricImageType)Enum.Parse(typeof(BiometricImageType), row.Field<string>(DB.ImageSource_Table.ImageType_Column)),
+                                                               (Configuration.BiometricImageType)Enum.Parse(typeof(Configuration.BiometricImageType), row.Field<string>(DB.ImageSource_Table.ImageType_Column)),
                                                                imageFormat,
                                                                maximumImageSize,
                                                                columnConfigurations.FirstOrDefault(column => column.ID == row.Field<long>(DB.ImageSource_Table.ColumnId_Column)),
