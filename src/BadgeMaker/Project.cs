@@ -21,6 +21,7 @@ using Data.DataStores.Querying.Expressions;
 using Data.FileStores;
 using Logging;
 using Path = System.IO.Path;
+using TriggerCondition = BadgeMaker.Configuration.TriggerCondition;
 
 
 namespace BadgeMaker

@@ -682,7 +682,7 @@ namespace BadgeMaker.DigitalIDs
                     try
                     {
                         // Apply any triggers, such as "After Create PDF Digital ID".
-                        var triggerCondition = job.Type == DigitalIdJobType.CreateDigitalID ? TriggerCondition.AfterCreateNewDigitalID : TriggerCondition.AfterUpdateDigitalID;
+                        var triggerCondition = job.Type == DigitalIdJobType.CreateDigitalID ? Configuration.TriggerCondition.AfterCreateNewDigitalID : Configuration.TriggerCondition.AfterUpdateDigitalID;
                         await _project.ApplyTriggersAsync(triggerCondition, new[] { job.RecordID }).ConfigureAwait(false);
                     }
                     catch (Exception ex)
@@ -750,7 +750,7 @@ namespace BadgeMaker.DigitalIDs
                         try
                         {
                             // Apply any triggers, such as "After Revoke Digital ID".
-                            await _project.ApplyTriggersAsync(TriggerCondition.AfterRevokeDigitalID, new[] { revokeJob.RecordID }).ConfigureAwait(false);
+                            await _project.ApplyTriggersAsync(Configuration.TriggerCondition.AfterRevokeDigitalID, new[] { revokeJob.RecordID }).ConfigureAwait(false);
                         }
                         catch (Exception ex)
                         {

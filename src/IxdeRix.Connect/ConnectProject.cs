@@ -17,6 +17,7 @@ using Data.DataStores.Querying.Definitions;
 using Data.FileStores;
 using Logging;
 using Operation = Data.DataStores.Querying.Operation;
+using TriggerCondition = BadgeMaker.Configuration.TriggerCondition;
 
 namespace BadgeMaker.Connect
 {

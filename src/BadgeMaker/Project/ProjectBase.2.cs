@@ -166,7 +166,7 @@ namespace BadgeMaker
 		/// <param name="transaction">The data store transaction.</param>
 		/// <param name="triggers">The triggers.</param>
 		/// <param name="oldConfiguration">The old configuration.</param>
-		private bool SaveTriggers(IDataStoreTransaction transaction, IReadOnlyDictionary<TriggerCondition, Trigger[]> triggers, ProjectConfiguration oldConfiguration) {
+		private bool SaveTriggers(IDataStoreTransaction transaction, IReadOnlyDictionary<Configuration.TriggerCondition, Trigger[]> triggers, ProjectConfiguration oldConfiguration) {
 			Trigger[] allTriggerValues = Enumerable.SelectMany(triggers.Values, value => value).ToArray();
 			for (int i = 0; i < allTriggerValues.Length; i++) {
 				allTriggerValues[i].ID = i + 1;
@@ -214,11 +214,11 @@ namespace BadgeMaker
 		/// </summary>
 		/// <param name="oldTriggers">The old triggers.</param>
 		/// <param name="newTriggers">The new triggers.</param>
-		private static bool DetectTriggerModifications(IReadOnlyDictionary<TriggerCondition, Trigger[]> oldTriggers, IReadOnlyDictionary<TriggerCondition, Trigger[]> newTriggers) {
+		private static bool DetectTriggerModifications(IReadOnlyDictionary<Configuration.TriggerCondition, Trigger[]> oldTriggers, IReadOnlyDictionary<Configuration.TriggerCondition, Trigger[]> newTriggers) {
 			if (!oldTriggers.Keys.SequenceEqual(newTriggers.Keys))
 				return true;
 
-			foreach (TriggerCondition condition in oldTriggers.Keys) {
+			foreach (Configuration.TriggerCondition condition in oldTriggers.Keys) {
 				if (oldTriggers[condition] == null != (newTriggers[condition] == null))
 					return true;
 

@@ -249,7 +249,7 @@ namespace BadgeMaker
                 {
                   var triggerId = row.Field<long>(DB.Triggers_Table.Id_Column);
                   var targetColumnId = row.Field<long>(DB.Triggers_Table.TargetColumnId_Column);
-                  var condition = (TriggerCondition)row.Field<long>(DB.Triggers_Table.Condition_Column);
+                  var condition = (Configuration.TriggerCondition)row.Field<long>(DB.Triggers_Table.Condition_Column);
                   var action = (TriggerAction)row.Field<long>(DB.Triggers_Table.Action_Column);
                   var state = row.Field<long>(DB.Triggers_Table.State_Column);
                   var value = row.Field<long>(DB.Triggers_Table.Value_Column);
