@@ -21,6 +21,7 @@ using Data.DataStores.Querying.Expressions;
 using Data.FileStores;
 using Logging;
 using Path = System.IO.Path;
+using TriggerCondition = BadgeMaker.Configuration.TriggerCondition;
 
 
 namespace BadgeMaker
@@ -980,7 +981,7 @@ namespace BadgeMaker
 
 			if (applyAddImageTrigger)
 			{
-				var triggerCondition = imageType == BiometricImageType.PassportPhoto ? TriggerCondition.AfterAddPhoto : TriggerCondition.AfterAddSignature;
+				var triggerCondition = imageType == BiometricImageType.PassportPhoto ? TriggerCondition.AfterAddPassportPhoto : TriggerCondition.AfterAddSignature;
 				await ApplyTriggersToRecordsAsync(triggerCondition, new[] { recordID }).ConfigureAwait(false);
 			}
 
@@ -1015,7 +1016,7 @@ namespace BadgeMaker
 
 			if (applyAddImageTrigger)
 			{
-				var triggerCondition = imageType == BiometricImageType.PassportPhoto ? TriggerCondition.AfterAddPhoto : TriggerCondition.AfterAddSignature;
+				var triggerCondition = imageType == BiometricImageType.PassportPhoto ? TriggerCondition.AfterAddPassportPhoto : TriggerCondition.AfterAddSignature;
 				await ApplyTriggersToRecordsAsync(triggerCondition, new[] { recordID }).ConfigureAwait(false);
 			}
 
@@ -1083,10 +1084,10 @@ namespace BadgeMaker
 			}
 		}
 
-		protected override void OnDigitalIdStatusChanged((long recordId, DigitalIdType didType)[] ids,
+		protected override void OnDigitalIdStatusChanged((long recordID, DigitalIdType idType)[] ids,
 		                                                 DigitalIdStatus                           newStatus)
 		{
-			NotifyDataViewsAboutModifiedRecords(ids.Select(id => id.recordId).ToArray());
+			NotifyDataViewsAboutModifiedRecords(ids.Select(id => id.recordID).ToArray());
 		}
 
 		protected override void OnStatusCheckStatusChanged(long[] recordIDs)
@@ -1211,7 +1212,7 @@ namespace BadgeMaker
 			else
 			{
 				object value = null;
-				if (trigger.Action == TriggerAction.IncrementDate)
+				if (trigger.Action == TriggerAction.SetCurrentDate)
 				{
 					var date = DateTime.Now;
 					if (trigger.DateIncrementValue != 0L)
@@ -1452,7 +1453,7 @@ namespace BadgeMaker
 
 			return new ColumnConfiguration((long)index + 1, column.ColumnName,
 				columnName, columnType, column.IsAutoIncrement,
-				ColumnPermission.Hidden, column.IsUnique ? ColumnConstraint.Unique : column.IsRequired ? ColumnConstraint.Required : ColumnConstraint.None, defaultValue,
+				ColumnPermission.Hidden, column.IsUnique ? ColumnConstraint.Unique : column.IsRequired ? ColumnConstraint.Required : ColumnConstraint.Optional, defaultValue,
 				choices, 0L);
 		}
 

@@ -654,7 +654,7 @@ namespace BadgeMaker.DigitalIDs
                     DateTimeOffset? updated_validity_end_date = null;
 
                     // If expiration date should be updated, retrieve new validity_end_date for digital ID
-                    if (job.CardDesignInfo.ManagedCredentialUpdateBehavior == UpdateExpirationBehavior.KeepLastCreateDate)
+                    if (job.CardDesignInfo.ManagedCredentialUpdateBehavior == ManagedCredentialUpdateBehavior.ExtendValidityPeriod)
                         updated_validity_end_date = DateTimeOffset.UtcNow.AddValidityPeriod(job.CardDesignInfo.ManagedCredentialValidityPeriod);
 
                     response = await _serviceConnection.UpdateDigitalIDAsync(job.DocumentID, job.DigitalIDPackage, job.JobID, _licenseKey, updated_validity_end_date).ConfigureAwait(false);
@@ -682,7 +682,7 @@ namespace BadgeMaker.DigitalIDs
                     try
                     {
                         // Apply any triggers, such as "After Create PDF Digital ID".
-                        var triggerCondition = job.Type == DigitalIdJobType.CreateDigitalID ? TriggerCondition.AfterCreateDigitalID : TriggerCondition.AfterUpdateDigitalID;
+                        var triggerCondition = job.Type == DigitalIdJobType.CreateDigitalID ? Configuration.TriggerCondition.AfterCreateNewDigitalID : Configuration.TriggerCondition.AfterUpdateDigitalID;
                         await _project.ApplyTriggersAsync(triggerCondition, new[] { job.RecordID }).ConfigureAwait(false);
                     }
                     catch (Exception ex)
@@ -750,7 +750,7 @@ namespace BadgeMaker.DigitalIDs
                         try
                         {
                             // Apply any triggers, such as "After Revoke Digital ID".
-                            await _project.ApplyTriggersAsync(TriggerCondition.AfterRevokeDigitalID, new[] { revokeJob.RecordID }).ConfigureAwait(false);
+                            await _project.ApplyTriggersAsync(Configuration.TriggerCondition.AfterRevokeDigitalID, new[] { revokeJob.RecordID }).ConfigureAwait(false);
                         }
                         catch (Exception ex)
                         {
@@ -1106,7 +1106,7 @@ namespace BadgeMaker.DigitalIDs
             using (var bitmap = CardDesignRenderer.RenderDigitalIDPages(cardDesign, settings, resourceLoader, 300f, true).FirstOrDefault())
             {
                 var stream = new MemoryStream();
-                bitmap.Save(stream, ImageFormat.Png);
+                bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
                 stream.Seek(0, SeekOrigin.Begin);
                 return stream;
             }

@@ -16,6 +16,7 @@ using Data.DataStores.Querying.Definitions;
 using Data.FileStores;
 using Logging;
 using Operation = Data.DataStores.Querying.Operation;
+using TriggerCondition = BadgeMaker.Configuration.TriggerCondition;
 
 namespace BadgeMaker.Connect
 {
@@ -199,7 +200,7 @@ namespace BadgeMaker.Connect
                     var dataStoresByIDs = GetDataStoresAsync().Result;
                     var primaryTable = projectConfiguration.PrimaryTable;
                     var allTables = AllLinkedTables(projectConfiguration)
-                        .Where(table => table.Columns.Any(column => column.Permission != ColumnPermissions.Hidden))
+                        .Where(table => table.Columns.Any(column => column.Permission != ColumnPermission.Hidden))
                         .Where(table => table.Permissions.HasFlag(TablePermissions.CreateRows))
                         .ToArray();
                     var dataSources = allTables
@@ -904,7 +905,7 @@ namespace BadgeMaker.Connect
 
                         if (applyAddImageTrigger)
                         {
-                            var triggerCondition = imageType == BiometricImageType.PassportPhoto ? TriggerCondition.AfterAddPortraitImage : TriggerCondition.AfterAddSignatureImage;
+                            var triggerCondition = imageType == BiometricImageType.PassportPhoto ? TriggerCondition.AfterAddPassportPhoto : TriggerCondition.AfterAddSignature;
                             ApplyTriggers(triggerCondition, new[] { recordID });
                         }
 
@@ -1238,10 +1239,10 @@ namespace BadgeMaker.Connect
         }
 
         /// <inheritdoc />
-        protected override async void OnDigitalIdStatusChanged((long RecordID, BadgeMaker.DigitalIDs.DigitalIdType DigitalIdType)[] ids, BadgeMaker.DigitalIDs.DigitalIdStatus newStatus)
+        protected override async void OnDigitalIdStatusChanged((long recordID, BadgeMaker.DigitalIDs.DigitalIdType idType)[] ids, BadgeMaker.DigitalIDs.DigitalIdStatus newStatus)
         {
             var dataIndex = await GetDataIndexAsync().ConfigureAwait(false);
-            NotifyDataViewsAboutModifiedRecords(dataIndex, ids.Select(id => id.RecordID).ToArray());
+            NotifyDataViewsAboutModifiedRecords(dataIndex, ids.Select(id => id.recordID).ToArray());
         }
 
         /// <inheritdoc />

@@ -27,7 +27,7 @@ namespace BadgeMaker
 		protected readonly IFileStore _localFileStore;
 		protected readonly string _cardDesignsFolder;
 		protected readonly OnlineServiceConnection _onlineServiceConnection;
-		private readonly string _licenseKey;
+		private string _licenseKey;
 		private readonly string _walletPassTeamIdentifier;
 		private StatusCheckService _statusCheckService;
 		private PrintJobService _printJobStore;
@@ -320,7 +320,7 @@ namespace BadgeMaker
 
 						if (e is DataStoreException)
 						{
-							throw new ProjectException(GetProjectError(e) == ProjectError.DatabaseQueryError ? ProjectError.DatabaseQueryError : ProjectError.DatabaseCorrupted, innerException: e);
+							throw new ProjectException(GetProjectError(e) == ProjectError.DatabaseQueryError ? ProjectError.DatabaseQueryError : ProjectError.ProjectDatabaseCorrupted, innerException: e);
 						}
 						else
 						{
@@ -467,7 +467,7 @@ namespace BadgeMaker
 
 					if (e is DataStoreException)
 					{
-						throw new ProjectException(GetProjectError(e) == ProjectError.DatabaseQueryError ? ProjectError.DatabaseQueryError : ProjectError.DatabaseCorrupted, innerException: e);
+						throw new ProjectException(GetProjectError(e) == ProjectError.DatabaseQueryError ? ProjectError.DatabaseQueryError : ProjectError.ProjectDatabaseCorrupted, innerException: e);
 					}
 					else
 					{
