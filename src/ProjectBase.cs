@@ -10,9 +10,6 @@ using Data.DataStores;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
-using Data.DataStores.Querying.Parameters;
-using Data.DataStores.Querying.Terms.Comparison;
-using Data.DataStores.Querying.Terms.Grouping;
 using Newtonsoft.Json;
 
 namespace BadgeMaker
@@ -163,7 +160,7 @@ namespace BadgeMaker
                 .ToArray();
 
             transaction.DeleteData(new DeleteDataCommand(DB.DataTable_Table, null));
-            InsertData(transaction, new InsertDataCommand(DB.DataTable_Table, columnNameArray, valueArrayArray, FailureClause.SkipInsertRow));
+            InsertData(transaction, new InsertDataCommand(DB.DataTable_Table, columnNameArray, valueArrayArray, FailureClause.Ignore));
         }
 
         /// <summary>Serializes the identifier into a suitable string representation.</summary>
@@ -203,8 +200,8 @@ namespace BadgeMaker
 
             // Get the current auto increments for each column, if any
             DataTable autoIncrementTable = transaction.SelectData(new SelectDataCommand(
-                tableDefinition: DB.DataColumn_Table,
-                selections: new IResultColumn[]
+                from: DB.DataColumn_Table,
+                columns: new IResultColumn[]
                 {
                     new Identifier(DB.DataColumn_Table, DB.DataColumn_Table.DisplayName_Column),
                     new Identifier(DB.DataColumn_Table, DB.DataColumn_Table.ColumnName_Column),
@@ -222,7 +219,7 @@ namespace BadgeMaker
                         new Identifier(DB.DataSource_Table, DB.DataSource_Table.Id_Column)
                     ))
                 },
-                where: Operation.Equal(new Identifier(DB.DataSource_Table, DB.DataSource_Table.Type_Column), DatabaseType.LocalProject)
+                filter: Operation.Equal(new Identifier(DB.DataSource_Table, DB.DataSource_Table.Type_Column), DatabaseType.LocalProject)
             ));
 
             // Build the mapping table of original columns names to new column names
@@ -251,8 +248,8 @@ namespace BadgeMaker
                     {
                         // Check to see what the next auto increment could be, picking the appropriate one
                         long max = Convert.ToInt64(transaction.SelectData(new SelectDataCommand(
-                            tableDefinition: DB.Person_Table,
-                            selections: new IResultColumn[]
+                            from: DB.Person_Table,
+                            columns: new IResultColumn[]
                             {
                                 new ExpressionAlias("mx", Operation.Max(new Identifier(columnName)))
                             }
@@ -289,7 +286,7 @@ namespace BadgeMaker
 
             // Look for insert data
             transaction.DeleteData(new DeleteDataCommand(DB.DataColumn_Table, null));
-            InsertData(transaction, new InsertDataCommand(DB.DataColumn_Table, columnArray, valueArrayArray, FailureClause.SkipInsertRow));
+            InsertData(transaction, new InsertDataCommand(DB.DataColumn_Table, columnArray, valueArrayArray, FailureClause.Ignore));
         }
 
         /// <summary>Gets the enumeration value string.</summary>
@@ -407,7 +404,7 @@ namespace BadgeMaker
                 .ToArray();
 
             transaction.DeleteData(new DeleteDataCommand(DB.ImageSource_Table, null));
-            InsertData(transaction, new InsertDataCommand(DB.ImageSource_Table, columnNameArray, valueArrayArray, FailureClause.SkipInsertRow));
+            InsertData(transaction, new InsertDataCommand(DB.ImageSource_Table, columnNameArray, valueArrayArray, FailureClause.Ignore));
 
             // Check to see if we need to invalidate all portrait caches
             return oldConfiguration == null || DetectImageSourceModifications(oldConfiguration.ImageSources, imageSources);

@@ -4,7 +4,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using Design;
-using Data;
 using System.Linq.Expressions;
 using System.Data.Common;
 using System.Data.SQLite;
@@ -26,7 +25,7 @@ namespace BadgeMaker
             transaction.CreateTrigger(new CreateTriggerCommand(new TriggerDefinition(
                 tableName + "_created_at_trigger",
                 TriggerActivation.After,
-                TriggerCondition.Insert,
+                TriggerEvent.Insert,
                 tableName,
                 new ITriggerStatement[] {
 					new UpdateDataCommand(
@@ -51,7 +50,7 @@ namespace BadgeMaker
 			transaction.CreateTrigger(new CreateTriggerCommand(new TriggerDefinition(
 				tableName + "_updated_at_trigger",
 				TriggerActivation.After,
-				TriggerCondition.Update,
+				TriggerEvent.Update,
 				tableName,
 				new ITriggerStatement[] {
 					new UpdateDataCommand(
@@ -71,7 +70,7 @@ namespace BadgeMaker
 			transaction.CreateTrigger(new CreateTriggerCommand(new TriggerDefinition(
 				tableName + "_version_trigger",
 				TriggerActivation.After,
-				TriggerCondition.Update,
+				TriggerEvent.Update,
 				tableName,
 				new ITriggerStatement[] {
 					new UpdateDataCommand(

@@ -17,7 +17,6 @@ using Data.DataStores;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
-using Data.DataStores.Querying.Expressions;
 using Data.FileStores;
 using Logging;
 using Path = System.IO.Path;
@@ -637,7 +636,7 @@ namespace BadgeMaker
 				return await Task.Run(() =>
 				{
 					var readCommand = new SelectDataCommand(DB.Person_Table,
-						new[] { new Identifier(column.ColumnName) }, selection: limit != null ? new Selection(0, limit.Value): null, distinctRows: true);
+						new[] { new Identifier(column.ColumnName) }, selection: limit != null ? new Selection(0, limit.Value): null, distinct: true);
 					return _localDataStore.SelectData(readCommand)
 						.Rows.Cast<DataRow>()
 						.Select(row => row[column.ColumnName]).ToArray();
@@ -660,7 +659,7 @@ namespace BadgeMaker
 				{
 					var columnID = new Identifier(column.ColumnName);
 					var readCommand = new SelectDataCommand(DB.Person_Table, new[] { columnID },
-						groupBy: new Grouping(columnID, Operation.GreaterThan(new Operation(Operator.Count), 1)));
+						grouping: new Grouping(columnID, Operation.GreaterThan(new Operation(Operator.Count), 1)));
 					return _localDataStore.SelectData(readCommand)
 						.Rows.Cast<DataRow>()
 						.Select(row => row[column.ColumnName]).ToArray();
@@ -706,12 +705,12 @@ namespace BadgeMaker
 						                    Operation.Max(new Identifier(DB.Card_Table, DB.Card_Table.Id_Column)))
 					}, new[]
 					{
-						new JoinClause(JoinType.LeftJoin, DB.Card_Table,
+						new JoinClause(JoinType.Left, DB.Card_Table,
 						               new Identifier(DB.Person_Table, DB.Person_Table.Id_Column),
 						               new Identifier(DB.Card_Table, DB.Card_Table.PersonId_Column))
 					},
 					filter,
-					order != null ? new Ordering(order) : null, selection, groupBy: new Grouping(new Identifier(DB.Person_Table, DB.Person_Table.Id_Column)))).Rows;
+					order != null ? new Ordering(order) : null, selection, grouping: new Grouping(new Identifier(DB.Person_Table, DB.Person_Table.Id_Column)))).Rows;
 				foreach (DataRow row in dataTable)
 				{
 					var recordID = row.Field<long>(DB.Person_Table.Id_Column);
@@ -745,7 +744,7 @@ namespace BadgeMaker
 						new Identifier(DB.CardDesignMapping_Table, DB.CardDesignMapping_Table.CardDesignId_Column)
 					}, new[]
 					{
-						new JoinClause(JoinType.LeftJoin, DB.CardDesignMapping_Table,
+						new JoinClause(JoinType.Left, DB.CardDesignMapping_Table,
 									   new Identifier(DB.Person_Table, projectConfiguration.CardDesignLinkConfiguration.CardDesignColumn.ColumnName),
 									   new Identifier(DB.CardDesignMapping_Table, DB.CardDesignMapping_Table.Value_Column))
 					}, filter,

@@ -10,7 +10,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
 using BadgeMaker.Configuration;
-using Data;
 using Data.DataStores;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
@@ -426,7 +425,7 @@ namespace BadgeMaker
 					DB.MetaData_Table,
 					columns,
 					keyValuePairs.Select(kv => new object[] { kv.Key, kv.Value?.ToString() ?? "" }),
-					FailureClause.ReplaceOnConflict));
+					FailureClause.Replace));
 		}
 
 		private Dictionary<string, string> ReadMetaData(IDataStore dataStore, string prefix)

@@ -7,16 +7,13 @@ using Common.Extensions;
 using BadgeMaker.Configuration;
 using BadgeMaker.DigitalIDs;
 using BadgeMaker.StatusCheck;
-using Data;
 using Data.DataStores;
-using Data.DataStores.Presentation;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
-using Data.DataStores.Querying.Definitions.Serialization;
-using Data.DataStores.Serialization;
 using Data.FileStores;
 using Newtonsoft.Json.Linq;
+using IQueryable = Data.DataStores.IQueryable;
 
 namespace BadgeMaker
 {
@@ -67,7 +64,7 @@ namespace BadgeMaker
             Operation[] inOrEqualFilters = idRanges
                 .Where(x => x.Item1 == x.Item2)
                 .Select(x => x.Item1)
-                .GetBatches(maxOperands).Select(ids => new Operation(Operator.InList, idColumnIdentifier)
+                .GetBatches(maxOperands).Select(ids => new Operation(Operator.In, idColumnIdentifier)
                     .AddOperands(ids))
                 .ToArray();
 

@@ -227,7 +227,7 @@ namespace BadgeMaker.DigitalIDs
                     var query = new SelectDataCommand(
                         DB.Person_Table,
                         columns: new[] { DB.Person_Table.Id_Column, idColumn },
-                        where: Operation.Equal(new Identifier(DB.Person_Table, statusColumn), DigitalIdStatus.Available));
+                        filter: Operation.Equal(new Identifier(DB.Person_Table, statusColumn), DigitalIdStatus.Available));
 
                     var result = (DataTable)_dataStore.SelectData(query);
 
@@ -794,7 +794,7 @@ namespace BadgeMaker.DigitalIDs
             var query = new SelectDataCommand(
                 DB.Person_Table,
                 columns: columns,
-                where: Operation.In(new Identifier(DB.Person_Table, DB.Person_Table.Id_Column), recordIDs));
+                filter: Operation.In(new Identifier(DB.Person_Table, DB.Person_Table.Id_Column), recordIDs));
 
             var result = (DataTable)_dataStore.SelectData(query);
 

@@ -62,7 +62,7 @@ namespace BadgeMaker.DigitalIDs {
         public void UpdateJobStatus(Guid jobID, DigitalIdJobStatus status) {
             _dataStore.UpdateData(new UpdateDataCommand(DB.DigitalIdJobs_Table,
                 new System.Collections.Generic.Dictionary<string, object> { [DB.DigitalIdJobs_Table.Status_Column] = status },
-                where: Operation.Equal(new Identifier(DB.DigitalIdJobs_Table, DB.DigitalIdJobs_Table.JobId_Column), jobID), FailureClause.Ignore));
+                filter: Operation.Equal(new Identifier(DB.DigitalIdJobs_Table, DB.DigitalIdJobs_Table.JobId_Column), jobID), FailureClause.Ignore));
         }
 
         public void RemoveJob(Guid jobID, IDataStoreTransaction transaction = null) {

@@ -1,5 +1,4 @@
 using BadgeMaker.Configuration;
-using Data;
 using Data.DataStores;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using BadgeMaker.Configuration;
 using BadgeMaker.DigitalIDs;
-using Data.Extensions;
 using Data.DataStores;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
@@ -245,7 +244,7 @@ namespace BadgeMaker
             }).ToArray();
 
             transaction.DeleteData(new DeleteDataCommand(DB.DataSource_Table));
-            InsertData(transaction, new InsertDataCommand(DB.DataSource_Table, dataSourceColumns, dataSourceValues, FailureClause.Default));
+            InsertData(transaction, new InsertDataCommand(DB.DataSource_Table, dataSourceColumns, dataSourceValues, FailureClause.Undefined));
 
             var tables = dataSources.SelectMany(dataSource => dataSource.Tables);
             SaveTables(transaction, tables);

@@ -1,14 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
 using BadgeMaker.Configuration;
-using Data;
 using Data.DataStores;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
-using Data.DataStores.Serialization;
 using Data.FileStores;
-using Data.Utilities;
 using Newtonsoft.Json.Linq;
 
 namespace BadgeMaker

@@ -214,7 +214,7 @@ namespace BadgeMaker.StatusCheck {
                     columns: new string[] {
                         DB.StatusCheckComparisonData_Table.Data_Column
                     },
-                    where: Operation.Equal(new Identifier(DB.StatusCheckComparisonData_Table.RecordId_Column), recordID)
+                    filter: Operation.Equal(new Identifier(DB.StatusCheckComparisonData_Table.RecordId_Column), recordID)
                 ));
             if (data.Rows.Count == 0) {
                 return null;
@@ -246,7 +246,7 @@ namespace BadgeMaker.StatusCheck {
                     DB.StatusCheckJobs_Table.ResponseCode_Column,
                     DB.StatusCheckJobs_Table.StatusCheckUrl_Column
                 },
-                where: filter
+                filter: filter
             )).Rows.Cast<System.Data.DataRow>().Select(row => {
                 var id = Guid.Parse(Convert.ToString(row[DB.StatusCheckJobs_Table.Id_Column]));
                 var recordID = Convert.ToInt64(row[DB.StatusCheckJobs_Table.RecordId_Column]);

@@ -9,7 +9,6 @@ using Data.DataStores;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.FileStores;
-using Data.Utilities;
 using BadgeMaker.DigitalIDs;
 using BadgeMaker.Printing;
 using BadgeMaker.StatusCheck;

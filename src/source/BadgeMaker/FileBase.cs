@@ -105,7 +105,7 @@ namespace BadgeMaker
                     var originalEnumIDs = new Dictionary<string, long[]>();
                     foreach (var oldValue in enumValues.Keys)
                     {
-                        originalEnumIDs.Add(oldValue, DB.Person.Select(DB.Person_Table.Id_Column)
+                        originalEnumIDs.Add(oldValue, DB.Person_Table.Select(DB.Person_Table.Id_Column)
                             .Where(DB.Person_Table.Col(modification.OriginalColumnName).Equal(oldValue))
                             .Execute(transaction)
                             .Select(row => Parser.ParseInt64(row[0])).ToArray());

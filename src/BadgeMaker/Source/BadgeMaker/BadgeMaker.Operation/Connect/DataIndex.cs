@@ -327,12 +327,12 @@ namespace BadgeMaker.Connect
 
             var dataTable = dataStore.SelectData(new SelectDataCommand(
                 from: table.TableName,
-                resultColumns: resultColumns,
-                joinClauses: null,
+                columns: resultColumns,
+                joins: null,
                 filter: joinFilter,
-                ordering: ordering,
+                order: ordering,
                 selection: selection,
-                isDistinct: false,
+                distinct: false,
                 grouping: null
             ));
 
@@ -716,7 +716,7 @@ namespace BadgeMaker.Connect
         {
             var statusTable = _localDataStore.SelectData(new SelectDataCommand(
                 from: DB.Person_Table,
-                resultColumns: new string[] { DB.Person_Table.Id_Column, DB.Person_Table.Version_Column, DB.Person_Table.DigitalIdStatus_Column, DB.Person_Table.WalletPassStatus_Column, DB.Person_Table.ManagedCredentialStatus_Column, DB.Person_Table.StatusCheckExpiry_Column, DB.Person_Table.StatusCheckOutOfDate_Column }
+                columns: new string[] { DB.Person_Table.Id_Column, DB.Person_Table.Version_Column, DB.Person_Table.DigitalIdStatus_Column, DB.Person_Table.WalletPassStatus_Column, DB.Person_Table.ManagedCredentialStatus_Column, DB.Person_Table.StatusCheckExpiry_Column, DB.Person_Table.StatusCheckOutOfDate_Column }
             ));
             var versionAndStatusCheckLookup = statusTable.Rows.Cast<DataRow>().ToDictionary(
                 row => row.Field<long>(DB.Person_Table.Id_Column),
@@ -739,7 +739,7 @@ namespace BadgeMaker.Connect
             {
                 var linkTable = _localDataStore.SelectData(new SelectDataCommand(
                     from: DB.Card_Table,
-                    resultColumns: new string[] { DB.Card_Table.PersonId_Column, DB.Card_Table.LayoutId_Column }
+                    columns: new string[] { DB.Card_Table.PersonId_Column, DB.Card_Table.LayoutId_Column }
                 ));
                 var cardDesignIDLookup = linkTable.Rows.Cast<DataRow>().ToDictionary(
                     row => row.Field<long>(DB.Card_Table.PersonId_Column),
@@ -779,7 +779,7 @@ namespace BadgeMaker.Connect
                 var primaryColumn = cardDesignColumn.Table.PrimaryColumn;
                 var designTable = _dataStores[cardDesignColumn.Table.DataSource.ID].SelectData(new SelectDataCommand(
                     from: cardDesignColumn.Table.TableName,
-                    resultColumns: new string[] { primaryColumn.ColumnName, cardDesignColumn.ColumnName }
+                    columns: new string[] { primaryColumn.ColumnName, cardDesignColumn.ColumnName }
                 ));
                 var cardDesignValueLookup = new Dictionary<long, string>();
                 foreach (DataRow row in designTable.Rows)
@@ -939,7 +939,7 @@ namespace BadgeMaker.Connect
         {
             var mappingTable = _localDataStore.SelectData(new SelectDataCommand(
                 from: DB.ExternalIdMapping_Table,
-                resultColumns: new string[] { DB.ExternalIdMapping_Table.ExternalId_Column, DB.ExternalIdMapping_Table.LocalId_Column }
+                columns: new string[] { DB.ExternalIdMapping_Table.ExternalId_Column, DB.ExternalIdMapping_Table.LocalId_Column }
             ));
 
             foreach (DataRow row in mappingTable.Rows)

@@ -4,11 +4,9 @@ using System.Data;
 using System.Linq;
 using BadgeMaker.Configuration;
 using Data.DataStores;
-using Data.DataStores.MasterRecordAccessor;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
-using Data.DataStores.Querying.Variables;
 using Logging;
 
 namespace BadgeMaker.Connect
