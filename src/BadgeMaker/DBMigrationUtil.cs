@@ -15,6 +15,7 @@ using Data.DataStores.Querying;
 using Data.DataStores.Querying.Definitions;
 using Data.DataStores.Querying.Commands;
 using IQueryable = Data.DataStores.IQueryable;
+using TriggerCondition = Data.DataStores.Querying.Definitions.TriggerCondition;
 
 namespace BadgeMaker
 {
@@ -25,7 +26,7 @@ namespace BadgeMaker
             transaction.CreateTrigger(new CreateTriggerCommand(new TriggerDefinition(
                 tableName + "_created_at_trigger",
                 TriggerActivation.After,
-                TriggerEvent.Insert,
+                TriggerCondition.Insert,
                 tableName,
                 new ITriggerStatement[] {
 					new UpdateDataCommand(
@@ -50,7 +51,7 @@ namespace BadgeMaker
 			transaction.CreateTrigger(new CreateTriggerCommand(new TriggerDefinition(
 				tableName + "_updated_at_trigger",
 				TriggerActivation.After,
-				TriggerEvent.Update,
+				TriggerCondition.Update,
 				tableName,
 				new ITriggerStatement[] {
 					new UpdateDataCommand(
@@ -70,7 +71,7 @@ namespace BadgeMaker
 			transaction.CreateTrigger(new CreateTriggerCommand(new TriggerDefinition(
 				tableName + "_version_trigger",
 				TriggerActivation.After,
-				TriggerEvent.Update,
+				TriggerCondition.Update,
 				tableName,
 				new ITriggerStatement[] {
 					new UpdateDataCommand(

@@ -92,7 +92,7 @@ namespace Data.DataStores.Querying.Definitions
 		After
 	}
 
-	public enum TriggerEvent
+	public enum TriggerCondition
 	{
 		Insert,
 		Update
@@ -100,7 +100,7 @@ namespace Data.DataStores.Querying.Definitions
 
 	public class TriggerDefinition
 	{
-		public TriggerDefinition(string name, TriggerActivation activation, TriggerEvent condition, string tableName, ITriggerStatement[] statements)
+		public TriggerDefinition(string name, TriggerActivation activation, TriggerCondition condition, string tableName, ITriggerStatement[] statements)
 		{
 			Name = name;
 			Activation = activation;
@@ -113,7 +113,7 @@ namespace Data.DataStores.Querying.Definitions
 
 		public TriggerActivation Activation { get; }
 
-		public TriggerEvent Condition { get; }
+		public TriggerCondition Condition { get; }
 
 		public string TableName { get; }
 
