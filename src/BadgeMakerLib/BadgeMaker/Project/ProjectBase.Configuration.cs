@@ -60,14 +60,14 @@ namespace BadgeMaker
 					) );
 				}
 
-				string[] layoutColumns = new[] { DB.Layout_Table.Id_Column, DB.Layout_Table.LastUpdate_Column, DB.Layout_Table.Path_Column, DB.Layout_Table.CciId_Column, DB.Layout_Table.StatusCheckTemplateId_Column, DB.Layout_Table.PrintEncodingBehavior_Column, DB.Layout_Table.ManagedCredentialValidityPeriodUnit_Column, DB.Layout_Table.ManagedCredentialValidityPeriodValue_Column, DB.Layout_Table.ManagedCredentialUpdateBehavior_Column };
+				string[] layoutColumns = { DB.Layout_Table.Id_Column, DB.Layout_Table.LastUpdate_Column, DB.Layout_Table.Path_Column, DB.Layout_Table.CciId_Column, DB.Layout_Table.StatusCheckTemplateId_Column, DB.Layout_Table.PrintEncodingBehavior_Column, DB.Layout_Table.ManagedCredentialValidityPeriodUnit_Column, DB.Layout_Table.ManagedCredentialValidityPeriodValue_Column, DB.Layout_Table.ManagedCredentialUpdateBehavior_Column };
 				IEnumerable<object[]> layoutData = cardDesigns.Select( cardDesign => new object[] { cardDesign.ID, cardDesign.UpdatedAt, cardDesign.Name, cardDesign.CCI_ID, cardDesign.StatusCheckTemplateID, cardDesign.PrintEncodingBehavior, cardDesign.ManagedCredentialValidityPeriod.DateUnit, cardDesign.ManagedCredentialValidityPeriod.Value, cardDesign.ManagedCredentialUpdateBehavior } );
 
-				string[] bindingColumns = new[] { DB.LayoutBindings_Table.Id_Column, DB.LayoutBindings_Table.LayoutId_Column, DB.LayoutBindings_Table.DynamicFieldName_Column, DB.LayoutBindings_Table.DataColumnId_Column, DB.LayoutBindings_Table.SpecialData_Column };
+				string[] bindingColumns = { DB.LayoutBindings_Table.Id_Column, DB.LayoutBindings_Table.LayoutId_Column, DB.LayoutBindings_Table.DynamicFieldName_Column, DB.LayoutBindings_Table.DataColumnId_Column, DB.LayoutBindings_Table.SpecialData_Column };
 				int nextBindingID = 1;
 				IEnumerable<object[]> bindingData = cardDesigns.SelectMany( cardDesign => cardDesign.Bindings.Values.Select( binding => CardDesignDataBindingToRow( binding, nextBindingID++, cardDesign.ID ) ) );
 
-				string[] encryptionKeyColumns = new[] { DB.BarcodeEncryption_Table.LayoutId_Column, DB.BarcodeEncryption_Table.KeyId_Column, DB.BarcodeEncryption_Table.Key_Column, DB.BarcodeEncryption_Table.EncryptionType_Column };
+				string[] encryptionKeyColumns = { DB.BarcodeEncryption_Table.LayoutId_Column, DB.BarcodeEncryption_Table.KeyId_Column, DB.BarcodeEncryption_Table.Key_Column, DB.BarcodeEncryption_Table.EncryptionType_Column };
 				IEnumerable<object[]> encryptionKeyData = cardDesigns.SelectMany( cardDesign => cardDesign.EncryptionKeys.Select( encryptionKey => new object[] { cardDesign.ID, encryptionKey.Name, Convert.ToBase64String( encryptionKey.Key.ToArray() ), encryptionKey.EncryptionType } ) );
 
 				dataStoreTransaction.DeleteData( new DeleteDataCommand( DB.Layout_Table ) );
@@ -157,11 +157,11 @@ namespace BadgeMaker
 				Operation.Equal( new Identifier( DB.LayoutBindings_Table.LayoutId_Column ), cardDesign.ID )
 			) );
 
-			string[] bindingColumns = new[] { DB.LayoutBindings_Table.Id_Column, DB.LayoutBindings_Table.LayoutId_Column, DB.LayoutBindings_Table.DynamicFieldName_Column, DB.LayoutBindings_Table.DataColumnId_Column, DB.LayoutBindings_Table.SpecialData_Column };
+			string[] bindingColumns = { DB.LayoutBindings_Table.Id_Column, DB.LayoutBindings_Table.LayoutId_Column, DB.LayoutBindings_Table.DynamicFieldName_Column, DB.LayoutBindings_Table.DataColumnId_Column, DB.LayoutBindings_Table.SpecialData_Column };
 			long nextBindingID = 1;
 			try
 			{
-				DataTable maxBindingIDResult = dataStoreTransaction.SelectData( new SelectDataCommand( DB.LayoutBindings_Table, new ExpressionAlias( "MAX", Operation.Max( new Identifier( DB.LayoutBindings_Table.Id_Column ) ) ) ) );
+				DataTable maxBindingIDResult = dataStoreTransaction.SelectData( new SelectDataCommand( DB.LayoutBindings_Table, new[] { new ExpressionAlias( "MAX", Operation.Max( new Identifier( DB.LayoutBindings_Table.Id_Column ) ) ) } ) );
 				nextBindingID = Convert.ToInt64( maxBindingIDResult.Rows[ 0 ][ 0 ] ) + 1;
 			}
 			catch
@@ -179,7 +179,7 @@ namespace BadgeMaker
 				Operation.Equal( new Identifier( DB.BarcodeEncryption_Table.LayoutId_Column ), cardDesign.ID )
 			) );
 
-			string[] encryptionKeyColumns = new[] { DB.BarcodeEncryption_Table.LayoutId_Column, DB.BarcodeEncryption_Table.KeyId_Column, DB.BarcodeEncryption_Table.Key_Column, DB.BarcodeEncryption_Table.EncryptionType_Column };
+			string[] encryptionKeyColumns = { DB.BarcodeEncryption_Table.LayoutId_Column, DB.BarcodeEncryption_Table.KeyId_Column, DB.BarcodeEncryption_Table.Key_Column, DB.BarcodeEncryption_Table.EncryptionType_Column };
 			IEnumerable<object[]> encryptionKeyData = cardDesign.EncryptionKeys.Select( encryptionKey => new object[] { cardDesign.ID, encryptionKey.Name, Convert.ToBase64String( encryptionKey.Key.ToArray() ), encryptionKey.EncryptionType } );
 			InsertData( dataStoreTransaction, new InsertDataCommand(
 				DB.BarcodeEncryption_Table,
