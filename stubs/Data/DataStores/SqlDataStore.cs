@@ -536,7 +536,7 @@ namespace Data.DataStores
 				else if (!_done)
 				{
 					_done = true;
-					Run(session => session.Execute("ROLLBACK TO SAVEPOINT " + _savepoint + "; RELEASE SAVEPOINT " + _savepoint));
+					Run(session => session.Execute("ROLLBACK TO SAVEPOINT " + _savepoint) + session.Execute("RELEASE SAVEPOINT " + _savepoint));
 				}
 			}
 		}

@@ -87,6 +87,7 @@ namespace Data.DataStores.Querying
 		public Expression Expression { get; }
 	}
 
+	/// <summary>The conditions come first, up to BeginsWith; stores rely on that order.</summary>
 	public enum Operator
 	{
 		Equal,
