@@ -4,7 +4,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using Design;
-using Data;
 using System.Linq.Expressions;
 using System.Data.Common;
 using System.Data.SQLite;

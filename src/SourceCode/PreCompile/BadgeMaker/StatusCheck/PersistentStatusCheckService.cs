@@ -5,11 +5,9 @@ using System.Linq;
 using BadgeMaker.Configuration;
 using BadgeMakerShared.Util;
 using Data.DataStores;
-using Data.DataStores.MasterRecordAccessor;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
-using Data.DataStores.Querying.Variables;
 
 namespace BadgeMaker.StatusCheck
 {
