@@ -231,7 +231,7 @@ namespace BadgeMaker
 			bool applyCreateRecordTrigger = true)
 		{
 			Logger.Info("Adding new person records.");
-			return Task.Run(async () =>
+			return Task.Run<IEnumerable<long?>>(async () =>
 			{
 				try
 				{

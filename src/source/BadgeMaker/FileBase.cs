@@ -319,7 +319,7 @@ namespace BadgeMaker
                         password = Encoding.UTF8.GetString(
                             ProtectedData.Unprotect(
                                 Convert.FromBase64String(password),
-                                entropy: null, DataProtectionScope.LocalMachine));
+                                optionalEntropy: null, DataProtectionScope.LocalMachine));
                     }
                     catch (Exception ex)
                     {

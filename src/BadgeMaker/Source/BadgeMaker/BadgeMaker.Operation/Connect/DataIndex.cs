@@ -551,8 +551,8 @@ namespace BadgeMaker.Connect
                     if (table == primaryTable)
                     {
                         var primaryColumn = table.PrimaryColumn;
-                        var rootLookup = new Dictionary<object, DataIndexRecord>();
-                        dataIndexRecordLookup[primaryColumn.ID] = rootLookup;
+                        var primaryLookup = new Dictionary<object, DataIndexRecord>();
+                        dataIndexRecordLookup[primaryColumn.ID] = primaryLookup;
 
                         currentSortedIDBatch = new object[sortedTable.Rows.Count];
                         for (var rowIndex = 0; rowIndex < sortedTable.Rows.Count; rowIndex++)
@@ -565,7 +565,7 @@ namespace BadgeMaker.Connect
                             }
                             if (id != null)
                             {
-                                rootLookup[id] = new DataIndexRecord(dataIndexRecordDefinition);
+                                primaryLookup[id] = new DataIndexRecord(dataIndexRecordDefinition);
                                 currentSortedIDBatch[rowIndex] = id;
                             }
                         }
