@@ -256,7 +256,7 @@ namespace BadgeMaker
         {
             switch (fileStoreError)
             {
-                case FileStoreError.FileNotFound:
+                case FileStoreError.ItemNotFound:
                 case FileStoreError.FileStoreMountNotFound:
                     return ProjectError.ProjectFolderUnavailable;
 

@@ -815,7 +815,7 @@ namespace BadgeMaker.Connect
                         }
                         catch (FileStoreException ex)
                         {
-                            if (ex.Error == FileStoreError.FileDoesNotExist)
+                            if (ex.Error == FileStoreError.ItemNotFound)
                             {
                                 // Return null if image does not exist.
                                 return null;

@@ -40,7 +40,7 @@ namespace BadgeMaker
 
                 return _localFileStore.GetFile("CardDesigns\\" + info.Name + (front ? "\\FrontPreview.png" : "\\BackPreview.png"));
             }
-            catch (FileStoreException ex) when (ex.Error == FileStoreError.FileDoesNotExist || ex.Error == FileStoreError.FileNotFound)
+            catch (FileStoreException ex) when (ex.Error == FileStoreError.ItemNotFound)
             {
                 return null;
             }
@@ -94,7 +94,7 @@ namespace BadgeMaker
 
                 return null;
             }
-            catch (FileStoreException ex) when (ex.Error == FileStoreError.FileDoesNotExist || ex.Error == FileStoreError.FileNotFound)
+            catch (FileStoreException ex) when (ex.Error == FileStoreError.ItemNotFound)
             {
                 return null;
             }
