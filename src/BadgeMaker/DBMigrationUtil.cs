@@ -4,7 +4,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using Design;
-using Data;
 using System.Linq.Expressions;
 using System.Data.Common;
 using System.Data.SQLite;
@@ -16,6 +15,7 @@ using Data.DataStores.Querying;
 using Data.DataStores.Querying.Definitions;
 using Data.DataStores.Querying.Commands;
 using IQueryable = Data.DataStores.IQueryable;
+using TriggerCondition = Data.DataStores.Querying.Definitions.TriggerCondition;
 
 namespace BadgeMaker
 {
