@@ -1,4 +1,4 @@
-// Stand-in for the maker's Data library: the file store interfaces, their errors, and a transaction that stages
+// Stand-in for the maker's Data library: the file store interfaces and a transaction that stages
 // changes in a temporary folder, applies them to its store on Commit and drops them on Dispose without Commit.
 using System;
 using System.Collections.Generic;
@@ -6,27 +6,6 @@ using System.IO;
 
 namespace Data.FileStores
 {
-	public enum FileStoreError
-	{
-		ItemNotFound,
-		FileStoreMountNotFound,
-		DeviceIsNotReady,
-		FileNameTooLong,
-		InvaildAliasPath,
-		FileStoreIsReadOnly
-	}
-
-	public class FileStoreException : Exception
-	{
-		public FileStoreException(FileStoreError error, string message, Exception innerException = null)
-			: base(error + ": " + message, innerException)
-		{
-			Error = error;
-		}
-
-		public FileStoreError Error { get; }
-	}
-
 	public interface IFileStore
 	{
 		Stream GetFile(string fileId);
