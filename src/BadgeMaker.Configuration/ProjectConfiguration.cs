@@ -63,7 +63,7 @@ namespace BadgeMaker.Configuration
 		/// </summary>
 		public TableConfiguration GetLocalTableConfiguration()
 		{
-			return DataSources.First(dataSource => dataSource.DatabaseType == DatabaseType.LocalProject).Tables.First();
+			return DataSources.FirstOrDefault(dataSource => dataSource.DatabaseType == DatabaseType.LocalProject)?.Tables.First();
 		}
 
 		/// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -29,7 +30,7 @@ namespace BadgeMaker.Tests
 
 		public Task<IProject> CreateAsync(string name, params ColumnConfiguration[] columns)
 		{
-			return Store.CreateProjectAsync(Project.CreateProjectConfiguration(name, columns), null, null);
+			return Store.CreateProjectAsync(Project.CreateProjectConfiguration(name, columns), new Dictionary<string, Stream>(), new Dictionary<string, Stream>());
 		}
 
 		public void Dispose()
