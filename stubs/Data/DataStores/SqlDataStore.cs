@@ -202,7 +202,8 @@ namespace Data.DataStores
 		{
 			if (Insert(session, command) == 0)
 				return null;
-			return Convert.ToInt64(session.Query(LastInsertIdSql).Rows[0][0], CultureInfo.InvariantCulture);
+			var id = session.Query(LastInsertIdSql).Rows[0][0];
+			return id is DBNull ? (long?)null : Convert.ToInt64(id, CultureInfo.InvariantCulture);
 		}
 
 		private long Update(Session session, UpdateDataCommand command)

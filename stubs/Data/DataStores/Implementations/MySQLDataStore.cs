@@ -22,7 +22,7 @@ namespace Data.DataStores.Implementations
 
 		protected override DbConnection CreateConnection() => new MySqlConnection(_connectionString);
 
-		protected override string LastInsertIdSql => "SELECT LAST_INSERT_ID()";
+		protected override string LastInsertIdSql => "SELECT NULLIF(LAST_INSERT_ID(), 0)";
 
 		protected override string DatabaseSql => "DATABASE()";
 
