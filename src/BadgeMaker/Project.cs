@@ -245,7 +245,7 @@ namespace BadgeMaker
 							using (var transaction = _localDataStore.BeginTransaction())
 							{
 								var changedColumns = record.Definition.Properties
-									.Where(property => record[property] != null).ToDictionary(property => property.ColumnName,
+									.Where(property => record[property] != null || property.IsAutoIncrement && property.Permission != ColumnPermission.Hidden).ToDictionary(property => property.ColumnName,
 										property =>
 										{
 											var value = record[property];
@@ -267,7 +267,7 @@ namespace BadgeMaker
 									changedColumns));
 								recordIDs.Add(recordID);
 
-								if (cardDesignID != null)
+								if (cardDesignID != null && recordID != null)
 								{
 									var recordInfo = new PersonRecordInfo(recordID.Value, 0, null, DigitalIdStatus.None,
 										DigitalIdStatus.None, DigitalIdStatus.None, null, null);

@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using BadgeMaker.Configuration;
+using Xunit;
+
+namespace BadgeMaker.Tests
+{
+	public class PersonRecordTests
+	{
+		internal static Task<IProject> CreateStaffAsync(TestProjects projects)
+		{
+			return projects.CreateAsync("Staff", TestProjects.Column("Name", constraint: ColumnConstraint.Required), TestProjects.Column("Badge", constraint: ColumnConstraint.Unique), TestProjects.Column("Number", ColumnType.Integer, autoIncrement: true));
+		}
+
+		internal static async Task<PersonRecord> NewRecordAsync(IProject project, string name, string badge = null, long? number = null)
+		{
+			var configuration = await project.GetProjectConfigurationAsync();
+			var record = new PersonRecord(0, 0, configuration.PersonRecordDefinition);
+			record[Column(configuration, "Name")] = name;
+			record[Column(configuration, "Badge")] = badge;
+			record[Column(configuration, "Number")] = number;
+			return record;
+		}
+
+		internal static ColumnConfiguration Column(ProjectConfiguration configuration, string name)
+		{
+			return configuration.PrimaryTable.Columns.Single(column => column.ColumnName == name);
+		}
+
+		private static Stream Png(Color color, int width, int height)
+		{
+			using (var bitmap = new Bitmap(width, height))
+			{
+				using (var graphics = Graphics.FromImage(bitmap))
+				{
+					graphics.Clear(color);
+				}
+				var stream = new MemoryStream();
+				bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+				stream.Position = 0;
+				return stream;
+			}
+		}
+
+		private static Color PixelOf(Stream image)
+		{
+			using (image)
+			using (var bitmap = new Bitmap(image))
+			{
+				return bitmap.GetPixel(0, 0);
+			}
+		}
+
+		[Fact]
+		public async Task RecordsAreAddedEditedAndDeleted()
+		{
+			using (var projects = new TestProjects())
+			{
+				var project = await CreateStaffAsync(projects);
+				var configuration = await project.GetProjectConfigurationAsync();
+				var events = new List<string>();
+				project.RecordsAdded += (sender, ids) => events.Add("added " + string.Join(",", ids));
+				project.RecordsEdited += (sender, ids) => events.Add("edited " + string.Join(",", ids));
+				project.RecordsDeleted += (sender, ids) => events.Add("deleted " + string.Join(",", ids));
+
+				var first = (await project.AddPersonRecordAsync(await NewRecordAsync(project, "Ann", "A1"), Png(Color.Red, 30, 40), Png(Color.Blue, 60, 20))).Value;
+				var more = (await project.AddPersonRecordsAsync(new[] { await NewRecordAsync(project, "Bob"), await NewRecordAsync(project, "Cy", number: 10), await NewRecordAsync(project, "Di") })).Select(id => id.Value).ToArray();
+
+				Assert.Equal(Color.Red.ToArgb(), PixelOf(await project.GetBiometricImageAsync(first, BiometricImageType.PassportPhoto)).ToArgb());
+				Assert.Equal(Color.Blue.ToArgb(), PixelOf(await project.GetBiometricImageAsync(first, BiometricImageType.Signature)).ToArgb());
+				Assert.Null(await project.GetBiometricImageAsync(more[0], BiometricImageType.PassportPhoto));
+
+				var number = Column(configuration, "Number");
+				var name = Column(configuration, "Name");
+				Assert.True(await project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { [more[0]] = new RecordModifications(null, name, "Bea") }));
+				Assert.True(await project.DeletePersonRecordsAsync(new[] { more[2] }));
+
+				var records = (await project.GetPersonRecordsAsync(new[] { first }.Concat(more))).OrderBy(record => record.ID).ToArray();
+				Assert.Equal(new object[] { "Ann", "Bea", "Cy" }, records.Select(record => record[name]));
+				Assert.Equal(new object[] { 1L, 2L, 10L }, records.Select(record => record[number]));
+				Assert.Equal(new[] { "added " + first, "added " + string.Join(",", more), "edited " + more[0], "deleted " + more[2] }, events);
+
+				var next = await project.AddPersonRecordAsync(await NewRecordAsync(project, "Ed", "E1"), null, null);
+				Assert.Equal(12L, (await project.GetPersonRecordsAsync(new[] { next.Value })).Single()[number]);
+				await project.CloseAsync();
+			}
+		}
+	}
+}
