@@ -89,5 +89,33 @@ namespace BadgeMaker.Tests
 				await project.CloseAsync();
 			}
 		}
+
+		[Fact]
+		public async Task TakenUniqueValueStaleVersionAndUnknownRecordChangeNothing()
+		{
+			using (var projects = new TestProjects())
+			{
+				var project = await CreateStaffAsync(projects);
+				var name = Column(await project.GetProjectConfigurationAsync(), "Name");
+				var id = (await project.AddPersonRecordAsync(await NewRecordAsync(project, "Ann", "A1"), null, null)).Value;
+				var version = (await project.GetPersonRecordsAsync(new[] { id })).Single().Version;
+				var events = 0;
+				project.RecordsAdded += (sender, ids) => events++;
+				project.RecordsEdited += (sender, ids) => events++;
+				project.RecordsDeleted += (sender, ids) => events++;
+
+				var error = await Assert.ThrowsAsync<ProjectException>(async () => await project.AddPersonRecordAsync(await NewRecordAsync(project, "Bob", "A1"), null, null));
+				Assert.Equal(ProjectError.ColumnConstraintViolation, error.Error);
+
+				Assert.True(await project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { [id] = new RecordModifications(version, name, "Anna") }));
+				Assert.False(await project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { [id] = new RecordModifications(version, name, "Anne") }));
+				Assert.False(await project.DeletePersonRecordsAsync(new[] { id + 1 }));
+
+				var records = await project.GetPersonRecordsAsync(new[] { id, id + 1 });
+				Assert.Equal("Anna", records.Single()[name]);
+				Assert.Equal(1, events);
+				await project.CloseAsync();
+			}
+		}
 	}
 }
