@@ -474,7 +474,9 @@ namespace BadgeMaker
 				new Identifier(primaryColumn.Table.TableName, primaryColumn.ColumnName),
 				recordIDs);
 
-			return await GetDataViewAsync(filter, null);
+			var dataView = await GetDataViewAsync(filter, null);
+			((ProjectDataViewBase)dataView).KeepRecordIDOrder(recordIDs);
+			return dataView;
 		}
 	}
 }

@@ -14,6 +14,7 @@ namespace BadgeMaker
 		private readonly object _recordInfosLock = new object();
 		protected bool _isDisposed;
 		protected PersonRecordInfo[] _sortedRecordInfos;
+		private Dictionary<long, int> _recordIDPositions;
 
 		protected ProjectDataViewBase(int dataViewID, Operation filter, OrderTerm order, IEnumerable<PersonRecordInfo> sortedRecordInfos)
 		{
@@ -43,6 +44,22 @@ namespace BadgeMaker
 		}
 
 		/// <summary>
+		/// Keeps the view in the order of the given record IDs, now and after every change.
+		/// </summary>
+		internal void KeepRecordIDOrder(IEnumerable<long> recordIDs)
+		{
+			_recordIDPositions = new Dictionary<long, int>();
+			foreach (var recordID in recordIDs)
+			{
+				if (!_recordIDPositions.ContainsKey(recordID))
+				{
+					_recordIDPositions[recordID] = _recordIDPositions.Count;
+				}
+			}
+			ModifyRecordIDs(null, null, null);
+		}
+
+		/// <summary>
 		/// Updates the view and raises ViewChanged. Added and modified records are given with their index in the
 		/// updated view; removed IDs that the view lacks are ignored. Any argument may be null.
 		/// </summary>
@@ -66,7 +83,8 @@ namespace BadgeMaker
 				{
 					recordInfos.Insert(Math.Min(kv.Value, recordInfos.Count), kv.Key);
 				}
-				_sortedRecordInfos = recordInfos.ToArray();
+				_sortedRecordInfos = _recordIDPositions == null ? recordInfos.ToArray() :
+					recordInfos.OrderBy(recordInfo => _recordIDPositions.TryGetValue(recordInfo.ID, out var position) ? position : int.MaxValue).ToArray();
 			}
 
 			ViewChanged?.Invoke(this);
