@@ -577,6 +577,7 @@ namespace BadgeMaker
 				if (recordsEdited)
 				{
 					var modifiedRecordIDs = recordIDs.ToArray();
+					RaiseCardsUpdated(modifiedRecordIDs, cardDesignID);
 					RaiseRecordsEdited(modifiedRecordIDs);
 					NotifyDataViewsAboutModifiedRecords(modifiedRecordIDs);
 				}

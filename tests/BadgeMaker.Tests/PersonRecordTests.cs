@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BadgeMaker.Configuration;
+using Design.Rendering.Utilities;
 using Xunit;
 
 namespace BadgeMaker.Tests
@@ -29,6 +30,23 @@ namespace BadgeMaker.Tests
 		internal static ColumnConfiguration Column(ProjectConfiguration configuration, string name)
 		{
 			return configuration.PrimaryTable.Columns.Single(column => column.ColumnName == name);
+		}
+
+		/// <summary>Gives the project the card design "Staff" (a one-field .scd zipped as its archive); answers its ID.</summary>
+		private static async Task<long> AddCardDesignAsync(TestProjects projects, IProject project)
+		{
+			var c = await project.GetProjectConfigurationAsync();
+			var design = new CardDesignInfo(0, DateTime.Now, new byte[0], "Staff", null, null, PrintEncodingBehavior.Encode, true, false, false, false, false,
+				new ValidityPeriod(1, DateUnit.Years), ManagedCredentialUpdateBehavior.ExtendValidityPeriod, new[] { DataBinding.ForColumn("Name", Column(c, "Name")) }, null);
+			var configuration = new ProjectConfiguration(c.Name, c.ProjectID, c.DataSources, c.ImageSources, c.Triggers.Values.SelectMany(t => t), new[] { design },
+				c.CardDesignLinkConfiguration, c.CCIs, c.StandAloneEncodingConfiguration, c.DetailViewConfiguration, c.GalleryViewConfiguration,
+				c.BiometricSettings, c.DigitalIdConfiguration, c.StatusCheckConfiguration);
+			var folder = Path.Combine(projects.Folder, "design", "Staff");
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "Staff.scd"), "<cardDesign name=\"Staff\" width=\"204\" height=\"324\"><front><layer type=\"FixedLayout\"><field name=\"Name\" dataField=\"Name\" x=\"10\" y=\"10\" width=\"150\" height=\"20\" /></layer></front></cardDesign>");
+			var archives = new Dictionary<string, Stream> { ["Staff"] = CardDesignPacker.Pack(Path.Combine(folder, "Staff.scd"), false) };
+			Assert.True(await project.UpdateProjectConfigurationAsync(configuration, new ColumnModifications[0], archives, new Dictionary<string, Stream>()));
+			return (await project.GetProjectConfigurationAsync()).CardDesigns.Single().ID;
 		}
 
 		private static Stream Png(Color color, int width, int height)
@@ -114,6 +132,48 @@ namespace BadgeMaker.Tests
 				var records = await project.GetPersonRecordsAsync(new[] { id, id + 1 });
 				Assert.Equal("Anna", records.Single()[name]);
 				Assert.Equal(1, events);
+				await project.CloseAsync();
+			}
+		}
+	
+		[Fact]
+		public async Task RecordsAreLinkedToACardDesign()
+		{
+			using (var projects = new TestProjects())
+			{
+				var project = await CreateStaffAsync(projects);
+				var designID = await AddCardDesignAsync(projects, project);
+				var added = (await project.AddPersonRecordsAsync(new[] { await NewRecordAsync(project, "Ann"), await NewRecordAsync(project, "Bob") }, designID)).Select(id => id.Value).ToArray();
+				var ids = added.Concat(new[] { (await project.AddPersonRecordAsync(await NewRecordAsync(project, "Cy", "C1"), null, null)).Value }).ToArray();
+				var events = new List<string>();
+				project.CardsUpdated += (sender, recordIDs, cardDesignID) => events.Add("cards " + string.Join(",", recordIDs) + " " + cardDesignID);
+				project.RecordsEdited += (sender, recordIDs) => events.Add("edited " + string.Join(",", recordIDs));
+
+				Assert.True(await project.LinkPersonRecordsToCardDesignAsync(new[] { ids[0] }, null));
+				Assert.True(await project.LinkPersonRecordsToCardDesignAsync(new[] { ids[2] }, designID));
+
+				using (var view = await project.GetDataViewAsync(ids))
+				{
+					Assert.Equal(new long?[] { null, designID, designID }, view.RecordInfos.Select(info => info.CardDesignID));
+				}
+				Assert.Equal(new[] { "cards " + ids[0] + " ", "edited " + ids[0], "cards " + ids[2] + " " + designID, "edited " + ids[2] }, events);
+				await project.CloseAsync();
+			}
+		}
+
+		[Fact]
+		public async Task DistinctAndDuplicateValuesOfAColumn()
+		{
+			using (var projects = new TestProjects())
+			{
+				var project = await CreateStaffAsync(projects);
+				var name = Column(await project.GetProjectConfigurationAsync(), "Name");
+				var names = new[] { "Ann", "Bob", "Ann", "Cy", "Bob", "Ann" };
+				await project.AddPersonRecordsAsync(await Task.WhenAll(names.Select(n => NewRecordAsync(project, n))));
+
+				Assert.Equal(new[] { "Ann", "Bob", "Cy" }, (await project.GetDistinctValuesAsync(name)).Cast<string>().OrderBy(n => n));
+				Assert.Equal(2, (await project.GetDistinctValuesAsync(name, 2)).Count());
+				Assert.Equal(new[] { "Ann", "Bob" }, (await project.GetDuplicateValuesAsync(name)).Cast<string>().OrderBy(n => n));
 				await project.CloseAsync();
 			}
 		}
