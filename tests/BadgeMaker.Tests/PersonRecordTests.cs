@@ -38,15 +38,19 @@ namespace BadgeMaker.Tests
 			var c = await project.GetProjectConfigurationAsync();
 			var design = new CardDesignInfo(0, DateTime.Now, new byte[0], "Staff", null, null, PrintEncodingBehavior.Encode, true, false, false, false, false,
 				new ValidityPeriod(1, DateUnit.Years), ManagedCredentialUpdateBehavior.ExtendValidityPeriod, new[] { DataBinding.ForColumn("Name", Column(c, "Name")) }, null);
-			var configuration = new ProjectConfiguration(c.Name, c.ProjectID, c.DataSources, c.ImageSources, c.Triggers.Values.SelectMany(t => t), new[] { design },
-				c.CardDesignLinkConfiguration, c.CCIs, c.StandAloneEncodingConfiguration, c.DetailViewConfiguration, c.GalleryViewConfiguration,
-				c.BiometricSettings, c.DigitalIdConfiguration, c.StatusCheckConfiguration);
+			var configuration = Configure(c, new[] { design }, c.CardDesignLinkConfiguration);
 			var folder = Path.Combine(projects.Folder, "design", "Staff");
 			Directory.CreateDirectory(folder);
 			File.WriteAllText(Path.Combine(folder, "Staff.scd"), "<cardDesign name=\"Staff\" width=\"204\" height=\"324\"><front><layer type=\"FixedLayout\"><field name=\"Name\" dataField=\"Name\" x=\"10\" y=\"10\" width=\"150\" height=\"20\" /></layer></front></cardDesign>");
 			var archives = new Dictionary<string, Stream> { ["Staff"] = CardDesignPacker.Pack(Path.Combine(folder, "Staff.scd"), false) };
 			Assert.True(await project.UpdateProjectConfigurationAsync(configuration, new ColumnModifications[0], archives, new Dictionary<string, Stream>()));
 			return (await project.GetProjectConfigurationAsync()).CardDesigns.Single().ID;
+		}
+
+		private static ProjectConfiguration Configure(ProjectConfiguration c, IEnumerable<CardDesignInfo> designs, CardDesignLinkConfiguration link)
+		{
+			return new ProjectConfiguration(c.Name, c.ProjectID, c.DataSources, c.ImageSources, c.Triggers.Values.SelectMany(t => t), designs, link, c.CCIs,
+				c.StandAloneEncodingConfiguration, c.DetailViewConfiguration, c.GalleryViewConfiguration, c.BiometricSettings, c.DigitalIdConfiguration, c.StatusCheckConfiguration);
 		}
 
 		private static Stream Png(Color color, int width, int height)
@@ -157,6 +161,17 @@ namespace BadgeMaker.Tests
 					Assert.Equal(new long?[] { null, designID, designID }, view.RecordInfos.Select(info => info.CardDesignID));
 				}
 				Assert.Equal(new[] { "cards " + ids[0] + " ", "edited " + ids[0], "cards " + ids[2] + " " + designID, "edited " + ids[2] }, events);
+
+				// Linked by the Name column's value: linking by hand is refused.
+				var c = await project.GetProjectConfigurationAsync();
+				var link = new CardDesignLinkConfiguration(Column(c, "Name"), new Dictionary<string, CardDesignInfo> { ["Ann"] = c.CardDesigns.Single() }, null);
+				Assert.True(await project.UpdateProjectConfigurationAsync(Configure(c, c.CardDesigns, link), new ColumnModifications[0], new Dictionary<string, Stream>(), new Dictionary<string, Stream>()));
+				Assert.False(await project.LinkPersonRecordsToCardDesignAsync(new[] { ids[1] }, null));
+				using (var view = await project.GetDataViewAsync(ids))
+				{
+					Assert.Equal(new long?[] { designID, null, null }, view.RecordInfos.Select(info => info.CardDesignID));
+				}
+				Assert.Equal(4, events.Count);
 				await project.CloseAsync();
 			}
 		}
