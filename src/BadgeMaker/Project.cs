@@ -1048,7 +1048,7 @@ namespace BadgeMaker
 
 		private void RemoveBiometricImagesWithInternalID(IEnumerable<long> recordIDs, BiometricImageType imageType, ImageFormat imageFormat, ColumnConfiguration imageIdColumn)
 		{
-			var filter = Operation.And(CreateIDFilters(recordIDs, DB.Image_Table.PersonId_Column).Append(Operation.Equal(new Identifier(DB.Image_Table.Type_Column), (imageType == BiometricImageType.PassportPhoto) ? "photos" : "signatures")));
+			var filter = Operation.And(Operation.Or(CreateIDFilters(recordIDs, DB.Image_Table.PersonId_Column)), Operation.Equal(new Identifier(DB.Image_Table.Type_Column), (imageType == BiometricImageType.PassportPhoto) ? "photos" : "signatures"));
 			var readCommand = _localDataStore.SelectData(new SelectDataCommand(DB.Image_Table,
 				new string[] { DB.Image_Table.Id_Column },
 				filter: Operation.And(Operation.Equal(new Identifier(DB.Image_Table.Removed_Column), 0), filter)));

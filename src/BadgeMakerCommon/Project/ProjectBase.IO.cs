@@ -51,6 +51,7 @@ namespace BadgeMaker
             catch (Exception ex)
             {
                 Logger.Warning($"Failed to load card design '{info?.Name}' (#{cardDesignID}) thumbnail");
+                if (ex is ProjectException) throw;
                 throw new ProjectException(GetProjectError(ex, ProjectError.Unknown), null, ex);
             }
         }
@@ -105,6 +106,7 @@ namespace BadgeMaker
             catch (Exception ex)
             {
                 Logger.Warning($"Failed to load card design '{info?.Name}' (#{cardDesignID}) Digital ID preview");
+                if (ex is ProjectException) throw;
                 throw new ProjectException(GetProjectError(ex, ProjectError.Unknown), null, ex);
             }
         }
@@ -162,6 +164,7 @@ namespace BadgeMaker
             catch (Exception ex)
             {
                 Logger.Warning($"Failed to generate card design preview #{cardDesignID}:");
+                if (ex is ProjectException) throw;
                 throw new ProjectException(GetProjectError(ex, ProjectError.Unknown), null, ex);
             }
         }
@@ -183,6 +186,7 @@ namespace BadgeMaker
             }
             catch (Exception ex)
             {
+                if (ex is ProjectException) throw;
                 throw new ProjectException(GetProjectError(ex, ProjectError.CardDesignCorrupted), null, ex);
             }
         }
@@ -251,6 +255,7 @@ namespace BadgeMaker
             catch (Exception ex)
             {
                 Logger.Warning($"Failed to parse CCI #{cciID} ('{info?.Name}'):", ex);
+                if (ex is ProjectException) throw;
                 throw new ProjectException(GetProjectError(ex, ProjectError.CCIFileCorrupted), null, ex);
             }
         }
@@ -274,6 +279,7 @@ namespace BadgeMaker
             }
             catch (Exception ex)
             {
+                if (ex is ProjectException) throw;
                 throw new ProjectException(GetProjectError(ex, ProjectError.Unknown), null, ex);
             }
         }
