@@ -55,6 +55,12 @@ namespace BadgeMaker.Tests
 			return record[configuration.PrimaryTable.Columns.Single(c => c.ColumnName == column)];
 		}
 
+		private static ProjectConfiguration With(ProjectConfiguration c, IEnumerable<ImageSourceConfiguration> imageSources, IEnumerable<CardDesignInfo> designs, IEnumerable<CCIInfo> ccis)
+		{
+			return new ProjectConfiguration(c.Name, c.ProjectID, c.DataSources, imageSources, c.Triggers.Values.SelectMany(t => t), designs, c.CardDesignLinkConfiguration, ccis,
+				c.StandAloneEncodingConfiguration, c.DetailViewConfiguration, c.GalleryViewConfiguration, c.BiometricSettings, c.DigitalIdConfiguration, c.StatusCheckConfiguration);
+		}
+
 		/// <summary>The project with the card design "Staff" (the archive ships a front thumbnail) and the CCI "Door".</summary>
 		private static async Task<IProject> CreateWithDesignAsync(TestProjects projects, byte[] thumbnail)
 		{
@@ -64,9 +70,7 @@ namespace BadgeMaker.Tests
 			var design = new CardDesignInfo(0, DateTime.Now, new byte[0], "Staff", null, null, PrintEncodingBehavior.Encode, true, false, true, true, false,
 				new ValidityPeriod(3, DateUnit.Months), ManagedCredentialUpdateBehavior.ExtendValidityPeriod,
 				new[] { DataBinding.ForColumn("Name", c.PrimaryTable.Columns.Single(column => column.ColumnName == "Name")) }, null);
-			var configuration = new ProjectConfiguration(c.Name, c.ProjectID, c.DataSources, c.ImageSources, c.Triggers.Values.SelectMany(t => t), new[] { design },
-				c.CardDesignLinkConfiguration, new[] { cci }, c.StandAloneEncodingConfiguration, c.DetailViewConfiguration, c.GalleryViewConfiguration,
-				c.BiometricSettings, c.DigitalIdConfiguration, c.StatusCheckConfiguration);
+			var configuration = With(c, c.ImageSources, new[] { design }, new[] { cci });
 
 			var folder = Path.Combine(projects.Folder, "design", "Staff");
 			Directory.CreateDirectory(folder);
@@ -88,6 +92,7 @@ namespace BadgeMaker.Tests
 				var updates = new List<BiometricImageType>();
 				project.BiometricImageUpdated += (sender, recordID, type) => updates.Add(type);
 
+				Assert.Null(await project.GetBiometricImageAsync(id, BiometricImageType.PassportPhoto));
 				var png = Picture(Color.Red, ImageFormat.Png).ToArray();
 				Assert.True(await project.SetBiometricImageAsync(id, BiometricImageType.PassportPhoto, new MemoryStream(png)));
 				Assert.Equal(png, ((MemoryStream)await ReadAllAsync(project.GetBiometricImageAsync(id, BiometricImageType.PassportPhoto))).ToArray());
@@ -117,6 +122,31 @@ namespace BadgeMaker.Tests
 			}
 			copy.Position = 0;
 			return copy;
+		}
+
+		[Fact]
+		public async Task ImageSourceOnAFileNameColumnStoresImagesUnderThatName()
+		{
+			using (var projects = new TestProjects())
+			{
+				var project = await projects.CreateAsync("Staff", TestProjects.Column("Name"), TestProjects.Column("Photo file"));
+				var c = await project.GetProjectConfigurationAsync();
+				var byName = new ImageSourceConfiguration(0, BiometricImageType.PassportPhoto, Configuration.ImageFormat.Png, ImageSourceConfiguration.MaxImageSize300DPI,
+					c.PrimaryTable.Columns.Single(column => column.ColumnName == "Photo file"), ImageSourceType.Local, ImageSourcePermissions.All, null, null);
+				var imageSources = new[] { byName, c.GetImageSourceConfiguration(BiometricImageType.Signature) };
+				Assert.True(await project.UpdateProjectConfigurationAsync(With(c, imageSources, c.CardDesigns, c.CCIs), new ColumnModifications[0], new Dictionary<string, Stream>(), new Dictionary<string, Stream>()));
+				var named = await AddRecordAsync(project, "Photo file", "ada");
+				var unnamed = await AddRecordAsync(project, "Name", "Bob");
+
+				Assert.True(await project.SetBiometricImageAsync(named, BiometricImageType.PassportPhoto, Picture(Color.Red, ImageFormat.Png)));
+				Assert.True(File.Exists(Path.Combine(projects.Folder, "Staff", "images", "photos", "ada.png")));
+				Assert.NotNull(await project.GetBiometricImageAsync(named, BiometricImageType.PassportPhoto));
+				Assert.False(await project.SetBiometricImageAsync(unnamed, BiometricImageType.PassportPhoto, Picture(Color.Red, ImageFormat.Png)));
+
+				Assert.True(await project.DeleteBiometricImageAsync(named, BiometricImageType.PassportPhoto));
+				Assert.Null(await project.GetBiometricImageAsync(named, BiometricImageType.PassportPhoto));
+				await project.CloseAsync();
+			}
 		}
 
 		[Fact]
