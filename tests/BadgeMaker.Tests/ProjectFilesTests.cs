@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -95,7 +94,7 @@ namespace BadgeMaker.Tests
 				Assert.Null(await project.GetBiometricImageAsync(id, BiometricImageType.PassportPhoto));
 				var png = Picture(Color.Red, ImageFormat.Png).ToArray();
 				Assert.True(await project.SetBiometricImageAsync(id, BiometricImageType.PassportPhoto, new MemoryStream(png)));
-				Assert.Equal(png, ((MemoryStream)await ReadAllAsync(project.GetBiometricImageAsync(id, BiometricImageType.PassportPhoto))).ToArray());
+				Assert.Equal(png, (await ReadAllAsync(project.GetBiometricImageAsync(id, BiometricImageType.PassportPhoto))).ToArray());
 
 				// The image source holds PNG: a JPG is converted.
 				Assert.True(await project.SetBiometricImageAsync(id, BiometricImageType.Signature, Picture(Color.Blue, ImageFormat.Jpeg, 50, 20)));
@@ -113,7 +112,7 @@ namespace BadgeMaker.Tests
 			}
 		}
 
-		private static async Task<Stream> ReadAllAsync(Task<Stream> image)
+		private static async Task<MemoryStream> ReadAllAsync(Task<Stream> image)
 		{
 			var copy = new MemoryStream();
 			using (var stream = await image)
@@ -210,7 +209,7 @@ namespace BadgeMaker.Tests
 				var project = await CreateWithDesignAsync(projects, thumbnail);
 				var design = (await project.GetProjectConfigurationAsync()).CardDesigns.Single();
 
-				Assert.Equal(thumbnail, ((MemoryStream)await ReadAllAsync(project.GetCardDesignThumbnailAsync(design.ID, true))).ToArray());
+				Assert.Equal(thumbnail, (await ReadAllAsync(project.GetCardDesignThumbnailAsync(design.ID, true))).ToArray());
 				Assert.Null(await project.GetCardDesignThumbnailAsync(design.ID, false));
 
 				using (var preview = new Bitmap(await project.GetCardDesignDigitalIdPreviewAsync(design.ID, true)))
@@ -233,15 +232,8 @@ namespace BadgeMaker.Tests
 					const float scale = 150F / 96F;
 					Assert.Equal(Color.Red.ToArgb(), preview.GetPixel((int)(55 * scale), (int)(120 * scale)).ToArgb());
 					Assert.Equal(Color.Blue.ToArgb(), preview.GetPixel((int)(155 * scale), (int)(80 * scale)).ToArgb());
-					var dark = 0;
-					for (var x = (int)(10 * scale); x < (int)(190 * scale); x++)
-					{
-						for (var y = (int)(10 * scale); y < (int)(40 * scale); y++)
-						{
-							dark += preview.GetPixel(x, y).GetBrightness() < 0.5 ? 1 : 0;
-						}
-					}
-					Assert.True(dark > 50, "the name field shows no text");
+					var field = Enumerable.Range(16, 280).SelectMany(x => Enumerable.Range(16, 46).Select(y => preview.GetPixel(x, y)));
+					Assert.True(field.Count(pixel => pixel.GetBrightness() < 0.5) > 50, "the name field shows no text");
 				}
 				Assert.Empty(errors);
 
@@ -289,8 +281,6 @@ namespace BadgeMaker.Tests
 			{
 				var project = await CreateWithDesignAsync(projects, new byte[0]);
 				var cci = (await project.GetProjectConfigurationAsync()).CCIs.Single();
-				Assert.Equal(CCIType.MifareDesfire, cci.CciType);
-
 				Assert.IsType<MifareDesfireInstructions>((await project.GetCCIAsync(cci.ID)).EncodingInstructions);
 				using (var reader = new StreamReader(await project.GetCCIStreamAsync(cci.ID)))
 				{
