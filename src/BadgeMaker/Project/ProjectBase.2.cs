@@ -41,11 +41,11 @@ namespace BadgeMaker
 			IEnumerable<object[]> headerColumnData = detailViewConfiguration.HeaderColumns.Select(column => new object[] { 0, column?.ID, 1 });
 			IEnumerable<object[]> tabColumnData = detailViewConfiguration.Tabs.SelectMany(
 				(tab, tabI) => {
-					return from detailViewColumn in tab.LeftColumns.Concat(tab.RightColumns)
+					return from detailViewColumn in tab.LeftColumns.Concat(new DetailViewColumnConfiguration[Math.Max(0, 8 - tab.LeftColumns.Length)]).Concat(tab.RightColumns)
 						   select new object[] {
 							tabI + 1,
-							detailViewColumn.Column?.ID,
-							detailViewColumn.RowHeight
+							detailViewColumn?.Column?.ID,
+							detailViewColumn?.RowHeight ?? 0
 						   };
 				}
 			);

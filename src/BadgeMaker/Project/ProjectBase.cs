@@ -80,12 +80,14 @@ namespace BadgeMaker
                 {
                     var columnID = row.Field<long?>(DB.DetailViewConfiguration_Table.ColumnId_Column);
                     var height = row.Field<long?>(DB.DetailViewConfiguration_Table.Height_Column);
+                    if (height == 0)
+                        return null;
 
                     return new DetailViewColumnConfiguration(
                         columnID != null && columns.ContainsKey(columnID.Value) ? columns[columnID.Value] : null,
                         height == null ? 1 : (int)height.Value);
                 }).ToArray();
-                var left = tabColumns.Take(8).ToArray();
+                var left = tabColumns.Take(8).Where(column => column != null).ToArray();
                 var right = tabColumns.Skip(8).Take(8).ToArray();
 
                 return new DetailViewTabConfiguration(tabName, left, right);
