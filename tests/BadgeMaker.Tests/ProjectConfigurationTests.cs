@@ -1,10 +1,14 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using BadgeMaker.Configuration;
 using BadgeMaker.DigitalIDs;
+using CCIParser.Chip.Desfire;
 using CCIParser.Data.Elements.Wiegand;
+using Design.Rendering.Utilities;
 using Xunit;
 
 namespace BadgeMaker.Tests
@@ -79,6 +83,64 @@ namespace BadgeMaker.Tests
 				Assert.Equal(ConfigurationChangeType.None, changes.Single().ChangeType);
 				await project.CloseAsync();
 			}
+		}
+
+		[Fact]
+		public async Task CardDesignsAndCCIsAreUploadedLinkedAndUpdated()
+		{
+			using (var projects = new TestProjects())
+			{
+				var project = await projects.CreateAsync("Staff", TestProjects.Column("Last name"), TestProjects.Column("Type"));
+				var old = await project.GetProjectConfigurationAsync();
+				var cci = new CCIInfo(0, DateTime.Now, "Desfire", CCIType.MifareDesfire, new[] { DataBinding.ForColumn("uid", Col(old, "Last name")) });
+				var design = Design(1, Col(old, "Last name"));
+				var link = new CardDesignLinkConfiguration(Col(old, "Type"), new Dictionary<string, CardDesignInfo> { { "Visitor", design } }, design);
+				var changes = new List<ConfigurationChangeType>();
+				project.ProjectConfigurationChanged += (sender, change, updated) => changes.Add(change.ChangeType);
+
+				var cciContents = new Dictionary<string, Stream> { { "Desfire", new MemoryStream(Encoding.UTF8.GetBytes("<CCI><MifareDesfire /></CCI>")) } };
+				Assert.True(await project.UpdateProjectConfigurationAsync(With(old, new[] { design }, link, new[] { cci }), new ColumnModifications[0], Archive(projects, "<back />"), cciContents));
+				var loaded = await project.GetProjectConfigurationAsync();
+				var loadedDesign = loaded.CardDesigns.Single();
+				var loadedCCI = loaded.CCIs.Single();
+				Assert.Equal(("Staff", false, true, loadedCCI.ID, "Last name", 6, DateUnit.Weeks), (loadedDesign.Name, loadedDesign.IsSingleSided, loadedDesign.HasMagstripe, loadedDesign.CCI_ID, loadedDesign.Bindings["Name"].Column.ColumnName, loadedDesign.ManagedCredentialValidityPeriod.Value, loadedDesign.ManagedCredentialValidityPeriod.DateUnit));
+				Assert.Equal("AES:1,2,3", loadedDesign.EncryptionKeys.Single().EncryptionType + ":" + string.Join(",", loadedDesign.EncryptionKeys.Single().Key));
+				Assert.Equal((CCIType.MifareDesfire, "Last name"), (loadedCCI.CciType, loadedCCI.Bindings["uid"].Column.ColumnName));
+				Assert.IsType<MifareDesfireInstructions>((await project.GetCCIAsync(loadedCCI.ID)).EncodingInstructions);
+				Assert.Equal(("Type", "Staff", "Staff"), (loaded.CardDesignLinkConfiguration.CardDesignColumn.ColumnName, loaded.CardDesignLinkConfiguration.ValueMapping["Visitor"].Name, loaded.CardDesignLinkConfiguration.DefaultCardDesign.Name));
+
+				Assert.True(await project.UpdateCardDesignAsync(Design(loadedDesign.ID, Col(loaded, "Type")), Archive(projects, "")["Staff"]));
+				loadedDesign = (await project.GetProjectConfigurationAsync()).CardDesigns.Single();
+				Assert.Equal((true, "Type"), (loadedDesign.IsSingleSided, loadedDesign.Bindings["Name"].Column.ColumnName));
+				var error = await Assert.ThrowsAsync<ProjectException>(() => project.UpdateCardDesignAsync(Design(9, null, "Other"), Archive(projects, "")["Staff"]));
+				Assert.Equal(ProjectError.CardDesignDoesNotExist, error.Error);
+
+				Assert.True(await project.UpdateProjectConfigurationAsync(With(loaded, new CardDesignInfo[0], new CardDesignLinkConfiguration(null, null, null), loaded.CCIs), new ColumnModifications[0], None, None));
+				Assert.Empty((await project.GetProjectConfigurationAsync()).CardDesigns);
+				Assert.False(Directory.Exists(Path.Combine(projects.Folder, "Staff", "CardDesigns", "Staff")));
+				Assert.Equal(new[] { ConfigurationChangeType.CardDesigns | ConfigurationChangeType.DataSources | ConfigurationChangeType.EncodingSettings, ConfigurationChangeType.CardDesigns, ConfigurationChangeType.CardDesigns | ConfigurationChangeType.DataSources }, changes.ToArray());
+				await project.CloseAsync();
+			}
+		}
+
+		private static CardDesignInfo Design(long id, ColumnConfiguration column, string name = "Staff")
+		{
+			return new CardDesignInfo(id, DateTime.Now, new byte[0], name, 1, null, PrintEncodingBehavior.Encode, false, false, false, false, false, new ValidityPeriod(6, DateUnit.Weeks), ManagedCredentialUpdateBehavior.KeepOriginalValidityPeriod,
+				new[] { DataBinding.ForColumn("Name", column) }, new[] { new CardDesignEncryptionKey("1", CardDesignEncryptionType.AES, new byte[] { 1, 2, 3 }) });
+		}
+
+		private static Dictionary<string, Stream> Archive(TestProjects projects, string back)
+		{
+			var scd = Path.Combine(projects.Folder, "designs", "Staff", "Staff.scd");
+			Directory.CreateDirectory(Path.GetDirectoryName(scd));
+			File.WriteAllText(scd, "<cardDesign name=\"Staff\" width=\"204\" height=\"324\" magstripe=\"true\"><front><layer type=\"FixedLayout\"><field name=\"Name\" dataField=\"Name\" x=\"1\" y=\"1\" width=\"90\" height=\"20\" /></layer></front>" + back + "</cardDesign>");
+			return new Dictionary<string, Stream> { { "Staff", CardDesignPacker.Pack(scd, false) } };
+		}
+
+		private static ProjectConfiguration With(ProjectConfiguration c, IEnumerable<CardDesignInfo> cardDesigns, CardDesignLinkConfiguration link, IEnumerable<CCIInfo> ccis)
+		{
+			return new ProjectConfiguration(c.Name, c.ProjectID, c.DataSources, c.ImageSources, c.Triggers.Values.SelectMany(triggers => triggers), cardDesigns, link, ccis, c.StandAloneEncodingConfiguration,
+				c.DetailViewConfiguration, c.GalleryViewConfiguration, c.BiometricSettings, c.DigitalIdConfiguration, c.StatusCheckConfiguration);
 		}
 
 		private static ColumnConfiguration Col(ProjectConfiguration configuration, string name)

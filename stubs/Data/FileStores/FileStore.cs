@@ -58,7 +58,7 @@ namespace Data.FileStores
 			{
 				content.Position = 0;
 			}
-			using (var file = File.Create(path))
+			using (var file = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
 			{
 				content.CopyTo(file);
 			}
