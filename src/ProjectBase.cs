@@ -226,6 +226,8 @@ namespace BadgeMaker
             Dictionary<string, string> columnNameMapping = columnModifications
                 .Where(mod => mod.ColumnName != null)
                 .ToDictionary(mod => mod.ColumnName, mod => mod.OriginalColumnName);
+            foreach (ColumnConfiguration column in columns.Where(column => !columnNameMapping.ContainsKey(column.ColumnName) && !columnModifications.Any(mod => mod.OriginalColumnName == column.ColumnName)))
+                columnNameMapping[column.ColumnName] = column.ColumnName;
 
             // Build a mapping table of which columns are auto-increments, too
             Dictionary<string, bool> isAutoIncrement = columns

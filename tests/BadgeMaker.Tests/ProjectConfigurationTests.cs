@@ -123,6 +123,22 @@ namespace BadgeMaker.Tests
 			}
 		}
 
+		[Fact]
+		public async Task AutoIncrementCounterSurvivesAConfigurationSave()
+		{
+			using (var projects = new TestProjects())
+			{
+				var project = await projects.CreateAsync("Staff", TestProjects.Column("Number", ColumnType.Integer, autoIncrement: true));
+				var configuration = await project.GetProjectConfigurationAsync();
+				var ids = new List<long> { (await project.AddPersonRecordAsync(new PersonRecord(0, 0, configuration.PersonRecordDefinition), null, null)).Value };
+				await project.UpdateProjectConfigurationAsync(With(configuration, configuration.CardDesigns, configuration.CardDesignLinkConfiguration, configuration.CCIs), new ColumnModifications[0], None, None);
+				configuration = await project.GetProjectConfigurationAsync();
+				ids.Add((await project.AddPersonRecordAsync(new PersonRecord(0, 0, configuration.PersonRecordDefinition), null, null)).Value);
+				Assert.Equal(new object[] { 1L, 2L }, (await project.GetPersonRecordsAsync(ids)).Select(record => record[Col(configuration, "Number")]));
+				await project.CloseAsync();
+			}
+		}
+
 		private static CardDesignInfo Design(long id, ColumnConfiguration column, string name = "Staff")
 		{
 			return new CardDesignInfo(id, DateTime.Now, new byte[0], name, 1, null, PrintEncodingBehavior.Encode, false, false, false, false, false, new ValidityPeriod(6, DateUnit.Weeks), ManagedCredentialUpdateBehavior.KeepOriginalValidityPeriod,
