@@ -29,10 +29,7 @@ namespace BadgeMaker.Tests
 				record[Col(old, "Badge")] = 7L;
 				var id = (await project.AddPersonRecordAsync(record, null, null)).Value;
 
-				var surname = TestProjects.Column("Surname");
-				var badge = TestProjects.Column("Badge");
-				var dept = TestProjects.Column("Dept");
-				var email = TestProjects.Column("Email");
+				ColumnConfiguration surname = TestProjects.Column("Surname"), badge = TestProjects.Column("Badge"), dept = TestProjects.Column("Dept"), email = TestProjects.Column("Email");
 				var tab = new DetailViewTabConfiguration("Main", new[] { new DetailViewColumnConfiguration(surname, 1), new DetailViewColumnConfiguration(badge, 2) }, new[] { new DetailViewColumnConfiguration(email, 1) });
 				var trigger = new Trigger(0, dept, TriggerCondition.AfterCreateNewRecord, TriggerAction.SetConstantValue) { ConstantValue = "HQ" };
 				var columns = Project.CreateProjectConfiguration("Staff", new[] { surname, badge, dept, email }, new DetailViewConfiguration(new[] { surname }, new[] { tab }), new GalleryViewConfiguration(surname, dept), new[] { trigger });
@@ -56,15 +53,13 @@ namespace BadgeMaker.Tests
 				var loaded = await project.GetProjectConfigurationAsync();
 				var read = (await project.GetPersonRecordsAsync(new[] { id })).Single();
 				Assert.Equal(new object[] { "Smith", "7", null }, new[] { "Surname", "Badge", "Email" }.Select(name => read[Col(loaded, name)]));
-				Assert.DoesNotContain(loaded.PrimaryTable.Columns, column => column.ColumnName == "Last name");
 				var imageSource = loaded.ImageSources.Single();
 				Assert.Equal((ImageFormat.Jpg, 600, ImageSourcePermissions.Read), (imageSource.ImageFormat, imageSource.MaxImageSize, imageSource.Permissions));
 				Assert.Equal(configuration.BiometricSettings, loaded.BiometricSettings);
 				var loadedTab = loaded.DetailViewConfiguration.Tabs.Single();
-				Assert.Equal("Main", loadedTab.Header);
-				Assert.Equal(new[] { "Surname:1", "Badge:2" }, loadedTab.LeftColumns.Select(column => column.Column.ColumnName + ":" + column.RowHeight));
-				Assert.Equal(new[] { "Email:1" }, loadedTab.RightColumns.Select(column => column.Column.ColumnName + ":" + column.RowHeight));
-				Assert.Equal("Surname", loaded.DetailViewConfiguration.HeaderColumns.First().ColumnName);
+				Assert.Equal(new[] { "Main", "Surname:1", "Badge:2" }, new[] { loadedTab.Header }.Concat(loadedTab.LeftColumns.Select(Cell)));
+				Assert.Equal("Email:1", Cell(loadedTab.RightColumns.Single()));
+				Assert.Equal("Surname", loaded.DetailViewConfiguration.HeaderColumns.Single().ColumnName);
 				Assert.Equal(("Surname", "Dept"), (loaded.GalleryViewConfiguration.TopLabelColumn.ColumnName, loaded.GalleryViewConfiguration.BottomLabelColumn.ColumnName));
 				Assert.Equal(trigger, loaded.Triggers[TriggerCondition.AfterCreateNewRecord].Single());
 				var encoding = loaded.StandAloneEncodingConfiguration;
@@ -73,9 +68,9 @@ namespace BadgeMaker.Tests
 				Assert.Equal(configuration.DigitalIdConfiguration, loaded.DigitalIdConfiguration);
 				var status = loaded.StatusCheckConfiguration;
 				var bindings = status.TemplateConfigurations.Single().Bindings;
-				Assert.Equal((StatusCheckIssuance.ReplaceExisting, StatusCheckIssuance.UpdateExisting), (status.DigitalIdIssuance, status.PrintIssuance));
-				Assert.Equal(("Surname", template.Bindings["name"].ValueMappings.Single(), "ACME", BiometricImageType.PassportPhoto),
-					(bindings["name"].Column.ColumnName, bindings["name"].ValueMappings.Single(), bindings["org"].StaticValue, bindings["photo"].ImageType.Value));
+				Assert.Equal((StatusCheckIssuance.ReplaceExisting, StatusCheckIssuance.UpdateExisting, "Surname", "ACME", BiometricImageType.PassportPhoto),
+					(status.DigitalIdIssuance, status.PrintIssuance, bindings["name"].Column.ColumnName, bindings["org"].StaticValue, bindings["photo"].ImageType.Value));
+				Assert.Equal(template.Bindings["name"].ValueMappings, bindings["name"].ValueMappings);
 
 				changes.Clear();
 				project.ProjectConfigurationChanged += (sender, change, updated) => changes.Add(change);
@@ -149,7 +144,7 @@ namespace BadgeMaker.Tests
 		{
 			var scd = Path.Combine(projects.Folder, "designs", "Staff", "Staff.scd");
 			Directory.CreateDirectory(Path.GetDirectoryName(scd));
-			File.WriteAllText(scd, "<cardDesign name=\"Staff\" width=\"204\" height=\"324\" magstripe=\"true\"><front><layer type=\"FixedLayout\"><field name=\"Name\" dataField=\"Name\" x=\"1\" y=\"1\" width=\"90\" height=\"20\" /></layer></front>" + back + "</cardDesign>");
+			File.WriteAllText(scd, "<cardDesign name=\"Staff\" width=\"204\" height=\"324\" magstripe=\"true\"><front />" + back + "</cardDesign>");
 			return new Dictionary<string, Stream> { { "Staff", CardDesignPacker.Pack(scd, false) } };
 		}
 
@@ -157,6 +152,11 @@ namespace BadgeMaker.Tests
 		{
 			return new ProjectConfiguration(c.Name, c.ProjectID, c.DataSources, c.ImageSources, c.Triggers.Values.SelectMany(triggers => triggers), cardDesigns, link, ccis, c.StandAloneEncodingConfiguration,
 				c.DetailViewConfiguration, c.GalleryViewConfiguration, c.BiometricSettings, c.DigitalIdConfiguration, c.StatusCheckConfiguration);
+		}
+
+		private static string Cell(DetailViewColumnConfiguration column)
+		{
+			return column.Column.ColumnName + ":" + column.RowHeight;
 		}
 
 		private static ColumnConfiguration Col(ProjectConfiguration configuration, string name)

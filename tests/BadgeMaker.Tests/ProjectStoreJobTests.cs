@@ -49,7 +49,7 @@ namespace BadgeMaker.Tests
 		}
 
 		[Fact]
-		public async Task ProjectNamesAreValidated()
+		public async Task ProjectNamesAndStoreRulesAreChecked()
 		{
 			using (var projects = new TestProjects())
 			{
@@ -68,6 +68,11 @@ namespace BadgeMaker.Tests
 				await AssertStoreError(ProjectStoreError.ProjectIsLocked, projects.Store.OpenProjectAsync("Staff"));
 				await AssertStoreError(ProjectStoreError.ProjectIsLocked, projects.Store.DeleteProjectAsync("Staff"));
 				await project.CloseAsync();
+			}
+			using (var limited = new TestProjects(new ProjectStorePermissions(true, true, true, true, 1)))
+			{
+				await (await limited.CreateAsync("One")).CloseAsync();
+				await AssertStoreError(ProjectStoreError.NoPermission, limited.CreateAsync("Two"));
 			}
 		}
 
