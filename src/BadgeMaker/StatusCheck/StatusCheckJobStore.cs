@@ -166,7 +166,7 @@ namespace BadgeMaker.StatusCheck {
                     [DB.StatusCheckJobs_Table.Status_Column] = job.Status,
                     [DB.StatusCheckJobs_Table.ResponseCode_Column] = job.ResponseCode,
                     [DB.StatusCheckJobs_Table.StatusCheckUrl_Column] = job.StatusCheckUrl,
-                }, FailureClause.Rollback));
+                }, FailureClause.Replace));
         }
 
         public void RemoveJob(Guid jobID, IDataStoreTransaction transaction = null) {
@@ -223,6 +223,7 @@ namespace BadgeMaker.StatusCheck {
         }
 
         public void SaveStatusCheckComparisonData(StatusCheckComparisonData comparisonData) {
+            RemoveStatusCheckComparisonData(comparisonData.RecordID);
             _dataStore.InsertData(new InsertDataCommand(DB.StatusCheckComparisonData_Table, new Dictionary<string, object> {
                 [DB.StatusCheckComparisonData_Table.RecordId_Column] = comparisonData.RecordID,
                 [DB.StatusCheckComparisonData_Table.Data_Column] = SerializeComparisonData(comparisonData),

@@ -118,7 +118,7 @@ namespace BadgeMaker.StatusCheck
                     var jobType = ids.issuanceMode switch
                     {
                         StatusCheckIssuance.ReplaceExisting => StatusCheckJobType.Create,
-                        StatusCheckIssuance.UpdateExisting => StatusCheckJobType.UpdateIfOutOfDate,
+                        StatusCheckIssuance.UpdateExistingIfOutOfDate => StatusCheckJobType.UpdateIfOutOfDate,
                         _ => StatusCheckJobType.Update
                     };
                     var previousJob = parentJobID != null ? _statusCheckJobStore.GetChildJobs(parentJobID.Value, jobType).LastOrDefault() : null;
