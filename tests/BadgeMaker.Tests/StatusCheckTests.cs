@@ -109,18 +109,38 @@ namespace BadgeMaker.Tests
 				var (project, ids) = await CreateProjectAsync(projects, "Ada", "Grace");
 				var failed = await project.CreateStatusChecksAsync(ids, StatusCheckIssuance.ReplaceExisting);
 				Assert.All(failed, job => Assert.Equal(StatusCheckJobStatus.Failed, job.Status));
-				var removed = new TaskCompletionSource<StatusCheckJobInfo>();
-				project.StatusCheckJobsRemoved += (sender, jobs) => removed.TrySetResult(jobs.Single());
+				var applied = TriggerAppliedAsync(project);
 
 				projects.OnlineService.AddCredits(1);
 				await project.RetryStatusCheckJobsAsync(new[] { failed[0].JobID });
-				Assert.Same(removed.Task, await Task.WhenAny(removed.Task, Task.Delay(5000)));
-				Assert.Equal(StatusCheckJobStatus.Success, removed.Task.Result.Status);
+				Assert.Equal(ids.Take(1), await applied);
+				Assert.Equal(failed[1].JobID, (await project.GetStatusCheckJobsAsync()).Single().JobID);
 				Assert.True(await HasStatusCheckAsync(project, ids[0]));
 
 				await project.CancelStatusCheckJobsAsync(new[] { failed[1].JobID });
 				Assert.Empty(await project.GetStatusCheckJobsAsync());
 				Assert.False(await HasStatusCheckAsync(project, ids[1]));
+				await project.CloseAsync();
+			}
+		}
+
+		[Fact]
+		public async Task UnfinishedStatusCheckIsRestoredOnReopen()
+		{
+			using (var projects = new TestProjects())
+			{
+				var (project, ids) = await CreateProjectAsync(projects);
+				var failed = (await project.CreateStatusChecksAsync(ids, StatusCheckIssuance.ReplaceExisting)).Single();
+				await project.CloseAsync();
+
+				project = await projects.Store.OpenProjectAsync("Status");
+				Assert.Equal(failed.JobID, (await project.GetStatusCheckJobsAsync()).Single().JobID);
+				var applied = TriggerAppliedAsync(project);
+				projects.OnlineService.AddCredits(1);
+				await project.ResumeDigitalIdJobProcessingAsync();
+				Assert.Equal(ids, await applied);
+				Assert.Empty(await project.GetStatusCheckJobsAsync());
+				Assert.True(await HasStatusCheckAsync(project, ids[0]));
 				await project.CloseAsync();
 			}
 		}
@@ -206,6 +226,15 @@ namespace BadgeMaker.Tests
 			}
 			stream.Position = 0;
 			return stream;
+		}
+
+		/// <summary>The records of the next TriggerApplied event; fails after a few seconds without one.</summary>
+		private static async Task<long[]> TriggerAppliedAsync(IProject project)
+		{
+			var applied = new TaskCompletionSource<long[]>();
+			project.TriggerApplied += (sender, recordIDs) => applied.TrySetResult(recordIDs);
+			Assert.Same(applied.Task, await Task.WhenAny(applied.Task, Task.Delay(5000)));
+			return applied.Task.Result;
 		}
 
 		private static async Task<bool> HasStatusCheckAsync(IProject project, long id)
