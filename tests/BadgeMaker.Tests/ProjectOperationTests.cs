@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using BadgeMaker.Configuration;
+using Xunit;
+
+namespace BadgeMaker.Tests
+{
+	public class ProjectOperationTests
+	{
+		[Fact]
+		public async Task TriggersApplyEveryActionToTheGivenRecords()
+		{
+			using (var projects = new TestProjects())
+			{
+				var columns = new[] { TestProjects.Column("Name"), TestProjects.Column("Printed", ColumnType.Date), TestProjects.Column("Lucky", ColumnType.Integer), TestProjects.Column("Prints", ColumnType.Integer),
+					TestProjects.Column("Serial", ColumnType.Integer), TestProjects.Column("State"), TestProjects.Column("CSN"), TestProjects.Column("Card number", ColumnType.Integer), TestProjects.Column("URL") };
+				var triggers = new[]
+				{
+					new Trigger(0, columns[1], TriggerCondition.AfterPrinting, TriggerAction.SetCurrentDate) { DateIncrementUnit = DateUnit.Weeks, DateIncrementValue = 1 },
+					new Trigger(0, columns[2], TriggerCondition.AfterPrinting, TriggerAction.SetRandomNumber) { MinimumRandomValue = 10, MaximumRandomValue = 20 },
+					new Trigger(0, columns[3], TriggerCondition.AfterPrinting, TriggerAction.AddValue) { Value = 5 },
+					new Trigger(0, columns[4], TriggerCondition.AfterPrinting, TriggerAction.SetCounterValue) { State = 100, Value = 5 },
+					new Trigger(0, columns[5], TriggerCondition.AfterPrinting, TriggerAction.SetConstantValue) { ConstantValue = "printed" },
+					new Trigger(0, columns[6], TriggerCondition.AfterPrinting, TriggerAction.SetCardSerialNumber) { InvertCardSerialNumber = true, UseDecimalCardSerialNumberFormat = true },
+					new Trigger(0, columns[7], TriggerCondition.AfterPrinting, TriggerAction.SetCardNumberField) { CardNumberFieldName = "Wiegand" },
+					new Trigger(0, columns[8], TriggerCondition.AfterPrinting, TriggerAction.SetStatusCheckUrl)
+				};
+				var arguments = new Dictionary<string, string> { { "SerialNumber", "0A0B0C" }, { "Wiegand", "4711" }, { "StatusCheckUrl", "https://status.invalid/1" } };
+				var project = await projects.Store.CreateProjectAsync(Project.CreateProjectConfiguration("Triggers", columns, triggers: triggers), NoFiles(), NoFiles());
+				var ids = await AddRecordsAsync(project, "Ann", "Bob", "Cid", "Dan");
+				long[] applied = null;
+				project.TriggerApplied += (sender, recordIDs) => applied = recordIDs;
+
+				Assert.True(await project.ApplyTriggersAsync(TriggerCondition.AfterPrinting, ids.Take(2), arguments));
+				Assert.True(await project.ApplyTriggersAsync(TriggerCondition.AfterPrinting, ids.Take(1), arguments));
+				Assert.Equal(ids.Take(1), applied);
+				await project.CloseAsync();
+				project = await projects.Store.OpenProjectAsync("Triggers");
+				await project.ApplyTriggersAsync(TriggerCondition.AfterPrinting, new[] { ids[2] }, arguments);
+
+				var records = (await project.GetPersonRecordsAsync(ids)).ToDictionary(record => record.ID);
+				foreach (var id in ids.Take(3))
+				{
+					Assert.Equal(DateTime.Today.AddDays(7), Convert.ToDateTime(records[id]["Printed"]).Date);
+					Assert.InRange(Convert.ToInt64(records[id]["Lucky"]), 10, 19);
+					Assert.Equal("printed", records[id]["State"]);
+					Assert.Equal("658188", records[id]["CSN"]);
+					Assert.Equal(4711L, Convert.ToInt64(records[id]["Card number"]));
+					Assert.Equal("https://status.invalid/1", records[id]["URL"]);
+				}
+				Assert.Equal(new object[] { 10L, 5L, 5L, null }, ids.Select(id => records[id]["Prints"] == null ? null : (object)Convert.ToInt64(records[id]["Prints"])));
+				Assert.Equal(new object[] { 110L, 105L, 115L, null }, ids.Select(id => records[id]["Serial"] == null ? null : (object)Convert.ToInt64(records[id]["Serial"])));
+				Assert.All(columns.Skip(1), column => Assert.Null(records[ids[3]][column.ColumnName]));
+				await project.CloseAsync();
+			}
+		}
+
+		private static Dictionary<string, Stream> NoFiles()
+		{
+			return new Dictionary<string, Stream>();
+		}
+
+		private static async Task<long[]> AddRecordsAsync(IProject project, params string[] names)
+		{
+			var nameColumn = (await project.GetProjectConfigurationAsync()).PrimaryTable.Columns.Single(column => column.ColumnName == "Name");
+			var ids = new List<long>();
+			foreach (var name in names)
+			{
+				ids.Add((await project.AddPersonRecordAsync(new PersonRecord(0, 0, new PersonRecordDefinition(new[] { nameColumn }), new object[] { name }), null, null)).Value);
+			}
+			return ids.ToArray();
+		}
+	}
+}
