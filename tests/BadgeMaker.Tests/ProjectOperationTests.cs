@@ -58,6 +58,32 @@ namespace BadgeMaker.Tests
 			}
 		}
 
+		[Fact]
+		public async Task PrintJobsAreRegisteredOnceAndRemovedByUnregisterAndReopen()
+		{
+			using (var projects = new TestProjects())
+			{
+				var project = await projects.CreateAsync("Print", TestProjects.Column("Name"));
+				var recordID = (await AddRecordsAsync(project, "Ann"))[0];
+				var first = Guid.NewGuid();
+				var second = Guid.NewGuid();
+
+				var info = await project.RegisterPrintJobAsync(first, recordID, StatusCheckIssuance.UpdateExisting);
+				Assert.Equal((first, recordID, StatusCheckIssuance.UpdateExisting), (info.ID, info.RecordID, info.StatusCheckIssuance));
+				await Assert.ThrowsAnyAsync<Exception>(() => project.RegisterPrintJobAsync(first, recordID, null));
+				await project.UnregisterPrintJobAsync(first);
+				await project.RegisterPrintJobAsync(first, recordID, null);
+				await project.RegisterPrintJobAsync(second, recordID, StatusCheckIssuance.AskUser);
+				Assert.Null(await project.CreateStatusCheckForPrintJobAsync(Guid.NewGuid()));
+
+				await project.CloseAsync();
+				project = await projects.Store.OpenProjectAsync("Print");
+				await project.RegisterPrintJobAsync(first, recordID, null);
+				await project.RegisterPrintJobAsync(second, recordID, null);
+				await project.CloseAsync();
+			}
+		}
+
 		private static Dictionary<string, Stream> NoFiles()
 		{
 			return new Dictionary<string, Stream>();

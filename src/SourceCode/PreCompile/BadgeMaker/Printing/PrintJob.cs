@@ -66,7 +66,7 @@ namespace BadgeMaker.Printing
         public async Task<StatusCheckJobInfo> CreateStatusCheckForPrintJobAsync(Guid printJobID)
         {
             var printJobInfo = GetPrintJob(printJobID);
-            var creationResults = await _statusCheckService.CreateStatusChecksAsync(new[] { (recordID: printJobInfo.RecordID, parentJobID: (Guid?)printJobInfo.ID, issuance: printJobInfo.StatusCheckIssuance ?? StatusCheckIssuance.AskUser) }).ConfigureAwait(false);
+            var creationResults = printJobInfo == null ? new StatusCheckJobInfo[0] : await _statusCheckService.CreateStatusChecksAsync(new[] { (recordID: printJobInfo.RecordID, parentJobID: (Guid?)printJobInfo.ID, issuance: printJobInfo.StatusCheckIssuance ?? StatusCheckIssuance.AskUser) }).ConfigureAwait(false);
             var jobInfo = creationResults.FirstOrDefault();
 
             if (jobInfo == null)
@@ -140,6 +140,7 @@ namespace BadgeMaker.Printing
                         _statusCheckService.RemoveStatusCheckJobWithParentID(printJobInfo.ID, transaction);
                     }
                 }
+                transaction.DeleteData(new DeleteDataCommand(DB.PrintJobs_Table));
                 if (commitOnCompletion)
                 {
                     transaction.Commit();
