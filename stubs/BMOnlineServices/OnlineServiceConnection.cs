@@ -55,6 +55,9 @@ namespace BMOnlineServices
 		private readonly Dictionary<(Guid, long), StatusCheckEntry> _statusChecks = new Dictionary<(Guid, long), StatusCheckEntry>();
 		private decimal _balance;
 
+		/// <summary>For tests only: the licence key passed with the last call, so a test sees which key reaches the server.</summary>
+		public string LastLicenseKey { get; private set; }
+
 		/// <summary>For tests only: credits the account, as a purchase would.</summary>
 		public void AddCredits(decimal credits)
 		{
@@ -71,6 +74,7 @@ namespace BMOnlineServices
 
 		public Task<ApiResponse<IDictionary<Guid, DigitalIDStatus>>> GetDigitalIDStatusesAsync(Guid projectID, Guid[] digitalIdIDs, string licenseKey)
 		{
+			LastLicenseKey = licenseKey;
 			lock (_lock)
 			{
 				IDictionary<Guid, DigitalIDStatus> statuses = digitalIdIDs.Distinct()
@@ -82,6 +86,7 @@ namespace BMOnlineServices
 
 		public Task<ApiResponse<decimal>> SendDigitalIDAsync(Guid projectID, Guid documentID, Stream package, string emailAddress, string licenseKey, DateTimeOffset? expirationDate)
 		{
+			LastLicenseKey = licenseKey;
 			lock (_lock)
 			{
 				if (!TryCharge())
@@ -93,6 +98,7 @@ namespace BMOnlineServices
 
 		public Task<ApiResponse<decimal>> UpdateDigitalIDAsync(Guid documentID, Stream package, Guid jobID, string licenseKey, DateTimeOffset? newValidityEndDate)
 		{
+			LastLicenseKey = licenseKey;
 			lock (_lock)
 			{
 				var result = !_digitalIDs.TryGetValue(documentID, out var entry) ? ResultCode.NotFound
@@ -108,6 +114,7 @@ namespace BMOnlineServices
 
 		public Task<ApiResponse<DigitalIDStatus?>> RevokeDigitalIDAsync(Guid projectID, Guid documentID, string licenseKey)
 		{
+			LastLicenseKey = licenseKey;
 			lock (_lock)
 			{
 				if (!_digitalIDs.TryGetValue(documentID, out var entry) || entry.ProjectID != projectID)
@@ -122,6 +129,7 @@ namespace BMOnlineServices
 
 		public Task<ApiResponse<UpdateStatusCheckResult>> UpdateStatusCheckAsync(Guid jobID, Guid projectID, long recordID, long templateID, Dictionary<string, string> data, bool create, Dictionary<StatusCheckImageType, Stream> images, string licenseKey)
 		{
+			LastLicenseKey = licenseKey;
 			lock (_lock)
 			{
 				if (!TryCharge())
@@ -136,6 +144,7 @@ namespace BMOnlineServices
 
 		public Task<ApiResponse<RevokeStatusChecksResult>> RevokeStatusChecksAsync(Guid projectID, long[] recordIDs, string licenseKey)
 		{
+			LastLicenseKey = licenseKey;
 			lock (_lock)
 			{
 				var results = new Dictionary<long, ResultCode>();

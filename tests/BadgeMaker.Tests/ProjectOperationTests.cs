@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BadgeMaker.Configuration;
+using BadgeMaker.DigitalIDs;
 using Xunit;
 
 namespace BadgeMaker.Tests
@@ -80,6 +81,29 @@ namespace BadgeMaker.Tests
 				project = await projects.Store.OpenProjectAsync("Print");
 				await project.RegisterPrintJobAsync(first, recordID, null);
 				await project.RegisterPrintJobAsync(second, recordID, null);
+				await project.CloseAsync();
+			}
+		}
+
+		[Fact]
+		public async Task UpdatedLicenceKeyReachesBothOnlineServices()
+		{
+			using (var projects = new TestProjects())
+			{
+				var project = await projects.CreateAsync("Licence", TestProjects.Column("Name"));
+				var recordID = (await AddRecordsAsync(project, "Ann"))[0];
+				var digitalIdColumns = (await project.GetProjectConfigurationAsync()).PrimaryTable.Columns.Where(column => column.ColumnName.StartsWith("digital_id")).OrderBy(column => column.ColumnName);
+				await project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { { recordID, new RecordModifications(null, digitalIdColumns, new object[] { Guid.NewGuid().ToString(), "Available" }) } });
+				var revoked = new TaskCompletionSource<bool>();
+				project.DigitalIdJobStatusChanged += (sender, jobID, status, error) => { if (status == DigitalIdJobStatus.UploadFailed || status == DigitalIdJobStatus.UploadConfirmed) revoked.TrySetResult(true); };
+
+				project.UpdateLicenseKey("new-key");
+				await project.ResumeDigitalIdJobProcessingAsync();
+				await project.RevokeStatusChecksAsync(new[] { recordID });
+				Assert.Equal("new-key", projects.OnlineService.LastLicenseKey);
+				Assert.Single(await project.RevokeDigitalIdsAsync(new[] { recordID }, DigitalIdType.PDF));
+				Assert.Same(revoked.Task, await Task.WhenAny(revoked.Task, Task.Delay(10000)));
+				Assert.Equal("new-key", projects.OnlineService.LastLicenseKey);
 				await project.CloseAsync();
 			}
 		}
