@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -105,6 +106,39 @@ namespace BadgeMaker.Tests
 				Assert.Same(revoked.Task, await Task.WhenAny(revoked.Task, Task.Delay(10000)));
 				Assert.Equal("new-key", projects.OnlineService.LastLicenseKey);
 				await project.CloseAsync();
+			}
+		}
+
+		[Fact]
+		public async Task OpeningAVersion1_11ProjectMigratesItToTheCurrentVersion()
+		{
+			using (var projects = new TestProjects())
+			{
+				var project = await projects.CreateAsync("Old", TestProjects.Column("Name"));
+				var recordID = (await AddRecordsAsync(project, "Ann"))[0];
+				await project.CloseAsync();
+				var database = Path.Combine(projects.Folder, "Old", "project.db");
+				Sql(database, "ALTER TABLE person DROP COLUMN managed_credential_id", "ALTER TABLE person DROP COLUMN managed_credential_status",
+					"DELETE FROM data_column WHERE column_name LIKE 'managed_credential%'", "UPDATE meta_data SET value = '1.11' WHERE name = 'db_version'");
+
+				project = await projects.Store.OpenProjectAsync("Old");
+
+				var columns = (await project.GetProjectConfigurationAsync()).PrimaryTable.Columns.Select(column => column.ColumnName).ToArray();
+				Assert.Contains("managed_credential_id", columns);
+				Assert.Contains("managed_credential_status", columns);
+				var record = (await project.GetPersonRecordsAsync(new[] { recordID })).Single();
+				Assert.Equal(("Ann", "None"), (record["Name"], record["managed_credential_status"]));
+				Assert.Equal("1.13", Sql(database, "SELECT value FROM meta_data WHERE name = 'db_version'"));
+				await project.CloseAsync();
+			}
+		}
+
+		private static object Sql(string database, params string[] statements)
+		{
+			using (var connection = new SQLiteConnection("Data Source=" + database))
+			{
+				connection.Open();
+				return statements.Select(statement => new SQLiteCommand(statement, connection).ExecuteScalar()).ToArray().Last();
 			}
 		}
 
