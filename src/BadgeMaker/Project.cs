@@ -1136,6 +1136,7 @@ namespace BadgeMaker
 				return 0;
 			}
 
+			var uncommittedStates = triggers.Select(trigger => trigger.State).ToArray(); // counters restored if the transaction fails
 			try
 			{
 				using (var transaction = _localDataStore.BeginTransaction())
@@ -1159,6 +1160,7 @@ namespace BadgeMaker
 					}
 
 					transaction.Commit();
+					uncommittedStates = null;
 				}
 
 				if (raiseTriggersAppliedEvent)
@@ -1170,6 +1172,7 @@ namespace BadgeMaker
 			}
 			catch (Exception ex)
 			{
+				for (var i = 0; uncommittedStates != null && i < triggers.Length; i++) triggers[i].State = uncommittedStates[i];
 				Logger.Warning($"Failed to apply {condition} triggers to records [{string.Join(", ", recordIDs)}]:",
 					ex);
 				throw new ProjectException(GetProjectError(ex, ProjectError.Unknown), innerException: ex);

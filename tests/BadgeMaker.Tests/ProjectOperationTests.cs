@@ -61,6 +61,29 @@ namespace BadgeMaker.Tests
 		}
 
 		[Fact]
+		public async Task AFailingTriggerLeavesTheRecordsAndTheCounterUnchanged()
+		{
+			using (var projects = new TestProjects())
+			{
+				var columns = new[] { TestProjects.Column("Name"), TestProjects.Column("Serial", ColumnType.Integer), TestProjects.Column("Card number", ColumnType.Integer) };
+				var triggers = new[]
+				{
+					new Trigger(0, columns[1], TriggerCondition.AfterEncoding, TriggerAction.SetCounterValue) { State = 1, Value = 1 },
+					new Trigger(0, columns[2], TriggerCondition.AfterEncoding, TriggerAction.SetCardNumberField) { CardNumberFieldName = "Wiegand" }
+				};
+				var project = await projects.Store.CreateProjectAsync(Project.CreateProjectConfiguration("Failing", columns, triggers: triggers), NoFiles(), NoFiles());
+				var ids = await AddRecordsAsync(project, "Ann", "Bob");
+
+				await Assert.ThrowsAsync<ProjectException>(() => project.ApplyTriggersAsync(TriggerCondition.AfterEncoding, ids, new Dictionary<string, string> { { "Wiegand", "not a number" } }));
+				Assert.All(await project.GetPersonRecordsAsync(ids), record => Assert.Equal(new object[] { null, null }, new[] { record["Serial"], record["Card number"] }));
+				await project.ApplyTriggersAsync(TriggerCondition.AfterEncoding, ids.Skip(1), new Dictionary<string, string> { { "Wiegand", "7" } });
+				var bob = (await project.GetPersonRecordsAsync(ids.Skip(1))).Single();
+				Assert.Equal((1L, 7L), (Convert.ToInt64(bob["Serial"]), Convert.ToInt64(bob["Card number"])));
+				await project.CloseAsync();
+			}
+		}
+
+		[Fact]
 		public async Task PrintJobsAreRegisteredOnceAndRemovedByUnregisterAndReopen()
 		{
 			using (var projects = new TestProjects())
