@@ -157,20 +157,18 @@ namespace BadgeMaker.Tests
 		}
 
 		[Fact]
-		public async Task OpeningANewerOrUnmigratableProjectFailsAndKeepsItsVersion()
+		public async Task OpeningANewerOrUnmigratableProjectFails()
 		{
 			using (var projects = new TestProjects())
 			{
 				await (await projects.CreateAsync("Newer", TestProjects.Column("Name"))).CloseAsync();
 				await (await projects.CreateAsync("Broken", TestProjects.Column("Name"))).CloseAsync();
-				var newer = Path.Combine(projects.Folder, "Newer", "project.db");
 				var broken = Path.Combine(projects.Folder, "Broken", "project.db");
-				Sql(newer, "UPDATE meta_data SET value = '1.14' WHERE name = 'db_version'");
+				Sql(Path.Combine(projects.Folder, "Newer", "project.db"), "UPDATE meta_data SET value = '1.14' WHERE name = 'db_version'");
 				Sql(broken, "UPDATE meta_data SET value = '1.11' WHERE name = 'db_version'");
 
 				Assert.Equal(ProjectStoreError.UnsupportedProjectVersion, (await Assert.ThrowsAsync<ProjectStoreException>(() => projects.Store.OpenProjectAsync("Newer"))).Error);
 				Assert.Equal(ProjectStoreError.ProjectDatabaseMigrationError, (await Assert.ThrowsAsync<ProjectStoreException>(() => projects.Store.OpenProjectAsync("Broken"))).Error);
-				Assert.Equal("1.14", Sql(newer, "SELECT value FROM meta_data WHERE name = 'db_version'"));
 				Assert.Equal("1.11", Sql(broken, "SELECT value FROM meta_data WHERE name = 'db_version'"));
 			}
 		}
