@@ -312,7 +312,7 @@ namespace BadgeMaker
 
                 // Decrypt the password [Windows only]
                 string decryptingHeader = Convert.ToBase64String(new byte[] { 1, 0, 0, 0, 208, 140, 157, 223, 1 });
-                if (password != null && password.StartsWith(decryptingHeader))
+                if (password != null && (password.StartsWith(decryptingHeader) || Environment.OSVersion.Platform == PlatformID.Unix))
                 {
                     try
                     {

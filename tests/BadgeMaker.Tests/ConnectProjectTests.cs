@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using BadgeMaker.Configuration;
+using Data.DataStores.Querying;
+using Xunit;
+
+namespace BadgeMaker.Tests
+{
+	/// <summary>Connect projects over two MariaDB tables: people (string key) and its linked details table.</summary>
+	public sealed class ConnectProjectTests : IDisposable
+	{
+		private readonly TestProjects _projects = new TestProjects();
+		private readonly string _people = TestDatabase.CreateTable("(code VARCHAR(20) PRIMARY KEY, name VARCHAR(50), badge VARCHAR(20), photo_file VARCHAR(100))");
+		private readonly string _details;
+
+		public ConnectProjectTests()
+		{
+			_details = TestDatabase.CreateTable("(person_code VARCHAR(20) PRIMARY KEY, department VARCHAR(50), signature LONGBLOB)");
+			TestDatabase.Execute($"INSERT INTO {_people} VALUES ('P1', 'Ann', 'B1', 'ann'), ('P2', 'Bob', 'B2', 'bob'); INSERT INTO {_details} VALUES ('P1', 'Sales', NULL)");
+		}
+
+		public void Dispose()
+		{
+			_projects.Dispose();
+			TestDatabase.Execute($"DROP TABLE {_people}; DROP TABLE {_details}");
+		}
+
+		/// <summary>The project configuration a caller builds over the two tables, with the local person table linked to people.</summary>
+		private ProjectConfiguration Configuration(Func<ColumnConfiguration[], ImageSourceConfiguration[]> imageSources = null, params Trigger[] triggers)
+		{
+			var code = TestProjects.Column("code");
+			var people = new TableConfiguration(0, new Identifier(_people), true, TablePermissions.All, new[] { code, TestProjects.Column("name"), TestProjects.Column("badge"), TestProjects.Column("photo_file") }, code, null);
+			var personCode = TestProjects.Column("person_code");
+			var details = new TableConfiguration(0, new Identifier(_details), false, TablePermissions.All, new[] { personCode, TestProjects.Column("department"), TestProjects.Column("signature", ColumnType.Binary) }, personCode, code);
+			var local = Project.CreateProjectConfiguration("Connect", null, null, null, triggers).DataSources.Single().Tables.Single();
+			var localTable = new TableConfiguration(0, local.TableName, false, TablePermissions.All, local.Columns, local.PrimaryColumn, code);
+			var columns = people.Columns.Concat(details.Columns).Concat(localTable.Columns).ToArray();
+			var defaults = Project.CreateProjectConfiguration("Connect", null, null, null, triggers);
+			var images = imageSources?.Invoke(columns) ?? new[]
+			{
+				new ImageSourceConfiguration(0, BiometricImageType.PassportPhoto, ImageFormat.Png, 1013, columns.Single(column => column.ColumnName == "photo_id"), ImageSourceType.Local, ImageSourcePermissions.All, null, null),
+				new ImageSourceConfiguration(0, BiometricImageType.Signature, ImageFormat.Png, 1013, columns.Single(column => column.ColumnName == "signature_id"), ImageSourceType.Local, ImageSourcePermissions.All, null, null)
+			};
+			return new ProjectConfiguration("Connect", Guid.NewGuid(),
+				new[] { new DataSourceConfiguration(0, DatabaseType.LocalProject, new[] { localTable }), TestDatabase.MySql(null, people, details) },
+				images, defaults.Triggers.Values.SelectMany(t => t), defaults.CardDesigns, defaults.CardDesignLinkConfiguration, defaults.CCIs, defaults.StandAloneEncodingConfiguration,
+				defaults.DetailViewConfiguration, defaults.GalleryViewConfiguration, defaults.BiometricSettings, defaults.DigitalIdConfiguration, defaults.StatusCheckConfiguration);
+		}
+
+		private async Task<IProject> CreateAsync(Func<ColumnConfiguration[], ImageSourceConfiguration[]> imageSources = null, params Trigger[] triggers)
+		{
+			await (await _projects.Store.CreateProjectAsync(Configuration(imageSources, triggers), new Dictionary<string, Stream>(), new Dictionary<string, Stream>())).CloseAsync();
+			return await _projects.Store.OpenProjectAsync("Connect");
+		}
+
+		private static ColumnConfiguration Column(ProjectConfiguration configuration, string name)
+		{
+			return configuration.DataSources.SelectMany(dataSource => dataSource.Tables).SelectMany(table => table.Columns).Single(column => column.ColumnName == name);
+		}
+
+		[Fact]
+		public async Task ConnectProjectOpensOverExistingTables()
+		{
+			var project = await CreateAsync();
+			var configuration = await project.GetProjectConfigurationAsync();
+
+			Assert.Equal(_people, configuration.PrimaryTable.TableName.Name);
+			var external = configuration.DataSources.Single(dataSource => dataSource.DatabaseType == DatabaseType.MySQL);
+			Assert.Equal(TestDatabase.Password, external.Password);
+			Assert.Equal(_details, configuration.GetLinkedTables(configuration.PrimaryTable, false).Single(table => table.DataSource == external).TableName.Name);
+
+			var view = await project.GetDataViewAsync(null, new OrderTerm(new Identifier(_people, "name"), OrderDirection.Descending));
+			var records = (await view.GetPersonRecordsAsync(new Selection(0, 10))).ToArray();
+			Assert.Equal(new object[] { "Bob", "Ann" }, records.Select(record => record[Column(configuration, "name")]));
+			Assert.Equal(new object[] { null, "Sales" }, records.Select(record => record[Column(configuration, "department")]));
+		}
+	}
+}
