@@ -472,9 +472,12 @@ namespace BadgeMaker
 
 			var filter = Operation.In(
 				new Identifier(primaryColumn.Table.TableName, primaryColumn.ColumnName),
-				recordIDs);
+				recordIDs.Select(GetExternalRecordID));
 
 			return await GetDataViewAsync(filter, null);
 		}
+
+		/// <summary>The primary-key value of the record in its data source (a Connect project maps string keys to IDs).</summary>
+		internal virtual object GetExternalRecordID(long recordID) => recordID;
 	}
 }

@@ -480,7 +480,7 @@ namespace BadgeMaker.Connect
                                 {
                                     Logger.Info("Failed to edit person record #{0} due to row version mismatch (v{1} vs current v{2}).",
                                         recordID, recordModifications.RecordVersion.Value, versionFromDatabase);
-                                    break;
+                                    return false;
                                 }
                             }
                         }
@@ -1742,6 +1742,11 @@ namespace BadgeMaker.Connect
                 default:
                     throw new NotSupportedException(string.Format("Unknown image store type: {0}.", imageSource.SourceType));
             }
+        }
+
+        internal override object GetExternalRecordID(long recordID)
+        {
+            return GetDataIndexAsync().Result.GetActualRecordID(recordID);
         }
 
         private static IEnumerable<TableConfiguration> AllLinkedTables(ProjectConfiguration projectConfiguration)

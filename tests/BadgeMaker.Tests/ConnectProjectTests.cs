@@ -61,6 +61,20 @@ namespace BadgeMaker.Tests
 			return configuration.DataSources.SelectMany(dataSource => dataSource.Tables).SelectMany(table => table.Columns).Single(column => column.ColumnName == name);
 		}
 
+		private static PersonRecord Record(ProjectConfiguration configuration, string code, string name, string department)
+		{
+			var record = new PersonRecord(0, 0, configuration.PersonRecordDefinition);
+			record[Column(configuration, "code")] = code;
+			record[Column(configuration, "name")] = name;
+			record[Column(configuration, "department")] = department;
+			return record;
+		}
+
+		private static async Task<string[]> NamesAsync(IProjectDataView view)
+		{
+			return (await view.GetPersonRecordsAsync(new Selection(0, 100))).Select(record => (string)record[record.Definition.Properties.Single(column => column.ColumnName == "name")]).ToArray();
+		}
+
 		[Fact]
 		public async Task ConnectProjectOpensOverExistingTables()
 		{
@@ -76,6 +90,43 @@ namespace BadgeMaker.Tests
 			var records = (await view.GetPersonRecordsAsync(new Selection(0, 10))).ToArray();
 			Assert.Equal(new object[] { "Bob", "Ann" }, records.Select(record => record[Column(configuration, "name")]));
 			Assert.Equal(new object[] { null, "Sales" }, records.Select(record => record[Column(configuration, "department")]));
+		}
+
+		[Fact]
+		public async Task RecordsAreAddedEditedDeletedAndViewed()
+		{
+			var project = await CreateAsync();
+			var configuration = await project.GetProjectConfigurationAsync();
+			var department = Column(configuration, "department");
+
+			var cid = await project.AddPersonRecordAsync(Record(configuration, "P3", "Cid", "Ops"), null, null, null);
+			var added = (await project.AddPersonRecordsAsync(new[] { Record(configuration, "P4", "Dan", "Ops"), Record(configuration, "P5", "Eve", null) }, null)).ToArray();
+			Assert.True(await project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { [added[0].Value] = new RecordModifications(null, department, "Dev") }));
+			Assert.True(await project.DeletePersonRecordsAsync(new[] { added[1].Value }));
+
+			var records = (await project.GetPersonRecordsAsync(new[] { cid.Value, added[0].Value, added[1].Value })).ToArray();
+			Assert.Equal(new object[] { "Cid", "Dan" }, records.Select(record => record[Column(configuration, "name")]));
+			Assert.Equal(new object[] { "Ops", "Dev" }, records.Select(record => record[department]));
+
+			var filter = Operation.Or(Operation.Equal(new Identifier(_details, "department"), "Dev"), Operation.Equal(new Identifier(_people, "name"), "Ann"));
+			Assert.Equal(new[] { "Dan", "Ann" }, await NamesAsync(await project.GetDataViewAsync(filter, new OrderTerm(new Identifier(_people, "name"), OrderDirection.Descending))));
+			Assert.Equal(new[] { "Ann", "Bob", "Cid", "Dan" }, await NamesAsync(await project.GetDataViewAsync(null, new OrderTerm(new Identifier(_people, "name")))));
+			Assert.Equal(new[] { "Cid", "Dan" }, (await NamesAsync(await project.GetDataViewAsync(new[] { added[0].Value, cid.Value }))).OrderBy(name => name));
+		}
+
+		[Fact]
+		public async Task EditWithStaleRecordVersionIsRefused()
+		{
+			var project = await CreateAsync();
+			var configuration = await project.GetProjectConfigurationAsync();
+			var name = Column(configuration, "name");
+			var id = (await project.GetDataViewAsync(null, null)).RecordInfos.First().ID;
+
+			Assert.True(await project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { [id] = new RecordModifications(null, name, "Al") }));
+			var version = (await project.GetPersonRecordsAsync(new[] { id })).Single().Version;
+			Assert.True(await project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { [id] = new RecordModifications(version, name, "Alf") }));
+			Assert.False(await project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { [id] = new RecordModifications(version, name, "Stale") }));
+			Assert.Equal("Alf", (await project.GetPersonRecordsAsync(new[] { id })).Single()[name]);
 		}
 	}
 }

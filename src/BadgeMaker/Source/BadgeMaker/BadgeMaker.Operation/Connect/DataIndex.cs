@@ -892,7 +892,7 @@ namespace BadgeMaker.Connect
             }
         }
 
-        private object GetActualRecordID(long numericID)
+        internal object GetActualRecordID(long numericID)
         {
             if (_numericIDMapping.ContainsKey(numericID))
             {
