@@ -145,7 +145,7 @@ namespace BadgeMaker.Connect
         {
             try
             {
-                var insertedRecordIDs = await AddPersonRecordsAsync(new PersonRecord[] { record }, cardDesignID);
+                var insertedRecordIDs = await AddPersonRecordsAsync(new PersonRecord[] { record }, cardDesignID, false);
                 var insertedRecordID = insertedRecordIDs.FirstOrDefault();
 
                 if (insertedRecordID != null)
@@ -325,6 +325,9 @@ namespace BadgeMaker.Connect
                         RaiseRecordsAdded(addedRecordIDs);
 
                         NotifyDataViewsAboutAddedRecords(dataIndex, addedRecordIDs);
+
+                        if (applyCreateRecordTrigger)
+                            ApplyTriggers(TriggerCondition.AfterCreateNewRecord, addedRecordIDs);
                     }
 
                     if (addedRecordIDs.Length == recordIDs.Count)
@@ -710,7 +713,7 @@ namespace BadgeMaker.Connect
 
                 var identifier = new Identifier(column.ColumnName);
                 var countColumn = Operation.Count(identifier);
-                var dataTable = dataStore.SelectData(new SelectDataCommand(DB.Person_Table,
+                var dataTable = dataStore.SelectData(new SelectDataCommand(column.Table.TableName,
                     new IResultColumn[] { identifier }, distinct: false,
                     grouping: new Grouping(identifier, Operation.GreaterThan(countColumn, 1))));
 

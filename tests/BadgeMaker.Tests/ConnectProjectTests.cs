@@ -29,16 +29,16 @@ namespace BadgeMaker.Tests
 		}
 
 		/// <summary>The project configuration a caller builds over the two tables, with the local person table linked to people.</summary>
-		private ProjectConfiguration Configuration(Func<ColumnConfiguration[], ImageSourceConfiguration[]> imageSources = null, params Trigger[] triggers)
+		private ProjectConfiguration Configuration(Func<ColumnConfiguration[], ImageSourceConfiguration[]> imageSources = null, Func<ColumnConfiguration[], Trigger[]> triggers = null, params CardDesignInfo[] cardDesigns)
 		{
 			var code = TestProjects.Column("code");
 			var people = new TableConfiguration(0, new Identifier(_people), true, TablePermissions.All, new[] { code, TestProjects.Column("name"), TestProjects.Column("badge"), TestProjects.Column("photo_file") }, code, null);
 			var personCode = TestProjects.Column("person_code");
 			var details = new TableConfiguration(0, new Identifier(_details), false, TablePermissions.All, new[] { personCode, TestProjects.Column("department"), TestProjects.Column("signature", ColumnType.Binary) }, personCode, code);
-			var local = Project.CreateProjectConfiguration("Connect", null, null, null, triggers).DataSources.Single().Tables.Single();
+			var local = Project.CreateProjectConfiguration("Connect").DataSources.Single().Tables.Single();
 			var localTable = new TableConfiguration(0, local.TableName, false, TablePermissions.All, local.Columns, local.PrimaryColumn, code);
 			var columns = people.Columns.Concat(details.Columns).Concat(localTable.Columns).ToArray();
-			var defaults = Project.CreateProjectConfiguration("Connect", null, null, null, triggers);
+			var defaults = Project.CreateProjectConfiguration("Connect", null, null, null, triggers?.Invoke(columns));
 			var images = imageSources?.Invoke(columns) ?? new[]
 			{
 				new ImageSourceConfiguration(0, BiometricImageType.PassportPhoto, ImageFormat.Png, 1013, columns.Single(column => column.ColumnName == "photo_id"), ImageSourceType.Local, ImageSourcePermissions.All, null, null),
@@ -46,13 +46,21 @@ namespace BadgeMaker.Tests
 			};
 			return new ProjectConfiguration("Connect", Guid.NewGuid(),
 				new[] { new DataSourceConfiguration(0, DatabaseType.LocalProject, new[] { localTable }), TestDatabase.MySql(null, people, details) },
-				images, defaults.Triggers.Values.SelectMany(t => t), defaults.CardDesigns, defaults.CardDesignLinkConfiguration, defaults.CCIs, defaults.StandAloneEncodingConfiguration,
+				images, defaults.Triggers.Values.SelectMany(t => t), cardDesigns, defaults.CardDesignLinkConfiguration, defaults.CCIs, defaults.StandAloneEncodingConfiguration,
 				defaults.DetailViewConfiguration, defaults.GalleryViewConfiguration, defaults.BiometricSettings, defaults.DigitalIdConfiguration, defaults.StatusCheckConfiguration);
 		}
 
-		private async Task<IProject> CreateAsync(Func<ColumnConfiguration[], ImageSourceConfiguration[]> imageSources = null, params Trigger[] triggers)
+		private async Task<IProject> CreateAsync(Func<ColumnConfiguration[], ImageSourceConfiguration[]> imageSources = null, Func<ColumnConfiguration[], Trigger[]> triggers = null, params CardDesignInfo[] cardDesigns)
 		{
-			await (await _projects.Store.CreateProjectAsync(Configuration(imageSources, triggers), new Dictionary<string, Stream>(), new Dictionary<string, Stream>())).CloseAsync();
+			var archives = new Dictionary<string, Stream>();
+			foreach (var cardDesign in cardDesigns)
+			{
+				var scd = Path.Combine(_projects.Folder, "designs", cardDesign.Name, cardDesign.Name + ".scd");
+				Directory.CreateDirectory(Path.GetDirectoryName(scd));
+				File.WriteAllText(scd, $"<cardDesign name=\"{cardDesign.Name}\" width=\"204\" height=\"324\"><front><layer /></front></cardDesign>");
+				archives[cardDesign.Name] = Design.Rendering.Utilities.CardDesignPacker.Pack(scd, false);
+			}
+			await (await _projects.Store.CreateProjectAsync(Configuration(imageSources, triggers, cardDesigns), archives, new Dictionary<string, Stream>())).CloseAsync();
 			return await _projects.Store.OpenProjectAsync("Connect");
 		}
 
@@ -127,6 +135,56 @@ namespace BadgeMaker.Tests
 			Assert.True(await project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { [id] = new RecordModifications(version, name, "Alf") }));
 			Assert.False(await project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { [id] = new RecordModifications(version, name, "Stale") }));
 			Assert.Equal("Alf", (await project.GetPersonRecordsAsync(new[] { id })).Single()[name]);
+		}
+
+		[Fact]
+		public async Task DistinctAndDuplicateValuesComeFromTheExternalColumn()
+		{
+			TestDatabase.Execute($"INSERT INTO {_people} VALUES ('P3', 'Cid', 'B1', NULL)");
+			var project = await CreateAsync();
+			var badge = Column(await project.GetProjectConfigurationAsync(), "badge");
+
+			Assert.Equal(new object[] { "B1", "B2" }, (await project.GetDistinctValuesAsync(badge)).OrderBy(value => value));
+			Assert.Equal(new object[] { "B1" }, await project.GetDuplicateValuesAsync(badge));
+
+			// A column of a data source the project does not hold yet, as when the caller edits the configuration.
+			var name = TestProjects.Column("name");
+			TestDatabase.MySql(null, new TableConfiguration(0, new Identifier(_people), true, TablePermissions.Read, new[] { name }, name, null));
+			Assert.Equal(new object[] { "Ann", "Bob" }, await project.GetDistinctValuesAsync(name, 2));
+		}
+
+		[Fact]
+		public async Task CreateRecordTriggersRunOnSingleAndBulkAddAndAppliedTriggersOnRequest()
+		{
+			var project = await CreateAsync(null, columns => new[]
+			{
+				new Trigger(0, columns.Single(column => column.ColumnName == "department"), TriggerCondition.AfterCreateNewRecord, TriggerAction.SetCounterValue) { Value = 1 },
+				new Trigger(0, columns.Single(column => column.ColumnName == "badge"), TriggerCondition.AfterPrinting, TriggerAction.SetConstantValue) { ConstantValue = "Printed" }
+			});
+			var configuration = await project.GetProjectConfigurationAsync();
+			var single = await project.AddPersonRecordAsync(Record(configuration, "P3", "Cid", null), null, null, null);
+			var bulk = (await project.AddPersonRecordsAsync(new[] { Record(configuration, "P4", "Dan", null) }, null)).Single();
+			var skipped = (await project.AddPersonRecordsAsync(new[] { Record(configuration, "P5", "Eve", null) }, null, false)).Single();
+			var ann = (await project.GetDataViewAsync(Operation.Equal(new Identifier(_people, "name"), "Ann"), null)).RecordInfos.Single().ID;
+			Assert.True(await project.ApplyTriggersAsync(TriggerCondition.AfterPrinting, new[] { ann, single.Value }));
+
+			var records = (await project.GetPersonRecordsAsync(new[] { single.Value, bulk.Value, skipped.Value, ann })).ToArray();
+			Assert.Equal(new object[] { "1", "2", null, "Sales" }, records.Select(record => record[Column(configuration, "department")]));
+			Assert.Equal(new object[] { "Printed", null, null, "Printed" }, records.Select(record => record[Column(configuration, "badge")]));
+		}
+
+		[Fact]
+		public async Task RecordsLinkToACardDesign()
+		{
+			var design = new CardDesignInfo(0, DateTime.Now, new byte[0], "Staff", null, null, PrintEncodingBehavior.Encode, true, false, false, false, false, new ValidityPeriod(1, DateUnit.Years), ManagedCredentialUpdateBehavior.ExtendValidityPeriod, new DataBinding[0], new CardDesignEncryptionKey[0]);
+			var project = await CreateAsync(null, null, design);
+			var designID = (await project.GetProjectConfigurationAsync()).CardDesigns.Single().ID;
+			var ids = (await project.GetDataViewAsync(null, null)).RecordInfos.Select(info => info.ID).ToArray();
+
+			Assert.True(await project.LinkPersonRecordsToCardDesignAsync(ids, designID));
+			Assert.Equal(new long?[] { designID, designID }, (await project.GetDataViewAsync(null, null)).RecordInfos.Select(info => info.CardDesignID));
+			Assert.True(await project.LinkPersonRecordsToCardDesignAsync(ids.Take(1), null));
+			Assert.Equal(new long?[] { null, designID }, (await project.GetDataViewAsync(null, null)).RecordInfos.Select(info => info.CardDesignID));
 		}
 	}
 }
