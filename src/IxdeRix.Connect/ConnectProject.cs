@@ -993,7 +993,8 @@ namespace BadgeMaker.Connect
                 using (var localTransaction = _localDataStore.BeginTransaction())
                 {
                     var photoType = imageType == BiometricImageType.PassportPhoto ? "photos" : "signatures";
-                    var imageIDFilter = CreateIDFilter(recordID, DB.Image_Table.PersonId_Column);
+                    var imageIDFilter = Operation.And(CreateIDFilter(recordID, DB.Image_Table.PersonId_Column),
+                        Operation.Equal(new Identifier(DB.Image_Table.Type_Column), photoType));
                     var imageTable = localTransaction.SelectData(new SelectDataCommand(DB.Image_Table, new string[] { DB.Image_Table.Id_Column }, filter: imageIDFilter));
                     long? imageIdFromDb = (long?)imageTable.Rows.Cast<DataRow>().FirstOrDefault()?[DB.Image_Table.Id_Column];
 

@@ -78,6 +78,35 @@ namespace BadgeMaker.Tests
 			return record;
 		}
 
+		private static MemoryStream Png(System.Drawing.Color color)
+		{
+			var stream = new MemoryStream();
+			using (var bitmap = new System.Drawing.Bitmap(4, 4))
+			{
+				System.Drawing.Graphics.FromImage(bitmap).Clear(color);
+				bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+			}
+			stream.Position = 0;
+			return stream;
+		}
+
+		private static async Task<byte[]> ImageAsync(IProject project, long recordID, BiometricImageType imageType)
+		{
+			var image = new MemoryStream();
+			var stream = await project.GetBiometricImageAsync(recordID, imageType);
+			if (stream == null)
+			{
+				return null;
+			}
+			stream.CopyTo(image);
+			return image.ToArray();
+		}
+
+		private static ImageSourceConfiguration ImageSource(ColumnConfiguration[] columns, BiometricImageType imageType, string column, ImageSourceType sourceType, string prefix = null, string postfix = null)
+		{
+			return new ImageSourceConfiguration(0, imageType, ImageFormat.Png, 1013, columns.Single(c => c.ColumnName == column), sourceType, ImageSourcePermissions.All, prefix, postfix);
+		}
+
 		private static async Task<string[]> NamesAsync(IProjectDataView view)
 		{
 			return (await view.GetPersonRecordsAsync(new Selection(0, 100))).Select(record => (string)record[record.Definition.Properties.Single(column => column.ColumnName == "name")]).ToArray();
@@ -185,6 +214,60 @@ namespace BadgeMaker.Tests
 			Assert.Equal(new long?[] { designID, designID }, (await project.GetDataViewAsync(null, null)).RecordInfos.Select(info => info.CardDesignID));
 			Assert.True(await project.LinkPersonRecordsToCardDesignAsync(ids.Take(1), null));
 			Assert.Equal(new long?[] { null, designID }, (await project.GetDataViewAsync(null, null)).RecordInfos.Select(info => info.CardDesignID));
+		}
+
+		[Fact]
+		public async Task LocalPhotoAndSignatureAreKeptApart()
+		{
+			var project = await CreateAsync();
+			var ids = (await project.GetDataViewAsync(null, new OrderTerm(new Identifier(_people, "name")))).RecordInfos.Select(info => info.ID).ToArray();
+			var annPhoto = Png(System.Drawing.Color.Red).ToArray();
+
+			Assert.True(await project.SetBiometricImageAsync(ids[0], BiometricImageType.PassportPhoto, new MemoryStream(annPhoto)));
+			Assert.True(await project.SetBiometricImageAsync(ids[0], BiometricImageType.Signature, Png(System.Drawing.Color.Blue)));
+			Assert.True(await project.DeleteBiometricImageAsync(ids[0], BiometricImageType.Signature));
+			Assert.True(await project.SetBiometricImageAsync(ids[1], BiometricImageType.PassportPhoto, Png(System.Drawing.Color.Green)));
+
+			Assert.Equal(annPhoto, await ImageAsync(project, ids[0], BiometricImageType.PassportPhoto));
+			Assert.Null(await ImageAsync(project, ids[0], BiometricImageType.Signature));
+			Assert.Equal(Png(System.Drawing.Color.Green).ToArray(), await ImageAsync(project, ids[1], BiometricImageType.PassportPhoto));
+		}
+
+		[Fact]
+		public async Task ImagesAreKeptInAFolderAndInAnExternalBlobColumn()
+		{
+			var folder = Path.Combine(_projects.Folder, "photos");
+			Directory.CreateDirectory(folder);
+			var project = await CreateAsync(columns => new[] { ImageSource(columns, BiometricImageType.PassportPhoto, "photo_file", ImageSourceType.Path, folder, ".png"), ImageSource(columns, BiometricImageType.Signature, "signature", ImageSourceType.Blob) });
+			var ids = (await project.GetDataViewAsync(null, new OrderTerm(new Identifier(_people, "name")))).RecordInfos.Select(info => info.ID).ToArray();
+			var photo = Png(System.Drawing.Color.Red).ToArray();
+			var signature = Png(System.Drawing.Color.Blue).ToArray();
+
+			Assert.True(await project.SetBiometricImageAsync(ids[0], BiometricImageType.PassportPhoto, new MemoryStream(photo)));
+			Assert.True(await project.SetBiometricImageAsync(ids[0], BiometricImageType.Signature, new MemoryStream(signature)));
+			Assert.True(await project.SetBiometricImageAsync(ids[1], BiometricImageType.Signature, new MemoryStream(signature)));
+
+			Assert.Equal(photo, File.ReadAllBytes(Path.Combine(folder, "ann.png")));
+			Assert.Equal(photo, await ImageAsync(project, ids[0], BiometricImageType.PassportPhoto));
+			Assert.Equal(signature, await ImageAsync(project, ids[0], BiometricImageType.Signature));
+			Assert.Equal(signature, await ImageAsync(project, ids[1], BiometricImageType.Signature));
+			Assert.Equal("Sales", (await project.GetPersonRecordsAsync(ids.Take(1))).Single()[(await project.GetProjectConfigurationAsync()).PersonRecordDefinition.Properties.Single(column => column.ColumnName == "department")]);
+
+			Assert.True(await project.DeleteBiometricImageAsync(ids[0], BiometricImageType.PassportPhoto));
+			Assert.True(await project.DeleteBiometricImageAsync(ids[0], BiometricImageType.Signature));
+			Assert.False(File.Exists(Path.Combine(folder, "ann.png")));
+			Assert.Null(await ImageAsync(project, ids[0], BiometricImageType.PassportPhoto));
+			Assert.Null(await ImageAsync(project, ids[0], BiometricImageType.Signature));
+		}
+
+		[Fact]
+		public async Task UrlImageSourceIsReadOnly()
+		{
+			var project = await CreateAsync(columns => new[] { ImageSource(columns, BiometricImageType.PassportPhoto, "photo_file", ImageSourceType.Url, "http://127.0.0.1:9/", ".png"), ImageSource(columns, BiometricImageType.Signature, "signature_id", ImageSourceType.Local) });
+			var id = (await project.GetDataViewAsync(null, null)).RecordInfos.First().ID;
+
+			Assert.Equal(ProjectError.ImageSourceReadOnly, (await Assert.ThrowsAsync<ProjectException>(() => project.SetBiometricImageAsync(id, BiometricImageType.PassportPhoto, Png(System.Drawing.Color.Red)))).Error);
+			Assert.Equal(ProjectError.ImageSourceReadOnly, (await Assert.ThrowsAsync<ProjectException>(() => project.DeleteBiometricImageAsync(id, BiometricImageType.PassportPhoto))).Error);
 		}
 	}
 }

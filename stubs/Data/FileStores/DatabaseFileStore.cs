@@ -1,5 +1,5 @@
 // Stand-in for the maker's Data library: a file store in a blob column of a table; a file ID is the key column's value
-// of the file's row.
+// of the file's row. A row whose blob is NULL holds no file: GetFile answers null.
 using System.Collections.Generic;
 using System.IO;
 using Data.DataStores;
@@ -26,11 +26,11 @@ namespace Data.FileStores
 		public override Stream GetFile(string fileId)
 		{
 			var rows = _dataStore.SelectData(new SelectDataCommand(_table, new[] { _dataColumn }, filter: Row(fileId))).Rows;
-			if (rows.Count == 0 || !(rows[0][0] is byte[] content))
+			if (rows.Count == 0)
 			{
 				throw new FileStoreException(FileStoreError.ItemNotFound, _table + " " + _keyColumn + " = " + fileId);
 			}
-			return new MemoryStream(content);
+			return rows[0][0] is byte[] content ? new MemoryStream(content) : null;
 		}
 
 		public override void StoreFile(string fileId, Stream content)
