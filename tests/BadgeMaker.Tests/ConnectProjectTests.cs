@@ -210,10 +210,11 @@ namespace BadgeMaker.Tests
 			var designID = (await project.GetProjectConfigurationAsync()).CardDesigns.Single().ID;
 			var ids = (await project.GetDataViewAsync(null, null)).RecordInfos.Select(info => info.ID).ToArray();
 
-			Assert.True(await project.LinkPersonRecordsToCardDesignAsync(ids, designID));
+			// The first record listed twice gets two card rows.
+			Assert.True(await project.LinkPersonRecordsToCardDesignAsync(ids.Concat(ids.Take(1)), designID));
 			Assert.Equal(new long?[] { designID, designID }, (await project.GetDataViewAsync(null, null)).RecordInfos.Select(info => info.CardDesignID));
-			Assert.True(await project.LinkPersonRecordsToCardDesignAsync(ids.Take(1), null));
-			Assert.Equal(new long?[] { null, designID }, (await project.GetDataViewAsync(null, null)).RecordInfos.Select(info => info.CardDesignID));
+			Assert.True(await project.LinkPersonRecordsToCardDesignAsync(ids.Skip(1), null));
+			Assert.Equal(new long?[] { designID, null }, (await project.GetDataViewAsync(null, null)).RecordInfos.Select(info => info.CardDesignID));
 		}
 
 		[Fact]

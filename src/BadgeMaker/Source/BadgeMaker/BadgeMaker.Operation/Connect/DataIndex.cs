@@ -741,9 +741,9 @@ namespace BadgeMaker.Connect
                     from: DB.Card_Table,
                     columns: new string[] { DB.Card_Table.PersonId_Column, DB.Card_Table.LayoutId_Column }
                 ));
-                var cardDesignIDLookup = linkTable.Rows.Cast<DataRow>().ToDictionary(
-                    row => row.Field<long>(DB.Card_Table.PersonId_Column),
-                    row => row.Field<long>(DB.Card_Table.LayoutId_Column)
+                var cardDesignIDLookup = linkTable.Rows.Cast<DataRow>().GroupBy(row => row.Field<long>(DB.Card_Table.PersonId_Column)).ToDictionary(
+                    group => group.Key,
+                    group => group.Last().Field<long>(DB.Card_Table.LayoutId_Column)
                 );
 
                 return recordIDs.Select(
