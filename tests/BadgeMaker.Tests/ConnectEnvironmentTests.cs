@@ -100,17 +100,15 @@ namespace BadgeMaker.Tests
 		[Fact]
 		public async Task EnvironmentListsFileSystemRootsFoldersAndFiles()
 		{
-			var folder = Path.Combine(Path.GetTempPath(), "bm_env_" + Guid.NewGuid().ToString("N"));
+			var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bm_" + Guid.NewGuid().ToString("N"))).FullName;
 			Directory.CreateDirectory(Path.Combine(folder, "photos"));
-			File.WriteAllBytes(Path.Combine(folder, "a.png"), new byte[3]);
+			File.WriteAllText(Path.Combine(folder, "a.png"), "png");
 			File.WriteAllText(Path.Combine(folder, "b.txt"), "b");
 			try
 			{
 				Assert.Contains("/", await _environment.GetFileSystemRoots());
 				Assert.Equal(new[] { "photos" }, await _environment.GetFolders(folder));
-				var files = (await _environment.GetFiles(folder)).OrderBy(file => file.FileName).ToArray();
-				Assert.Equal(new[] { "a.png", "b.txt" }, files.Select(file => file.FileName));
-				Assert.Equal(3, files[0].FileSize);
+				Assert.Equal(new[] { "a.png 3", "b.txt 1" }, (await _environment.GetFiles(folder)).Select(file => file.FileName + " " + file.FileSize).OrderBy(file => file));
 				Assert.Equal(new[] { "b.txt" }, (await _environment.GetFiles(folder, "*.txt")).Select(file => file.FileName));
 				Assert.Empty(await _environment.GetFolders(Path.Combine(folder, "missing")));
 			}

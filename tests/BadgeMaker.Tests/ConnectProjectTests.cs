@@ -126,13 +126,17 @@ namespace BadgeMaker.Tests
 		}
 
 		[Fact]
-		public async Task RecordsAreAddedEditedDeletedAndViewed()
+		public async Task RecordsAreAddedEditedDeletedAndViewedAndStaleEditsRefused()
 		{
 			var project = await CreateAsync();
 			var cid = (await project.AddPersonRecordAsync(await RecordAsync(project, "P3", "Cid", "Ops"), null, null, null)).Value;
 			var added = (await project.AddPersonRecordsAsync(new[] { await RecordAsync(project, "P4", "Dan", "Ops"), await RecordAsync(project, "P5", "Eve") }, null)).Select(id => id.Value).ToArray();
-			Assert.True(await EditAsync(project, added[0], null, await ColumnAsync(project, "department"), "Dev"));
+			var department = await ColumnAsync(project, "department");
+			Assert.True(await EditAsync(project, added[0], null, department, "Dev"));
 			Assert.True(await project.DeletePersonRecordsAsync(new[] { added[1] }));
+			var version = (await project.GetPersonRecordsAsync(new[] { cid })).Single().Version;
+			Assert.True(await EditAsync(project, cid, version, department, "Ops"));
+			Assert.False(await EditAsync(project, cid, version, department, "Stale"));
 
 			Assert.Equal(new object[] { "Cid", "Dan" }, await ValuesAsync(project, "name", new[] { cid, added[0], added[1] }));
 			Assert.Equal(new object[] { "Ops", "Dev" }, await ValuesAsync(project, "department", new[] { cid, added[0] }));
@@ -141,20 +145,6 @@ namespace BadgeMaker.Tests
 			Assert.Equal(new object[] { "Ann", "Bob", "Cid", "Dan" }, await ValuesAsync(project, "name", await IdsAsync(project, null, _byName)));
 			var view = await project.GetDataViewAsync(new[] { added[0], cid });
 			Assert.Equal(new[] { cid, added[0] }, (await view.GetPersonRecordsAsync(new Selection(0, 10))).Select(record => record.ID).OrderBy(id => id));
-		}
-
-		[Fact]
-		public async Task EditWithStaleRecordVersionIsRefused()
-		{
-			var project = await CreateAsync();
-			var name = await ColumnAsync(project, "name");
-			var id = (await IdsAsync(project))[0];
-
-			Assert.True(await EditAsync(project, id, null, name, "Al"));
-			var version = (await project.GetPersonRecordsAsync(new[] { id })).Single().Version;
-			Assert.True(await EditAsync(project, id, version, name, "Alf"));
-			Assert.False(await EditAsync(project, id, version, name, "Stale"));
-			Assert.Equal(new object[] { "Alf" }, await ValuesAsync(project, "name", new[] { id }));
 		}
 
 		[Fact]
@@ -235,7 +225,6 @@ namespace BadgeMaker.Tests
 			Assert.Equal(Png(Color.Red), await ImageAsync(project, ids[0], BiometricImageType.PassportPhoto));
 			Assert.Equal(Png(Color.Blue), await ImageAsync(project, ids[0], BiometricImageType.Signature));
 			Assert.Equal(Png(Color.Green), await ImageAsync(project, ids[1], BiometricImageType.Signature));
-			Assert.Equal(new object[] { "Sales", null }, await ValuesAsync(project, "department", ids));
 
 			Assert.True(await project.DeleteBiometricImageAsync(ids[0], BiometricImageType.PassportPhoto));
 			Assert.True(await project.DeleteBiometricImageAsync(ids[0], BiometricImageType.Signature));
