@@ -17,6 +17,7 @@ namespace BadgeMaker.Tests
 		private readonly TestProjects _projects = new TestProjects();
 		private readonly string _people = TestDatabase.CreateTable("(code VARCHAR(20) PRIMARY KEY, name VARCHAR(50), badge VARCHAR(20), photo_file VARCHAR(100))");
 		private readonly string _details = TestDatabase.CreateTable("(person_code VARCHAR(20) PRIMARY KEY, department VARCHAR(50), signature LONGBLOB)");
+		private const BiometricImageType Photo = BiometricImageType.PassportPhoto, Signature = BiometricImageType.Signature;
 		private readonly OrderTerm _byName;
 
 		public ConnectProjectTests()
@@ -43,7 +44,7 @@ namespace BadgeMaker.Tests
 			var columns = people.Columns.Concat(details.Columns).Concat(local.Columns).ToArray();
 			var defaults = Project.CreateProjectConfiguration("Connect", null, null, null, triggers?.Invoke(columns));
 			var configuration = new ProjectConfiguration("Connect", Guid.NewGuid(), new[] { new DataSourceConfiguration(0, DatabaseType.LocalProject, new[] { local }), TestDatabase.MySql(null, people, details) },
-				imageSources?.Invoke(columns) ?? new[] { ImageSource(columns, BiometricImageType.PassportPhoto, "photo_id", ImageSourceType.Local), ImageSource(columns, BiometricImageType.Signature, "signature_id", ImageSourceType.Local) },
+				imageSources?.Invoke(columns) ?? new[] { ImageSource(columns, Photo, "photo_id", ImageSourceType.Local), ImageSource(columns, Signature, "signature_id", ImageSourceType.Local) },
 				defaults.Triggers.Values.SelectMany(t => t), cardDesigns, defaults.CardDesignLinkConfiguration, defaults.CCIs, defaults.StandAloneEncodingConfiguration,
 				defaults.DetailViewConfiguration, defaults.GalleryViewConfiguration, defaults.BiometricSettings, defaults.DigitalIdConfiguration, defaults.StatusCheckConfiguration);
 			var archives = new Dictionary<string, Stream>();
@@ -103,6 +104,8 @@ namespace BadgeMaker.Tests
 				return stream.ToArray();
 			}
 		}
+
+		private static MemoryStream Image(Color color) => new MemoryStream(Png(color));
 
 		private static async Task<byte[]> ImageAsync(IProject project, long id, BiometricImageType imageType)
 		{
@@ -201,46 +204,46 @@ namespace BadgeMaker.Tests
 			var project = await CreateAsync();
 			var ids = await IdsAsync(project, null, _byName);
 
-			Assert.True(await project.SetBiometricImageAsync(ids[0], BiometricImageType.PassportPhoto, new MemoryStream(Png(Color.Red))));
-			Assert.True(await project.SetBiometricImageAsync(ids[0], BiometricImageType.Signature, new MemoryStream(Png(Color.Blue))));
-			Assert.True(await project.DeleteBiometricImageAsync(ids[0], BiometricImageType.Signature));
-			Assert.True(await project.SetBiometricImageAsync(ids[1], BiometricImageType.PassportPhoto, new MemoryStream(Png(Color.Green))));
+			Assert.True(await project.SetBiometricImageAsync(ids[0], Photo, Image(Color.Red)));
+			Assert.True(await project.SetBiometricImageAsync(ids[0], Signature, Image(Color.Blue)));
+			Assert.True(await project.DeleteBiometricImageAsync(ids[0], Signature));
+			Assert.True(await project.SetBiometricImageAsync(ids[1], Photo, Image(Color.Green)));
 
-			Assert.Equal(Png(Color.Red), await ImageAsync(project, ids[0], BiometricImageType.PassportPhoto));
-			Assert.Null(await ImageAsync(project, ids[0], BiometricImageType.Signature));
-			Assert.Equal(Png(Color.Green), await ImageAsync(project, ids[1], BiometricImageType.PassportPhoto));
+			Assert.Equal(Png(Color.Red), await ImageAsync(project, ids[0], Photo));
+			Assert.Null(await ImageAsync(project, ids[0], Signature));
+			Assert.Equal(Png(Color.Green), await ImageAsync(project, ids[1], Photo));
 		}
 
 		[Fact]
 		public async Task ImagesAreKeptInAFolderAndInAnExternalBlobColumn()
 		{
 			var folder = Directory.CreateDirectory(Path.Combine(_projects.Folder, "photos")).FullName;
-			var project = await CreateAsync(columns => new[] { ImageSource(columns, BiometricImageType.PassportPhoto, "photo_file", ImageSourceType.Path, folder), ImageSource(columns, BiometricImageType.Signature, "signature", ImageSourceType.Blob) });
+			var project = await CreateAsync(columns => new[] { ImageSource(columns, Photo, "photo_file", ImageSourceType.Path, folder), ImageSource(columns, Signature, "signature", ImageSourceType.Blob) });
 			var ids = await IdsAsync(project, null, _byName);
 
-			Assert.True(await project.SetBiometricImageAsync(ids[0], BiometricImageType.PassportPhoto, new MemoryStream(Png(Color.Red))));
-			Assert.True(await project.SetBiometricImageAsync(ids[0], BiometricImageType.Signature, new MemoryStream(Png(Color.Blue))));
-			Assert.True(await project.SetBiometricImageAsync(ids[1], BiometricImageType.Signature, new MemoryStream(Png(Color.Green))));
+			Assert.True(await project.SetBiometricImageAsync(ids[0], Photo, Image(Color.Red)));
+			Assert.True(await project.SetBiometricImageAsync(ids[0], Signature, Image(Color.Blue)));
+			Assert.True(await project.SetBiometricImageAsync(ids[1], Signature, Image(Color.Green)));
 			Assert.Equal(Png(Color.Red), File.ReadAllBytes(Path.Combine(folder, "ann.png")));
-			Assert.Equal(Png(Color.Red), await ImageAsync(project, ids[0], BiometricImageType.PassportPhoto));
-			Assert.Equal(Png(Color.Blue), await ImageAsync(project, ids[0], BiometricImageType.Signature));
-			Assert.Equal(Png(Color.Green), await ImageAsync(project, ids[1], BiometricImageType.Signature));
+			Assert.Equal(Png(Color.Red), await ImageAsync(project, ids[0], Photo));
+			Assert.Equal(Png(Color.Blue), await ImageAsync(project, ids[0], Signature));
+			Assert.Equal(Png(Color.Green), await ImageAsync(project, ids[1], Signature));
 
-			Assert.True(await project.DeleteBiometricImageAsync(ids[0], BiometricImageType.PassportPhoto));
-			Assert.True(await project.DeleteBiometricImageAsync(ids[0], BiometricImageType.Signature));
+			Assert.True(await project.DeleteBiometricImageAsync(ids[0], Photo));
+			Assert.True(await project.DeleteBiometricImageAsync(ids[0], Signature));
 			Assert.False(File.Exists(Path.Combine(folder, "ann.png")));
-			Assert.Null(await ImageAsync(project, ids[0], BiometricImageType.PassportPhoto));
-			Assert.Null(await ImageAsync(project, ids[0], BiometricImageType.Signature));
+			Assert.Null(await ImageAsync(project, ids[0], Photo));
+			Assert.Null(await ImageAsync(project, ids[0], Signature));
 		}
 
 		[Fact]
 		public async Task UrlImageSourceIsReadOnly()
 		{
-			var project = await CreateAsync(columns => new[] { ImageSource(columns, BiometricImageType.PassportPhoto, "photo_file", ImageSourceType.Url, "http://127.0.0.1:9/"), ImageSource(columns, BiometricImageType.Signature, "signature_id", ImageSourceType.Local) });
+			var project = await CreateAsync(columns => new[] { ImageSource(columns, Photo, "photo_file", ImageSourceType.Url, "http://127.0.0.1:9/"), ImageSource(columns, Signature, "signature_id", ImageSourceType.Local) });
 			var id = (await IdsAsync(project))[0];
 
-			Assert.Equal(ProjectError.ImageSourceReadOnly, (await Assert.ThrowsAsync<ProjectException>(() => project.SetBiometricImageAsync(id, BiometricImageType.PassportPhoto, new MemoryStream(Png(Color.Red))))).Error);
-			Assert.Equal(ProjectError.ImageSourceReadOnly, (await Assert.ThrowsAsync<ProjectException>(() => project.DeleteBiometricImageAsync(id, BiometricImageType.PassportPhoto))).Error);
+			Assert.Equal(ProjectError.ImageSourceReadOnly, (await Assert.ThrowsAsync<ProjectException>(() => project.SetBiometricImageAsync(id, Photo, Image(Color.Red)))).Error);
+			Assert.Equal(ProjectError.ImageSourceReadOnly, (await Assert.ThrowsAsync<ProjectException>(() => project.DeleteBiometricImageAsync(id, Photo))).Error);
 		}
 	}
 }
