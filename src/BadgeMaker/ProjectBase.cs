@@ -472,11 +472,14 @@ namespace BadgeMaker
 
 			var filter = Operation.In(
 				new Identifier(primaryColumn.Table.TableName, primaryColumn.ColumnName),
-				recordIDs);
+				recordIDs.Select(GetExternalRecordID));
 
 			var dataView = await GetDataViewAsync(filter, null);
 			((ProjectDataViewBase)dataView).KeepRecordIDOrder(recordIDs);
 			return dataView;
 		}
+
+		/// <summary>The primary-key value of the record in its data source (a Connect project maps string keys to IDs).</summary>
+		internal virtual object GetExternalRecordID(long recordID) => recordID;
 	}
 }

@@ -145,7 +145,7 @@ namespace BadgeMaker.Connect
         {
             try
             {
-                var insertedRecordIDs = await AddPersonRecordsAsync(new PersonRecord[] { record }, cardDesignID);
+                var insertedRecordIDs = await AddPersonRecordsAsync(new PersonRecord[] { record }, cardDesignID, false);
                 var insertedRecordID = insertedRecordIDs.FirstOrDefault();
 
                 if (insertedRecordID != null)
@@ -325,6 +325,9 @@ namespace BadgeMaker.Connect
                         RaiseRecordsAdded(addedRecordIDs);
 
                         NotifyDataViewsAboutAddedRecords(dataIndex, addedRecordIDs);
+
+                        if (applyCreateRecordTrigger)
+                            ApplyTriggers(TriggerCondition.AfterCreateNewRecord, addedRecordIDs);
                     }
 
                     if (addedRecordIDs.Length == recordIDs.Count)
@@ -480,7 +483,7 @@ namespace BadgeMaker.Connect
                                 {
                                     Logger.Info("Failed to edit person record #{0} due to row version mismatch (v{1} vs current v{2}).",
                                         recordID, recordModifications.RecordVersion.Value, versionFromDatabase);
-                                    break;
+                                    return false;
                                 }
                             }
                         }
@@ -710,7 +713,7 @@ namespace BadgeMaker.Connect
 
                 var identifier = new Identifier(column.ColumnName);
                 var countColumn = Operation.Count(identifier);
-                var dataTable = dataStore.SelectData(new SelectDataCommand(DB.Person_Table,
+                var dataTable = dataStore.SelectData(new SelectDataCommand(column.Table.TableName,
                     new IResultColumn[] { identifier }, distinct: false,
                     grouping: new Grouping(identifier, Operation.GreaterThan(countColumn, 1))));
 
@@ -990,7 +993,8 @@ namespace BadgeMaker.Connect
                 using (var localTransaction = _localDataStore.BeginTransaction())
                 {
                     var photoType = imageType == BiometricImageType.PassportPhoto ? "photos" : "signatures";
-                    var imageIDFilter = CreateIDFilter(recordID, DB.Image_Table.PersonId_Column);
+                    var imageIDFilter = Operation.And(CreateIDFilter(recordID, DB.Image_Table.PersonId_Column),
+                        Operation.Equal(new Identifier(DB.Image_Table.Type_Column), photoType));
                     var imageTable = localTransaction.SelectData(new SelectDataCommand(DB.Image_Table, new string[] { DB.Image_Table.Id_Column }, filter: imageIDFilter));
                     long? imageIdFromDb = (long?)imageTable.Rows.Cast<DataRow>().FirstOrDefault()?[DB.Image_Table.Id_Column];
 
@@ -1742,6 +1746,11 @@ namespace BadgeMaker.Connect
                 default:
                     throw new NotSupportedException(string.Format("Unknown image store type: {0}.", imageSource.SourceType));
             }
+        }
+
+        internal override object GetExternalRecordID(long recordID)
+        {
+            return GetDataIndexAsync().Result.GetActualRecordID(recordID);
         }
 
         private static IEnumerable<TableConfiguration> AllLinkedTables(ProjectConfiguration projectConfiguration)
