@@ -211,11 +211,11 @@ namespace BadgeMaker.DigitalIDs
 
         public async Task SynchronizeDigitalIdStatusesWithServerAsync()
         {
+            if (Interlocked.CompareExchange(ref _statusSynchronizationActionCount, 1, 0) != 0)
+                return; // Only run one instance of this function at the same time
+
             try
             {
-                if (Interlocked.CompareExchange(ref _statusSynchronizationActionCount, 1, 0) != 0)
-                    return; // Only run one instance of this function at the same time
-
                 var types = new[] { DigitalIdType.PDF, DigitalIdType.WalletPass, DigitalIdType.ManagedCredential };
 
                 foreach (var type in types)

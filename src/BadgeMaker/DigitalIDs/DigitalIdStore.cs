@@ -56,7 +56,7 @@ namespace BadgeMaker.DigitalIDs {
                     job.Status,
                     job.EmailAddress,
                 }).ToArray(),
-                FailureClause.Rollback));
+                FailureClause.Replace));
         }
 
         public void UpdateJobStatus(Guid jobID, DigitalIdJobStatus status) {
