@@ -131,12 +131,20 @@ namespace BadgeMaker.Tests
 				var created = await project.CreateDigitalIdsAsync(ids, DigitalIdType.All, StatusCheckIssuance.UpdateExisting);
 				await UntilAsync(() => watch.AllEndIn(created, DigitalIdJobStatus.InsufficientCredits));
 
-				Assert.Equal(6, created.Length);
 				Assert.True(watch.AllEndIn(await project.GetDigitalIdJobsAsync(), DigitalIdJobStatus.InsufficientCredits));
 				Assert.Equal(DigitalIdJobStatus.InsufficientCredits, (await project.GetDigitalIdJobInfoAsync(ids[1], DigitalIdJobType.CreateDigitalID)).Status);
 				Assert.Null(await ValueAsync(project, ids[0], "digital_id_status"));
 				Assert.Null(await ValueAsync(project, ids[0], "Issued"));
 				Assert.Empty(watch.Balances);
+				await project.CloseAsync();
+
+				// Reopened, the project restores the unfinished jobs and runs them again.
+				project = await projects.Store.OpenProjectAsync("Staff");
+				watch = new Watch(project);
+				await project.ResumeDigitalIdJobProcessingAsync();
+				await UntilAsync(() => watch.AllEndIn(created, DigitalIdJobStatus.InsufficientCredits));
+				Assert.Equal(6, (await project.GetDigitalIdJobsAsync()).Length);
+				Assert.True(watch.AllEndIn(created, DigitalIdJobStatus.InsufficientCredits));
 				await project.CloseAsync();
 			}
 		}
