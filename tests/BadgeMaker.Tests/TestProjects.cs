@@ -7,6 +7,10 @@ using BadgeMaker;
 using BadgeMaker.Configuration;
 using BMOnlineServices;
 using Logging;
+using Xunit;
+
+// The projects' background jobs share the thread pool: test classes run one after another so that their waits stay bounded.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BadgeMaker.Tests
 {
