@@ -47,15 +47,8 @@ namespace BadgeMaker.Tests
 				imageSources?.Invoke(columns) ?? new[] { ImageSource(columns, Photo, "photo_id", ImageSourceType.Local), ImageSource(columns, Signature, "signature_id", ImageSourceType.Local) },
 				defaults.Triggers.Values.SelectMany(t => t), cardDesigns, defaults.CardDesignLinkConfiguration, defaults.CCIs, defaults.StandAloneEncodingConfiguration,
 				defaults.DetailViewConfiguration, defaults.GalleryViewConfiguration, defaults.BiometricSettings, defaults.DigitalIdConfiguration, defaults.StatusCheckConfiguration);
-			var archives = new Dictionary<string, Stream>();
-			foreach (var cardDesign in cardDesigns)
-			{
-				var scd = Path.Combine(_projects.Folder, "designs", cardDesign.Name, cardDesign.Name + ".scd");
-				Directory.CreateDirectory(Path.GetDirectoryName(scd));
-				File.WriteAllText(scd, $"<cardDesign name=\"{cardDesign.Name}\" width=\"204\" height=\"324\"><front><layer /></front></cardDesign>");
-				archives[cardDesign.Name] = Design.Rendering.Utilities.CardDesignPacker.Pack(scd, false);
-			}
-			await (await _projects.Store.CreateProjectAsync(configuration, archives, new Dictionary<string, Stream>())).CloseAsync();
+			var archives = cardDesigns.SelectMany(d => _projects.Archive(d.Name, $"<cardDesign name=\"{d.Name}\" width=\"204\" height=\"324\"><front><layer /></front></cardDesign>")).ToDictionary(a => a.Key, a => a.Value);
+			await (await _projects.Store.CreateProjectAsync(configuration, archives, TestProjects.NoFiles)).CloseAsync();
 			return await _projects.Store.OpenProjectAsync("Connect");
 		}
 
@@ -94,18 +87,9 @@ namespace BadgeMaker.Tests
 			return project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { [id] = new RecordModifications(version, column, value) });
 		}
 
-		private static byte[] Png(Color color)
-		{
-			using (var stream = new MemoryStream())
-			using (var bitmap = new Bitmap(4, 4))
-			{
-				Graphics.FromImage(bitmap).Clear(color);
-				bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-				return stream.ToArray();
-			}
-		}
+		private static MemoryStream Image(Color color) => TestProjects.Picture(color, null, 4, 4);
 
-		private static MemoryStream Image(Color color) => new MemoryStream(Png(color));
+		private static byte[] Png(Color color) => Image(color).ToArray();
 
 		private static async Task<byte[]> ImageAsync(IProject project, long id, BiometricImageType imageType)
 		{

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using BadgeMaker.Configuration;
 using BadgeMaker.DigitalIDs;
 using BMOnlineServices.DigitalID;
-using Design.Rendering.Utilities;
 using Xunit;
 
 namespace BadgeMaker.Tests
@@ -51,11 +49,8 @@ namespace BadgeMaker.Tests
 			var c = Project.CreateProjectConfiguration("Staff", new[] { name, email, issued }, triggers: triggers);
 			var design = new CardDesignInfo(0, DateTime.Now, new byte[0], "Staff", null, 1, PrintEncodingBehavior.Encode, true, false, true, true, true, new ValidityPeriod(validDays, DateUnit.Days), behavior, new[] { DataBinding.ForColumn("Name", name) }, null);
 			var statusChecks = new StatusCheckConfiguration(StatusCheckIssuance.UpdateExisting, StatusCheckIssuance.UpdateExisting, new[] { new StatusCheckTemplateConfiguration(1, new[] { new StatusCheckPropertyBinding("Name", name, null) }) });
-			var scd = Path.Combine(projects.Folder, "design", "Staff", "Staff.scd");
-			Directory.CreateDirectory(Path.GetDirectoryName(scd));
-			File.WriteAllText(scd, Scd);
 			var project = await projects.Store.CreateProjectAsync(With(c, design, new DigitalIdConfiguration(true, email, DigitalIdType.All), statusChecks),
-				new Dictionary<string, Stream> { { "Staff", CardDesignPacker.Pack(scd, true) } }, new Dictionary<string, Stream>());
+				projects.Archive("Staff", Scd, true), TestProjects.NoFiles);
 			var configuration = await project.GetProjectConfigurationAsync();
 			var ids = new List<long>();
 			foreach (var person in new[] { "Ada", "Bob" })
@@ -63,7 +58,7 @@ namespace BadgeMaker.Tests
 				var record = new PersonRecord(0, 0, configuration.PersonRecordDefinition);
 				record[configuration.PrimaryTable.Columns.Single(column => column.ColumnName == "Name")] = person;
 				record[configuration.PrimaryTable.Columns.Single(column => column.ColumnName == "Email")] = person + "@example.org";
-				ids.Add((await project.AddPersonRecordAsync(record, Photo(), null, configuration.CardDesigns.Single().ID)).Value);
+				ids.Add((await project.AddPersonRecordAsync(record, TestProjects.Picture(Color.SteelBlue, null, 30, 40), null, configuration.CardDesigns.Single().ID)).Value);
 			}
 			return (project, ids.ToArray(), new Watch(project));
 		}
@@ -80,20 +75,7 @@ namespace BadgeMaker.Tests
 			var c = await project.GetProjectConfigurationAsync();
 			var d = c.CardDesigns.Single();
 			var design = new CardDesignInfo(d.ID, d.UpdatedAt, d.ScdHash, d.Name, null, d.StatusCheckTemplateID, d.PrintEncodingBehavior, true, false, true, true, true, new ValidityPeriod(validDays, DateUnit.Days), d.ManagedCredentialUpdateBehavior, d.Bindings.Values, null);
-			Assert.True(await project.UpdateProjectConfigurationAsync(With(c, design, c.DigitalIdConfiguration, c.StatusCheckConfiguration), new ColumnModifications[0], new Dictionary<string, Stream>(), new Dictionary<string, Stream>()));
-		}
-
-		private static Stream Photo()
-		{
-			var stream = new MemoryStream();
-			using (var bitmap = new Bitmap(30, 40))
-			using (var graphics = Graphics.FromImage(bitmap))
-			{
-				graphics.Clear(Color.SteelBlue);
-				bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-			}
-			stream.Position = 0;
-			return stream;
+			Assert.True(await project.UpdateProjectConfigurationAsync(With(c, design, c.DigitalIdConfiguration, c.StatusCheckConfiguration), new ColumnModifications[0], TestProjects.NoFiles, TestProjects.NoFiles));
 		}
 
 		/// <summary>Waits until done holds, for at most ten seconds.</summary>

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BadgeMaker.Configuration;
-using Design.Rendering.Utilities;
 using Xunit;
 
 namespace BadgeMaker.Tests
@@ -39,11 +38,8 @@ namespace BadgeMaker.Tests
 			var design = new CardDesignInfo(0, DateTime.Now, new byte[0], "Staff", null, null, PrintEncodingBehavior.Encode, true, false, false, false, false,
 				new ValidityPeriod(1, DateUnit.Years), ManagedCredentialUpdateBehavior.ExtendValidityPeriod, new[] { DataBinding.ForColumn("Name", Column(c, "Name")) }, null);
 			var configuration = Configure(c, new[] { design }, c.CardDesignLinkConfiguration);
-			var folder = Path.Combine(projects.Folder, "design", "Staff");
-			Directory.CreateDirectory(folder);
-			File.WriteAllText(Path.Combine(folder, "Staff.scd"), "<cardDesign name=\"Staff\" width=\"204\" height=\"324\"><front><layer type=\"FixedLayout\"><field name=\"Name\" dataField=\"Name\" x=\"10\" y=\"10\" width=\"150\" height=\"20\" /></layer></front></cardDesign>");
-			var archives = new Dictionary<string, Stream> { ["Staff"] = CardDesignPacker.Pack(Path.Combine(folder, "Staff.scd"), false) };
-			Assert.True(await project.UpdateProjectConfigurationAsync(configuration, new ColumnModifications[0], archives, new Dictionary<string, Stream>()));
+			var archives = projects.Archive("Staff", "<cardDesign name=\"Staff\" width=\"204\" height=\"324\"><front><layer type=\"FixedLayout\"><field name=\"Name\" dataField=\"Name\" x=\"10\" y=\"10\" width=\"150\" height=\"20\" /></layer></front></cardDesign>");
+			Assert.True(await project.UpdateProjectConfigurationAsync(configuration, new ColumnModifications[0], archives, TestProjects.NoFiles));
 			return (await project.GetProjectConfigurationAsync()).CardDesigns.Single().ID;
 		}
 
@@ -51,21 +47,6 @@ namespace BadgeMaker.Tests
 		{
 			return new ProjectConfiguration(c.Name, c.ProjectID, c.DataSources, c.ImageSources, c.Triggers.Values.SelectMany(t => t), designs, link, c.CCIs,
 				c.StandAloneEncodingConfiguration, c.DetailViewConfiguration, c.GalleryViewConfiguration, c.BiometricSettings, c.DigitalIdConfiguration, c.StatusCheckConfiguration);
-		}
-
-		private static Stream Png(Color color, int width, int height)
-		{
-			using (var bitmap = new Bitmap(width, height))
-			{
-				using (var graphics = Graphics.FromImage(bitmap))
-				{
-					graphics.Clear(color);
-				}
-				var stream = new MemoryStream();
-				bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-				stream.Position = 0;
-				return stream;
-			}
 		}
 
 		private static Color PixelOf(Stream image)
@@ -89,7 +70,7 @@ namespace BadgeMaker.Tests
 				project.RecordsEdited += (sender, ids) => events.Add("edited " + string.Join(",", ids));
 				project.RecordsDeleted += (sender, ids) => events.Add("deleted " + string.Join(",", ids));
 
-				var first = (await project.AddPersonRecordAsync(await NewRecordAsync(project, "Ann", "A1"), Png(Color.Red, 30, 40), Png(Color.Blue, 60, 20))).Value;
+				var first = (await project.AddPersonRecordAsync(await NewRecordAsync(project, "Ann", "A1"), TestProjects.Picture(Color.Red, null, 30, 40), TestProjects.Picture(Color.Blue, null, 60, 20))).Value;
 				var more = (await project.AddPersonRecordsAsync(new[] { await NewRecordAsync(project, "Bob"), await NewRecordAsync(project, "Cy", number: 10), await NewRecordAsync(project, "Di") })).Select(id => id.Value).ToArray();
 
 				Assert.Equal(Color.Red.ToArgb(), PixelOf(await project.GetBiometricImageAsync(first, BiometricImageType.PassportPhoto)).ToArgb());
@@ -165,7 +146,7 @@ namespace BadgeMaker.Tests
 				// Linked by the Name column's value: linking by hand is refused.
 				var c = await project.GetProjectConfigurationAsync();
 				var link = new CardDesignLinkConfiguration(Column(c, "Name"), new Dictionary<string, CardDesignInfo> { ["Ann"] = c.CardDesigns.Single() }, null);
-				Assert.True(await project.UpdateProjectConfigurationAsync(Configure(c, c.CardDesigns, link), new ColumnModifications[0], new Dictionary<string, Stream>(), new Dictionary<string, Stream>()));
+				Assert.True(await project.UpdateProjectConfigurationAsync(Configure(c, c.CardDesigns, link), new ColumnModifications[0], TestProjects.NoFiles, TestProjects.NoFiles));
 				Assert.False(await project.LinkPersonRecordsToCardDesignAsync(new[] { ids[1] }, null));
 				using (var view = await project.GetDataViewAsync(ids))
 				{

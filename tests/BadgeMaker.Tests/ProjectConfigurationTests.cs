@@ -8,15 +8,12 @@ using BadgeMaker.Configuration;
 using BadgeMaker.DigitalIDs;
 using CCIParser.Chip.Desfire;
 using CCIParser.Data.Elements.Wiegand;
-using Design.Rendering.Utilities;
 using Xunit;
 
 namespace BadgeMaker.Tests
 {
 	public class ProjectConfigurationTests
 	{
-		private static readonly Dictionary<string, Stream> None = new Dictionary<string, Stream>();
-
 		[Fact]
 		public async Task ConfigurationChangesAreSavedReloadedAndRaised()
 		{
@@ -43,7 +40,7 @@ namespace BadgeMaker.Tests
 				var changes = new List<ProjectConfigurationChanges>();
 				project.ProjectConfigurationChanged += (sender, change, updated) => changes.Add(change);
 
-				Assert.True(await project.UpdateProjectConfigurationAsync(configuration, new[] { new ColumnModifications("Surname", "Last name", null), new ColumnModifications("Badge", "Badge", null), new ColumnModifications("Dept", "Dept", null) }, None, None));
+				Assert.True(await project.UpdateProjectConfigurationAsync(configuration, new[] { new ColumnModifications("Surname", "Last name", null), new ColumnModifications("Badge", "Badge", null), new ColumnModifications("Dept", "Dept", null) }, TestProjects.NoFiles, TestProjects.NoFiles));
 				Assert.Equal(ConfigurationChangeType.DataSources | ConfigurationChangeType.ImageSources | ConfigurationChangeType.BiometricSettings | ConfigurationChangeType.ViewConfiguration | ConfigurationChangeType.Triggers
 					| ConfigurationChangeType.StandAloneEncoding | ConfigurationChangeType.DigitalIdSettings | ConfigurationChangeType.StatusCheckSettings, changes.Single().ChangeType);
 				Assert.Equal("Surname", changes.Single().RenamedColumns["Last name"]);
@@ -74,7 +71,7 @@ namespace BadgeMaker.Tests
 
 				changes.Clear();
 				project.ProjectConfigurationChanged += (sender, change, updated) => changes.Add(change);
-				Assert.True(await project.UpdateProjectConfigurationAsync(loaded, new[] { "Surname", "Badge", "Dept", "Email" }.Select(name => new ColumnModifications(name, name, null)), None, None));
+				Assert.True(await project.UpdateProjectConfigurationAsync(loaded, new[] { "Surname", "Badge", "Dept", "Email" }.Select(name => new ColumnModifications(name, name, null)), TestProjects.NoFiles, TestProjects.NoFiles));
 				Assert.Equal(ConfigurationChangeType.None, changes.Single().ChangeType);
 				await project.CloseAsync();
 			}
@@ -110,7 +107,7 @@ namespace BadgeMaker.Tests
 				var error = await Assert.ThrowsAsync<ProjectException>(() => project.UpdateCardDesignAsync(Design(9, null, "Other"), Archive(projects, "")["Staff"]));
 				Assert.Equal(ProjectError.CardDesignDoesNotExist, error.Error);
 
-				Assert.True(await project.UpdateProjectConfigurationAsync(With(loaded, new CardDesignInfo[0], new CardDesignLinkConfiguration(null, null, null), loaded.CCIs), new ColumnModifications[0], None, None));
+				Assert.True(await project.UpdateProjectConfigurationAsync(With(loaded, new CardDesignInfo[0], new CardDesignLinkConfiguration(null, null, null), loaded.CCIs), new ColumnModifications[0], TestProjects.NoFiles, TestProjects.NoFiles));
 				Assert.Empty((await project.GetProjectConfigurationAsync()).CardDesigns);
 				Assert.False(Directory.Exists(Path.Combine(projects.Folder, "Staff", "CardDesigns", "Staff")));
 				Assert.Equal(new[] { ConfigurationChangeType.CardDesigns | ConfigurationChangeType.DataSources | ConfigurationChangeType.EncodingSettings, ConfigurationChangeType.CardDesigns, ConfigurationChangeType.CardDesigns | ConfigurationChangeType.DataSources }, changes.ToArray());
@@ -126,7 +123,7 @@ namespace BadgeMaker.Tests
 				var project = await projects.CreateAsync("Staff", TestProjects.Column("Number", ColumnType.Integer, autoIncrement: true));
 				var configuration = await project.GetProjectConfigurationAsync();
 				var ids = new List<long> { (await project.AddPersonRecordAsync(new PersonRecord(0, 0, configuration.PersonRecordDefinition), null, null)).Value };
-				await project.UpdateProjectConfigurationAsync(With(configuration, configuration.CardDesigns, configuration.CardDesignLinkConfiguration, configuration.CCIs), new ColumnModifications[0], None, None);
+				await project.UpdateProjectConfigurationAsync(With(configuration, configuration.CardDesigns, configuration.CardDesignLinkConfiguration, configuration.CCIs), new ColumnModifications[0], TestProjects.NoFiles, TestProjects.NoFiles);
 				configuration = await project.GetProjectConfigurationAsync();
 				ids.Add((await project.AddPersonRecordAsync(new PersonRecord(0, 0, configuration.PersonRecordDefinition), null, null)).Value);
 				Assert.Equal(new object[] { 1L, 2L }, (await project.GetPersonRecordsAsync(ids)).Select(record => record[Col(configuration, "Number")]));
@@ -142,10 +139,7 @@ namespace BadgeMaker.Tests
 
 		private static Dictionary<string, Stream> Archive(TestProjects projects, string back)
 		{
-			var scd = Path.Combine(projects.Folder, "designs", "Staff", "Staff.scd");
-			Directory.CreateDirectory(Path.GetDirectoryName(scd));
-			File.WriteAllText(scd, "<cardDesign name=\"Staff\" width=\"204\" height=\"324\" magstripe=\"true\"><front />" + back + "</cardDesign>");
-			return new Dictionary<string, Stream> { { "Staff", CardDesignPacker.Pack(scd, false) } };
+			return projects.Archive("Staff", "<cardDesign name=\"Staff\" width=\"204\" height=\"324\" magstripe=\"true\"><front />" + back + "</cardDesign>");
 		}
 
 		private static ProjectConfiguration With(ProjectConfiguration c, IEnumerable<CardDesignInfo> cardDesigns, CardDesignLinkConfiguration link, IEnumerable<CCIInfo> ccis)

@@ -9,7 +9,6 @@ using BadgeMaker.Configuration;
 using CCIParser.Chip.Desfire;
 using Common;
 using Design.Rendering.Errors;
-using Design.Rendering.Utilities;
 using Xunit;
 using BiometricImageType = BadgeMaker.Configuration.BiometricImageType;
 using ImageFormat = System.Drawing.Imaging.ImageFormat;
@@ -23,21 +22,6 @@ namespace BadgeMaker.Tests
 			+ "<photo type=\"PassportPhoto\" x=\"10\" y=\"60\" width=\"90\" height=\"120\" />"
 			+ "<photo type=\"Fingerprint\" x=\"110\" y=\"60\" width=\"90\" height=\"40\" />"
 			+ "</layer></front><digitalId /></cardDesign>";
-
-		private static MemoryStream Picture(Color color, ImageFormat format, int width = 40, int height = 30)
-		{
-			var stream = new MemoryStream();
-			using (var bitmap = new Bitmap(width, height))
-			{
-				using (var graphics = Graphics.FromImage(bitmap))
-				{
-					graphics.Clear(color);
-				}
-				bitmap.Save(stream, format);
-			}
-			stream.Position = 0;
-			return stream;
-		}
 
 		private static async Task<long> AddRecordAsync(IProject project, string column, object value)
 		{
@@ -71,13 +55,9 @@ namespace BadgeMaker.Tests
 				new[] { DataBinding.ForColumn("Name", c.PrimaryTable.Columns.Single(column => column.ColumnName == "Name")) }, null);
 			var configuration = With(c, c.ImageSources, new[] { design }, new[] { cci });
 
-			var folder = Path.Combine(projects.Folder, "design", "Staff");
-			Directory.CreateDirectory(folder);
-			File.WriteAllText(Path.Combine(folder, "Staff.scd"), Scd);
-			File.WriteAllBytes(Path.Combine(folder, "FrontPreview.png"), thumbnail);
-			var archives = new Dictionary<string, Stream> { { "Staff", CardDesignPacker.Pack(Path.Combine(folder, "Staff.scd"), true) } };
+			File.WriteAllBytes(Path.Combine(projects.DesignFolder("Staff"), "FrontPreview.png"), thumbnail);
 			var ccis = new Dictionary<string, Stream> { { "Door", new MemoryStream(Encoding.UTF8.GetBytes("<CCI><MifareDesfire /></CCI>")) } };
-			Assert.True(await project.UpdateProjectConfigurationAsync(configuration, new ColumnModifications[0], archives, ccis));
+			Assert.True(await project.UpdateProjectConfigurationAsync(configuration, new ColumnModifications[0], projects.Archive("Staff", Scd, true), ccis));
 			return project;
 		}
 
@@ -92,12 +72,12 @@ namespace BadgeMaker.Tests
 				project.BiometricImageUpdated += (sender, recordID, type) => updates.Add(type);
 
 				Assert.Null(await project.GetBiometricImageAsync(id, BiometricImageType.PassportPhoto));
-				var png = Picture(Color.Red, ImageFormat.Png).ToArray();
+				var png = TestProjects.Picture(Color.Red).ToArray();
 				Assert.True(await project.SetBiometricImageAsync(id, BiometricImageType.PassportPhoto, new MemoryStream(png)));
 				Assert.Equal(png, (await ReadAllAsync(project.GetBiometricImageAsync(id, BiometricImageType.PassportPhoto))).ToArray());
 
 				// The image source holds PNG: a JPG is converted.
-				Assert.True(await project.SetBiometricImageAsync(id, BiometricImageType.Signature, Picture(Color.Blue, ImageFormat.Jpeg, 50, 20)));
+				Assert.True(await project.SetBiometricImageAsync(id, BiometricImageType.Signature, TestProjects.Picture(Color.Blue, ImageFormat.Jpeg, 50, 20)));
 				using (var signature = new Bitmap(await ReadAllAsync(project.GetBiometricImageAsync(id, BiometricImageType.Signature))))
 				{
 					Assert.Equal(ImageFormat.Png.Guid, signature.RawFormat.Guid);
@@ -133,14 +113,14 @@ namespace BadgeMaker.Tests
 				var byName = new ImageSourceConfiguration(0, BiometricImageType.PassportPhoto, Configuration.ImageFormat.Png, ImageSourceConfiguration.MaxImageSize300DPI,
 					c.PrimaryTable.Columns.Single(column => column.ColumnName == "Photo file"), ImageSourceType.Local, ImageSourcePermissions.All, null, null);
 				var imageSources = new[] { byName, c.GetImageSourceConfiguration(BiometricImageType.Signature) };
-				Assert.True(await project.UpdateProjectConfigurationAsync(With(c, imageSources, c.CardDesigns, c.CCIs), new ColumnModifications[0], new Dictionary<string, Stream>(), new Dictionary<string, Stream>()));
+				Assert.True(await project.UpdateProjectConfigurationAsync(With(c, imageSources, c.CardDesigns, c.CCIs), new ColumnModifications[0], TestProjects.NoFiles, TestProjects.NoFiles));
 				var named = await AddRecordAsync(project, "Photo file", "ada");
 				var unnamed = await AddRecordAsync(project, "Name", "Bob");
 
-				Assert.True(await project.SetBiometricImageAsync(named, BiometricImageType.PassportPhoto, Picture(Color.Red, ImageFormat.Png)));
+				Assert.True(await project.SetBiometricImageAsync(named, BiometricImageType.PassportPhoto, TestProjects.Picture(Color.Red)));
 				Assert.True(File.Exists(Path.Combine(projects.Folder, "Staff", "images", "photos", "ada.png")));
 				Assert.NotNull(await project.GetBiometricImageAsync(named, BiometricImageType.PassportPhoto));
-				Assert.False(await project.SetBiometricImageAsync(unnamed, BiometricImageType.PassportPhoto, Picture(Color.Red, ImageFormat.Png)));
+				Assert.False(await project.SetBiometricImageAsync(unnamed, BiometricImageType.PassportPhoto, TestProjects.Picture(Color.Red)));
 
 				Assert.True(await project.DeleteBiometricImageAsync(named, BiometricImageType.PassportPhoto));
 				Assert.Null(await project.GetBiometricImageAsync(named, BiometricImageType.PassportPhoto));
@@ -161,18 +141,18 @@ namespace BadgeMaker.Tests
 					new Trigger(0, signed, TriggerCondition.AfterAddSignature, TriggerAction.SetConstantValue) { ConstantValue = "yes" }
 				};
 				var project = await projects.Store.CreateProjectAsync(Project.CreateProjectConfiguration("Staff", new[] { TestProjects.Column("Name"), photoTaken, signed }, triggers: triggers),
-					new Dictionary<string, Stream>(), new Dictionary<string, Stream>());
+					TestProjects.NoFiles, TestProjects.NoFiles);
 				var first = await AddRecordAsync(project, "Name", "Ada");
 				var second = await AddRecordAsync(project, "Name", "Bob");
 
-				await project.SetBiometricImageAsync(first, BiometricImageType.PassportPhoto, Picture(Color.Red, ImageFormat.Png));
+				await project.SetBiometricImageAsync(first, BiometricImageType.PassportPhoto, TestProjects.Picture(Color.Red));
 				Assert.Equal("yes", await ReadAsync(project, first, "Photo taken"));
 				Assert.Null(await ReadAsync(project, first, "Signed"));
 
-				await project.SetBiometricImageAsync(first, BiometricImageType.Signature, Picture(Color.Blue, ImageFormat.Png));
+				await project.SetBiometricImageAsync(first, BiometricImageType.Signature, TestProjects.Picture(Color.Blue));
 				Assert.Equal("yes", await ReadAsync(project, first, "Signed"));
 
-				await project.SetBiometricImageAsync(second, BiometricImageType.PassportPhoto, Picture(Color.Red, ImageFormat.Png), false);
+				await project.SetBiometricImageAsync(second, BiometricImageType.PassportPhoto, TestProjects.Picture(Color.Red), false);
 				Assert.Null(await ReadAsync(project, second, "Photo taken"));
 				await project.CloseAsync();
 			}
@@ -188,7 +168,7 @@ namespace BadgeMaker.Tests
 				for (var i = 0; i < 3; i++)
 				{
 					ids.Add(await AddRecordAsync(project, "Name", "P" + i));
-					await project.SetBiometricImageAsync(ids[i], BiometricImageType.PassportPhoto, Picture(Color.Red, ImageFormat.Png));
+					await project.SetBiometricImageAsync(ids[i], BiometricImageType.PassportPhoto, TestProjects.Picture(Color.Red));
 				}
 
 				// The first and third record among 1001 IDs with gaps between them (most have no record): two ID batches.
@@ -205,7 +185,7 @@ namespace BadgeMaker.Tests
 		{
 			using (var projects = new TestProjects())
 			{
-				var thumbnail = Picture(Color.Green, ImageFormat.Png).ToArray();
+				var thumbnail = TestProjects.Picture(Color.Green).ToArray();
 				var project = await CreateWithDesignAsync(projects, thumbnail);
 				var design = (await project.GetProjectConfigurationAsync()).CardDesigns.Single();
 
@@ -222,8 +202,8 @@ namespace BadgeMaker.Tests
 				var record = (await project.GetPersonRecordsAsync(new[] { id })).Single();
 				var images = new Dictionary<BiometricImageType, Stream>
 				{
-					{ BiometricImageType.PassportPhoto, Picture(Color.Red, ImageFormat.Png) },
-					{ BiometricImageType.Signature, Picture(Color.Blue, ImageFormat.Png) }
+					{ BiometricImageType.PassportPhoto, TestProjects.Picture(Color.Red) },
+					{ BiometricImageType.Signature, TestProjects.Picture(Color.Blue) }
 				};
 				var errors = new List<RenderError>();
 				using (var stream = await project.GenerateCardDesignPreviewAsync(design.ID, true, false, record, images, errors.AddRange))
@@ -250,7 +230,7 @@ namespace BadgeMaker.Tests
 		{
 			using (var projects = new TestProjects())
 			{
-				var project = await CreateWithDesignAsync(projects, Picture(Color.Green, ImageFormat.Png).ToArray());
+				var project = await CreateWithDesignAsync(projects, TestProjects.Picture(Color.Green).ToArray());
 				var design = (await project.GetProjectConfigurationAsync()).CardDesigns.Single();
 				var record = (await project.GetPersonRecordsAsync(new[] { await AddRecordAsync(project, "Name", "Ada") })).Single();
 				var images = new Dictionary<BiometricImageType, Stream> { { BiometricImageType.PassportPhoto, new MemoryStream(Encoding.ASCII.GetBytes("not an image")) } };

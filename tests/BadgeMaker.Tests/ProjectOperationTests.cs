@@ -31,7 +31,7 @@ namespace BadgeMaker.Tests
 					new Trigger(0, columns[8], TriggerCondition.AfterPrinting, TriggerAction.SetStatusCheckUrl)
 				};
 				var arguments = new Dictionary<string, string> { { "SerialNumber", "0A0B0C" }, { "Wiegand", "4711" }, { "StatusCheckUrl", "https://status.invalid/1" } };
-				var project = await projects.Store.CreateProjectAsync(Project.CreateProjectConfiguration("Triggers", columns, triggers: triggers), NoFiles(), NoFiles());
+				var project = await projects.Store.CreateProjectAsync(Project.CreateProjectConfiguration("Triggers", columns, triggers: triggers), TestProjects.NoFiles, TestProjects.NoFiles);
 				var ids = await AddRecordsAsync(project, "Ann", "Bob", "Cid", "Dan");
 				long[] applied = null;
 				project.TriggerApplied += (sender, recordIDs) => applied = recordIDs;
@@ -71,7 +71,7 @@ namespace BadgeMaker.Tests
 					new Trigger(0, columns[1], TriggerCondition.AfterEncoding, TriggerAction.SetCounterValue) { State = 1, Value = 1 },
 					new Trigger(0, columns[2], TriggerCondition.AfterEncoding, TriggerAction.SetCardNumberField) { CardNumberFieldName = "Wiegand" }
 				};
-				var project = await projects.Store.CreateProjectAsync(Project.CreateProjectConfiguration("Failing", columns, triggers: triggers), NoFiles(), NoFiles());
+				var project = await projects.Store.CreateProjectAsync(Project.CreateProjectConfiguration("Failing", columns, triggers: triggers), TestProjects.NoFiles, TestProjects.NoFiles);
 				var ids = await AddRecordsAsync(project, "Ann", "Bob");
 
 				await Assert.ThrowsAsync<ProjectException>(() => project.ApplyTriggersAsync(TriggerCondition.AfterEncoding, ids, new Dictionary<string, string> { { "Wiegand", "not a number" } }));
@@ -180,11 +180,6 @@ namespace BadgeMaker.Tests
 				connection.Open();
 				return statements.Select(statement => new SQLiteCommand(statement, connection).ExecuteScalar()).ToArray().Last();
 			}
-		}
-
-		private static Dictionary<string, Stream> NoFiles()
-		{
-			return new Dictionary<string, Stream>();
 		}
 
 		private static async Task<long[]> AddRecordsAsync(IProject project, params string[] names)

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BadgeMaker.Configuration;
 using BadgeMaker.StatusCheck;
 using BMOnlineServices;
-using Design.Rendering.Utilities;
 using Xunit;
 
 namespace BadgeMaker.Tests
@@ -196,12 +194,7 @@ namespace BadgeMaker.Tests
 			var configuration = new ProjectConfiguration(c.Name, c.ProjectID, c.DataSources, c.ImageSources, c.Triggers.Values.SelectMany(t => t), new[] { design },
 				c.CardDesignLinkConfiguration, c.CCIs, c.StandAloneEncodingConfiguration, c.DetailViewConfiguration, c.GalleryViewConfiguration, c.BiometricSettings,
 				c.DigitalIdConfiguration, new StatusCheckConfiguration(StatusCheckIssuance.AskUser, StatusCheckIssuance.UpdateExisting, new[] { template }));
-			var scd = Path.Combine(projects.Folder, "design", "Badge", "Badge.scd");
-			Directory.CreateDirectory(Path.GetDirectoryName(scd));
-			File.WriteAllText(scd, Design);
-			var archive = CardDesignPacker.Pack(scd, false);
-
-			var project = await projects.Store.CreateProjectAsync(configuration, new Dictionary<string, Stream> { ["Badge"] = archive }, new Dictionary<string, Stream>());
+			var project = await projects.Store.CreateProjectAsync(configuration, projects.Archive("Badge", Design), TestProjects.NoFiles);
 			var loaded = await project.GetProjectConfigurationAsync();
 			var cardDesignID = loaded.CardDesigns.Single().ID;
 			var ids = new List<long>();
@@ -209,23 +202,10 @@ namespace BadgeMaker.Tests
 			{
 				var record = new PersonRecord(0, 0, loaded.PersonRecordDefinition);
 				record[loaded.PrimaryTable.Columns.Single(column => column.ColumnName == "Name")] = personName;
-				ids.Add((await project.AddPersonRecordAsync(record, Photo(), null, cardDesignID)).Value);
+				ids.Add((await project.AddPersonRecordAsync(record, TestProjects.Picture(Color.SteelBlue, null, 30, 40), null, cardDesignID)).Value);
 			}
 			await project.ResumeDigitalIdJobProcessingAsync();
 			return (project, ids.ToArray());
-		}
-
-		private static Stream Photo()
-		{
-			var stream = new MemoryStream();
-			using (var bitmap = new Bitmap(30, 40))
-			using (var graphics = Graphics.FromImage(bitmap))
-			{
-				graphics.Clear(Color.SteelBlue);
-				bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-			}
-			stream.Position = 0;
-			return stream;
 		}
 
 		/// <summary>The records of the next TriggerApplied event; fails after a few seconds without one.</summary>

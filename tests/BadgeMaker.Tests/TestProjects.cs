@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BadgeMaker;
 using BadgeMaker.Configuration;
 using BMOnlineServices;
+using Design.Rendering.Utilities;
 using Logging;
 using Xunit;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
 
 // The projects' background jobs share the thread pool: test classes run one after another so that their waits stay bounded.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -32,9 +35,42 @@ namespace BadgeMaker.Tests
 			return new ColumnConfiguration(0, name, name, type, autoIncrement, ColumnPermission.ReadWrite, constraint, null, new string[0], 0);
 		}
 
+		/// <summary>No card-design archives or CCI files: a fresh empty dictionary each time.</summary>
+		public static Dictionary<string, Stream> NoFiles => new Dictionary<string, Stream>();
+
+		/// <summary>A picture of one colour (PNG unless told), at position 0.</summary>
+		public static MemoryStream Picture(Color color, ImageFormat format = null, int width = 40, int height = 30)
+		{
+			var stream = new MemoryStream();
+			using (var bitmap = new Bitmap(width, height))
+			{
+				using (var graphics = Graphics.FromImage(bitmap))
+				{
+					graphics.Clear(color);
+				}
+				bitmap.Save(stream, format ?? ImageFormat.Png);
+			}
+			stream.Position = 0;
+			return stream;
+		}
+
+		/// <summary>The folder, under the store's, where the card design name is written before it is packed.</summary>
+		public string DesignFolder(string name)
+		{
+			return Directory.CreateDirectory(Path.Combine(Folder, "design", name)).FullName;
+		}
+
+		/// <summary>Writes the card design name (.scd text) under the store's folder and packs it: the archives to pass, keyed by the name.</summary>
+		public Dictionary<string, Stream> Archive(string name, string scd, bool includeResources = false)
+		{
+			var path = Path.Combine(DesignFolder(name), name + ".scd");
+			File.WriteAllText(path, scd);
+			return new Dictionary<string, Stream> { { name, CardDesignPacker.Pack(path, includeResources) } };
+		}
+
 		public Task<IProject> CreateAsync(string name, params ColumnConfiguration[] columns)
 		{
-			return Store.CreateProjectAsync(Project.CreateProjectConfiguration(name, columns), new Dictionary<string, Stream>(), new Dictionary<string, Stream>());
+			return Store.CreateProjectAsync(Project.CreateProjectConfiguration(name, columns), NoFiles, NoFiles);
 		}
 
 		public void Dispose()
