@@ -617,6 +617,7 @@ namespace BadgeMaker.Connect
                     {
                         var dataIndex = GetDataIndexAsync().Result;
                         var recordIDsArray = recordIDs.ToArray();
+                        RaiseCardsUpdated(recordIDsArray, cardDesignID);
                         RaiseRecordsEdited(recordIDsArray);
                         NotifyDataViewsAboutModifiedRecords(dataIndex, recordIDsArray);
                     }

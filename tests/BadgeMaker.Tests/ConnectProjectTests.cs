@@ -174,12 +174,15 @@ namespace BadgeMaker.Tests
 				new ValidityPeriod(1, DateUnit.Years), ManagedCredentialUpdateBehavior.ExtendValidityPeriod, new DataBinding[0], new CardDesignEncryptionKey[0]));
 			var designID = (await project.GetProjectConfigurationAsync()).CardDesigns.Single().ID;
 			var ids = await IdsAsync(project);
+			var cardsUpdated = new List<long?>();
+			project.CardsUpdated += (sender, recordIDs, cardDesignID) => cardsUpdated.Add(cardDesignID);
 
 			// The first record, listed twice, gets two card rows.
 			Assert.True(await project.LinkPersonRecordsToCardDesignAsync(ids.Concat(ids.Take(1)), designID));
 			Assert.Equal(new long?[] { designID, designID }, (await project.GetDataViewAsync(null, null)).RecordInfos.Select(info => info.CardDesignID));
 			Assert.True(await project.LinkPersonRecordsToCardDesignAsync(ids.Skip(1), null));
 			Assert.Equal(new long?[] { designID, null }, (await project.GetDataViewAsync(null, null)).RecordInfos.Select(info => info.CardDesignID));
+			Assert.Equal(new long?[] { designID, null }, cardsUpdated);
 		}
 
 		[Fact]
