@@ -634,12 +634,12 @@ namespace BadgeMaker
 				if (long.TryParse(Convert.ToString(dr[DB.Person_Table.Id_Column]), out recordID)) {
 					DigitalIdStatus digitalIdStatus;
 					Guid digitalID;
-					if (Enum.TryParse(Convert.ToString(dr[DB.Person_Table.DigitalIdStatus_Column]), out digitalIdStatus) && Guid.TryParse(Convert.ToString(dr[DB.Person_Table.DigitalId_Column]), out digitalID)) {
+					if (Convert.ToString(dr[DB.Person_Table.DigitalIdStatus_Column]) == "Preparing" && Guid.TryParse(Convert.ToString(dr[DB.Person_Table.DigitalId_Column]), out digitalID)) {
 						digitalIDsToAdd.Add(DigitalIdJob.MakeCreateJob(recordID, digitalID, DigitalIdType.PDF, StatusCheckIssuance.UpdateExisting));
 					}
 					DigitalIdStatus walletPassStatus;
 					Guid walletPassID;
-					if (Enum.TryParse(Convert.ToString(dr[DB.Person_Table.WalletPassStatus_Column]), out walletPassStatus) && Guid.TryParse(Convert.ToString(dr[DB.Person_Table.WalletPassId_Column]), out walletPassID)) {
+					if (Convert.ToString(dr[DB.Person_Table.WalletPassStatus_Column]) == "Preparing" && Guid.TryParse(Convert.ToString(dr[DB.Person_Table.WalletPassId_Column]), out walletPassID)) {
 						digitalIDsToAdd.Add(DigitalIdJob.MakeCreateJob(recordID, walletPassID, DigitalIdType.WalletPass, StatusCheckIssuance.UpdateExisting));
 					}
 				}

@@ -1474,6 +1474,8 @@ namespace BadgeMaker
                 }
             }
             transaction.AlterTable(new AlterTableCommand(personTable, personSharedColumns));
+            DBMigrationUtil.CreateTimestampTriggers(transaction, "person");
+            DBMigrationUtil.CreateVersionTrigger(transaction, "person");
 
             DBMigrationUtil.InsertManagedCredentialBookkeepingColumns(transaction);
             DBMigrationUtil.InitializeManagedCredentialStatus(transaction);

@@ -133,7 +133,7 @@ namespace BadgeMaker.Tests
 		}
 
 		[Fact]
-		public async Task OpeningAVersion1_11ProjectMigratesItToTheCurrentVersion()
+		public async Task OpeningAVersion1_10_1ProjectMigratesItToTheCurrentVersion()
 		{
 			using (var projects = new TestProjects())
 			{
@@ -141,17 +141,29 @@ namespace BadgeMaker.Tests
 				var recordID = (await AddRecordsAsync(project, "Ann"))[0];
 				await project.CloseAsync();
 				var database = Path.Combine(projects.Folder, "Old", "project.db");
-				Sql(database, "ALTER TABLE person DROP COLUMN managed_credential_id", "ALTER TABLE person DROP COLUMN managed_credential_status",
-					"DELETE FROM data_column WHERE column_name LIKE 'managed_credential%'", "UPDATE meta_data SET value = '1.11' WHERE name = 'db_version'");
+				var documentID = Guid.NewGuid();
+				Sql(database, "DROP TABLE status_check_bindings", "DROP TABLE status_check_jobs", "DROP TABLE digital_id_jobs", "DROP TABLE print_jobs", "DROP TABLE status_check_comparison_data",
+					"ALTER TABLE person DROP COLUMN managed_credential_id", "ALTER TABLE person DROP COLUMN managed_credential_status", "ALTER TABLE person DROP COLUMN status_check_expiry",
+					"ALTER TABLE person DROP COLUMN status_check_url", "ALTER TABLE person DROP COLUMN status_check_out_of_date",
+					"DELETE FROM data_column WHERE column_name LIKE 'managed_credential%' OR column_name LIKE 'status_check%'",
+					$"UPDATE person SET digital_id = '{documentID}', digital_id_status = 'Preparing'", "UPDATE meta_data SET value = '1.10.1' WHERE name = 'db_version'");
 
 				project = await projects.Store.OpenProjectAsync("Old");
 
-				var columns = (await project.GetProjectConfigurationAsync()).PrimaryTable.Columns.Select(column => column.ColumnName).ToArray();
+				var configuration = await project.GetProjectConfigurationAsync();
+				var columns = configuration.PrimaryTable.Columns.Select(column => column.ColumnName).ToArray();
 				Assert.Contains("managed_credential_id", columns);
-				Assert.Contains("managed_credential_status", columns);
+				Assert.Contains("status_check_url", columns);
 				var record = (await project.GetPersonRecordsAsync(new[] { recordID })).Single();
-				Assert.Equal(("Ann", "None"), (record["Name"], record["managed_credential_status"]));
+				Assert.Equal(("Ann", "None", "None"), (record["Name"], record["managed_credential_status"], record["digital_id_status"]));
 				Assert.Equal("1.13", Sql(database, "SELECT value FROM meta_data WHERE name = 'db_version'"));
+				// The digital ID that was being prepared became a job, and the rebuilt person table keeps its version and timestamp triggers.
+				Assert.Equal(documentID, (await project.GetDigitalIdJobInfoAsync(recordID, DigitalIdJobType.CreateDigitalID)).DocumentID);
+				var name = configuration.PrimaryTable.Columns.Single(column => column.ColumnName == "Name");
+				Assert.True(await project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { [recordID] = new RecordModifications(record.Version, name, "Anna") }));
+				Assert.False(await project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { [recordID] = new RecordModifications(record.Version, name, "Anne") }));
+				var added = (await AddRecordsAsync(project, "Bob"))[0];
+				Assert.NotEqual(DBNull.Value, Sql(database, "SELECT created_at FROM person WHERE id = " + added));
 				await project.CloseAsync();
 			}
 		}
