@@ -88,6 +88,11 @@ namespace BadgeMaker.Tests
 				Assert.Null(await project.GetBiometricImageAsync(id, BiometricImageType.PassportPhoto));
 				Assert.NotNull(await project.GetBiometricImageAsync(id, BiometricImageType.Signature));
 				Assert.Equal(new[] { BiometricImageType.PassportPhoto, BiometricImageType.Signature, BiometricImageType.PassportPhoto }, updates.ToArray());
+
+				// Deleted images' IDs are not given to the next one: Ada's deleted photo does not come back as Bob's.
+				Assert.True(await project.DeleteBiometricImageAsync(id, BiometricImageType.Signature));
+				Assert.True(await project.SetBiometricImageAsync(await AddRecordAsync(project, "Name", "Bob"), BiometricImageType.PassportPhoto, TestProjects.Picture(Color.Green)));
+				Assert.Null(await project.GetBiometricImageAsync(id, BiometricImageType.PassportPhoto));
 				await project.CloseAsync();
 			}
 		}

@@ -280,11 +280,15 @@ namespace Data.DataStores
 
 		private string Where(Expression filter, List<object> args) => filter == null ? "" : " WHERE " + Render(filter, args);
 
+		/// <summary>The type and constraints of an auto-increment primary key that never reuses a deleted row's ID; null where the dialect has none.</summary>
+		protected virtual string AutoIncrementKey => null;
+
 		private string CreateTableSql(TableDefinition table, Identifier name)
 		{
-			var parts = table.Columns.Select(column => Quote(column.ColumnName) + " " + TypeName(column.DataType) + (column.IsRequired ? " NOT NULL" : "") +
-				(column.IsUnique ? " UNIQUE" : "") + (column.DefaultValue != null ? " DEFAULT " + Literal(column.DefaultValue) : "")).ToList();
-			if (table.PrimaryKeyColumn != null)
+			Func<ColumnDefinition, bool> isAutoIncrementKey = column => AutoIncrementKey != null && column.IsAutoIncrement && column.ColumnName == table.PrimaryKeyColumn;
+			var parts = table.Columns.Select(column => Quote(column.ColumnName) + " " + (isAutoIncrementKey(column) ? AutoIncrementKey : TypeName(column.DataType) + (column.IsRequired ? " NOT NULL" : "") +
+				(column.IsUnique ? " UNIQUE" : "") + (column.DefaultValue != null ? " DEFAULT " + Literal(column.DefaultValue) : ""))).ToList();
+			if (table.PrimaryKeyColumn != null && !table.Columns.Any(isAutoIncrementKey))
 				parts.Add("CONSTRAINT " + Quote(table.PrimaryKeyName) + " PRIMARY KEY (" + Quote(table.PrimaryKeyColumn) + ")");
 			return "CREATE TABLE " + Render(name, null) + " (" + string.Join(", ", parts) + ")";
 		}

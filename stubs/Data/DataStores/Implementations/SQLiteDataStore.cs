@@ -39,6 +39,8 @@ namespace Data.DataStores.Implementations
 
 		protected override string LastInsertIdSql => "SELECT last_insert_rowid()";
 
+		protected override string AutoIncrementKey => "INTEGER PRIMARY KEY AUTOINCREMENT";
+
 		protected override string Verb(string verb, FailureClause failureClause) =>
 			failureClause == FailureClause.Undefined ? verb : verb + " OR " + (failureClause == FailureClause.Halt ? "FAIL" : failureClause.ToString().ToUpperInvariant());
 
