@@ -1,3 +1,4 @@
+using BadgeMakerShared.Util;
 using CCIParser.Chip;
 using CCIParser.Chip.Classic;
 using CCIParser.Chip.Desfire;

@@ -1,3 +1,4 @@
+using BadgeMakerShared.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

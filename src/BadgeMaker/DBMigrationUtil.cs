@@ -4,6 +4,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using Design;
+using Data;
 using System.Linq.Expressions;
 using System.Data.Common;
 using System.Data.SQLite;

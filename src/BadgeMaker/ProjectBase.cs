@@ -16,6 +16,7 @@ using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
 using BMOnlineServices;
 using CCIParser.Data;
+using Common;
 using Common.Extensions;
 using Newtonsoft.Json;
 

@@ -7,6 +7,7 @@ using Common.Extensions;
 using BadgeMaker.Configuration;
 using BadgeMaker.DigitalIDs;
 using BadgeMaker.StatusCheck;
+using Data;
 using Data.DataStores;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;

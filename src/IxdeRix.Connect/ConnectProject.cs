@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BadgeMaker.Configuration;
 using CCIParser.Data;
+using Common;
 using Common.Extensions;
 using Data.DataStores;
 using Data.DataStores.Querying;

@@ -1,9 +1,12 @@
 using BadgeMaker.Configuration;
+using BadgeMakerShared;
+using Data;
 using Data.DataStores;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
 using Data.FileStores;
+using Logging;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -12,6 +12,7 @@ using Data.DataStores;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
+using Common.Extensions;
 using CCIParser.Data.Elements;
 using CCIParser.Data.Elements.Wiegand;
 using Newtonsoft.Json;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using BadgeMaker.Configuration;
+using Data;
 using Data.DataStores;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;

@@ -14,6 +14,7 @@ using BadgeMaker.Printing;
 using BadgeMaker.StatusCheck;
 using CCIParser.Chip;
 using Logging;
+using Design;
 using Design.Rendering.Errors;
 using Design.Rendering.Utilities;
 

@@ -13,6 +13,7 @@ using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
 using Design;
+using Design.Rendering;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;

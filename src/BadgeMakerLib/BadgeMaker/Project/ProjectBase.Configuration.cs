@@ -1,4 +1,5 @@
 using Common;
+using Common.Extensions;
 using Common.IO;
 using System;
 using System.Collections.Generic;
@@ -10,6 +11,7 @@ using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
 using Data.FileStores;
+using Logging;
 using BadgeMaker.Configuration;
 
 namespace BadgeMaker

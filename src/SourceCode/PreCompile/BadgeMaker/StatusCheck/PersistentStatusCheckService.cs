@@ -8,6 +8,7 @@ using Data.DataStores;
 using Data.DataStores.Querying;
 using Data.DataStores.Querying.Commands;
 using Data.DataStores.Querying.Definitions;
+using Logging;
 
 namespace BadgeMaker.StatusCheck
 {
