@@ -1137,7 +1137,7 @@ namespace BadgeMaker
 				return 0;
 			}
 
-			var uncommittedStates = triggers.Select(trigger => trigger.State).ToArray(); // counters restored if the transaction fails
+			var uncommittedStates = triggers.Select(trigger => trigger.State).ToArray();
 			try
 			{
 				using (var transaction = _localDataStore.BeginTransaction())
@@ -1173,7 +1173,13 @@ namespace BadgeMaker
 			}
 			catch (Exception ex)
 			{
-				for (var i = 0; uncommittedStates != null && i < triggers.Length; i++) triggers[i].State = uncommittedStates[i];
+				if (uncommittedStates != null)
+				{
+					for (int i = 0; i < triggers.Length; ++i)
+					{
+						triggers[i].State = uncommittedStates[i];
+					}
+				}
 				Logger.Warning($"Failed to apply {condition} triggers to records [{string.Join(", ", recordIDs)}]:",
 					ex);
 				throw new ProjectException(GetProjectError(ex, ProjectError.Unknown), innerException: ex);
