@@ -14,8 +14,6 @@ namespace BadgeMaker
 			Version = version;
 			CardDesignID = cardDesignID;
 			DigitalIdStatus = digitalIdStatus;
-			WalletPassStatus = walletPassStatus;
-			ManagedCredentialStatus = managedCredentialStatus;
 			StatusCheckExpiryDate = statusCheckExpiryDate;
 			IsStatusCheckOutOfDate = isStatusCheckOutOfDate;
 		}
@@ -29,8 +27,6 @@ namespace BadgeMaker
 		/// </summary>
 		public DigitalIdStatus DigitalIdStatus { get; }
 
-		public DigitalIdStatus WalletPassStatus { get; }
-		public DigitalIdStatus ManagedCredentialStatus { get; }
 		public DateTime? StatusCheckExpiryDate { get; }
 		public bool? IsStatusCheckOutOfDate { get; }
 		public bool HasStatusCheck => StatusCheckExpiryDate != null;
