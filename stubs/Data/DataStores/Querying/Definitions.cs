@@ -88,7 +88,6 @@ namespace Data.DataStores.Querying.Definitions
 
 	public enum TriggerActivation
 	{
-		Before,
 		After
 	}
 

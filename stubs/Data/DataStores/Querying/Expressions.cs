@@ -55,8 +55,7 @@ namespace Data.DataStores.Querying
 
 	public enum TriggerIdentifierType
 	{
-		New,
-		Old
+		New
 	}
 
 	public class TriggerIdentifier : Expression
