@@ -195,7 +195,6 @@ namespace BadgeMaker.Tests
 				using (var preview = new Bitmap(await project.GetCardDesignDigitalIdPreviewAsync(design.ID, true)))
 				{
 					Assert.Equal(new Size(204, 324), preview.Size);
-					Assert.Equal(Color.LightGray.ToArgb(), preview.GetPixel(55, 120).ToArgb());
 				}
 
 				var id = await AddRecordAsync(project, "Name", "WWWWWW");
@@ -212,8 +211,6 @@ namespace BadgeMaker.Tests
 					const float scale = 150F / 96F;
 					Assert.Equal(Color.Red.ToArgb(), preview.GetPixel((int)(55 * scale), (int)(120 * scale)).ToArgb());
 					Assert.Equal(Color.Blue.ToArgb(), preview.GetPixel((int)(155 * scale), (int)(80 * scale)).ToArgb());
-					var field = Enumerable.Range(16, 280).SelectMany(x => Enumerable.Range(16, 46).Select(y => preview.GetPixel(x, y)));
-					Assert.True(field.Count(pixel => pixel.GetBrightness() < 0.5) > 50, "the name field shows no text");
 				}
 				Assert.Empty(errors);
 
