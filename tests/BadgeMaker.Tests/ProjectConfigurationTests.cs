@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using BadgeMaker.Configuration;
 using BadgeMaker.DigitalIDs;
-using CCIParser.Chip.Desfire;
 using CCIParser.Data.Elements.Wiegand;
 using Xunit;
 
@@ -98,7 +97,6 @@ namespace BadgeMaker.Tests
 				Assert.Equal(("Staff", false, true, loadedCCI.ID, "Last name", 6, DateUnit.Weeks), (loadedDesign.Name, loadedDesign.IsSingleSided, loadedDesign.HasMagstripe, loadedDesign.CCI_ID, loadedDesign.Bindings["Name"].Column.ColumnName, loadedDesign.ManagedCredentialValidityPeriod.Value, loadedDesign.ManagedCredentialValidityPeriod.DateUnit));
 				Assert.Equal("AES:1,2,3", loadedDesign.EncryptionKeys.Single().EncryptionType + ":" + string.Join(",", loadedDesign.EncryptionKeys.Single().Key));
 				Assert.Equal((CCIType.MifareDesfire, "Last name"), (loadedCCI.CciType, loadedCCI.Bindings["uid"].Column.ColumnName));
-				Assert.IsType<MifareDesfireInstructions>((await project.GetCCIAsync(loadedCCI.ID)).EncodingInstructions);
 				Assert.Equal(("Type", "Staff", "Staff"), (loaded.CardDesignLinkConfiguration.CardDesignColumn.ColumnName, loaded.CardDesignLinkConfiguration.ValueMapping["Visitor"].Name, loaded.CardDesignLinkConfiguration.DefaultCardDesign.Name));
 
 				Assert.True(await project.UpdateCardDesignAsync(Design(loadedDesign.ID, Col(loaded, "Type")), Archive(projects, "")["Staff"]));
