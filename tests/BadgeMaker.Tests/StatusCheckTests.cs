@@ -17,24 +17,6 @@ namespace BadgeMaker.Tests
 			+ "</layer></front><digitalId><field name=\"Name\" x=\"10\" y=\"10\" width=\"150\" height=\"20\" /></digitalId></cardDesign>";
 
 		[Fact]
-		public async Task UnpaidStatusCheckFailsWithInsufficientBalance()
-		{
-			using (var projects = new TestProjects())
-			{
-				var (project, ids) = await CreateProjectAsync(projects);
-
-				var job = (await project.CreateStatusChecksAsync(ids, StatusCheckIssuance.ReplaceExisting)).Single();
-
-				Assert.Equal(StatusCheckJobStatus.Failed, job.Status);
-				Assert.Equal(ResultCode.InsufficientBalance, job.ResponseCode);
-				Assert.Null(job.StatusCheckUrl);
-				Assert.False(await HasStatusCheckAsync(project, ids[0]));
-				Assert.Null(await GetValueAsync(project, ids[0], "Link"));
-				await project.CloseAsync();
-			}
-		}
-
-		[Fact]
 		public async Task StatusCheckFailsWithoutTemplateOrServerRecord()
 		{
 			using (var projects = new TestProjects())
@@ -107,6 +89,9 @@ namespace BadgeMaker.Tests
 				var (project, ids) = await CreateProjectAsync(projects, "Ada", "Grace");
 				var failed = await project.CreateStatusChecksAsync(ids, StatusCheckIssuance.ReplaceExisting);
 				Assert.All(failed, job => Assert.Equal(StatusCheckJobStatus.Failed, job.Status));
+				Assert.All(failed, job => Assert.Equal(ResultCode.InsufficientBalance, job.ResponseCode));
+				Assert.All(failed, job => Assert.Null(job.StatusCheckUrl));
+				Assert.Null(await GetValueAsync(project, ids[0], "Link"));
 				var applied = TriggerAppliedAsync(project);
 
 				projects.OnlineService.AddCredits(1);
