@@ -424,7 +424,7 @@ namespace BadgeMaker
 				new InsertDataCommand(
 					DB.MetaData_Table,
 					columns,
-					keyValuePairs.Select(kv => new object[] { kv.Key, kv.Value?.ToString() ?? "" }),
+					keyValuePairs.Select(kv => new object[] { kv.Key, Convert.ToString(kv.Value, System.Globalization.CultureInfo.InvariantCulture) }),
 					FailureClause.Replace));
 		}
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -34,12 +35,23 @@ namespace BadgeMaker.Tests
 					new[] { new ImageSourceConfiguration(0, BiometricImageType.PassportPhoto, ImageFormat.Jpg, 600, null, ImageSourceType.Local, ImageSourcePermissions.Read, null, null) },
 					new[] { trigger }, old.CardDesigns, old.CardDesignLinkConfiguration, old.CCIs,
 					new StandAloneEncodingConfiguration(true, CardFrequency.LowFrequency, CardIdentifierType.WiegandNumber, WiegandFormat.ThirtyFour, null, badge, new[] { surname }),
-					columns.DetailViewConfiguration, columns.GalleryViewConfiguration, new BiometricSettings(false, true, new AspectRatio(1, 1), null),
+					columns.DetailViewConfiguration, columns.GalleryViewConfiguration, new BiometricSettings(false, true, new AspectRatio(1.5, 2), null),
 					new DigitalIdConfiguration(true, email, DigitalIdType.PDF), new StatusCheckConfiguration(StatusCheckIssuance.ReplaceExisting, StatusCheckIssuance.UpdateExisting, new[] { template }));
 				var changes = new List<ProjectConfigurationChanges>();
 				project.ProjectConfigurationChanged += (sender, change, updated) => changes.Add(change);
 
-				Assert.True(await project.UpdateProjectConfigurationAsync(configuration, new[] { new ColumnModifications("Surname", "Last name", null), new ColumnModifications("Badge", "Badge", null), new ColumnModifications("Dept", "Dept", null) }, TestProjects.NoFiles, TestProjects.NoFiles));
+				// Saved under a decimal-comma culture, the aspect ratio 1.5:2 is read back as it was.
+				var culture = CultureInfo.CurrentCulture;
+				CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+				try
+				{
+					Assert.True(await project.UpdateProjectConfigurationAsync(configuration, new[] { new ColumnModifications("Surname", "Last name", null), new ColumnModifications("Badge", "Badge", null), new ColumnModifications("Dept", "Dept", null) }, TestProjects.NoFiles, TestProjects.NoFiles));
+				}
+				finally
+				{
+					CultureInfo.DefaultThreadCurrentCulture = null;
+					CultureInfo.CurrentCulture = culture;
+				}
 				Assert.Equal(ConfigurationChangeType.DataSources | ConfigurationChangeType.ImageSources | ConfigurationChangeType.BiometricSettings | ConfigurationChangeType.ViewConfiguration | ConfigurationChangeType.Triggers
 					| ConfigurationChangeType.StandAloneEncoding | ConfigurationChangeType.DigitalIdSettings | ConfigurationChangeType.StatusCheckSettings, changes.Single().ChangeType);
 				Assert.Equal("Surname", changes.Single().RenamedColumns["Last name"]);
