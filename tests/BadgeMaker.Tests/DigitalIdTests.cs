@@ -37,9 +37,9 @@ namespace BadgeMaker.Tests
 			}
 		}
 
-		/// <summary>A project with two records (name, e-mail, photo) on a card design with a digital-ID document, a wallet pass and a status-check template;
+		/// <summary>A project with two records (name, e-mail, photo) on a card design with a digital-ID document, a wallet pass and a status-check template (whose URL it binds if asked);
 		/// digital IDs set "Issued" to "yes" when created and to "no" when revoked.</summary>
-		private static async Task<(IProject Project, long[] RecordIDs, Watch Watch)> CreateAsync(TestProjects projects, ManagedCredentialUpdateBehavior behavior = ManagedCredentialUpdateBehavior.ExtendValidityPeriod, int validDays = 1)
+		private static async Task<(IProject Project, long[] RecordIDs, Watch Watch)> CreateAsync(TestProjects projects, ManagedCredentialUpdateBehavior behavior = ManagedCredentialUpdateBehavior.ExtendValidityPeriod, int validDays = 1, bool bindStatusCheckUrl = false)
 		{
 			var name = TestProjects.Column("Name");
 			var email = TestProjects.Column("Email");
@@ -47,7 +47,7 @@ namespace BadgeMaker.Tests
 			var triggers = new[] { new Trigger(0, issued, TriggerCondition.AfterCreateNewDigitalID, TriggerAction.SetConstantValue) { ConstantValue = "yes" },
 				new Trigger(0, issued, TriggerCondition.AfterRevokeDigitalID, TriggerAction.SetConstantValue) { ConstantValue = "no" } };
 			var c = Project.CreateProjectConfiguration("Staff", new[] { name, email, issued }, triggers: triggers);
-			var design = new CardDesignInfo(0, DateTime.Now, new byte[0], "Staff", null, 1, PrintEncodingBehavior.Encode, true, false, true, true, true, new ValidityPeriod(validDays, DateUnit.Days), behavior, new[] { DataBinding.ForColumn("Name", name) }, null);
+			var design = new CardDesignInfo(0, DateTime.Now, new byte[0], "Staff", null, 1, PrintEncodingBehavior.Encode, true, false, true, true, true, new ValidityPeriod(validDays, DateUnit.Days), behavior, new[] { DataBinding.ForColumn("Name", name), DataBinding.ForStatusCheckUrl("Link") }.Take(bindStatusCheckUrl ? 2 : 1), null);
 			var statusChecks = new StatusCheckConfiguration(StatusCheckIssuance.UpdateExisting, StatusCheckIssuance.UpdateExisting, new[] { new StatusCheckTemplateConfiguration(1, new[] { new StatusCheckPropertyBinding("Name", name, null) }) });
 			var project = await projects.Store.CreateProjectAsync(With(c, design, new DigitalIdConfiguration(true, email, DigitalIdType.All), statusChecks),
 				projects.Archive("Staff", Scd, true), TestProjects.NoFiles);
@@ -192,12 +192,17 @@ namespace BadgeMaker.Tests
 		{
 			using (var projects = new TestProjects())
 			{
-				var (project, ids, watch) = await CreateAsync(projects);
+				var (project, ids, watch) = await CreateAsync(projects, bindStatusCheckUrl: true);
 				Assert.True(await project.IsDigitalIdJobProcessingPausedAsync());
 				await project.ResumeDigitalIdJobProcessingAsync();
 				Assert.False(await project.IsDigitalIdJobProcessingPausedAsync());
 				var failed = await project.CreateDigitalIdsAsync(ids, DigitalIdType.PDF, StatusCheckIssuance.UpdateExisting);
 				await UntilAsync(() => watch.AllEndIn(failed, DigitalIdJobStatus.InsufficientCredits));
+				// Retried unpaid, a job fails again, and its new failed status check replaces the old one.
+				var changes = watch.Statuses.Count;
+				await project.RetryDigitalIdJobsAsync(new[] { failed[0].JobID });
+				await UntilAsync(() => watch.Statuses.Count > changes && watch.AllEndIn(failed, DigitalIdJobStatus.InsufficientCredits));
+				Assert.Single(await project.GetStatusCheckJobsAsync(), job => job.ParentJobID == failed[0].JobID);
 
 				await project.CancelDigitalIdsAsync(new[] { failed[1].JobID });
 				await project.PauseDigitalIdJobProcessingAsync();
@@ -216,6 +221,8 @@ namespace BadgeMaker.Tests
 				Assert.Equal("Available", await ValueAsync(project, ids[0], "digital_id_status"));
 				Assert.Null(await ValueAsync(project, ids[1], "digital_id_status"));
 				Assert.Equal(DigitalIdJobStatus.Canceled, watch.Statuses.Last(change => change.Job == failed[1].JobID).Status);
+				// Their failed status checks went with them.
+				Assert.Empty(await project.GetStatusCheckJobsAsync());
 				await project.CloseAsync();
 			}
 		}

@@ -129,7 +129,10 @@ namespace BadgeMaker.StatusCheck
                         registeredJobs.Add(job);
                         allJobs.Add(job);
                         if (previousJob != null)
+                        {
                             _statusCheckJobStore.RemoveJob(previousJob.JobID);
+                            UnregisterJobs(new[] { previousJob });
+                        }
                     }
                     else if (previousJob.Status == StatusCheckJobStatus.Success || previousJob.Status == StatusCheckJobStatus.NoActionRequired)
                         allJobs.Add(previousJob);
@@ -268,6 +271,7 @@ namespace BadgeMaker.StatusCheck
                 if (isLocalTransaction)
                     transaction.Dispose();
             }
+            UnregisterJobs(_jobs.Values.Where(job => job.ParentJobID == parentJobID).ToArray());
         }
 
         #endregion
