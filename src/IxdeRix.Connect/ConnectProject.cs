@@ -489,7 +489,7 @@ namespace BadgeMaker.Connect
                             }
                         }
 
-                        if (!modifiedTables.Contains(localTable))
+                        if (!recordModifications.Columns.Any(column => column.Table == localTable))
                         {
                             var localRowID = dataIndexRecord[localTable.PrimaryColumn];
                             if (localRowID != null)
@@ -519,6 +519,10 @@ namespace BadgeMaker.Connect
                             var transaction = transactions[table.DataSource.ID];
                             var columns = recordModifications.Columns.Where(column => column.Table == table && column != table.PrimaryColumn);
                             var values = columns.ToDictionary(column => column.ColumnName, column => recordModifications.GetValue(column) ?? DBNull.Value);
+                            if (values.Count == 0)
+                            {
+                                continue;
+                            }
 
                             var rowID = dataIndexRecord[table.PrimaryColumn];
                             if (rowID != null)
@@ -1430,7 +1434,7 @@ namespace BadgeMaker.Connect
 
                 case TriggerAction.AddValue:
 
-                    return Operation.Add(new Identifier(trigger.Column.ColumnName), trigger.Value);
+                    return Operation.Add(Operation.Coalesce(new Identifier(trigger.Column.ColumnName), 0), trigger.Value);
 
                 case TriggerAction.SetConstantValue:
 

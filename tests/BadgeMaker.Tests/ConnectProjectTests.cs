@@ -16,14 +16,14 @@ namespace BadgeMaker.Tests
 	{
 		private readonly TestProjects _projects = new TestProjects();
 		private readonly string _people = TestDatabase.CreateTable("(code VARCHAR(20) PRIMARY KEY, name VARCHAR(50), badge VARCHAR(20), photo_file VARCHAR(100))");
-		private readonly string _details = TestDatabase.CreateTable("(person_code VARCHAR(20) PRIMARY KEY, department VARCHAR(50), signature LONGBLOB)");
+		private readonly string _details = TestDatabase.CreateTable("(person_code VARCHAR(20) PRIMARY KEY, department VARCHAR(50), signature LONGBLOB, prints INT)");
 		private const BiometricImageType Photo = BiometricImageType.PassportPhoto, Signature = BiometricImageType.Signature;
 		private readonly OrderTerm _byName;
 
 		public ConnectProjectTests()
 		{
 			_byName = new OrderTerm(new Identifier(_people, "name"));
-			TestDatabase.Execute($"INSERT INTO {_people} VALUES ('P1', 'Ann', 'B1', 'ann'), ('P2', 'Bob', 'B2', 'bob'); INSERT INTO {_details} VALUES ('P1', 'Sales', NULL)");
+			TestDatabase.Execute($"INSERT INTO {_people} VALUES ('P1', 'Ann', 'B1', 'ann'), ('P2', 'Bob', 'B2', 'bob'); INSERT INTO {_details} VALUES ('P1', 'Sales', NULL, NULL)");
 		}
 
 		public void Dispose()
@@ -38,7 +38,7 @@ namespace BadgeMaker.Tests
 			var code = TestProjects.Column("code");
 			var people = new TableConfiguration(0, new Identifier(_people), true, TablePermissions.All, new[] { code, TestProjects.Column("name"), TestProjects.Column("badge"), TestProjects.Column("photo_file") }, code, null);
 			var personCode = TestProjects.Column("person_code");
-			var details = new TableConfiguration(0, new Identifier(_details), false, TablePermissions.All, new[] { personCode, TestProjects.Column("department"), TestProjects.Column("signature", ColumnType.Binary) }, personCode, code);
+			var details = new TableConfiguration(0, new Identifier(_details), false, TablePermissions.All, new[] { personCode, TestProjects.Column("department"), TestProjects.Column("signature", ColumnType.Binary), TestProjects.Column("prints", ColumnType.Integer) }, personCode, code);
 			var local = Project.CreateProjectConfiguration().DataSources.Single().Tables.Single();
 			local = new TableConfiguration(0, local.TableName, false, TablePermissions.All, local.Columns, local.PrimaryColumn, code);
 			var columns = people.Columns.Concat(details.Columns).Concat(local.Columns).ToArray();
@@ -119,17 +119,19 @@ namespace BadgeMaker.Tests
 			var cid = (await project.AddPersonRecordAsync(await RecordAsync(project, "P3", "Cid", "Ops"), null, null, null)).Value;
 			var added = (await project.AddPersonRecordsAsync(new[] { await RecordAsync(project, "P4", "Dan", "Ops"), await RecordAsync(project, "P5", "Eve") }, null)).Select(id => id.Value).ToArray();
 			var department = await ColumnAsync(project, "department");
-			Assert.True(await EditAsync(project, added[0], null, department, "Dev"));
+			// One call whose records change columns of different tables.
+			Assert.True(await project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { [added[0]] = new RecordModifications(null, department, "Dev"), [cid] = new RecordModifications(null, await ColumnAsync(project, "name"), "Cy") }));
 			Assert.True(await project.DeletePersonRecordsAsync(new[] { added[1] }));
 			var version = (await project.GetPersonRecordsAsync(new[] { cid })).Single().Version;
 			Assert.True(await EditAsync(project, cid, version, department, "Ops"));
 			Assert.False(await EditAsync(project, cid, version, department, "Stale"));
 
-			Assert.Equal(new object[] { "Cid", "Dan" }, await ValuesAsync(project, "name", new[] { cid, added[0], added[1] }));
+			Assert.Equal(new object[] { "Cy", "Dan" }, await ValuesAsync(project, "name", new[] { cid, added[0], added[1] }));
 			Assert.Equal(new object[] { "Ops", "Dev" }, await ValuesAsync(project, "department", new[] { cid, added[0] }));
 			var filter = Operation.Or(Operation.Equal(new Identifier(_details, "department"), "Dev"), Operation.Equal(new Identifier(_people, "name"), "Ann"));
 			Assert.Equal(new object[] { "Dan", "Ann" }, await ValuesAsync(project, "name", await IdsAsync(project, filter, new OrderTerm(_byName.Expression, OrderDirection.Descending))));
-			Assert.Equal(new object[] { "Ann", "Bob", "Cid", "Dan" }, await ValuesAsync(project, "name", await IdsAsync(project, null, _byName)));
+			Assert.Equal(new object[] { "Ann", "Bob", "Cy", "Dan" }, await ValuesAsync(project, "name", await IdsAsync(project, null, _byName)));
+			Assert.Equal(new object[] { "Cy" }, await ValuesAsync(project, "name", await IdsAsync(project, Operation.BeginsWith(new Identifier(_people, "name"), "C"))));
 			var view = await project.GetDataViewAsync(new[] { added[0], cid });
 			Assert.Equal(new[] { cid, added[0] }, (await view.GetPersonRecordsAsync(new Selection(0, 10))).Select(record => record.ID).OrderBy(id => id));
 		}
@@ -155,7 +157,8 @@ namespace BadgeMaker.Tests
 			var project = await CreateAsync(null, columns => new[]
 			{
 				new Trigger(0, columns.Single(column => column.ColumnName == "department"), TriggerCondition.AfterCreateNewRecord, TriggerAction.SetCounterValue) { Value = 1 },
-				new Trigger(0, columns.Single(column => column.ColumnName == "badge"), TriggerCondition.AfterPrinting, TriggerAction.SetConstantValue) { ConstantValue = "Printed" }
+				new Trigger(0, columns.Single(column => column.ColumnName == "badge"), TriggerCondition.AfterPrinting, TriggerAction.SetConstantValue) { ConstantValue = "Printed" },
+				new Trigger(0, columns.Single(column => column.ColumnName == "prints"), TriggerCondition.AfterPrinting, TriggerAction.AddValue) { Value = 1 }
 			});
 			var single = (await project.AddPersonRecordAsync(await RecordAsync(project, "P3", "Cid"), null, null, null)).Value;
 			var bulk = (await project.AddPersonRecordsAsync(new[] { await RecordAsync(project, "P4", "Dan") }, null)).Single().Value;
@@ -165,6 +168,7 @@ namespace BadgeMaker.Tests
 
 			Assert.Equal(new object[] { "1", "2", null, "Sales" }, await ValuesAsync(project, "department", new[] { single, bulk, skipped, ann }));
 			Assert.Equal(new object[] { "Printed", null, null, "Printed" }, await ValuesAsync(project, "badge", new[] { single, bulk, skipped, ann }));
+			Assert.Equal(new[] { "1", null, null, "1" }, (await ValuesAsync(project, "prints", new[] { single, bulk, skipped, ann })).Select(value => value?.ToString()));
 		}
 
 		[Fact]

@@ -353,8 +353,8 @@ namespace Data.DataStores
 				case Operator.IsNotNull:
 					return "(" + at(0) + " IS NOT NULL)";
 				case Operator.BeginsWith:
-					string pattern = ((string)operands[1]).Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
-					return "(" + at(0) + " LIKE " + Render(pattern, args) + " ESCAPE '\\')";
+					string pattern = ((string)operands[1]).Replace("!", "!!").Replace("%", "!%").Replace("_", "!_") + "%";
+					return "(" + at(0) + " LIKE " + Render(pattern, args) + " ESCAPE '!')";
 				case Operator.Count:
 					return "COUNT(" + (operands.Count == 0 ? "*" : at(0)) + ")";
 				case Operator.Max when operands.Count == 1:
