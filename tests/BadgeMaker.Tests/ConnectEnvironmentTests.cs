@@ -6,6 +6,7 @@ using BadgeMaker.Configuration;
 using BadgeMaker.Connect;
 using Data.DataStores;
 using Data.DataStores.Querying;
+using Microsoft.Win32;
 using MySqlConnector;
 using Xunit;
 
@@ -93,8 +94,23 @@ namespace BadgeMaker.Tests
 		public async Task EnvironmentListsOdbcDataSourcesAndDrivers()
 		{
 			Assert.Contains(TestDatabase.OdbcDataSourceName, await _environment.GetODBCDataSourceNamesAsync());
-			// The drivers are read from the Windows registry, which Mono keeps empty: the list is empty, not an error.
-			Assert.Empty(await _environment.GetODBCDriverNamesAsync());
+			// The drivers are read from the registry (under Mono its emulation, which .ci/run keeps in a scratch folder), in both views.
+			using (var drivers = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ODBC\ODBCINST.INI\ODBC Drivers"))
+			{
+				drivers.SetValue("BadgeMaker Test Driver", "Installed");
+				drivers.SetValue("BadgeMaker Removed Driver", "Not installed");
+				try
+				{
+					var names = await _environment.GetODBCDriverNamesAsync();
+					Assert.Single(names, "BadgeMaker Test Driver");
+					Assert.DoesNotContain("BadgeMaker Removed Driver", names);
+				}
+				finally
+				{
+					drivers.DeleteValue("BadgeMaker Test Driver");
+					drivers.DeleteValue("BadgeMaker Removed Driver");
+				}
+			}
 		}
 
 		[Fact]

@@ -117,7 +117,7 @@ namespace BadgeMaker.Connect
                     }
                 }
 
-                return results;
+                return results.Distinct();
             });
         }
 
