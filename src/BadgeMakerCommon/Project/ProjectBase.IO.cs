@@ -17,6 +17,7 @@ using Logging;
 using Design;
 using Design.Rendering.Errors;
 using Design.Rendering.Utilities;
+using BiometricImageType = BadgeMaker.Configuration.BiometricImageType;
 
 namespace BadgeMaker
 {
@@ -114,7 +115,7 @@ namespace BadgeMaker
 
         public async Task<Stream> GenerateCardDesignPreviewAsync(
             long cardDesignID, bool front, bool digitalID, PersonRecord record,
-            IDictionary<Configuration.BiometricImageType, Stream> biometricImages, Action<IEnumerable<RenderError>> errorHandler)
+            IDictionary<BiometricImageType, Stream> biometricImages, Action<IEnumerable<RenderError>> errorHandler)
         {
             if (record == null)
             {
@@ -192,17 +193,17 @@ namespace BadgeMaker
             }
         }
 
-        protected string GetLocalImageID(object imageID, Configuration.BiometricImageType imageType, ImageFormat imageFormat)
+        protected string GetLocalImageID(object imageID, BiometricImageType imageType, ImageFormat imageFormat)
         {
             string extension = GetExtension(imageFormat);
 
             // Save the image as the index in the record now since using local storage in this project.
             switch (imageType)
             {
-                case Configuration.BiometricImageType.PassportPhoto:
+                case BiometricImageType.PassportPhoto:
                     return $"images\\photos\\{imageID}{extension}";
 
-                case Configuration.BiometricImageType.Signature:
+                case BiometricImageType.Signature:
                     return $"images\\signatures\\{imageID}{extension}";
 
                 default:
