@@ -271,7 +271,17 @@ namespace BadgeMaker.StatusCheck
                 if (isLocalTransaction)
                     transaction.Dispose();
             }
-            UnregisterJobs(_jobs.Values.Where(job => job.ParentJobID == parentJobID).ToArray());
+            StatusCheckJob[] childJobs = null;
+            try
+            {
+                _jobsLock.EnterReadLock();
+                childJobs = _jobs.Values.Where(job => job.ParentJobID == parentJobID).ToArray();
+            }
+            finally
+            {
+                _jobsLock.ExitReadLock();
+            }
+            UnregisterJobs(childJobs);
         }
 
         #endregion
