@@ -1173,12 +1173,9 @@ namespace BadgeMaker
 			}
 			catch (Exception ex)
 			{
-				if (uncommittedStates != null)
+				for (int i = 0; i < triggers.Length; ++i)
 				{
-					for (int i = 0; i < triggers.Length; ++i)
-					{
-						triggers[i].State = uncommittedStates[i];
-					}
+					triggers[i].State = uncommittedStates[i];
 				}
 				Logger.Warning($"Failed to apply {condition} triggers to records [{string.Join(", ", recordIDs)}]:",
 					ex);
