@@ -19,6 +19,8 @@ namespace BadgeMaker.Tests
 		private readonly string _details = TestDatabase.CreateTable("(person_code VARCHAR(20) PRIMARY KEY, department VARCHAR(50), signature LONGBLOB, prints INT)");
 		private const BiometricImageType Photo = BiometricImageType.PassportPhoto, Signature = BiometricImageType.Signature;
 		private readonly OrderTerm _byName;
+		/// <summary>The column of people that details link to.</summary>
+		private string _detailsLink = "code";
 
 		public ConnectProjectTests()
 		{
@@ -38,7 +40,7 @@ namespace BadgeMaker.Tests
 			var code = TestProjects.Column("code");
 			var people = new TableConfiguration(0, new Identifier(_people), true, TablePermissions.All, new[] { code, TestProjects.Column("name"), TestProjects.Column("badge"), TestProjects.Column("photo_file") }, code, null);
 			var personCode = TestProjects.Column("person_code");
-			var details = new TableConfiguration(0, new Identifier(_details), false, TablePermissions.All, new[] { personCode, TestProjects.Column("department"), TestProjects.Column("signature", ColumnType.Binary), TestProjects.Column("prints", ColumnType.Integer) }, personCode, code);
+			var details = new TableConfiguration(0, new Identifier(_details), false, TablePermissions.All, new[] { personCode, TestProjects.Column("department"), TestProjects.Column("signature", ColumnType.Binary), TestProjects.Column("prints", ColumnType.Integer) }, personCode, people.Columns.Single(column => column.ColumnName == _detailsLink));
 			var local = Project.CreateProjectConfiguration().DataSources.Single().Tables.Single();
 			local = new TableConfiguration(0, local.TableName, false, TablePermissions.All, local.Columns, local.PrimaryColumn, code);
 			var columns = people.Columns.Concat(details.Columns).Concat(local.Columns).ToArray();
@@ -110,6 +112,18 @@ namespace BadgeMaker.Tests
 			var ids = await IdsAsync(project, null, new OrderTerm(_byName.Expression, OrderDirection.Descending));
 			Assert.Equal(new object[] { "Bob", "Ann" }, await ValuesAsync(project, "name", ids));
 			Assert.Equal(new object[] { null, "Sales" }, await ValuesAsync(project, "department", ids));
+		}
+
+		[Fact]
+		public async Task ARecordWhoseLinkColumnIsEmptyIsListedAndRead()
+		{
+			// Details linked through the badge, which Cid leaves empty.
+			_detailsLink = "badge";
+			TestDatabase.Execute($"INSERT INTO {_people} VALUES ('P3', 'Cid', NULL, NULL); UPDATE {_details} SET person_code = 'B1'");
+			var project = await CreateAsync();
+			var ids = await IdsAsync(project, null, _byName);
+			Assert.Equal(new object[] { "Ann", "Bob", "Cid" }, await ValuesAsync(project, "name", ids));
+			Assert.Equal(new object[] { "Sales", null, null }, await ValuesAsync(project, "department", ids));
 		}
 
 		[Fact]

@@ -217,7 +217,10 @@ namespace BadgeMaker.Connect
                         foreach (var linkingColumn in linkingColumns)
                         {
                             var linkID = ParseRowID(row[linkingColumn.ColumnName]);
-                            tableColumnRecordLookup[linkingColumn.ID][linkID] = record;
+                            if (linkID != null)
+                            {
+                                tableColumnRecordLookup[linkingColumn.ID][linkID] = record;
+                            }
                         }
                     }
                 }
@@ -608,7 +611,10 @@ namespace BadgeMaker.Connect
                                 {
                                     var columnID = ParseRowID(row[column.ColumnName]);
                                     record[column] = columnID;
-                                    dataIndexRecordLookup[column.ID][columnID] = record;
+                                    if (columnID != null)
+                                    {
+                                        dataIndexRecordLookup[column.ID][columnID] = record;
+                                    }
                                 }
 
                                 if (filterRules != null)
