@@ -112,7 +112,7 @@ namespace BadgeMaker.Configuration
 		public string StaticValue { get; }
 		public BiometricImageType? ImageType { get; }
 
-		public IReadOnlyList<StatusCheckValueMapping> ValueMappings { get; }
+		public IReadOnlyList<StatusCheckValueMapping> ValueMappings { get; } = Array.Empty<StatusCheckValueMapping>();
 
 		public bool IsUnused => Source == StatusCheckBindingSource.Column && Column == null;
 

@@ -30,7 +30,7 @@ namespace BadgeMaker.Tests
 				var tab = new DetailViewTabConfiguration("Main", new[] { new DetailViewColumnConfiguration(surname, 1), new DetailViewColumnConfiguration(badge, 2) }, new[] { new DetailViewColumnConfiguration(email, 1) });
 				var trigger = new Trigger(0, dept, TriggerCondition.AfterCreateNewRecord, TriggerAction.SetConstantValue) { ConstantValue = "HQ" };
 				var columns = Project.CreateProjectConfiguration("Staff", new[] { surname, badge, dept, email }, new DetailViewConfiguration(new[] { surname }, new[] { tab }), new GalleryViewConfiguration(surname, dept), new[] { trigger });
-				var template = new StatusCheckTemplateConfiguration(1, new[] { new StatusCheckPropertyBinding("name", surname, new[] { new StatusCheckValueMapping("a", "b") }), new StatusCheckPropertyBinding("org", "ACME"), new StatusCheckPropertyBinding("photo", BiometricImageType.PassportPhoto) });
+				var template = new StatusCheckTemplateConfiguration(1, new[] { new StatusCheckPropertyBinding("org", "ACME"), new StatusCheckPropertyBinding("name", surname, new[] { new StatusCheckValueMapping("a", "b") }), new StatusCheckPropertyBinding("photo", BiometricImageType.PassportPhoto) });
 				var configuration = new ProjectConfiguration("Staff", old.ProjectID, columns.DataSources,
 					new[] { new ImageSourceConfiguration(0, BiometricImageType.PassportPhoto, ImageFormat.Jpg, 600, null, ImageSourceType.Local, ImageSourcePermissions.Read, null, null) },
 					new[] { trigger }, old.CardDesigns, old.CardDesignLinkConfiguration, old.CCIs,
@@ -82,8 +82,11 @@ namespace BadgeMaker.Tests
 
 				changes.Clear();
 				project.ProjectConfigurationChanged += (sender, change, updated) => changes.Add(change);
-				Assert.True(await project.UpdateProjectConfigurationAsync(loaded, new[] { "Surname", "Badge", "Dept", "Email" }.Select(name => new ColumnModifications(name, name, null)), TestProjects.NoFiles, TestProjects.NoFiles));
+				var unchanged = new[] { "Surname", "Badge", "Dept", "Email" }.Select(name => new ColumnModifications(name, name, null)).ToArray();
+				Assert.True(await project.UpdateProjectConfigurationAsync(loaded, unchanged, TestProjects.NoFiles, TestProjects.NoFiles));
 				Assert.Equal(ConfigurationChangeType.None, changes.Single().ChangeType);
+				// Saved again, the configuration is compared with the one reloaded after the first save, binding by binding.
+				Assert.True(await project.UpdateProjectConfigurationAsync(loaded, unchanged, TestProjects.NoFiles, TestProjects.NoFiles));
 				await project.CloseAsync();
 			}
 		}
