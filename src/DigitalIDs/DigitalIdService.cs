@@ -368,8 +368,8 @@ namespace BadgeMaker.DigitalIDs
                         {
                             // Validating that the selected card design actually has a Digital ID or Wallet Pass as this cannot be enforced in the DialogHost
 
-                            if ((documentType == DigitalIdType.PDF && cardDesignInfo.HasValidDigitalIdComponent) ||
-                                (documentType == DigitalIdType.WalletPass && cardDesignInfo.HasWalletPass) ||
+                            if ((documentType == DigitalIdType.PDF && cardDesignInfo?.HasValidDigitalIdComponent == true) ||
+                                (documentType == DigitalIdType.WalletPass && cardDesignInfo?.HasWalletPass == true) ||
                                 (documentType == DigitalIdType.ManagedCredential)) // All card designs supports generating Managed Credentials
                             {
                                 // Card design has required component

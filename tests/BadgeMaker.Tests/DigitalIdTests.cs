@@ -154,6 +154,9 @@ namespace BadgeMaker.Tests
 				Assert.Equal("Available", await ValueAsync(project, ids[0], "wallet_pass_status"));
 				Assert.Equal("Available", await ValueAsync(project, ids[0], "managed_credential_status"));
 				Assert.Equal("yes", await ValueAsync(project, ids[0], "Issued"));
+				// A record with no card design gets no PDF or wallet pass.
+				await project.LinkPersonRecordsToCardDesignAsync(new[] { ids[1] }, null);
+				Assert.Empty(await project.CreateDigitalIdsAsync(new[] { ids[1] }, DigitalIdType.PDF | DigitalIdType.WalletPass, StatusCheckIssuance.UpdateExisting));
 				Assert.Null(await ValueAsync(project, ids[1], "digital_id_status"));
 				Assert.Equal(new[] { 9m, 8m, 7m }, watch.Balances.ToArray());
 				await project.CloseAsync();
