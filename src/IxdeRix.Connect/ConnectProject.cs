@@ -1251,21 +1251,42 @@ namespace BadgeMaker.Connect
         /// <inheritdoc />
         protected override async void OnDigitalIdStatusChanged((long recordID, BadgeMaker.DigitalIDs.DigitalIdType idType)[] ids, BadgeMaker.DigitalIDs.DigitalIdStatus newStatus)
         {
-            var dataIndex = await GetDataIndexAsync().ConfigureAwait(false);
-            NotifyDataViewsAboutModifiedRecords(dataIndex, ids.Select(id => id.recordID).ToArray());
+            try
+            {
+                var dataIndex = await GetDataIndexAsync().ConfigureAwait(false);
+                NotifyDataViewsAboutModifiedRecords(dataIndex, ids.Select(id => id.recordID).ToArray());
+            }
+            catch (Exception ex)
+            {
+                Logger.Warning("Failed to handle digital ID status change:", ex);
+            }
         }
 
         /// <inheritdoc />
         protected override async void OnStatusCheckStatusChanged(long[] recordIDs)
         {
-            var dataIndex = await GetDataIndexAsync().ConfigureAwait(false);
-            NotifyDataViewsAboutModifiedRecords(dataIndex, recordIDs);
+            try
+            {
+                var dataIndex = await GetDataIndexAsync().ConfigureAwait(false);
+                NotifyDataViewsAboutModifiedRecords(dataIndex, recordIDs);
+            }
+            catch (Exception ex)
+            {
+                Logger.Warning("Failed to handle status check status change:", ex);
+            }
         }
 
         protected override async void OnStatusCheckDataExpiryDateChanged(long[] recordIDs)
         {
-            var dataIndex = await GetDataIndexAsync().ConfigureAwait(false);
-            NotifyDataViewsAboutModifiedRecords(dataIndex, recordIDs);
+            try
+            {
+                var dataIndex = await GetDataIndexAsync().ConfigureAwait(false);
+                NotifyDataViewsAboutModifiedRecords(dataIndex, recordIDs);
+            }
+            catch (Exception ex)
+            {
+                Logger.Warning("Failed to handle status check expiry date change:", ex);
+            }
         }
 
         /// <inheritdoc cref="IProject.ApplyTriggersAsync" />
