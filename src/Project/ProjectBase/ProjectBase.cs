@@ -328,12 +328,12 @@ namespace BadgeMaker
 						}
 					}
 				});
+				_projectConfigurationLoadingTask.ConfigureAwait(false);
+
+				_projectConfigurationLoadingTask.Start();
+
+				return _projectConfigurationLoadingTask;
 			}
-			_projectConfigurationLoadingTask.ConfigureAwait(false);
-
-			_projectConfigurationLoadingTask.Start();
-
-			return _projectConfigurationLoadingTask;
 		}
 
 		public Task<bool> UpdateProjectConfigurationAsync(ProjectConfiguration newConfiguration, IEnumerable<ColumnModifications> columnModifications, IDictionary<string, Stream> cardDesignArchives, IDictionary<string, Stream> cciContents, string displayDateFormat = null)
@@ -429,7 +429,10 @@ namespace BadgeMaker
 					Logger.Info($"Project configuration has been updated ({changeType}).");
 
 					//clear the cached configuration
-					_projectConfigurationLoadingTask = null;
+					lock (_projectConfigurationLoadingLock)
+					{
+						_projectConfigurationLoadingTask = null;
+					}
 
 					//notify about the change
 					var updatedConfiguration = await GetProjectConfigurationAsync().ConfigureAwait(false);
@@ -503,7 +506,10 @@ namespace BadgeMaker
 					}
 
 					//clear the cached configuration
-					_projectConfigurationLoadingTask = null;
+					lock (_projectConfigurationLoadingLock)
+					{
+						_projectConfigurationLoadingTask = null;
+					}
 					var updatedConfiguration = GetProjectConfigurationAsync().Result;
 
 					//notify about the change
