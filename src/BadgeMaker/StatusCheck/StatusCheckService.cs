@@ -94,7 +94,15 @@ namespace BadgeMaker.StatusCheck
 
         public StatusCheckJobInfo[] GetStatusCheckJobInfos()
         {
-            return _jobs.Values.Select(job => new StatusCheckJobInfo(job)).ToArray();
+            try
+            {
+                _jobsLock.EnterReadLock();
+                return _jobs.Values.Select(job => new StatusCheckJobInfo(job)).ToArray();
+            }
+            finally
+            {
+                _jobsLock.ExitReadLock();
+            }
         }
 
         public Task<StatusCheckJobInfo[]> CreateStatusChecksAsync(IEnumerable<long> recordIDs, StatusCheckIssuance issuanceMode)
