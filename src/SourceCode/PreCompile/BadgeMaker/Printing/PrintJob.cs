@@ -146,9 +146,10 @@ namespace BadgeMaker.Printing
                     transaction.Commit();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                _logger.Warning("Failed to remove print jobs.");
+                _logger.Warning("Failed to remove print jobs:", ex);
+                throw;
             }
             finally
             {
