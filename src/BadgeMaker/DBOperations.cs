@@ -1329,6 +1329,8 @@ namespace BadgeMaker
                 {"last_update", "last_update"},
             };
             transaction.AlterTable(new AlterTableCommand(layoutTable, layoutSharedColumns));
+            DBMigrationUtil.CreateTimestampTriggers(transaction, "layout");
+            DBMigrationUtil.CreateVersionTrigger(transaction, "layout");
 
             // Bindings need to be upgraded to have the special_data column and version column.
             TableDefinition bindingsTable = new TableDefinition("cci_bindings");
@@ -1351,6 +1353,8 @@ namespace BadgeMaker
                 {"version", "version"},
             };
             transaction.AlterTable(new AlterTableCommand(bindingsTable, bindingsSharedColumns));
+            DBMigrationUtil.CreateTimestampTriggers(transaction, "cci_bindings");
+            DBMigrationUtil.CreateVersionTrigger(transaction, "cci_bindings");
 
             TableDefinition statusCheckJobs = new TableDefinition("status_check_jobs");
             statusCheckJobs.AddColumn("id", ColumnDataType.Text, true);
@@ -1452,6 +1456,8 @@ namespace BadgeMaker
                 {"status_check_template_id", "status_check_template_id"},
             };
             transaction.AlterTable(new AlterTableCommand(bindingsTable, bindingsSharedColumns));
+            DBMigrationUtil.CreateTimestampTriggers(transaction, "layout");
+            DBMigrationUtil.CreateVersionTrigger(transaction, "layout");
 
             TableSchema databasePersonSchema = transaction.GetTableSchema("person");
             TableDefinition personTable = new TableDefinition(databasePersonSchema.TableName);
@@ -1514,6 +1520,8 @@ namespace BadgeMaker
                 {"managed_credential_update_behavior", "managed_credential_update_behavior"},
             };
             transaction.AlterTable(new AlterTableCommand(bindingsTable, bindingsSharedColumns));
+            DBMigrationUtil.CreateTimestampTriggers(transaction, "layout");
+            DBMigrationUtil.CreateVersionTrigger(transaction, "layout");
         }
 
         /// <summary>Sets the database version in the metadata table.</summary>
