@@ -164,7 +164,7 @@ namespace BadgeMaker.Tests
 				Assert.False(await project.EditPersonRecordsAsync(new Dictionary<long, RecordModifications> { [recordID] = new RecordModifications(record.Version, name, "Anne") }));
 				var added = (await AddRecordsAsync(project, "Bob"))[0];
 				Assert.NotEqual(DBNull.Value, Sql(database, "SELECT created_at FROM person WHERE id = " + added));
-				// So do the rebuilt layout and cci_bindings tables.
+				// The rebuilt layout and cci_bindings tables keep their timestamp and version triggers too.
 				Assert.Equal(6L, Sql(database, "SELECT count(*) FROM sqlite_master WHERE type = 'trigger' AND tbl_name IN ('layout', 'cci_bindings')"));
 				await project.CloseAsync();
 			}
