@@ -1,486 +1,531 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Data;
-using System.Drawing;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Text;
+using System.IO;
 using System.Threading.Tasks;
-using System.Xml;
-using BadgeMaker.Configuration;
-using Data.DataStores;
-using Data.DataStores.Querying;
-using Data.DataStores.Querying.Commands;
-using Data.DataStores.Querying.Definitions;
-using BMOnlineServices;
-using CCIParser.Data;
-using Common;
-using Common.Extensions;
+using System.Threading;
+using System.Data;
+
 using Newtonsoft.Json;
+using Logs = Logging;
+using BMOnlineServices;
+using Data.DataStores;
+using Data.FileStores;
+using BadgeMaker.Configuration;
+using BadgeMaker.StatusCheck;
+using BadgeMaker.Printing;
+using BadgeMaker.DigitalIDs;
+
 
 namespace BadgeMaker
 {
-	public abstract partial class ProjectBase : IProject, IDisposable
+	public abstract partial class ProjectBase: IProject, IDisposable
 	{
+		private ProjectPermissions _permissions;
+		protected readonly ProjectStore _projectStore;
+		protected readonly IDataStore _localDataStore;
+		protected readonly IFileStore _localFileStore;
+		protected readonly string _cardDesignsFolder;
+		protected readonly OnlineServiceConnection _onlineServiceConnection;
+		private string _licenseKey;
+		private readonly string _walletPassTeamIdentifier;
+		private StatusCheckService _statusCheckService;
+		private PrintJobService _printJobStore;
+		private readonly object _projectConfigurationLoadingLock = new object();
+		private DigitalIdService _digitalIdService;
+		private CancellationTokenSource _digitalIdStatusCheckCancellationTokenSource;
+		private ProjectConfiguration _projectConfiguration;
+		private Task<ProjectConfiguration> _projectConfigurationLoadingTask;
 
-		private bool SaveStatusCheckConfiguration(IDataStoreTransaction transaction,
-			StatusCheckConfiguration statusCheckConfiguration, ProjectConfiguration oldConfiguration)
+
+		public abstract bool SupportsUndoRedo { get; }
+
+		public abstract Task<IProjectDataView> GetDataViewAsync(Data.DataStores.Querying.Operation filter, Data.DataStores.Querying.OrderTerm order);
+
+		public abstract Task<IEnumerable<PersonRecord>> GetPersonRecordsAsync(IEnumerable<long> recordIDs);
+
+		public abstract Task<long?> AddPersonRecordAsync(PersonRecord record, Stream passportPhoto, Stream signature, long? cardDesignID, bool applyCreateRecordTrigger = true);
+
+		public abstract Task<IEnumerable<long?>> AddPersonRecordsAsync(IEnumerable<PersonRecord> records, long? cardDesignID, bool applyCreateRecordTrigger = true);
+
+		public abstract Task<bool> DeletePersonRecordsAsync(IEnumerable<long> recordIDs);
+
+		public abstract Task<bool> EditPersonRecordsAsync(IDictionary<long, RecordModifications> modifications);
+
+		public abstract Task<bool> LinkPersonRecordsToCardDesignAsync(IEnumerable<long> recordIDs, long? cardDesignID);
+
+		public abstract Task<IEnumerable<object>> GetDistinctValuesAsync(ColumnConfiguration column, int? limit = null);
+
+		public abstract Task<IEnumerable<object>> GetDuplicateValuesAsync(ColumnConfiguration column);
+
+		public abstract Task<Stream> GetBiometricImageAsync(long recordID, BiometricImageType imageType);
+
+		public abstract Task<bool> SetBiometricImageAsync(long recordID, BiometricImageType imageType, Stream image, bool applyAddImageTrigger = true);
+
+		public abstract Task<bool> DeleteBiometricImageAsync(long recordID, BiometricImageType imageType);
+
+		protected abstract void OnDigitalIdStatusChanged((long recordID, DigitalIdType idType)[] recordIDs, DigitalIdStatus newStatus);
+
+		protected abstract void OnStatusCheckStatusChanged(long[] recordIDs);
+
+		protected abstract void OnStatusCheckDataExpiryDateChanged(long[] recordIDs);
+
+		public abstract Task<bool> ApplyTriggersAsync(TriggerCondition condition, IEnumerable<long> recordIDs, IDictionary<string, string> arguments = null);
+
+		public event ProjectClosedEventHandler ProjectClosed;
+		protected void RaiseProjectClosed()
 		{
-			UpdateMetaData(transaction,
-				("status_check_digital_id_issuance", statusCheckConfiguration.DigitalIdIssuance),
-				("status_check_print_issuance", statusCheckConfiguration.PrintIssuance));
-
-			var statusCheckBindings = statusCheckConfiguration.TemplateConfigurations.SelectMany(template =>
-				template.Bindings.Values.Select(binding =>
-					new object[]
-					{
-						template.ID,
-						binding.Name,
-						binding.Source,
-						binding.Column?.ID,
-						binding.Source == StatusCheckBindingSource.Image
-							? binding.ImageType?.ToString()
-							: binding.Source == StatusCheckBindingSource.Column
-								? JsonConvert.SerializeObject(binding.ValueMappings.Select(valueMapping =>
-									new string[] { valueMapping.SourceValue, valueMapping.ToValue }))
-								: binding.StaticValue
-					}))
-			.ToArray();
-
-
-			transaction.DeleteData(new DeleteDataCommand(
-				DB.StatusCheckBindings_Table, null));
-
-			InsertData(transaction, new InsertDataCommand(
-					DB.StatusCheckBindings_Table,
-					new string[]
-					{
-						DB.StatusCheckBindings_Table.TemplateId_Column,
-						DB.StatusCheckBindings_Table.PropertyName_Column,
-						DB.StatusCheckBindings_Table.Source_Column,
-						DB.StatusCheckBindings_Table.ColumnId_Column,
-						DB.StatusCheckBindings_Table.StaticValue_Column
-					},
-					statusCheckBindings));
-
-			return !statusCheckConfiguration.Equals(oldConfiguration?.StatusCheckConfiguration);
+			ProjectClosed?.Invoke(this);
 		}
 
-		private async Task<IDictionary<long, long?>> GetRecordStatusCheckTemplateMappingAsync(ProjectConfiguration projectConfiguration)
+		public event ProjectPermissionsChangedEventHandler PermissionsChanged;
+		protected void RaisePermissionsChanged(ProjectPermissions oldPermissions, ProjectPermissions newPermissions)
 		{
-			var operation = Operation.And(
-				Operation.IsNotNull(new Identifier(DB.Person_Table.StatusCheckExpiry_Column)),
-				Operation.NotEqual(new Identifier(DB.Person_Table.StatusCheckOutOfDate_Column), true));
-
-			var recordTemplateMapping = new Dictionary<long, long?>();
-			using (var view = await GetDataViewAsync(operation, null).ConfigureAwait(false))
-			{
-				foreach (var info in view.RecordInfos)
-				{
-					var templateID = projectConfiguration.GetCardDesignInfo(info.CardDesignID)?.StatusCheckTemplateID;
-					recordTemplateMapping[info.ID] = templateID;
-				}
-			}
-
-			return recordTemplateMapping;
+			PermissionsChanged?.Invoke(this, oldPermissions, newPermissions);
 		}
 
-		private async Task<StatusCheckAffectingChanges> GetStatusCheckAffectingChangesAsync(
-			ProjectConfiguration oldProjectConfiguration, ProjectConfiguration newProjectConfiguration,
-			IEnumerable<ColumnModifications> columnModifications)
+		public event ProjectConfigurationChangedEventHandler ProjectConfigurationChanged;
+		protected void RaiseProjectConfigurationUpdated(ProjectConfigurationChanges projectConfigurationChanges, ProjectConfiguration projectConfiguration)
 		{
-			var oldRecordStatusCheckTemplateMapping = await GetRecordStatusCheckTemplateMappingAsync(oldProjectConfiguration).ConfigureAwait(false);
-			var columnIDsRequiredForValidation = new HashSet<long>(
-				oldProjectConfiguration.StatusCheckConfiguration.TemplateConfigurations
-					.Where(oldTemplateConfig =>
-						oldTemplateConfig.Equals(newProjectConfiguration.GetStatusCheckTemplateConfiguration(oldTemplateConfig.ID)))
-					.SelectMany(templateConfig =>
-						templateConfig.Bindings.Values
-							.Where(binding => binding.Source == StatusCheckBindingSource.Column && binding.Column != null)
-							.Select(binding => binding.Column.ID))
-					.Distinct());
-
-			var oldLocalTableConfig = oldProjectConfiguration.GetLocalTableConfiguration();
-
-			var newLocalTableColumnsByID = newProjectConfiguration.GetLocalTableConfiguration().Columns
-				.ToDictionary(column => column.ID, column => column);
-
-			var statusCheckSubjectFilter = Operation.And(
-				Operation.IsNotNull(new Identifier(DB.Person_Table.StatusCheckExpiry_Column)),
-				Operation.NotEqual(new Identifier(DB.Person_Table.StatusCheckOutOfDate_Column), true));
-
-			var modificationsByColumnName = columnModifications
-				.ToDictionary(modifications => modifications.OriginalColumnName, modifications => modifications);
-
-			var columnSettingsChangeAffectedRecordIDs = new Dictionary<long, HashSet<long>>();
-			foreach (var oldColumn in oldLocalTableConfig.Columns)
-			{
-				if (!columnIDsRequiredForValidation.Contains(oldColumn.ID))
-					continue;
-
-				if (!newLocalTableColumnsByID.TryGetValue(oldColumn.ID, out var newColumn))
-					continue;
-
-				// if the default value for the column has changed, we need to check all records for
-				// recordIDs that now have a NULL value for that column.
-				if (!object.Equals(oldColumn.DefaultValue, newColumn.DefaultValue))
-				{
-					var recordIDsWithNullValueInColumn = new HashSet<long>(
-						_localDataStore.SelectData(new SelectDataCommand(
-							DB.Person_Table,
-							new string[] { DB.Person_Table.Id_Column },
-							null /* join */,
-							Operation.And(
-								statusCheckSubjectFilter,
-								Operation.IsNull(new Identifier(oldColumn.Table.TableName, oldColumn.ColumnName)))))
-							.Rows
-							.OfType<DataRow>()
-							.Select(row => Convert.ToInt64(row[0])));
-
-					columnSettingsChangeAffectedRecordIDs[oldColumn.ID] = recordIDsWithNullValueInColumn;
-				}
-
-				if (oldColumn.DataType == ColumnType.Enumeration
-					&& newColumn.DataType == ColumnType.Enumeration
-					&& modificationsByColumnName.TryGetValue(oldColumn.ColumnName, out var modifications))
-				{
-					// determine which enumeration values will be changed by the modifications and find all records that
-					// have values that will be changed.
-					if (modifications.EnumerationValueMapping.Any(kv => kv.Key != kv.Value))
-					{
-						var originalValuesForModifiedMappings = modifications.EnumerationValueMapping
-							.Where(kv => kv.Key != kv.Value)
-							.Select(kv => kv.Key)
-							.ToArray();
-
-						var recordIDsContainingChangedEnumValues = new HashSet<long>(
-							_localDataStore.SelectData(new SelectDataCommand(
-									DB.Person_Table,
-									new string[] { DB.Person_Table.Id_Column },
-									null /* join */,
-									Operation.And(
-										statusCheckSubjectFilter,
-										Operation.In(new Identifier(oldColumn.Table.TableName, oldColumn.ColumnName), originalValuesForModifiedMappings))))
-								.Rows
-								.OfType<DataRow>()
-								.Select(row => Convert.ToInt64(row[0])));
-
-						if (columnSettingsChangeAffectedRecordIDs.TryGetValue(oldColumn.ID, out var recordIds))
-							recordIDsContainingChangedEnumValues.UnionWith(recordIds);
-
-						columnSettingsChangeAffectedRecordIDs[oldColumn.ID] = recordIDsContainingChangedEnumValues;
-					}
-				}
-			}
-
-			var biometricImageSettingsChangeAffectedRecordIDs = new Dictionary<BiometricImageType, HashSet<long>>();
-
-			{
-				var oldPassportSourceConfig = oldProjectConfiguration.GetImageSourceConfiguration(BiometricImageType.PassportPhoto);
-				var newPassportSourceConfig = newProjectConfiguration.GetImageSourceConfiguration(BiometricImageType.PassportPhoto);
-				if (oldProjectConfiguration.BiometricSettings.PassportPhotosEnabled != newProjectConfiguration.BiometricSettings.PassportPhotosEnabled
-					|| oldPassportSourceConfig.SourceType != newPassportSourceConfig.SourceType
-					|| oldPassportSourceConfig.Column?.ID != newPassportSourceConfig.Column?.ID
-					|| oldPassportSourceConfig.SourceType == ImageSourceType.Url
-					&& (oldPassportSourceConfig.UrlPrefix != newPassportSourceConfig.UrlPrefix ||
-						oldPassportSourceConfig.UrlPostfix != newPassportSourceConfig.UrlPostfix))
-				{
-					if (oldPassportSourceConfig.SourceType == ImageSourceType.Local && newPassportSourceConfig.SourceType == ImageSourceType.Local)
-					{
-						// example: I change the settings to disable passport photos; records with passport photos must be checked
-						//   again.
-						var recordIDs = new HashSet<long>(
-							_localDataStore.SelectData(new SelectDataCommand(
-									DB.Person_Table,
-									new string[] { DB.Person_Table.Id_Column },
-									null /* join */,
-									Operation.And(
-										statusCheckSubjectFilter,
-										Operation.IsNotNull(new Identifier(DB.Person_Table.PhotoId_Column)))))
-								.Rows
-								.OfType<DataRow>()
-								.Select(row => Convert.ToInt64(row[0])));
-
-						biometricImageSettingsChangeAffectedRecordIDs[BiometricImageType.PassportPhoto] =
-							recordIDs;
-					}
-
-					// don't care about other cases since they involve a remote image source.
-
-					// there isn't really anything to be done for remote image sources because the identifiers that we need
-					//     (e.g. file path and image file name) are not stored anywhere anymore so we have no way of filtering
-					//     records when the settings change.
-				}
-			}
-
-			{
-				var oldSignatureSourceConfig = oldProjectConfiguration.GetImageSourceConfiguration(BiometricImageType.Signature);
-				var newSignatureSourceConfig = newProjectConfiguration.GetImageSourceConfiguration(BiometricImageType.Signature);
-				if (oldProjectConfiguration.BiometricSettings.SignaturesEnabled != newProjectConfiguration.BiometricSettings.SignaturesEnabled
-					|| oldSignatureSourceConfig.SourceType != newSignatureSourceConfig.SourceType
-					|| oldSignatureSourceConfig.Column?.ID != newSignatureSourceConfig.Column?.ID
-					|| oldSignatureSourceConfig.SourceType == ImageSourceType.Url
-					&& (oldSignatureSourceConfig.UrlPrefix != newSignatureSourceConfig.UrlPrefix ||
-						oldSignatureSourceConfig.UrlPostfix != newSignatureSourceConfig.UrlPostfix))
-				{
-					if (oldSignatureSourceConfig.SourceType == ImageSourceType.Local && newSignatureSourceConfig.SourceType == ImageSourceType.Local)
-					{
-						// example: I change the settings to disable signatures; records with signatures must be checked
-						//   again.
-						var recordIDs = new HashSet<long>(
-							_localDataStore.SelectData(new SelectDataCommand(
-									DB.Person_Table,
-									new string[] { DB.Person_Table.Id_Column },
-									null /* join */,
-									Operation.And(
-										statusCheckSubjectFilter,
-										Operation.IsNotNull(new Identifier(DB.Person_Table.SignatureId_Column)))))
-								.Rows
-								.OfType<DataRow>()
-								.Select(row => Convert.ToInt64(row[0])));
-
-						biometricImageSettingsChangeAffectedRecordIDs[BiometricImageType.Signature] =
-							recordIDs;
-					}
-
-					// don't care about other cases since they involve a remote image source.
-
-					// there isn't really anything to be done for remote image sources because the identifiers that we need
-					//     (e.g. file path and image file name) are not stored anywhere anymore so we have no way of filtering
-					//     records when the settings change.
-				}
-			}
-
-
-			return new StatusCheckAffectingChanges(
-				oldRecordStatusCheckTemplateMapping,
-				columnSettingsChangeAffectedRecordIDs,
-				biometricImageSettingsChangeAffectedRecordIDs);
+			ProjectConfigurationChanged?.Invoke(this, projectConfigurationChanges, projectConfiguration);
 		}
 
-		private async Task ApplyStatusCheckOutOfDateUpdateAsync(
-			StatusCheckAffectingChanges statusCheckAffectingChanges, ProjectConfiguration oldProjectConfiguration,
-			ProjectConfiguration newProjectConfiguration)
+		public event RecordsChangedEventHandler RecordsAdded;
+		protected void RaiseRecordsAdded(long[] recordIDs)
 		{
-			var modifiedStatusCheckTemplateIDs = new HashSet<long>(
-				oldProjectConfiguration.StatusCheckConfiguration.TemplateConfigurations
-					.Where(oldTemplateConfig =>
-						!oldTemplateConfig.Equals(newProjectConfiguration.GetStatusCheckTemplateConfiguration(oldTemplateConfig.ID)))
-					.Select(templateConfig => templateConfig.ID));
+			RecordsAdded?.Invoke(this, recordIDs);
+		}
+		public event RecordsChangedEventHandler RecordsDeleted;
+		protected void RaiseRecordsDeleted(long[] recordIDs)
+		{
+			RecordsDeleted?.Invoke(this, recordIDs);
+		}
+		public event RecordsChangedEventHandler RecordsEdited;
+		protected void RaiseRecordsEdited(long[] recordIDs)
+		{
+			RecordsEdited?.Invoke(this, recordIDs);
+		}
+		public event RecordsCardDesignChangedEventHandler CardsUpdated;
+		protected void RaiseCardsUpdated(long[] recordIDs, long? cardDesignID)
+		{
+			CardsUpdated?.Invoke(this, recordIDs, cardDesignID);
+		}
+		public event RecordBiometricImageChangedEventHandler BiometricImageUpdated;
+		protected void RaiseBiometricImageUpdated(long recordID, BiometricImageType imageType)
+		{
+			BiometricImageUpdated?.Invoke(this, recordID, imageType);
+		}
 
-			var recordStatusCheckTemplateMapping = await GetRecordStatusCheckTemplateMappingAsync(newProjectConfiguration).ConfigureAwait(false);
+		public event TriggerAppliedEventHandler TriggerApplied;
+		protected void RaiseTriggerApplied(long[] recordIDs)
+		{
+			TriggerApplied?.Invoke(this, recordIDs);
+		}
 
-			var recordIDsToMarkOutOfDate = new List<long>();
+		public event DigitalIdJobStatusChangedEventHandler DigitalIdJobStatusChanged;
+		protected void RaiseDigitalIdJobStatusChanged(Guid jobID, DigitalIdJobStatus newStatus, Design.Rendering.Errors.RenderError renderError)
+		{
+			DigitalIdJobStatusChanged?.Invoke(this, jobID, newStatus, renderError);
+		}
+		public event DigitalIdJobsChangedEventHandler DigitalIdJobsAdded;
+		protected void RaiseDigitalIdJobsAdded(DigitalIdJobInfo[] jobs)
+		{
+			DigitalIdJobsAdded?.Invoke(this, jobs);
+		}
+		public event DigitalIdJobsChangedEventHandler DigitalIdJobsRemoved;
+		protected void RaiseDigitalIdJobsRemoved(DigitalIdJobInfo[] jobs)
+		{
+			DigitalIdJobsRemoved?.Invoke(this, jobs);
+		}
+		public event DigitalProcessingStateChangedEventHandler DigitalIdProcessingStateChanged;
+		protected void RaiseDigitalIdProcessingStateChanged(bool isRunning)
+		{
+			DigitalIdProcessingStateChanged?.Invoke(this, isRunning);
+		}
 
-			foreach (var oldRecordIDAndTemplateID in statusCheckAffectingChanges.OldRecordStatusCheckTemplateMapping)
+		public event StatusCheckJobsEventHandler StatusCheckJobsAdded;
+		protected void RaiseStatusCheckJobsAdded(StatusCheckJobInfo[] jobs)
+		{
+			StatusCheckJobsAdded?.Invoke(this, jobs);
+		}
+		public event StatusCheckJobsEventHandler StatusCheckJobsRemoved;
+		protected void RaiseStatusCheckJobsRemoved(StatusCheckJobInfo[] jobs)
+		{
+			StatusCheckJobsRemoved?.Invoke(this, jobs);
+		}
+		public event StatusCheckJobsEventHandler StatusCheckJobsStatusChanged;
+		protected void RaiseStatusCheckJobsStatusChanged(StatusCheckJobInfo[] jobs)
+		{
+			StatusCheckJobsStatusChanged?.Invoke(this, jobs);
+		}
+		public event CreditBalanceChangedEventHandler CreditBalanceChanged;
+		protected void RaiseCreditBalanceChanged(decimal newBalance)
+		{
+			CreditBalanceChanged?.Invoke(this, newBalance);
+		}
+
+
+
+
+		public string Name { get; private set; }
+
+		public ProjectPermissions Permissions
+		{
+			get => _permissions;
+			private set
 			{
-				var recordID = oldRecordIDAndTemplateID.Key;
-				var oldTemplateID = oldRecordIDAndTemplateID.Value;
+				var oldPermissions = _permissions;
+				_permissions = value;
+				RaisePermissionsChanged(oldPermissions, value);
+			}
+		}
 
-				// if the template applied to the subject in both the old and new configurations
-				//    and the template has never been modified
-				// then we need to check column modification links
-				//    and image changes
+		protected Logs::ILogger Logger { get; private set; }
 
-				// otherwise we can have this subject out of date
 
-				if (oldTemplateID != null && !modifiedStatusCheckTemplateIDs.Contains(oldTemplateID.Value))
+
+
+		internal ProjectBase(string name, ProjectPermissions permissions, ProjectStore projectStore, IDataStore localDataStore, IFileStore localFileStore, OnlineServiceConnection onlineServiceConnection, string licenseKey, string walletPassTeamIdentifier, string cardDesignsFolder, Logs::ILogger logger)
+		{
+			Name = name;
+			Permissions = permissions;
+			_projectStore = projectStore;
+			_localDataStore = localDataStore;
+			_localFileStore = localFileStore;
+			_cardDesignsFolder = cardDesignsFolder;
+			_onlineServiceConnection = onlineServiceConnection;
+			_licenseKey = licenseKey;
+			_walletPassTeamIdentifier = walletPassTeamIdentifier;
+
+			_statusCheckService = new StatusCheckService(this, _onlineServiceConnection, localDataStore, _licenseKey, logger);
+			_statusCheckService.JobsAdded += StatusCheckService_JobsAdded;
+			_statusCheckService.JobsRemoved += StatusCheckService_JobsRemoved;
+			_statusCheckService.JobsStatusChanged += StatusCheckService_JobsStatusChanged;
+			_statusCheckService.StatusCheckExpiryDateChanged += StatusCheckService_StatusCheckExpiryDateChanged;
+			_statusCheckService.CreditBalanceChanged += StatusCheckService_CreditBalanceChanged;
+
+			_printJobStore = new PrintJobService(_localDataStore, _statusCheckService, logger);
+
+			_digitalIdService = new DigitalIdService(this, _onlineServiceConnection, _statusCheckService, _licenseKey, _walletPassTeamIdentifier, _localDataStore, localFileStore, logger);
+			_digitalIdService.JobStatusChanged += DigitalIdService_JobStatusChanged;
+			_digitalIdService.JobsAdded += DigitalIdService_JobsAdded;
+			_digitalIdService.JobsRemoved += DigitalIdService_JobsRemoved;
+			_digitalIdService.DigitalIdStatusChanged += DigitalIdService_DigitalIdStatusChanged;
+			_digitalIdService.CreditBalanceChanged += DigitalIdService_CreditBalanceChanged;
+
+			Logger = logger;
+
+			_projectStore.ProjectPermissionsChanged += ProjectStore_ProjectPermissionsChanged;
+		}
+
+		public void Dispose()
+		{
+			_statusCheckService.JobsAdded -= StatusCheckService_JobsAdded;
+			_statusCheckService.JobsRemoved -= StatusCheckService_JobsRemoved;
+			_statusCheckService.JobsStatusChanged -= StatusCheckService_JobsStatusChanged;
+			_statusCheckService.StatusCheckExpiryDateChanged -= StatusCheckService_StatusCheckExpiryDateChanged;
+			_statusCheckService.CreditBalanceChanged -= StatusCheckService_CreditBalanceChanged;
+			_statusCheckService.Dispose();
+
+			_digitalIdService.JobStatusChanged -= DigitalIdService_JobStatusChanged;
+			_digitalIdService.JobsAdded -= DigitalIdService_JobsAdded;
+			_digitalIdService.JobsRemoved -= DigitalIdService_JobsRemoved;
+			_digitalIdService.DigitalIdStatusChanged -= DigitalIdService_DigitalIdStatusChanged;
+			_digitalIdService.CreditBalanceChanged -= DigitalIdService_CreditBalanceChanged;
+			_digitalIdService.Dispose();
+
+			_projectStore.ProjectPermissionsChanged -= ProjectStore_ProjectPermissionsChanged;
+		}
+
+		internal void Initialize()
+		{
+			_printJobStore.RemoveAllPrintJobs(null);
+
+			_digitalIdService.RestoreUnfinishedJobs();
+			_statusCheckService.RestoreUnfinishedJobs();
+
+			var projectConfig = GetProjectConfigurationAsync().Result;
+			if (projectConfig.DigitalIdConfiguration.IsDigitalIdEnabled)
+			{
+				StartPeriodicDigitalIdStatusCheck();
+			}
+		}
+
+		private void ProjectStore_ProjectPermissionsChanged(IProjectStore sender, ProjectPermissions newPermissions)
+		{
+			Permissions = newPermissions;
+		}
+
+		public async Task CloseAsync()
+		{
+			_digitalIdService.Dispose();
+			_statusCheckService.Dispose();
+
+			StopPeriodicDigitalIdStatusCheck();
+			await _projectStore.CloseProjectAsync(this).ConfigureAwait(false);
+			RaiseProjectClosed();
+		}
+
+		public Task<ProjectConfiguration> GetProjectConfigurationAsync()
+		{
+			lock (_projectConfigurationLoadingLock)
+			{
+				if (_projectConfigurationLoadingTask != null)
 				{
-					if (recordStatusCheckTemplateMapping.TryGetValue(recordID, out var newTemplateID) && newTemplateID == oldTemplateID)
+					return _projectConfigurationLoadingTask;
+				}
+
+				_projectConfigurationLoadingTask = new Task<ProjectConfiguration>(() =>
+				{
+					Logger.Info("Loading project configuration.");
+
+					try
 					{
-						// do nothing in this case, we don't immediately push this subject into the list.
-						// we need to check column settings prior to doing so.
+						var projectID = LoadProjectID();
+
+						var dataSources = LoadDataSourceConfigurations();
+						var imageSources = LoadImageSourceConfigurations(dataSources);
+
+						var columnConfigurations = dataSources
+							.SelectMany(dataSourceConfig => dataSourceConfig.Tables
+								.SelectMany(table => table.Columns))
+							.ToDictionary(column => column.ID, column => column);
+
+						var triggers = LoadTriggers(columnConfigurations);
+
+						var cardDesignInfo = LoadCardDesignInformation(columnConfigurations);
+						var cardDesignLinkConfiguration = LoadCardDesignLinkConfiguration(columnConfigurations, cardDesignInfo);
+
+						var ccis = LoadCCIInformation(columnConfigurations);
+
+						var standAloneEncodingConfiguration = LoadStandAloneEncodingConfiguration(columnConfigurations);
+
+						var detailViewConfiguration = LoadDetailViewConfiguration(columnConfigurations);
+						var galleryViewConfiguration = LoadGalleryViewConfiguration(columnConfigurations);
+
+						var biometricSettings = LoadBiometricSettings();
+
+						var digitalIdConfiguration = LoadDigitalIdConfiguration(columnConfigurations);
+						var statusCheckConfiguration = LoadStatusCheckConfiguration(columnConfigurations);
+
+						_projectConfiguration = new ProjectConfiguration(Name, projectID, dataSources, imageSources, triggers, cardDesignInfo, cardDesignLinkConfiguration, ccis, standAloneEncodingConfiguration, detailViewConfiguration, galleryViewConfiguration, biometricSettings, digitalIdConfiguration, statusCheckConfiguration);
+
+						Logger.Info("Project configuration has been loaded.");
+
+						return _projectConfiguration;
+					}
+					catch (Exception e)
+					{
+						Logger.Warning("Failed to load project configuration:", e);
+
+						if (e is DataStoreException)
+						{
+							throw new ProjectException(GetProjectError(e) == ProjectError.DatabaseQueryError ? ProjectError.DatabaseQueryError : ProjectError.ProjectDatabaseCorrupted, innerException: e);
+						}
+						else
+						{
+							throw new ProjectException(ProjectError.ProjectConfigurationCorrupted, innerException: e);
+						}
+					}
+				});
+				_projectConfigurationLoadingTask.ConfigureAwait(false);
+
+				_projectConfigurationLoadingTask.Start();
+
+				return _projectConfigurationLoadingTask;
+			}
+		}
+
+		public Task<bool> UpdateProjectConfigurationAsync(ProjectConfiguration newConfiguration, IEnumerable<ColumnModifications> columnModifications, IDictionary<string, Stream> cardDesignArchives, IDictionary<string, Stream> cciContents, string displayDateFormat = null)
+		{
+			return Task.Run(async () =>
+			{
+				try
+				{
+					Logger.Info("Updating project configuration.");
+
+					//get the original configuration
+					var oldConfiguration = await GetProjectConfigurationAsync().ConfigureAwait(false);
+					ConfigurationChangeType changeType = ConfigurationChangeType.None;
+
+					var statusCheckOutOfDateUpdateRequired = oldConfiguration.CardDesigns.Any(cardDesignInfo => cardDesignInfo.StatusCheckTemplateID != null);
+
+					StatusCheckAffectingChanges statusCheckAffectingChanges;
+					if (statusCheckOutOfDateUpdateRequired)
+					{
+						statusCheckAffectingChanges = await GetStatusCheckAffectingChangesAsync(oldConfiguration, newConfiguration, columnModifications).ConfigureAwait(false);
 					}
 					else
 					{
-						// add to the stale list because now the applied template has changed.
-						recordIDsToMarkOutOfDate.Add(recordID);
-
-						continue;
+						statusCheckAffectingChanges = null;
 					}
-				}
-				else
-				{
-					// add to the stale list because the template has been changed or we didn't have an apply template prior.
-					recordIDsToMarkOutOfDate.Add(recordID);
 
-					continue;
-				}
-
-
-				var oldTemplateConfig =
-					oldProjectConfiguration.StatusCheckConfiguration.TemplateConfigurations.FirstOrDefault(
-						template => template.ID == oldTemplateID);
-
-				if (oldTemplateConfig != null)
-				{
-					var shouldInvalidateRecord = false;
-					foreach (var binding in oldTemplateConfig.Bindings.Values)
+					//begin a transaction
+					using (var dataStoreTransaction = _localDataStore.BeginTransaction())
+					using (var fileStoreTransaction = _localFileStore.BeginTransaction())
 					{
-						if (binding.Source == StatusCheckBindingSource.Column && binding.Column != null)
+						//apply the configuration changes
+						if (SaveDataSources(dataStoreTransaction, newConfiguration.DataSources, oldConfiguration, columnModifications))
 						{
-							var columnID = binding.Column.ID;
-							if (!statusCheckAffectingChanges.ColumnSettingsChangeAffectedRecordIDs.TryGetValue(
-								columnID, out var affectedRecordIDs) || !affectedRecordIDs.Contains(recordID))
-							{
-								// this column that the template binds to was not changed after the point of modifications.
-								// we know there are no status check affecting changes masking the configuration modifications.
-								continue;
-							}
-							else
-							{
-								recordIDsToMarkOutOfDate.Add(recordID);
-								shouldInvalidateRecord = true;
-								break;
-							}
+							changeType |= ConfigurationChangeType.DataSources;
 						}
-						else if (binding.Source == StatusCheckBindingSource.Image)
+						if (SaveImageSources(dataStoreTransaction, newConfiguration.ImageSources, oldConfiguration, newConfiguration))
 						{
-							// the mapping of templates to records will have been done based on the templates as they are in the
-							//  old configuration. the new templates might have changed the image type that they bind to, but
-							//  we are preferring to base our decision on the mapping from before.
+							changeType |= ConfigurationChangeType.ImageSources;
+						}
 
-							if (binding.ImageType != null)
-							{
-								if (statusCheckAffectingChanges.BiometricImageSettingsChangeAffectedRecordIDs.TryGetValue(
-										binding.ImageType.Value, out var affectedRecordIDs)
-									&& affectedRecordIDs.Contains(recordID))
-								{
-									recordIDsToMarkOutOfDate.Add(recordID);
-									shouldInvalidateRecord = true;
-									break;
-								}
-							}
+						if (SaveBiometricSettings(dataStoreTransaction, newConfiguration.BiometricSettings, oldConfiguration))
+						{
+							changeType |= ConfigurationChangeType.BiometricSettings;
+						}
+
+						if (SaveViewConfigurations(dataStoreTransaction, newConfiguration.DetailViewConfiguration, newConfiguration.GalleryViewConfiguration, oldConfiguration))
+						{
+							changeType |= ConfigurationChangeType.ViewConfiguration;
+						}
+
+						if (SaveTriggers(dataStoreTransaction, newConfiguration.Triggers, oldConfiguration))
+						{
+							changeType |= ConfigurationChangeType.Triggers;
+						}
+
+						if (SaveCCIs(dataStoreTransaction, fileStoreTransaction, newConfiguration.CCIs, cciContents, oldConfiguration))
+						{
+							changeType |= ConfigurationChangeType.EncodingSettings;
+						}
+
+						if (SaveStandAloneEncodingConfiguration(dataStoreTransaction, newConfiguration.StandAloneEncodingConfiguration, oldConfiguration))
+						{
+							changeType |= ConfigurationChangeType.StandAloneEncoding;
+						}
+
+						if (SaveCardDesigns(dataStoreTransaction, fileStoreTransaction, newConfiguration.CardDesigns, cardDesignArchives, oldConfiguration, newConfiguration))
+						{
+							changeType |= ConfigurationChangeType.CardDesigns;
+						}
+						if (SaveCardDesignLinkConfiguration(dataStoreTransaction, newConfiguration.CardDesignLinkConfiguration, oldConfiguration.CardDesignLinkConfiguration))
+						{
+							//Card design column links also reference data columns
+							changeType |= ConfigurationChangeType.CardDesigns | ConfigurationChangeType.DataSources;
+						}
+
+						if (SaveDigitalIdConfiguration(dataStoreTransaction, newConfiguration.DigitalIdConfiguration, oldConfiguration))
+						{
+							changeType |= ConfigurationChangeType.DigitalIdSettings;
+						}
+
+						if (SaveStatusCheckConfiguration(dataStoreTransaction, newConfiguration.StatusCheckConfiguration, oldConfiguration))
+						{
+							changeType |= ConfigurationChangeType.StatusCheckSettings;
+						}
+
+						ApplyLocalStructureChanges(dataStoreTransaction, oldConfiguration?.GetLocalTableConfiguration(), newConfiguration.GetLocalTableConfiguration(), columnModifications, displayDateFormat);
+
+						//commit the changes
+						dataStoreTransaction.Commit();
+						fileStoreTransaction.Commit();
+					}
+
+					Logger.Info($"Project configuration has been updated ({changeType}).");
+
+					//clear the cached configuration
+					lock (_projectConfigurationLoadingLock)
+					{
+						_projectConfigurationLoadingTask = null;
+					}
+
+					//notify about the change
+					var updatedConfiguration = await GetProjectConfigurationAsync().ConfigureAwait(false);
+
+					var columnNameLookup = oldConfiguration == null ? null : columnModifications
+						.Where(modification => modification.ColumnName != null)
+						.ToDictionary(modification => modification.OriginalColumnName, modification => modification.ColumnName);
+					RaiseProjectConfigurationUpdated(new ProjectConfigurationChanges(changeType, columnNameLookup), updatedConfiguration);
+					
+					//update any out-of date IDs/Templates if neccessary
+					if (statusCheckOutOfDateUpdateRequired)
+					{
+						await ApplyStatusCheckOutOfDateUpdateAsync(statusCheckAffectingChanges, oldConfiguration, updatedConfiguration).ConfigureAwait(false);
+					}
+
+					if (oldConfiguration.DigitalIdConfiguration.IsDigitalIdEnabled != newConfiguration.DigitalIdConfiguration.IsDigitalIdEnabled)
+					{
+						if (newConfiguration.DigitalIdConfiguration.IsDigitalIdEnabled)
+						{
+							StartPeriodicDigitalIdStatusCheck();
+						}
+						else
+						{
+							StopPeriodicDigitalIdStatusCheck();
 						}
 					}
 
-					if (shouldInvalidateRecord)
-					{
-						continue;
-					}
+					return true;
 				}
-			}
-
-			if (recordIDsToMarkOutOfDate.Any())
-			{
-				using (var transaction = _localDataStore.BeginTransaction())
+				catch (Exception e)
 				{
-					foreach (var batch in recordIDsToMarkOutOfDate.GetBatches(500))
+					Logger.Warning("Failed to update project configuration:", e);
+
+					if (e is ProjectException) { throw; }
+
+					if (e is DataStoreException)
 					{
-						transaction.UpdateData(new UpdateDataCommand(
-							DB.Person_Table,
-							new Dictionary<string, object>
-							{
-								[DB.Person_Table.StatusCheckOutOfDate_Column] = true
-							},
-							Operation.In(new Identifier(DB.Person_Table.Id_Column), batch)));
+						throw new ProjectException(GetProjectError(e) == ProjectError.DatabaseQueryError ? ProjectError.DatabaseQueryError : ProjectError.ProjectDatabaseCorrupted, innerException: e);
+					}
+					else
+					{
+						throw new ProjectException(ProjectError.InvalidProjectConfiguration, innerException: e);
+					}
+				}
+			});
+		}
+
+		public Task<bool> UpdateCardDesignAsync(CardDesignInfo cardDesignInfo, Stream cardDesignArchive)
+		{
+			return Task.Run(() =>
+			{
+				try
+				{
+					var oldConfiguration = GetProjectConfigurationAsync().Result;
+
+					if (!oldConfiguration.CardDesigns.Any(cardDesign => cardDesign.Name == cardDesignInfo.Name))
+					{
+						throw new ProjectException(ProjectError.CardDesignDoesNotExist, innerException: null);
 					}
 
-					transaction.Commit();
+					//begin a transaction
+					using (var dataStoreTransaction = _localDataStore.BeginTransaction())
+					using (var fileStoreTransaction = _localFileStore.BeginTransaction())
+					{
+						//apply the configuration changes
+						UpdateCardDesign(dataStoreTransaction, fileStoreTransaction, cardDesignInfo, cardDesignArchive, oldConfiguration);
+
+						//commit the changes
+						dataStoreTransaction.Commit();
+						fileStoreTransaction.Commit();
+					}
+
+					//clear the cached configuration
+					lock (_projectConfigurationLoadingLock)
+					{
+						_projectConfigurationLoadingTask = null;
+					}
+					var updatedConfiguration = GetProjectConfigurationAsync().Result;
+
+					//notify about the change
+					RaiseProjectConfigurationUpdated(new ProjectConfigurationChanges(ConfigurationChangeType.CardDesigns, new Dictionary<string, string>()), updatedConfiguration);
+
+					return true;
 				}
-			}
+				catch (Exception e)
+				{
+					Logger.Warning("Failed to update card design:", e);
+
+					if (e is ProjectException) { throw; }
+
+					throw new ProjectException(ProjectError.FailedToUpdateCardDesigns, innerException: e);
+				}
+			});
 		}
-
-
-		private static string SerializeDataElement(IDataElement dataElement)
-		{
-			if (dataElement == null)
-			{
-				return null;
-			}
-
-			var sb = new StringBuilder();
-			using (var textWriter = XmlWriter.Create(sb, new XmlWriterSettings
-			{
-				OmitXmlDeclaration = true
-			}))
-			{
-				DataElementWriter.SaveDataElement(dataElement, textWriter);
-			}
-
-			return sb.ToString();
-		}
-
-		private static IDataElement DeserializeDataElement(string xml)
-		{
-			if (string.IsNullOrEmpty(xml))
-			{
-				return null;
-			}
-
-			var xmlDocument = new XmlDocument();
-			xmlDocument.LoadXml(xml);
-
-			return DataElementParser.ParseDataElement(xmlDocument.DocumentElement);
-		}
-
-		private static void UpdateMetaData(IDataStoreTransaction transaction,
-			params (string Key, object Value)[] keyValuePairs)
-		{
-			var columns = new string[] { DB.MetaData_Table.Name_Column, DB.MetaData_Table.Value_Column };
-			InsertData(transaction,
-				new InsertDataCommand(
-					DB.MetaData_Table,
-					columns,
-					keyValuePairs.Select(kv => new object[] { kv.Key, Convert.ToString(kv.Value, System.Globalization.CultureInfo.InvariantCulture) }),
-					FailureClause.Replace));
-		}
-
-		private Dictionary<string, string> ReadMetaData(IDataStore dataStore, string prefix)
-		{
-			var columns = new string[] { DB.MetaData_Table.Name_Column, DB.MetaData_Table.Value_Column };
-
-			var queryResults = dataStore.SelectData(new SelectDataCommand(
-				DB.MetaData_Table,
-				columns,
-				null /* join */,
-				Operation.BeginsWith(new Identifier(DB.MetaData_Table.Name_Column), prefix)));
-
-			return queryResults.Rows.Cast<DataRow>().ToDictionary(
-				row => row.Field<string>(DB.MetaData_Table.Name_Column),
-				row => row.Field<string>(DB.MetaData_Table.Value_Column));
-		}
-
-		/// <summary>
-		/// Parses the metadata for a particular key into a value.
-		/// </summary>
-		private static T ParseMetaData<T>(IDictionary<string, string> dict, string key, Func<string, T> parse,
-			T defaultValue = default(T))
-		{
-			if (!dict.TryGetValue(key, out string value))
-				return defaultValue;
-
-			try
-			{
-				return parse(value);
-			}
-			catch (Exception)
-			{
-				return defaultValue;
-			}
-		}
-
-		private static T ParseMetaDataEnum<T>(IDictionary<string, string> dict, string key, T defaultValue = default(T))
-			where T : struct =>
-			ParseMetaData(dict, key, s => Enum.TryParse<T>(s, out var parsed) ? parsed : defaultValue, defaultValue);
-
-		public async Task<IProjectDataView> GetDataViewAsync(IEnumerable<long> recordIDs)
-		{
-			var primaryColumn = (await GetProjectConfigurationAsync())
-				.PrimaryTable.PrimaryColumn;
-
-			var filter = Operation.In(
-				new Identifier(primaryColumn.Table.TableName, primaryColumn.ColumnName),
-				recordIDs.Select(GetExternalRecordID));
-
-			var dataView = await GetDataViewAsync(filter, null);
-			((ProjectDataViewBase)dataView).KeepRecordIDOrder(recordIDs);
-			return dataView;
-		}
-
-		/// <summary>The primary-key value of the record in its data source (a Connect project maps string keys to IDs).</summary>
-		internal virtual object GetExternalRecordID(long recordID) => recordID;
 	}
 }
