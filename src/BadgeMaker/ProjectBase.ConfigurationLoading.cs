@@ -52,7 +52,7 @@ namespace BadgeMaker
             var cardFrequency = ParseMetaDataEnum(metadata, "standalone_encoding_card_frequency", CardFrequency.HighFrequency);
             var cardIdentifierType = ParseMetaDataEnum(metadata, "standalone_encoding_card_identifier_type", CardIdentifierType.CardSerialNumber);
             var wiegandFormat = ParseMetaDataEnum(metadata, "standalone_encoding_wiegand_format", WiegandFormat.ThirtyFour);
-            var customWieandFormat = ParseMetaData(metadata, "standalone_encoding_custom_wiegand_format", DeserializeDataElement, null) as WiegandNumberElement;
+            var customWiegandFormat = ParseMetaData(metadata, "standalone_encoding_custom_wiegand_format", DeserializeDataElement, null) as WiegandNumberElement;
             var cardIdentifierColumn = ParseMetaData(metadata, "standalone_encoding_card_identifier_column", s => columns[long.Parse(s)], null);
             var cardDisplayColumns = ParseMetaData(metadata, "standalone_encoding_display_columns", s => s.Split(',').Select(long.Parse).Select(columnID =>
             {
@@ -65,7 +65,7 @@ namespace BadgeMaker
             .ToArray(),
             null);
 
-            return new StandAloneEncodingConfiguration(enabled, cardFrequency, cardIdentifierType, wiegandFormat, customWieandFormat, cardIdentifierColumn, cardDisplayColumns);
+            return new StandAloneEncodingConfiguration(enabled, cardFrequency, cardIdentifierType, wiegandFormat, customWiegandFormat, cardIdentifierColumn, cardDisplayColumns);
         }
         private DetailViewConfiguration LoadDetailViewConfiguration(IDictionary<long, ColumnConfiguration> columns)
         {
@@ -108,8 +108,8 @@ namespace BadgeMaker
         }
         private GalleryViewConfiguration LoadGalleryViewConfiguration(IDictionary<long, ColumnConfiguration> columns)
         {
-            var datum = _localDataStore.SelectData(new SelectDataCommand(DB.GalleryViewConfiguration_Table)).AsEnumerable();
-            var data = datum.Select(row =>
+            var galleryViewRows = _localDataStore.SelectData(new SelectDataCommand(DB.GalleryViewConfiguration_Table)).AsEnumerable();
+            var labelColumns = galleryViewRows.Select(row =>
             {
                 var columnID = row.Field<long?>(DB.GalleryViewConfiguration_Table.ColumnId_Column);
 
@@ -119,8 +119,8 @@ namespace BadgeMaker
                 return columns[columnID.Value];
             }).ToArray();
 
-            var firstColumn = data.FirstOrDefault();
-            var secondColumn = data.Skip(1).FirstOrDefault();
+            var firstColumn = labelColumns.FirstOrDefault();
+            var secondColumn = labelColumns.Skip(1).FirstOrDefault();
 
             return new GalleryViewConfiguration(firstColumn, secondColumn);
         }
@@ -128,10 +128,10 @@ namespace BadgeMaker
         {
             var enableSignatures = true;
             var enablePassportPhotos = true;
-            var signatureHorizontal = 3d;
-            var signatureVertical = 4d;
-            var passportPhotoHorizontal = 5d;
-            var passportPhotoVertical = 1d;
+            var passportPhotoHorizontal = 3d;
+            var passportPhotoVertical = 4d;
+            var signatureHorizontal = 5d;
+            var signatureVertical = 1d;
 
             var data = _localDataStore.SelectData(new SelectDataCommand(DB.MetaData_Table)).AsEnumerable();
             foreach (var row in data)
@@ -144,16 +144,16 @@ namespace BadgeMaker
                 else if (name == "passportphotos_enabled")
                     enablePassportPhotos = bool.Parse(value);
                 else if (name == "passportphoto_aspect_horizontal")
-                    signatureHorizontal = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
-                else if (name == "passportphoto_aspect_vertical")
-                    signatureVertical = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
-                else if (name == "signature_aspect_horizontal")
                     passportPhotoHorizontal = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
-                else if (name == "signature_aspect_vertical")
+                else if (name == "passportphoto_aspect_vertical")
                     passportPhotoVertical = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+                else if (name == "signature_aspect_horizontal")
+                    signatureHorizontal = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+                else if (name == "signature_aspect_vertical")
+                    signatureVertical = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
             }
 
-            return new BiometricSettings(enableSignatures, enablePassportPhotos, new AspectRatio(signatureHorizontal, signatureVertical), new AspectRatio(passportPhotoHorizontal, passportPhotoVertical));
+            return new BiometricSettings(enableSignatures, enablePassportPhotos, new AspectRatio(passportPhotoHorizontal, passportPhotoVertical), new AspectRatio(signatureHorizontal, signatureVertical));
         }
         private DigitalIdConfiguration LoadDigitalIdConfiguration(IDictionary<long, ColumnConfiguration> columns)
         {

@@ -24,7 +24,7 @@ namespace BadgeMaker
   {
     #region Serialization
 
-    private static Identifier Deserializedentifier(string rawData)
+    private static Identifier DeserializeIdentifier(string rawData)
     {
       try
       {
@@ -287,7 +287,6 @@ namespace BadgeMaker
         .ToLookup(row => row.Field<long>(DB.LayoutBindings_Table.LayoutId_Column),
                   row =>
                   {
-                    long layoutId = row.Field<long>(DB.LayoutBindings_Table.LayoutId_Column);
                     string dynamicFieldName = row.Field<string>(DB.LayoutBindings_Table.DynamicFieldName_Column);
                     long? dataColumnId = row.Field<long?>(DB.LayoutBindings_Table.DataColumnId_Column);
                     string specialData = row.Field<string>(DB.LayoutBindings_Table.SpecialData_Column);
@@ -451,7 +450,7 @@ namespace BadgeMaker
       foreach (DataRow row in cardDesignMappingRows)
       {
         string linkValue = row.Field<string>(DB.CardDesignMapping_Table.Value_Column);
-        CardDesignInfo cdInfo = cardDesignInfos.FirstOrDefault(cdInfo_ => cdInfo_.ID == row.Field<long>(DB.CardDesignMapping_Table.CardDesignId_Column));
+        CardDesignInfo cdInfo = cardDesignInfos.FirstOrDefault(cardDesign => cardDesign.ID == row.Field<long>(DB.CardDesignMapping_Table.CardDesignId_Column));
         rowToCardDesignMapping[linkValue] = cdInfo;
       }
 

@@ -151,7 +151,7 @@ namespace BadgeMaker
 		/// <param name="newConfiguration">The new configuration.</param>
 		/// <returns></returns>
 		private static bool DetectGalleryViewModifications(GalleryViewConfiguration oldConfiguration, GalleryViewConfiguration newConfiguration) {
-			if (oldConfiguration.TopLabelColumn == null != (newConfiguration.TopLabelColumn == null) || oldConfiguration.BottomLabelColumn == null != (newConfiguration.BottomLabelColumn == null))
+			if ((oldConfiguration.TopLabelColumn == null) != (newConfiguration.TopLabelColumn == null) || (oldConfiguration.BottomLabelColumn == null) != (newConfiguration.BottomLabelColumn == null))
 				return true;
 
 			if ((oldConfiguration.TopLabelColumn != null && newConfiguration.TopLabelColumn != null && oldConfiguration.TopLabelColumn.ColumnName != newConfiguration.TopLabelColumn.ColumnName) ||
@@ -168,7 +168,7 @@ namespace BadgeMaker
 		/// <param name="triggers">The triggers.</param>
 		/// <param name="oldConfiguration">The old configuration.</param>
 		private bool SaveTriggers(IDataStoreTransaction transaction, IReadOnlyDictionary<Configuration.TriggerCondition, Trigger[]> triggers, ProjectConfiguration oldConfiguration) {
-			Trigger[] allTriggerValues = Enumerable.SelectMany(triggers.Values, value => value).ToArray();
+			Trigger[] allTriggerValues = triggers.Values.SelectMany(value => value).ToArray();
 			for (int i = 0; i < allTriggerValues.Length; i++) {
 				allTriggerValues[i].ID = i + 1;
 			}
@@ -187,7 +187,7 @@ namespace BadgeMaker
 				DB.Triggers_Table.MinRandomValue_Column,
 				DB.Triggers_Table.MaxRandomValue_Column
 			};
-			IEnumerable<object[]> triggerData = from trigger in Enumerable.SelectMany(triggers.Values, value => value)
+			IEnumerable<object[]> triggerData = from trigger in triggers.Values.SelectMany(value => value)
 												select new object[] {
 													trigger.ID,
 													trigger.Column?.ID,
@@ -196,7 +196,7 @@ namespace BadgeMaker
 													trigger.State,
 													trigger.Value,
 													(trigger.Action == TriggerAction.SetCardSerialNumber && trigger.UseDecimalCardSerialNumberFormat) ? "dec" :
-													trigger.Action == TriggerAction.SetCardNumberField ? (object)trigger.CardNumberFieldName : (object)trigger.ConstantValue,
+													trigger.Action == TriggerAction.SetCardNumberField ? trigger.CardNumberFieldName : trigger.ConstantValue,
 													(long)trigger.DateIncrementUnit,
 													trigger.DateIncrementValue,
 													trigger.InvertCardSerialNumber,
@@ -220,7 +220,7 @@ namespace BadgeMaker
 				return true;
 
 			foreach (Configuration.TriggerCondition condition in oldTriggers.Keys) {
-				if (oldTriggers[condition] == null != (newTriggers[condition] == null))
+				if ((oldTriggers[condition] == null) != (newTriggers[condition] == null))
 					return true;
 
 				if (oldTriggers[condition].Length != newTriggers[condition].Length)
@@ -292,7 +292,7 @@ namespace BadgeMaker
 
 				// Figure out whether the bindings were really changed one-by-one
 				if (!ccisModified) {
-					CCIInfo[] sameCCIs = Enumerable.Except(newCCINames, cciContents.Keys).Select(name => ccis.FirstOrDefault(cci => cci.Name == name)).ToArray();
+					CCIInfo[] sameCCIs = newCCINames.Except(cciContents.Keys).Select(name => ccis.FirstOrDefault(cci => cci.Name == name)).ToArray();
 					for (int i = 0; i < sameCCIs.Length; i++) {
 						CCIInfo untouchedCCI = sameCCIs[i];
 						CCIInfo oldCCI = oldConfiguration?.CCIs.FirstOrDefault(cci => cci.Name == untouchedCCI.Name);
@@ -313,7 +313,7 @@ namespace BadgeMaker
 					}
 				}
 
-				foreach (string cciName in Enumerable.Except(oldCCINames, newCCINames).ToArray()) {
+				foreach (string cciName in oldCCINames.Except(newCCINames).ToArray()) {
 					fileStoreTransaction.RemoveFile(Path.Combine("ccis", cciName + ".cci"));
 				}
 				// ==================== //

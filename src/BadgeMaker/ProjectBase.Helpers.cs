@@ -58,7 +58,7 @@ namespace BadgeMaker
                 return new[] { new Operation(Operator.Equal, 0, 1) };
             }
 
-            Operation[] inFilters = idRanges
+            Operation[] rangeFilters = idRanges
                 .Where(x => x.Item2 > x.Item1)
                 .Select(range => new Operation(Operator.Between, idColumnIdentifier, range.Item1, range.Item2))
                 .ToArray();
@@ -70,19 +70,19 @@ namespace BadgeMaker
                 .ToArray();
 
             // If there is a partially-full InList filter, pull as many range filters into it as there is room for.
-            if (inFilters.Length > 0 && inOrEqualFilters.Length > 0)
+            if (rangeFilters.Length > 0 && inOrEqualFilters.Length > 0)
             {
                 var lastFilter = inOrEqualFilters.Last();
                 int operandsToImport = maxOperands - lastFilter.Operands.Count;
                 if (operandsToImport > 0)
                 {
-                    inOrEqualFilters[inOrEqualFilters.Length - 1] = new Operation(Operator.Or, inFilters.Take(operandsToImport).Prepend(lastFilter));
-                    inFilters = inFilters.Skip(operandsToImport).ToArray();
+                    inOrEqualFilters[inOrEqualFilters.Length - 1] = new Operation(Operator.Or, rangeFilters.Take(operandsToImport).Prepend(lastFilter));
+                    rangeFilters = rangeFilters.Skip(operandsToImport).ToArray();
                 }
             }
 
             return inOrEqualFilters.Concat(
-                    inFilters.GetBatches(maxOperands / 2)
+                    rangeFilters.GetBatches(maxOperands / 2)
                         .Select(subFilters => subFilters.ToArray())
                         .Select(subFilters => subFilters.Length == 1 ? subFilters[0] : new Operation(Operator.Or, subFilters))
                 ).ToArray();
@@ -103,21 +103,21 @@ namespace BadgeMaker
                 if (!enumerator.MoveNext()) yield break;
 
                 long rangeStart = enumerator.Current;
-                long next = rangeStart;
+                long rangeEnd = rangeStart;
                 while (enumerator.MoveNext())
                 {
                     long value = enumerator.Current;
                     // If the next value is not in the current continuous range, yield it and start a new range.
-                    if (value != next + 1)
+                    if (value != rangeEnd + 1)
                     {
-                        yield return Tuple.Create(rangeStart, next);
+                        yield return Tuple.Create(rangeStart, rangeEnd);
                         rangeStart = value;
                     }
 
-                    next = value;
+                    rangeEnd = value;
                 }
 
-                yield return Tuple.Create(rangeStart, next);
+                yield return Tuple.Create(rangeStart, rangeEnd);
             }
         }
 

@@ -459,9 +459,9 @@ namespace BadgeMaker
             DigitalIdJobsRemoved?.Invoke(this, jobs.Select(job => new DigitalIdJobInfo(job)).ToArray());
         }
 
-        private void DigitalIdService_DigitalIdStatusChanged(ValueTuple<long, DigitalIdType>[] ids, DigitalIdStatus newStatus)
+        private void DigitalIdService_DigitalIdStatusChanged((long RecordID, DigitalIdType DocumentType)[] ids, DigitalIdStatus newStatus)
         {
-            RecordsEdited?.Invoke(this, ids.Select(id => id.Item1).ToArray());
+            RecordsEdited?.Invoke(this, ids.Select(id => id.RecordID).ToArray());
 
             Task.Run(() => OnDigitalIdStatusChanged(ids, newStatus));
         }

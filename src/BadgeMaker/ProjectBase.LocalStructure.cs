@@ -239,8 +239,7 @@ namespace BadgeMaker
                 Operation.Equal(new Identifier(DB.MetaData_Table.Name_Column), "project_id"))
             ).Rows.Cast<DataRow>().FirstOrDefault();
             var id = resultRow?.Field<string>(DB.MetaData_Table.Value_Column);
-            var guid = Guid.Parse(id);
-            return guid;
+            return Guid.Parse(id);
         }
 
         private IEnumerable<DataSourceConfiguration> LoadDataSourceConfigurations()
@@ -281,7 +280,7 @@ namespace BadgeMaker
             var tableConfigurations = dataTableRows.Select(row =>
             {
                 var tableID = row.Field<long>(DB.DataTable_Table.Id_Column);
-                var tableName = Deserializedentifier(row.Field<string>(DB.DataTable_Table.TableName_Column));
+                var tableName = DeserializeIdentifier(row.Field<string>(DB.DataTable_Table.TableName_Column));
                 var permissions = ParseTablePermissions(row.Field<string>(DB.DataTable_Table.Permissions_Column));
                 var primaryColumnID = row.Field<long?>(DB.DataTable_Table.KeyColumnId_Column);
                 var parentLinkColumnID = row.Field<long?>(DB.DataTable_Table.TargetColumnId_Column);

@@ -392,12 +392,12 @@ namespace BadgeMaker
 			}
 
 			var sb = new StringBuilder();
-			using (var textWriter = XmlWriter.Create(sb, new XmlWriterSettings
+			using (var xmlWriter = XmlWriter.Create(sb, new XmlWriterSettings
 			{
 				OmitXmlDeclaration = true
 			}))
 			{
-				DataElementWriter.SaveDataElement(dataElement, textWriter);
+				DataElementWriter.SaveDataElement(dataElement, xmlWriter);
 			}
 
 			return sb.ToString();
