@@ -171,10 +171,10 @@ namespace BadgeMaker
 		{
 			DataTable ccis = transaction.SelectData(new SelectDataCommand(DB.Cci_Table));
 
-			foreach (DataRow ccir in ccis.Rows)
+			foreach (DataRow cciRow in ccis.Rows)
 			{
-				long cciID = ccir.Field<long>(DB.Cci_Table.Id_Column);
-				string cciName = ccir.Field<string>(DB.Cci_Table.Filename_Column);
+				long cciID = cciRow.Field<long>(DB.Cci_Table.Id_Column);
+				string cciName = cciRow.Field<string>(DB.Cci_Table.Filename_Column);
 				using (FileStream fs = File.Open(Path.Combine(projectFolder, "ccis", cciName + ".cci"), FileMode.Open, FileAccess.Read, FileShare.Read))
 				{
 					CCIType cciType = CCIInfo.GetCciType(CCIParser.Chip.CCI.LoadFromCCIStream(fs).EncodingInstructions);
@@ -610,7 +610,7 @@ namespace BadgeMaker
 
 		public static void MigrateDigitalIDJobs(IQueryable transaction)
 		{
-			DataTable books = transaction.SelectData(new SelectDataCommand(
+			DataTable preparingRecords = transaction.SelectData(new SelectDataCommand(
 				DB.Person_Table,
 				new string[] {
 					DB.Person_Table.Id_Column,
@@ -630,15 +630,13 @@ namespace BadgeMaker
 				null
 			));
 			List<DigitalIdJob> digitalIDsToAdd = new List<DigitalIdJob>();
-			foreach (DataRow dr in books.Rows.OfType<DataRow>()) {
+			foreach (DataRow dr in preparingRecords.Rows.OfType<DataRow>()) {
 				long recordID;
 				if (long.TryParse(Convert.ToString(dr[DB.Person_Table.Id_Column]), out recordID)) {
-					DigitalIdStatus digitalIdStatus;
 					Guid digitalID;
 					if (Convert.ToString(dr[DB.Person_Table.DigitalIdStatus_Column]) == "Preparing" && Guid.TryParse(Convert.ToString(dr[DB.Person_Table.DigitalId_Column]), out digitalID)) {
 						digitalIDsToAdd.Add(DigitalIdJob.MakeCreateJob(recordID, digitalID, DigitalIdType.PDF, StatusCheckIssuance.UpdateExisting));
 					}
-					DigitalIdStatus walletPassStatus;
 					Guid walletPassID;
 					if (Convert.ToString(dr[DB.Person_Table.WalletPassStatus_Column]) == "Preparing" && Guid.TryParse(Convert.ToString(dr[DB.Person_Table.WalletPassId_Column]), out walletPassID)) {
 						digitalIDsToAdd.Add(DigitalIdJob.MakeCreateJob(recordID, walletPassID, DigitalIdType.WalletPass, StatusCheckIssuance.UpdateExisting));
