@@ -12,7 +12,7 @@ namespace BadgeMaker.Configuration
 		public CardDesignLinkConfiguration(ColumnConfiguration cardDesignColumn, IDictionary<string, CardDesignInfo> valueMapping, CardDesignInfo defaultCardDesign)
 		{
 			CardDesignColumn = cardDesignColumn;
-			_valueMapping = valueMapping != null ? valueMapping.ToDictionary(kv => kv.Key, kv => kv.Value) : new Dictionary<string, CardDesignInfo>(); ;
+			_valueMapping = valueMapping != null ? valueMapping.ToDictionary(kv => kv.Key, kv => kv.Value) : new Dictionary<string, CardDesignInfo>();
 			DefaultCardDesign = defaultCardDesign;
 		}
 

@@ -8,10 +8,10 @@ namespace BadgeMaker.Configuration
 	/// </summary>
 	public class ColumnModifications
 	{
-		public ColumnModifications(string columnName, string orignalColumnName, IDictionary<string, string> enumerationValueMapping)
+		public ColumnModifications(string columnName, string originalColumnName, IDictionary<string, string> enumerationValueMapping)
 		{
 			ColumnName = columnName;
-			OriginalColumnName = orignalColumnName;
+			OriginalColumnName = originalColumnName;
 			EnumerationValueMapping = enumerationValueMapping != null ? enumerationValueMapping.ToDictionary(kv => kv.Key, kv => kv.Value) : new Dictionary<string, string>();
 		}
 

@@ -101,7 +101,7 @@ namespace BadgeMaker.Configuration
 			if (Condition != o.Condition || Action != o.Action || State != o.State || Value != o.Value || ConstantValue != o.ConstantValue || DateIncrementUnit != o.DateIncrementUnit || DateIncrementValue != o.DateIncrementValue)
 				return false;
 
-			if (Column == null != (o.Column == null))
+			if ((Column == null) != (o.Column == null))
 				return false;
 
 			if (Column != null && o.Column != null && Column.ColumnName != o.Column.ColumnName)

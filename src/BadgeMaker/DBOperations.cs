@@ -1113,7 +1113,7 @@ namespace BadgeMaker
         private static void MigrateToVersion1_9_3(string projectFolder, IQueryable transaction)
         {
             // Register the bookkeeping columns of the local project if they are missing.
-            long localProjectID = System.Data.DataRowExtensions.Field<long>(transaction.SelectData(new SelectDataCommand("data_source", null, null, Operation.Equal(new Identifier("type"), DatabaseType.LocalProject), null)).Rows[0], "id");
+            long localProjectID = transaction.SelectData(new SelectDataCommand("data_source", null, null, Operation.Equal(new Identifier("type"), DatabaseType.LocalProject), null)).Rows[0].Field<long>("id");
             DataTable dataColumnQuery = transaction.SelectData(new SelectDataCommand("data_column", null, null, Operation.And(Operation.Equal(new Identifier("data_source_table_id"), localProjectID), Operation.Equal(new Identifier("column_name"), "version")), null));
             if (dataColumnQuery.Rows.Count == 0)
             {
@@ -1431,20 +1431,20 @@ namespace BadgeMaker
         private static void MigrateToVersion1_12(string projectFolder, IQueryable transaction)
         {
             // The layout table needs the managed credential columns.
-            TableDefinition bindingsTable = new TableDefinition("layout");
-            bindingsTable.AddColumn("id", ColumnDataType.Integer, false, false, true);
-            bindingsTable.AddColumn("created_at", ColumnDataType.DateTime);
-            bindingsTable.AddColumn("updated_at", ColumnDataType.DateTime);
-            bindingsTable.AddColumn("path", ColumnDataType.Text, false, true);
-            bindingsTable.AddColumn("cci_id", ColumnDataType.Integer);
-            bindingsTable.AddColumn("version", ColumnDataType.Integer, /*is_not_null*/false, /*is_unique*/false, /*is_primary*/false, /*default_value*/0);
-            bindingsTable.AddColumn("last_update", ColumnDataType.DateTime);
-            bindingsTable.AddColumn("status_check_template_id", ColumnDataType.Integer);
-            bindingsTable.AddColumn("managed_credential_validity_period_unit", ColumnDataType.Text);
-            bindingsTable.AddColumn("managed_credential_validity_period_value", ColumnDataType.Integer);
-            bindingsTable.AddColumn("managed_credential_update_behavior", ColumnDataType.Text);
-            bindingsTable.SetPrimaryKey("layout_primary_key", "id");
-            Dictionary<string, string> bindingsSharedColumns = new Dictionary<string, string>
+            TableDefinition layoutTable = new TableDefinition("layout");
+            layoutTable.AddColumn("id", ColumnDataType.Integer, false, false, true);
+            layoutTable.AddColumn("created_at", ColumnDataType.DateTime);
+            layoutTable.AddColumn("updated_at", ColumnDataType.DateTime);
+            layoutTable.AddColumn("path", ColumnDataType.Text, false, true);
+            layoutTable.AddColumn("cci_id", ColumnDataType.Integer);
+            layoutTable.AddColumn("version", ColumnDataType.Integer, /*is_not_null*/false, /*is_unique*/false, /*is_primary*/false, /*default_value*/0);
+            layoutTable.AddColumn("last_update", ColumnDataType.DateTime);
+            layoutTable.AddColumn("status_check_template_id", ColumnDataType.Integer);
+            layoutTable.AddColumn("managed_credential_validity_period_unit", ColumnDataType.Text);
+            layoutTable.AddColumn("managed_credential_validity_period_value", ColumnDataType.Integer);
+            layoutTable.AddColumn("managed_credential_update_behavior", ColumnDataType.Text);
+            layoutTable.SetPrimaryKey("layout_primary_key", "id");
+            Dictionary<string, string> layoutSharedColumns = new Dictionary<string, string>
             {
                 {"id", "id"},
                 {"created_at", "created_at"},
@@ -1455,7 +1455,7 @@ namespace BadgeMaker
                 {"last_update", "last_update"},
                 {"status_check_template_id", "status_check_template_id"},
             };
-            transaction.AlterTable(new AlterTableCommand(bindingsTable, bindingsSharedColumns));
+            transaction.AlterTable(new AlterTableCommand(layoutTable, layoutSharedColumns));
             DBMigrationUtil.CreateTimestampTriggers(transaction, "layout");
             DBMigrationUtil.CreateVersionTrigger(transaction, "layout");
 
@@ -1491,21 +1491,21 @@ namespace BadgeMaker
         private static void MigrateToVersion1_13(string projectFolder, IQueryable transaction)
         {
             // The layout table needs the print_encoding_behavior column.
-            TableDefinition bindingsTable = new TableDefinition("layout");
-            bindingsTable.AddColumn("id", ColumnDataType.Integer, false, false, true);
-            bindingsTable.AddColumn("created_at", ColumnDataType.DateTime);
-            bindingsTable.AddColumn("updated_at", ColumnDataType.DateTime);
-            bindingsTable.AddColumn("path", ColumnDataType.Text, false, true);
-            bindingsTable.AddColumn("cci_id", ColumnDataType.Integer);
-            bindingsTable.AddColumn("version", ColumnDataType.Integer, /*is_not_null*/false, /*is_unique*/false, /*is_primary*/false, /*default_value*/0);
-            bindingsTable.AddColumn("last_update", ColumnDataType.DateTime);
-            bindingsTable.AddColumn("status_check_template_id", ColumnDataType.Integer);
-            bindingsTable.AddColumn("managed_credential_validity_period_unit", ColumnDataType.Text);
-            bindingsTable.AddColumn("managed_credential_validity_period_value", ColumnDataType.Integer);
-            bindingsTable.AddColumn("managed_credential_update_behavior", ColumnDataType.Text);
-            bindingsTable.AddColumn("print_encoding_behavior", ColumnDataType.Text);
-            bindingsTable.SetPrimaryKey("layout_primary_key", "id");
-            Dictionary<string, string> bindingsSharedColumns = new Dictionary<string, string>
+            TableDefinition layoutTable = new TableDefinition("layout");
+            layoutTable.AddColumn("id", ColumnDataType.Integer, false, false, true);
+            layoutTable.AddColumn("created_at", ColumnDataType.DateTime);
+            layoutTable.AddColumn("updated_at", ColumnDataType.DateTime);
+            layoutTable.AddColumn("path", ColumnDataType.Text, false, true);
+            layoutTable.AddColumn("cci_id", ColumnDataType.Integer);
+            layoutTable.AddColumn("version", ColumnDataType.Integer, /*is_not_null*/false, /*is_unique*/false, /*is_primary*/false, /*default_value*/0);
+            layoutTable.AddColumn("last_update", ColumnDataType.DateTime);
+            layoutTable.AddColumn("status_check_template_id", ColumnDataType.Integer);
+            layoutTable.AddColumn("managed_credential_validity_period_unit", ColumnDataType.Text);
+            layoutTable.AddColumn("managed_credential_validity_period_value", ColumnDataType.Integer);
+            layoutTable.AddColumn("managed_credential_update_behavior", ColumnDataType.Text);
+            layoutTable.AddColumn("print_encoding_behavior", ColumnDataType.Text);
+            layoutTable.SetPrimaryKey("layout_primary_key", "id");
+            Dictionary<string, string> layoutSharedColumns = new Dictionary<string, string>
             {
                 {"id", "id"},
                 {"created_at", "created_at"},
@@ -1519,7 +1519,7 @@ namespace BadgeMaker
                 {"managed_credential_validity_period_value", "managed_credential_validity_period_value"},
                 {"managed_credential_update_behavior", "managed_credential_update_behavior"},
             };
-            transaction.AlterTable(new AlterTableCommand(bindingsTable, bindingsSharedColumns));
+            transaction.AlterTable(new AlterTableCommand(layoutTable, layoutSharedColumns));
             DBMigrationUtil.CreateTimestampTriggers(transaction, "layout");
             DBMigrationUtil.CreateVersionTrigger(transaction, "layout");
         }
