@@ -152,7 +152,6 @@ namespace BadgeMaker.Connect
                 if (insertedRecordID != null)
                 {
                     var projectConfiguration = await GetProjectConfigurationAsync();
-                    var primaryTable = projectConfiguration.PrimaryTable;
                     var recordID = insertedRecordIDs.First().Value;
 
                     if (passportPhoto != null)
@@ -218,7 +217,7 @@ namespace BadgeMaker.Connect
 
                     var localTransaction = transactions[dataSources.First(dataSource => dataSource.DatabaseType == DatabaseType.LocalProject).ID];
 
-                    var missingRecordIDs = records.Any(b => b[primaryTable.PrimaryColumn] == null);
+                    var missingRecordIDs = records.Any(record => record[primaryTable.PrimaryColumn] == null);
                     HashSet<object> usedIDs = null;
                     if (missingRecordIDs)
                     {
@@ -277,9 +276,9 @@ namespace BadgeMaker.Connect
                                 if (primaryTable.PrimaryColumn.IsAutoIncrement)
                                 {
                                     var linkColumn = table == primaryTable ? table.PrimaryColumn : table.ParentLinkColumn;
-                                    var transaction2 = transactions[linkColumn.Table.DataSource.ID];
+                                    var linkTransaction = transactions[linkColumn.Table.DataSource.ID];
 
-                                    record[table.PrimaryColumn] = transaction2.SelectData(new SelectDataCommand(
+                                    record[table.PrimaryColumn] = linkTransaction.SelectData(new SelectDataCommand(
                                         linkColumn.Table.TableName, new[] { linkColumn.ColumnName })).Rows.Cast<DataRow>().LastOrDefault()?[0];
                                 }
                             }
@@ -385,10 +384,10 @@ namespace BadgeMaker.Connect
                     var dataIndex = GetDataIndexAsync().Result;
                     var dataStoresByIDs = GetDataStoresAsync().Result;
                     var allTables = AllLinkedTables(projectConfiguration)
-                        .Where(b => b.Permissions.HasFlag(TablePermissions.DeleteRows))
+                        .Where(table => table.Permissions.HasFlag(TablePermissions.DeleteRows))
                         .Reverse().ToArray();
                     var dataIndexRecords = recordIDsArray.Select(recordID => dataIndex.GetDataIndexRecord(recordID)).ToArray();
-                    var dataSources = allTables.Select(id => id.DataSource).Distinct().ToArray();
+                    var dataSources = allTables.Select(table => table.DataSource).Distinct().ToArray();
                     foreach (var dataSource in dataSources)
                     {
                         var dataStore = dataStoresByIDs[dataSource.ID];
@@ -447,8 +446,8 @@ namespace BadgeMaker.Connect
                     var projectConfiguration = GetProjectConfigurationAsync().Result;
                     var dataIndex = GetDataIndexAsync().Result;
                     var dataStoresByIDs = GetDataStoresAsync().Result;
-                    var modifiedTables = modifications.Values.SelectMany(b => b.Columns).Distinct().ToArray().Select(column => column.Table).Distinct().ToArray();
-                    var dataSources = modifiedTables.Select(id => id.DataSource).Distinct().ToArray();
+                    var modifiedTables = modifications.Values.SelectMany(recordModifications => recordModifications.Columns).Distinct().ToArray().Select(column => column.Table).Distinct().ToArray();
+                    var dataSources = modifiedTables.Select(table => table.DataSource).Distinct().ToArray();
                     var localDataSource = projectConfiguration.DataSources.First(dataSource => dataSource.DatabaseType == DatabaseType.LocalProject);
                     var localTable = localDataSource.Tables.First();
                     foreach (var dataSource in dataSources)
@@ -1014,12 +1013,12 @@ namespace BadgeMaker.Connect
                     }
                     else
                     {
-                        var imageTypeFilter = CreateIDFilter(imageIdFromDb.Value, DB.Image_Table.Id_Column);
+                        var imageRowFilter = CreateIDFilter(imageIdFromDb.Value, DB.Image_Table.Id_Column);
                         localTransaction.UpdateData(new UpdateDataCommand(DB.Image_Table, new Dictionary<string, object>()
                         {
                             { DB.Image_Table.PersonId_Column, recordID },
                             { DB.Image_Table.Type_Column, photoType }
-                        }, imageTypeFilter));
+                        }, imageRowFilter));
                     }
 
                     if (imageIdFromDb == null)
@@ -1364,7 +1363,7 @@ namespace BadgeMaker.Connect
                                     .Rows.Count == 0;
 
                                     var values = tableTriggers.ToDictionary(trigger => trigger.Column.ColumnName,
-                                        trigger => GetTriggerResult(trigger, localTransaction ?? (IDataStoreTransaction)transaction, arguments));
+                                        trigger => GetTriggerResult(trigger, localTransaction ?? transaction, arguments));
 
                                     if (isNew)
                                     {
@@ -1580,7 +1579,7 @@ namespace BadgeMaker.Connect
 
                 if (addedRecordsInfos.Any() || modifiedRecordsInfos.Any() || removedRecordIDs.Any())
                 {
-                    dataView.ModifyRecordIDs(addedRecordsInfos, modifiedRecordsInfos, removedRecordIDs.ToArray());
+                    dataView.ModifyRecordIDs(addedRecordsInfos, modifiedRecordsInfos, removedRecordIDs);
                 }
             }
         }

@@ -127,8 +127,7 @@ namespace BadgeMaker.Connect
             DetectExternalRecordChanges(sortedResult.DataIndexRecordLookup, filter);
 
             var recordInfos = sortedResult.SortedRecordInfos;
-            var recordOffset = recordInfos.Length;
-            return new DataIndexView(this, filter, sortOrder, recordInfos, recordOffset);
+            return new DataIndexView(this, filter, sortOrder, recordInfos, recordInfos.Length);
         }
 
         public IEnumerable<PersonRecord> LoadRecords(IEnumerable<long> recordIDs)
@@ -247,7 +246,7 @@ namespace BadgeMaker.Connect
         public long[] AddRecords(IEnumerable<object> recordIDs)
         {
             var numericIDs = recordIDs.Select(recordID => GetNumericRecordID(recordID)).ToArray();
-            var loadedRecords = LoadDataIndexrecords(_dataIndexRecordDefinition, numericIDs);
+            var loadedRecords = LoadDataIndexRecords(_dataIndexRecordDefinition, numericIDs);
             using (Locking.Write(_recordsLock))
             {
                 var newRecordInfos = GetRecordInfos(numericIDs);
@@ -263,7 +262,7 @@ namespace BadgeMaker.Connect
 
         public void EditRecords(IEnumerable<long> recordIDs)
         {
-            var loadedRecords = LoadDataIndexrecords(_dataIndexRecordDefinition, recordIDs);
+            var loadedRecords = LoadDataIndexRecords(_dataIndexRecordDefinition, recordIDs);
             using (Locking.Write(_recordsLock))
             {
                 foreach (var loadedRecordKeyValuePair in loadedRecords)
@@ -359,10 +358,10 @@ namespace BadgeMaker.Connect
             return LoadDataFromTable(table, columns, filterColumns, null, sortOrder, null);
         }
 
-        private IDictionary<long, DataIndexRecord> LoadDataIndexrecords(DataIndexRecordDefinition recordDefinition, IEnumerable<long> recordIDs)
+        private IDictionary<long, DataIndexRecord> LoadDataIndexRecords(DataIndexRecordDefinition recordDefinition, IEnumerable<long> recordIDs)
         {
             var primaryColumn = _personRecordDefinition.Properties.Select(column => column.Table).FirstOrDefault(table => table.IsPrimary).PrimaryColumn;
-            var actualIDs = recordIDs.Select(id => (object)GetActualRecordID(id));
+            var actualIDs = recordIDs.Select(id => GetActualRecordID(id));
             var filter = Operation.In(new Identifier(primaryColumn.Table.TableName, primaryColumn.ColumnName), actualIDs);
             var sortedResult = GetSortedDataIndexRecords(filter, null, null);
             return sortedResult.DataIndexRecordLookup;
@@ -516,7 +515,7 @@ namespace BadgeMaker.Connect
         private SortedDataIndexResult GetSortedDataIndexRecords(Operation filter, OrderTerm sortOrder, CancellationToken? cancellationToken)
         {
             var filterRulesPerTable = GetFilterRulesPerTable(filter);
-            var sortOrderColumn = sortOrder != null ? ResolveColumn(sortOrder.Expression as Identifier).Table : null;
+            var sortOrderTable = sortOrder != null ? ResolveColumn(sortOrder.Expression as Identifier).Table : null;
 
             // Process all tables sequentially in batches, collecting the data
             // index records and potentially sorting the output
@@ -541,11 +540,11 @@ namespace BadgeMaker.Connect
             {
                 foreach (var table in nextTables)
                 {
-                    var matchesRootPrimaryTable = table == sortOrderColumn;
+                    var isSortOrderTable = table == sortOrderTable;
                     var requiredColumns = new[] { table.PrimaryColumn }.Concat(GetLinkedTables(table).Select(linkedTable => linkedTable.ParentLinkColumn)).Distinct().ToArray();
                     var filterRules = filterRulesPerTable.ContainsKey(table.ID) ? filterRulesPerTable[table.ID] : null;
 
-                    var sortedTable = LoadIndexDataFromTable(table, requiredColumns, filterRulesPerTable, matchesRootPrimaryTable ? sortOrder : null);
+                    var sortedTable = LoadIndexDataFromTable(table, requiredColumns, filterRulesPerTable, isSortOrderTable ? sortOrder : null);
                     if (cancellationToken.HasValue)
                     {
                         cancellationToken.Value.ThrowIfCancellationRequested();
@@ -578,7 +577,7 @@ namespace BadgeMaker.Connect
                             UpdateExternalIDMapping(currentSortedIDBatch);
                         }
 
-                        recordIDs = matchesRootPrimaryTable || sortOrderColumn == null
+                        recordIDs = isSortOrderTable || sortOrderTable == null
                             ? currentSortedIDBatch
                             : new object[sortedTable.Rows.Count];
                     }
@@ -628,7 +627,7 @@ namespace BadgeMaker.Connect
                                     }
                                 }
 
-                                if (matchesRootPrimaryTable && table != primaryTable)
+                                if (isSortOrderTable && table != primaryTable)
                                 {
                                     recordIDs[sortedRecordIndex++] = record[primaryTable.PrimaryColumn];
                                 }
@@ -637,10 +636,8 @@ namespace BadgeMaker.Connect
                     }
 
                     var correctlySortedRecordCount = sortedRecordIndex;
-                    if (matchesRootPrimaryTable && table != primaryTable && correctlySortedRecordCount < recordIDs.Length)
+                    if (isSortOrderTable && table != primaryTable && correctlySortedRecordCount < recordIDs.Length)
                     {
-                        var rootRowLookup = dataIndexRecordLookup[primaryTable.PrimaryColumn.ID];
-
                         var actuallySortedRecordIDs = new HashSet<object>(recordIDs.Take(correctlySortedRecordCount));
                         var uncorrectlySortedRecordIDs = currentSortedIDBatch.Where(recordID => !actuallySortedRecordIDs.Contains(recordID)).ToArray();
                         if (sortOrder.Direction == OrderDirection.Ascending)
@@ -919,7 +916,7 @@ namespace BadgeMaker.Connect
 
             if (!_externalMappingIDsLoaded)
             {
-                LoadExternalMappingID();
+                LoadExternalMappingIDs();
                 _externalMappingIDsLoaded = true;
             }
 
@@ -941,7 +938,7 @@ namespace BadgeMaker.Connect
             SaveExternalMappingIDs(newIDs);
         }
 
-        private void LoadExternalMappingID()
+        private void LoadExternalMappingIDs()
         {
             var mappingTable = _localDataStore.SelectData(new SelectDataCommand(
                 from: DB.ExternalIdMapping_Table,
@@ -950,8 +947,8 @@ namespace BadgeMaker.Connect
 
             foreach (DataRow row in mappingTable.Rows)
             {
-                var localID = Convert.ToInt64(row[(string)DB.ExternalIdMapping_Table.LocalId_Column]);
-                var externalID = Convert.ToString(row[(string)DB.ExternalIdMapping_Table.ExternalId_Column]);
+                var localID = Convert.ToInt64(row[DB.ExternalIdMapping_Table.LocalId_Column]);
+                var externalID = Convert.ToString(row[DB.ExternalIdMapping_Table.ExternalId_Column]);
                 _numericIDMapping[localID] = externalID;
                 _actualIDMapping[externalID] = localID;
             }

@@ -17,10 +17,10 @@ namespace BadgeMaker.Connect
         public PersonRecordInfo[] SortedRecordInfos { get; private set; }
         public DataIndexRecordDefinition RecordDefinition { get; private set; }
 
-        public SortedDataIndexResult(Dictionary<long, DataIndexRecord> dataIndexRecordLookup, PersonRecordInfo[] sortedRecordIDs, DataIndexRecordDefinition recordDefinition)
+        public SortedDataIndexResult(Dictionary<long, DataIndexRecord> dataIndexRecordLookup, PersonRecordInfo[] sortedRecordInfos, DataIndexRecordDefinition recordDefinition)
         {
             DataIndexRecordLookup = dataIndexRecordLookup;
-            SortedRecordInfos = sortedRecordIDs;
+            SortedRecordInfos = sortedRecordInfos;
             RecordDefinition = recordDefinition;
         }
     }

@@ -136,20 +136,20 @@ namespace BadgeMaker.Connect
                     var sDsn = new StringBuilder(1024);
                     var sDescription = new StringBuilder(1024);
 
-                    short sResult;
+                    Odbc32.Result sResult;
 
                     short nDsn = 0;
                     short nDescription = 0;
 
                     do
                     {
-                        sResult = (short)Odbc32.SQLDataSources(hEnv, Odbc32.Direction.SQL_FETCH_NEXT, sDsn, (short)sDsn.Capacity, ref nDsn, sDescription, (short)sDescription.Capacity, ref nDescription);
+                        sResult = Odbc32.SQLDataSources(hEnv, Odbc32.Direction.SQL_FETCH_NEXT, sDsn, (short)sDsn.Capacity, ref nDsn, sDescription, (short)sDescription.Capacity, ref nDescription);
 
-                        if (sResult == 0)
+                        if (sResult == Odbc32.Result.SQL_SUCCESS)
                         {
                             results.Add(sDsn.ToString());
                         }
-                    } while (sResult == 0);
+                    } while (sResult == Odbc32.Result.SQL_SUCCESS);
                 }
                 catch (Exception ex)
                 {
