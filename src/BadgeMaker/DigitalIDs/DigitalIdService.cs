@@ -229,7 +229,7 @@ namespace BadgeMaker.DigitalIDs
                         columns: new[] { DB.Person_Table.Id_Column, idColumn },
                         filter: Operation.Equal(new Identifier(DB.Person_Table, statusColumn), DigitalIdStatus.Available));
 
-                    var result = (DataTable)_dataStore.SelectData(query);
+                    var result = _dataStore.SelectData(query);
 
                     var recordDigitalIDs = result.Rows.Cast<DataRow>()
                         .ToDictionary(
@@ -266,7 +266,7 @@ namespace BadgeMaker.DigitalIDs
                             if (groups.Any())
                             {
                                 foreach (var group in groups)
-                                    SaveRecordDigitalIdStatus(group.Select(jobId => (jobId, type)), ConvertDigitalIdStatus(group.Key));
+                                    SaveRecordDigitalIdStatus(group.Select(recordID => (recordID, type)), ConvertDigitalIdStatus(group.Key));
                             }
                         }
                         else
@@ -307,10 +307,10 @@ namespace BadgeMaker.DigitalIDs
 
             using (var projectReadonlyView = await _project.GetDataViewAsync(recordIDs).ConfigureAwait(false))
             {
-                var cardDesignIDsByView = projectConfiguration.CardDesigns.ToDictionary(cardDesignInfo => cardDesignInfo.ID, cardDesignInfo => cardDesignInfo);
+                var cardDesignInfosByID = projectConfiguration.CardDesigns.ToDictionary(cardDesignInfo => cardDesignInfo.ID, cardDesignInfo => cardDesignInfo);
                 cardDesignInfos = projectReadonlyView.RecordInfos.ToDictionary(
                     recordInfo => recordInfo.ID,
-                    recordInfo => recordInfo.CardDesignID.HasValue && cardDesignIDsByView.TryGetValue(recordInfo.CardDesignID.Value, out var cardDesignInfo) ? cardDesignInfo : null);
+                    recordInfo => recordInfo.CardDesignID.HasValue && cardDesignInfosByID.TryGetValue(recordInfo.CardDesignID.Value, out var cardDesignInfo) ? cardDesignInfo : null);
             }
 
             // Start jobs
@@ -422,11 +422,11 @@ namespace BadgeMaker.DigitalIDs
                 using (var projectReadonlyView = await _project.GetDataViewAsync(recordIDs).ConfigureAwait(false))
                 {
                     var cardDesignInfosByID = projectConfiguration.CardDesigns.ToDictionary(cardDesignInfo => cardDesignInfo.ID, cardDesignInfo => cardDesignInfo);
-                    var cardDesignInfosByRecordID = projectReadonlyView.RecordInfos.ToDictionary(recordInfo => recordInfo.ID, recordInfo => recordInfo.CardDesignID);
+                    var cardDesignIDsByRecordID = projectReadonlyView.RecordInfos.ToDictionary(recordInfo => recordInfo.ID, recordInfo => recordInfo.CardDesignID);
                     
-                    foreach (var kv in jobs)
-                        if (cardDesignInfosByRecordID.TryGetValue(kv.RecordID, out var cardDesignID) && cardDesignID != null && cardDesignInfosByID.TryGetValue(cardDesignID.Value, out var cardDesignInfo))
-                            kv.CardDesignInfo = cardDesignInfo;
+                    foreach (var job in jobs)
+                        if (cardDesignIDsByRecordID.TryGetValue(job.RecordID, out var cardDesignID) && cardDesignID != null && cardDesignInfosByID.TryGetValue(cardDesignID.Value, out var cardDesignInfo))
+                            job.CardDesignInfo = cardDesignInfo;
                 }
 
                 // Load data for jobs (records, images, etc.)
@@ -441,8 +441,7 @@ namespace BadgeMaker.DigitalIDs
 
                     try
                     {
-                        var recordData = GetRecordData(personRecord);
-                        job.RecordData = recordData;
+                        job.RecordData = GetRecordData(personRecord);
 
                         if (job.RecordData.TryGetValue(emailColumn.FullColumnName, out var emailAddress) && emailAddress is string email && !string.IsNullOrEmpty(email))
                         {
@@ -796,7 +795,7 @@ namespace BadgeMaker.DigitalIDs
                 columns: columns,
                 filter: Operation.In(new Identifier(DB.Person_Table, DB.Person_Table.Id_Column), recordIDs));
 
-            var result = (DataTable)_dataStore.SelectData(query);
+            var result = _dataStore.SelectData(query);
 
             var digitalIDInfos = result.Rows.Cast<DataRow>()
                 .SelectMany(row => {
@@ -909,13 +908,12 @@ namespace BadgeMaker.DigitalIDs
         {
             using (var transaction = _dataStore.BeginTransaction())
             {
-                var recordIDsGroupedByDocumentType = recordIDsAndDocumentTypes.GroupBy(jobID => jobID.DocumentType, jobID => jobID.RecordID);
+                var recordIDsGroupedByDocumentType = recordIDsAndDocumentTypes.GroupBy(entry => entry.DocumentType, entry => entry.RecordID);
 
                 foreach (var group in recordIDsGroupedByDocumentType)
                 {
                     var (_, statusColumnName) = GetIdAndStatusColumns(group.Key);
-                    var batches = group.GetBatches(500);
-                    foreach (var recordIDBatch in batches)
+                    foreach (var recordIDBatch in group.GetBatches(500))
                     {
                         var command = new UpdateDataCommand(
                             DB.Person_Table,
@@ -1001,9 +999,9 @@ namespace BadgeMaker.DigitalIDs
 
         private static string CreateTemporaryDirectory()
         {
-            var temporaryFilePath = Path.Combine(Path.GetTempPath(), "bms_" + Path.GetRandomFileName());
-            Directory.CreateDirectory(temporaryFilePath);
-            return temporaryFilePath;
+            var temporaryDirectory = Path.Combine(Path.GetTempPath(), "bms_" + Path.GetRandomFileName());
+            Directory.CreateDirectory(temporaryDirectory);
+            return temporaryDirectory;
         }
 
         private static string GetCardDesignPath(string temporaryDirectory)
@@ -1016,7 +1014,7 @@ namespace BadgeMaker.DigitalIDs
         {
             var loadedBiometricImages = new Dictionary<Design.BiometricImageType, Bitmap>();
 
-            // NOTE(v2.25): We don't need to dispose the Bitmap instances in the loadedImages collection,
+            // NOTE(v2.25): We don't need to dispose the Bitmap instances in the loadedBiometricImages collection,
             //              because (as of writing) the bitmaps are not directly disposable, and will only
             //              be deallocated along with the BadgeRenderer instance.
 

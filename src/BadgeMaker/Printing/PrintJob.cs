@@ -128,8 +128,8 @@ namespace BadgeMaker.Printing
 
             try
             {
-                var statusCheckJobs = GetPrintJobs().Where(printJobInfo => printJobInfo.StatusCheckIssuance != null);
-                foreach (var printJobInfo in statusCheckJobs)
+                var printJobsWithStatusCheck = GetPrintJobs().Where(printJobInfo => printJobInfo.StatusCheckIssuance != null);
+                foreach (var printJobInfo in printJobsWithStatusCheck)
                 {
                     if (printJobInfo.StatusCheckJobID != null)
                     {

@@ -170,40 +170,40 @@ namespace BadgeMaker.StatusCheck {
         }
 
         public void RemoveJob(Guid jobID, IDataStoreTransaction transaction = null) {
-            var localTransaction = transaction == null;
+            var isLocalTransaction = transaction == null;
             transaction = transaction ?? _dataStore.BeginTransaction();
             try {
                 transaction.DeleteData(new DeleteDataCommand(DB.StatusCheckJobs_Table,
                     where: Operation.Equal(new Identifier(DB.StatusCheckJobs_Table, DB.StatusCheckJobs_Table.Id_Column), jobID)
                 ));
-                if (localTransaction) {
+                if (isLocalTransaction) {
                     transaction.Commit();
                 }
             } catch (Exception ex) {
                 _logger.Warning($"Failed to remove status check job with ID {jobID}:", ex);
                 throw;
             } finally {
-                if (localTransaction) {
+                if (isLocalTransaction) {
                     transaction.Dispose();
                 }
             }
         }
 
         public void RemoveJobWithParentID(Guid parentJobID, IDataStoreTransaction transaction = null) {
-            var localTransaction = transaction == null;
+            var isLocalTransaction = transaction == null;
             transaction = transaction ?? _dataStore.BeginTransaction();
             try {
                 transaction.DeleteData(new DeleteDataCommand(DB.StatusCheckJobs_Table,
                     where: Operation.Equal(new Identifier(DB.StatusCheckJobs_Table, DB.StatusCheckJobs_Table.ParentId_Column), parentJobID)
                 ));
-                if (localTransaction) {
+                if (isLocalTransaction) {
                     transaction.Commit();
                 }
             } catch (Exception ex) {
                 _logger.Warning($"Failed to remove status check job with parent ID {parentJobID}:", ex);
                 throw;
             } finally {
-                if (localTransaction) {
+                if (isLocalTransaction) {
                     transaction.Dispose();
                 }
             }
@@ -253,12 +253,10 @@ namespace BadgeMaker.StatusCheck {
                 var recordID = Convert.ToInt64(row[DB.StatusCheckJobs_Table.RecordId_Column]);
                 var type = (StatusCheckJobType) Enum.Parse(typeof(StatusCheckJobType),
                     Convert.ToString(row[DB.StatusCheckJobs_Table.Type_Column]));
-                Guid? parentID;
-                parentID = Guid.TryParse(Convert.ToString(row[DB.StatusCheckJobs_Table.ParentId_Column]), out Guid jobID) ? jobID : default(Guid?);
+                Guid? parentID = Guid.TryParse(Convert.ToString(row[DB.StatusCheckJobs_Table.ParentId_Column]), out Guid jobID) ? jobID : default(Guid?);
                 var status = (StatusCheckJobStatus) Enum.Parse(typeof(StatusCheckJobStatus),
                     Convert.ToString(row[DB.StatusCheckJobs_Table.Status_Column]));
-                ResultCode? responseCode;
-                responseCode = Enum.TryParse(Convert.ToString(row[DB.StatusCheckJobs_Table.ResponseCode_Column]), out ResultCode resultCode) ? resultCode : default(ResultCode?);
+                ResultCode? responseCode = Enum.TryParse(Convert.ToString(row[DB.StatusCheckJobs_Table.ResponseCode_Column]), out ResultCode resultCode) ? resultCode : default(ResultCode?);
                 var statusCheckUrl = Convert.ToString(row[DB.StatusCheckJobs_Table.StatusCheckUrl_Column]);
                 return new StatusCheckJob(id, recordID, type, parentID) {
                     Status = status,

@@ -353,7 +353,7 @@ namespace BadgeMaker.StatusCheck
                             }
                         }
 
-                        if (!UpdateJobStatus(job, StatusCheckJobStatus.WaitingForResponse, job2 => job2.Status != StatusCheckJobStatus.Canceled))
+                        if (!UpdateJobStatus(job, StatusCheckJobStatus.WaitingForResponse, currentJob => currentJob.Status != StatusCheckJobStatus.Canceled))
                         {
                             _logger.Info($"Status Check job for record #{job.RecordID} has been canceled.");
                             continue;
