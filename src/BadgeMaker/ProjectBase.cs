@@ -64,7 +64,7 @@ namespace BadgeMaker
 
 		public abstract Task<bool> DeleteBiometricImageAsync(long recordID, BiometricImageType imageType);
 
-		protected abstract void OnDigitalIdStatusChanged((long recordID, DigitalIdType idType)[] recordIDs, DigitalIdStatus newStatus);
+		protected abstract void OnDigitalIdStatusChanged((long recordID, DigitalIdType idType)[] ids, DigitalIdStatus newStatus);
 
 		protected abstract void OnStatusCheckStatusChanged(long[] recordIDs);
 
