@@ -61,11 +61,11 @@ namespace BadgeMaker {
 
 							gfx.ScaleTransform(RenderingDPI / 96F, RenderingDPI / 96F); // Scale from 96 DPI to 150 DPI
 
-							DesignLayer front_layer = (front ? cardDesign.FrontDocument : cardDesign.BackDocument)
+							DesignLayer fixedLayoutLayer = (front ? cardDesign.FrontDocument : cardDesign.BackDocument)
 								.Layers.FirstOrDefault(layer => layer.Type == LayerType.FixedLayout);
 
-							CardDesignRenderer.PreloadResources(cardDesign, front_layer, renderSettings, resourceLoader);
-							IEnumerable<RenderError> renderErrors = CardDesignRenderer.Render(gfx, cardDesign, front_layer, renderSettings, resourceLoader);
+							CardDesignRenderer.PreloadResources(cardDesign, fixedLayoutLayer, renderSettings, resourceLoader);
+							IEnumerable<RenderError> renderErrors = CardDesignRenderer.Render(gfx, cardDesign, fixedLayoutLayer, renderSettings, resourceLoader);
 							if (renderErrors.Any() && errorHandler != null) {
 								errorHandler(renderErrors);
 							}

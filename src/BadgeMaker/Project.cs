@@ -81,9 +81,9 @@ namespace BadgeMaker
 				Logger.Info(
 					$"Creating data view #{dataViewID} (filter: {(filter != null ? "yes" : "no")}, order: {(order != null ? "yes" : "no")}).");
 
-				var recordInfo = await GetPersonRecordsInfoAsync(filter, null, order);
+				var recordInfos = await GetPersonRecordsInfoAsync(filter, null, order);
 
-				var dataView = new ProjectDataView(this, dataViewID, filter, order, recordInfo);
+				var dataView = new ProjectDataView(this, dataViewID, filter, order, recordInfos);
 				lock (_activeDataViewsLock)
 				{
 					_activeDataViews.Add(dataView);
@@ -403,7 +403,7 @@ namespace BadgeMaker
 						if (modification.RecordVersion != null)
 						{
 							var versionFilter = Operation.Equal(new Identifier(DB.Person_Table.Version_Column),
-								(object) modification.RecordVersion.Value);
+								modification.RecordVersion.Value);
 							versionedFilter = Operation.And(filter, versionFilter);
 						}
 
@@ -443,10 +443,10 @@ namespace BadgeMaker
 							}
 						}
 
-						var edittedRecordCount =
+						var editedRecordCount =
 							transaction.UpdateData(new UpdateDataCommand(DB.Person_Table, changedColumns, versionedFilter));
-						numberOfUpdatedRecords += edittedRecordCount;
-						if (edittedRecordCount == 0)
+						numberOfUpdatedRecords += editedRecordCount;
+						if (editedRecordCount == 0)
 						{
 							Logger.Info($"Failed to edit person record #{recordID}.");
 						}
@@ -818,22 +818,22 @@ namespace BadgeMaker
 					                    (string) (imageType == BiometricImageType.PassportPhoto ? DB.Person_Table.PhotoId_Column : DB.Person_Table.SignatureId_Column);
 
 					var filter = new Operation(Operator.Equal, new Identifier(DB.Person_Table.Id_Column), recordID);
-					var imageReadCommand = _localDataStore.SelectData(new SelectDataCommand(DB.Person_Table, new[] { imageColumn },
+					var imageRow = _localDataStore.SelectData(new SelectDataCommand(DB.Person_Table, new[] { imageColumn },
 						null, filter)).Rows.OfType<DataRow>().FirstOrDefault();
-					if (imageReadCommand == null)
+					if (imageRow == null)
 					{
 						Logger.Info($"Person record #{recordID} does not have a {imageType}.");
 						return null;
 					}
 
-					object image = imageReadCommand[imageColumn];
-					if (object.Equals(image, DBNull.Value) || image == null)
+					object imageID = imageRow[imageColumn];
+					if (object.Equals(imageID, DBNull.Value) || imageID == null)
 					{
 						Logger.Info($"Person record #{recordID} does not have a {imageType}.");
 						return null;
 					}
 
-					var localImageID = GetLocalImageID(image, imageType, imageSourceConfig.ImageFormat);
+					var localImageID = GetLocalImageID(imageID, imageType, imageSourceConfig.ImageFormat);
 					return _localFileStore.GetFile(localImageID);
 				}
 				catch (FileStoreException ex)
@@ -999,15 +999,15 @@ namespace BadgeMaker
 		{
 			var filter = new Operation(Operator.Equal, new Identifier(DB.Person_Table.Id_Column),
 				recordID);
-			var imageReadCommand = _localDataStore.SelectData(new SelectDataCommand(DB.Person_Table,
+			var imageRow = _localDataStore.SelectData(new SelectDataCommand(DB.Person_Table,
 				new[] { imageIdColumn.ColumnName }, filter: filter)).Rows.OfType<DataRow>().FirstOrDefault();
-			if (imageReadCommand == null)
+			if (imageRow == null)
 			{
 				Logger.Warning($"No record found with ID #{recordID}, cannot save {imageType} image.");
 				return false;
 			}
 
-			object filenameValue = imageReadCommand[imageIdColumn.ColumnName];
+			object filenameValue = imageRow[imageIdColumn.ColumnName];
 			if (Equals(filenameValue, DBNull.Value) || filenameValue == null)
 			{
 				Logger.Warning($"Failed to store image for person record #{recordID}: filename column {imageIdColumn.ColumnName} is empty.");
@@ -1050,7 +1050,7 @@ namespace BadgeMaker
 		private void RemoveBiometricImagesWithInternalID(IEnumerable<long> recordIDs, BiometricImageType imageType, ImageFormat imageFormat, ColumnConfiguration imageIdColumn)
 		{
 			var filter = Operation.And(Operation.Or(CreateIDFilters(recordIDs, DB.Image_Table.PersonId_Column)), Operation.Equal(new Identifier(DB.Image_Table.Type_Column), (imageType == BiometricImageType.PassportPhoto) ? "photos" : "signatures"));
-			var readCommand = _localDataStore.SelectData(new SelectDataCommand(DB.Image_Table,
+			var imageTable = _localDataStore.SelectData(new SelectDataCommand(DB.Image_Table,
 				new string[] { DB.Image_Table.Id_Column },
 				filter: Operation.And(Operation.Equal(new Identifier(DB.Image_Table.Removed_Column), 0), filter)));
 			if (_localDataStore.DeleteData(new DeleteDataCommand(DB.Image_Table, filter)) == 0)
@@ -1058,7 +1058,7 @@ namespace BadgeMaker
 				Logger.Info($"Failed to unlink image row for {imageType}.");
 			}
 
-			foreach (DataRow row in readCommand.Rows)
+			foreach (DataRow row in imageTable.Rows)
 			{
 				var imageID = row[DB.Image_Table.Id_Column];
 				_localFileStore.RemoveFile(GetLocalImageID(imageID, imageType, imageFormat));
@@ -1067,16 +1067,16 @@ namespace BadgeMaker
 
 		private void RemoveBiometricImagesWithFilenameColumnID(IEnumerable<long> recordIDs, BiometricImageType imageType, ImageFormat imageFormat, ColumnConfiguration imageIdColumn)
 		{
-			var readCommands = new List<DataRow>();
+			var filenameRows = new List<DataRow>();
 			foreach (var filter in CreateIDFilters(recordIDs, DB.Person_Table.Id_Column))
 			{
-				readCommands.AddRange(_localDataStore.SelectData(new SelectDataCommand(
+				filenameRows.AddRange(_localDataStore.SelectData(new SelectDataCommand(
 					DB.Person_Table,
 					new[] { imageIdColumn.ColumnName },
 					filter: filter)).Rows.Cast<DataRow>());
 			}
 
-			foreach (DataRow row in readCommands)
+			foreach (DataRow row in filenameRows)
 			{
 				object filenameValue = row[imageIdColumn.ColumnName];
 				string imagefilename = GetLocalImageID(filenameValue, imageType, imageFormat);
@@ -1333,25 +1333,25 @@ namespace BadgeMaker
 				var originalRecordInfoIDs = new HashSet<long>(dataView.RecordInfos.Select(recordInfo => recordInfo.ID));
 				var recordInfos = GetPersonRecordsInfoAsync(dataView.Filter, null, dataView.Order).Result.ToArray();
 				var recordIDs   = new HashSet<long>(modifiedRecordIDs);
-				var modifiedRecordsNoLongerMatchingFilter = new Dictionary<PersonRecordInfo, int>();
-				var modifiedRecordsNowMatchingFilter = new Dictionary<PersonRecordInfo, int>();
+				var addedRecordInfos = new Dictionary<PersonRecordInfo, int>();
+				var modifiedRecordInfos = new Dictionary<PersonRecordInfo, int>();
 				for (int i = 0; i < recordInfos.Length; ++i) {
 					var recordInfo = recordInfos[i];
 					if (recordIDs.Contains(recordInfo.ID)) {
 						if (originalRecordInfoIDs.Contains(recordInfo.ID)) {
-							modifiedRecordsNowMatchingFilter[recordInfo] = i;
+							modifiedRecordInfos[recordInfo] = i;
 						}
 						else {
-							modifiedRecordsNoLongerMatchingFilter[recordInfo] = i;
+							addedRecordInfos[recordInfo] = i;
 						}
 
 						recordIDs.Remove(recordInfo.ID);
 					}
 				}
 
-				var recordIDsRemainingAfterFilter = recordIDs.ToArray();
-				if (modifiedRecordsNoLongerMatchingFilter.Any() || modifiedRecordsNowMatchingFilter.Any() || recordIDsRemainingAfterFilter.Any()) {
-					dataView.ModifyRecordIDs(modifiedRecordsNoLongerMatchingFilter, modifiedRecordsNowMatchingFilter, recordIDsRemainingAfterFilter);
+				var removedRecordIDs = recordIDs.ToArray();
+				if (addedRecordInfos.Any() || modifiedRecordInfos.Any() || removedRecordIDs.Any()) {
+					dataView.ModifyRecordIDs(addedRecordInfos, modifiedRecordInfos, removedRecordIDs);
 				}
 			}
 		}
@@ -1387,12 +1387,12 @@ namespace BadgeMaker
 				personColumns.FirstOrDefault(column => column.ColumnName == DB.Person_Table.Id_Column),
 				null);
 			var dataSourceConfig = new DataSourceConfiguration(1, DatabaseType.LocalProject, new[] { tableConfig });
-			var imageSourceConfig1 =
+			var passportPhotoImageSourceConfig =
 				new ImageSourceConfiguration(1, BiometricImageType.PassportPhoto, ImageFormat.Png,
 					ImageSourceConfiguration.MaxImageSize300DPI,
 					columnsArray.First(column => column.ColumnName == DB.Person_Table.PhotoId_Column),
 					ImageSourceType.Local, ImageSourcePermissions.All, null, null);
-			var imageSourceConfig2 =
+			var signatureImageSourceConfig =
 				new ImageSourceConfiguration(2, BiometricImageType.Signature, ImageFormat.Png,
 					ImageSourceConfiguration.MaxImageSize300DPI,
 					columnsArray.First(column => column.ColumnName == DB.Person_Table.SignatureId_Column),
@@ -1406,7 +1406,7 @@ namespace BadgeMaker
 				projectName ?? "",
 				Guid.NewGuid(),
 				new[] { dataSourceConfig },
-				new[] { imageSourceConfig1, imageSourceConfig2 },
+				new[] { passportPhotoImageSourceConfig, signatureImageSourceConfig },
 				triggerArray,
 				new CardDesignInfo[0],
 				new CardDesignLinkConfiguration(null, null, null),
@@ -1423,42 +1423,42 @@ namespace BadgeMaker
 
 		private static ColumnConfiguration GetInternalColumnConfiguration(ColumnDefinition column, int index)
 		{
-			string columnName = column.ColumnName;
+			string displayName = column.ColumnName;
 			var columnType = GetColumnType(column.DataType);
 			object defaultValue = column.DefaultValue;
 			string[] choices = new string[0];
 			string[] digitalIdChoices = new string[] { "None", "Preparing", "Available", "Active", "Revoked", "Rejected", "Expired" };
 			if (column.ColumnName == "digital_id")
 			{
-				columnName = "Digital ID";
+				displayName = "Digital ID";
 			}
 			else if (column.ColumnName == "digital_id_status")
 			{
-				columnName = "Digital ID status";
+				displayName = "Digital ID status";
 				defaultValue = "None";
 				choices = digitalIdChoices;
 			}
 			else if (column.ColumnName == "enrollment_id")
 			{
-				columnName = "Enrollment ID";
+				displayName = "Enrollment ID";
 			}
 			else if (column.ColumnName == "enrollment_status")
 			{
-				columnName = "Enrollment status";
+				displayName = "Enrollment status";
 			}
 			else if (column.ColumnName == "wallet_pass_id")
 			{
-				columnName = "Wallet pass ID";
+				displayName = "Wallet pass ID";
 			}
 			else if (column.ColumnName == "wallet_pass_status")
 			{
-				columnName = "Wallet pass status";
+				displayName = "Wallet pass status";
 				defaultValue = "None";
 				choices = digitalIdChoices;
 			}
 
 			return new ColumnConfiguration((long)index + 1, column.ColumnName,
-				columnName, columnType, column.IsAutoIncrement,
+				displayName, columnType, column.IsAutoIncrement,
 				ColumnPermission.Hidden, column.IsUnique ? ColumnConstraint.Unique : column.IsRequired ? ColumnConstraint.Required : ColumnConstraint.Optional, defaultValue,
 				choices, 0L);
 		}
@@ -1468,11 +1468,11 @@ namespace BadgeMaker
 			var projectConfiguration = await GetProjectConfigurationAsync().ConfigureAwait(false);
 
 			var filter = CreateIDFilter(recordID, DB.Person_Table.Id_Column);
-			var personRecord = (await GetPersonRecordsInfoAsync(filter).ConfigureAwait(false)).FirstOrDefault();
-			if (personRecord?.HasStatusCheck == true && personRecord.IsStatusCheckOutOfDate != true)
+			var recordInfo = (await GetPersonRecordsInfoAsync(filter).ConfigureAwait(false)).FirstOrDefault();
+			if (recordInfo?.HasStatusCheck == true && recordInfo.IsStatusCheckOutOfDate != true)
 			{
 				var statusCheckTemplateConfig =
-					projectConfiguration.GetStatusCheckTemplateConfigurationForDesignID(personRecord?.CardDesignID);
+					projectConfiguration.GetStatusCheckTemplateConfigurationForDesignID(recordInfo?.CardDesignID);
 				if (statusCheckTemplateConfig != null && statusCheckTemplateConfig.HasBinding(imageType))
 				{
 					_localDataStore.UpdateData(new UpdateDataCommand(DB.Person_Table,
