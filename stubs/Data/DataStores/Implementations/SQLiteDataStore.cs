@@ -151,7 +151,7 @@ namespace Data.DataStores.Implementations
 			var error = DataStoreError.OtherError;
 			if (exception is SQLiteException sqlite)
 			{
-				switch ((SQLiteErrorCode)((int)sqlite.ResultCode & 0xFF))
+				switch (sqlite.ResultCode & SQLiteErrorCode.NonExtendedMask)
 				{
 					case SQLiteErrorCode.Busy:
 					case SQLiteErrorCode.Locked:

@@ -134,8 +134,6 @@ namespace Data.DataStores.Querying
 
 		public static Operation And(params Expression[] operands) => new Operation(Operator.And, operands);
 
-		public static Operation And(IEnumerable<Expression> operands) => new Operation(Operator.And, operands);
-
 		public static Operation Or(params Expression[] operands) => new Operation(Operator.Or, operands);
 
 		public static Operation In(Expression column, IEnumerable values) => new Operation(Operator.In, column).AddOperands(values);
