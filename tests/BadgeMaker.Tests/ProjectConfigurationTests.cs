@@ -29,13 +29,13 @@ namespace BadgeMaker.Tests
 				ColumnConfiguration surname = TestProjects.Column("Surname"), badge = TestProjects.Column("Badge"), dept = TestProjects.Column("Dept"), email = TestProjects.Column("Email");
 				var tab = new DetailViewTabConfiguration("Main", new[] { new DetailViewColumnConfiguration(surname, 1), new DetailViewColumnConfiguration(badge, 2) }, new[] { new DetailViewColumnConfiguration(email, 1) });
 				var trigger = new Trigger(0, dept, TriggerCondition.AfterCreateNewRecord, TriggerAction.SetConstantValue) { ConstantValue = "HQ" };
-				var columns = Project.CreateProjectConfiguration("Staff", new[] { surname, badge, dept, email }, new DetailViewConfiguration(new[] { surname }, new[] { tab }), new GalleryViewConfiguration(surname, dept), new[] { trigger });
+				var draft = Project.CreateProjectConfiguration("Staff", new[] { surname, badge, dept, email }, new DetailViewConfiguration(new[] { surname }, new[] { tab }), new GalleryViewConfiguration(surname, dept), new[] { trigger });
 				var template = new StatusCheckTemplateConfiguration(1, new[] { new StatusCheckPropertyBinding("org", "ACME"), new StatusCheckPropertyBinding("name", surname, new[] { new StatusCheckValueMapping("a", "b") }), new StatusCheckPropertyBinding("photo", BiometricImageType.PassportPhoto) });
-				var configuration = new ProjectConfiguration("Staff", old.ProjectID, columns.DataSources,
+				var configuration = new ProjectConfiguration("Staff", old.ProjectID, draft.DataSources,
 					new[] { new ImageSourceConfiguration(0, BiometricImageType.PassportPhoto, ImageFormat.Jpg, 600, null, ImageSourceType.Local, ImageSourcePermissions.Read, null, null) },
 					new[] { trigger }, old.CardDesigns, old.CardDesignLinkConfiguration, old.CCIs,
 					new StandAloneEncodingConfiguration(true, CardFrequency.LowFrequency, CardIdentifierType.WiegandNumber, WiegandFormat.ThirtyFour, null, badge, new[] { surname }),
-					columns.DetailViewConfiguration, columns.GalleryViewConfiguration, new BiometricSettings(false, true, new AspectRatio(1.5, 2), null),
+					draft.DetailViewConfiguration, draft.GalleryViewConfiguration, new BiometricSettings(false, true, new AspectRatio(1.5, 2), null),
 					new DigitalIdConfiguration(true, email, DigitalIdType.PDF), new StatusCheckConfiguration(StatusCheckIssuance.ReplaceExisting, StatusCheckIssuance.UpdateExisting, new[] { template }));
 				var changes = new List<ProjectConfigurationChanges>();
 				project.ProjectConfigurationChanged += (sender, change, updated) => changes.Add(change);
