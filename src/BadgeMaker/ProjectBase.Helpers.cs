@@ -208,6 +208,10 @@ namespace BadgeMaker
             {
                 return GetProjectError(fileStoreException.Error);
             }
+            else if (exception is ProjectException projectException)
+            {
+                return projectException.Error;
+            }
             else if (exception is AggregateException aggregateException)
             {
                 return GetProjectError(aggregateException.InnerExceptions.First(), defaultError);

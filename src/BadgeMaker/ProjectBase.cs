@@ -270,7 +270,7 @@ namespace BadgeMaker
 		{
 			lock (_projectConfigurationLoadingLock)
 			{
-				if (_projectConfigurationLoadingTask != null)
+				if (_projectConfigurationLoadingTask != null && !_projectConfigurationLoadingTask.IsFaulted)
 				{
 					return _projectConfigurationLoadingTask;
 				}
@@ -486,7 +486,7 @@ namespace BadgeMaker
 			{
 				try
 				{
-					var oldConfiguration = GetProjectConfigurationAsync().Result;
+					var oldConfiguration = GetProjectConfigurationAsync().GetAwaiter().GetResult();
 
 					if (!oldConfiguration.CardDesigns.Any(cardDesign => cardDesign.Name == cardDesignInfo.Name))
 					{
@@ -510,7 +510,7 @@ namespace BadgeMaker
 					{
 						_projectConfigurationLoadingTask = null;
 					}
-					var updatedConfiguration = GetProjectConfigurationAsync().Result;
+					var updatedConfiguration = GetProjectConfigurationAsync().GetAwaiter().GetResult();
 
 					//notify about the change
 					RaiseProjectConfigurationUpdated(new ProjectConfigurationChanges(ConfigurationChangeType.CardDesigns, new Dictionary<string, string>()), updatedConfiguration);

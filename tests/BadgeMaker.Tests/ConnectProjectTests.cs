@@ -109,6 +109,10 @@ namespace BadgeMaker.Tests
 			Assert.Equal(_people, configuration.PrimaryTable.TableName.Name);
 			Assert.Equal(TestDatabase.Password, external.Password);
 			Assert.Equal(_details, configuration.GetLinkedTables(configuration.PrimaryTable, false).Single(table => table.DataSource == external).TableName.Name);
+			// Records listed while a table is away fail; once it is back, they are read.
+			TestDatabase.Execute($"RENAME TABLE {_details} TO {_details}_away");
+			await Assert.ThrowsAsync<ProjectException>(() => IdsAsync(project));
+			TestDatabase.Execute($"RENAME TABLE {_details}_away TO {_details}");
 			var ids = await IdsAsync(project, null, new OrderTerm(_byName.Expression, OrderDirection.Descending));
 			Assert.Equal(new object[] { "Bob", "Ann" }, await ValuesAsync(project, "name", ids));
 			Assert.Equal(new object[] { null, "Sales" }, await ValuesAsync(project, "department", ids));

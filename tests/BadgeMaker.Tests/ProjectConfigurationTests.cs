@@ -119,6 +119,12 @@ namespace BadgeMaker.Tests
 				Assert.Equal((true, "Type"), (loadedDesign.IsSingleSided, loadedDesign.Bindings["Name"].Column.ColumnName));
 				var error = await Assert.ThrowsAsync<ProjectException>(() => project.UpdateCardDesignAsync(Design(9, null, "Other"), Archive(projects, "")["Staff"]));
 				Assert.Equal(ProjectError.CardDesignDoesNotExist, error.Error);
+				// A configuration that fails to load again keeps its error, and the next call loads it once the database is back.
+				projects.Sql("Staff", "ALTER TABLE triggers RENAME TO triggers_away");
+				error = await Assert.ThrowsAsync<ProjectException>(() => project.UpdateCardDesignAsync(Design(loadedDesign.ID, Col(loaded, "Type")), Archive(projects, "")["Staff"]));
+				Assert.Equal(ProjectError.DatabaseQueryError, error.Error);
+				projects.Sql("Staff", "ALTER TABLE triggers_away RENAME TO triggers");
+				Assert.Equal(loadedDesign.ID, (await project.GetProjectConfigurationAsync()).CardDesigns.Single().ID);
 
 				Assert.True(await project.UpdateProjectConfigurationAsync(With(loaded, new CardDesignInfo[0], new CardDesignLinkConfiguration(null, null, null), loaded.CCIs), new ColumnModifications[0], TestProjects.NoFiles, TestProjects.NoFiles));
 				Assert.Empty((await project.GetProjectConfigurationAsync()).CardDesigns);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -66,6 +67,19 @@ namespace BadgeMaker.Tests
 			var path = Path.Combine(DesignFolder(name), name + ".scd");
 			File.WriteAllText(path, scd);
 			return new Dictionary<string, Stream> { { name, CardDesignPacker.Pack(path, includeResources) } };
+		}
+
+		/// <summary>Runs SQL on the project's database beside the open project: a table renamed away and back is a database that fails for a while.</summary>
+		public void Sql(string projectName, string sql)
+		{
+			using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(Folder, projectName, "project.db")))
+			{
+				connection.Open();
+				using (var command = new SQLiteCommand(sql, connection))
+				{
+					command.ExecuteNonQuery();
+				}
+			}
 		}
 
 		public Task<IProject> CreateAsync(string name, params ColumnConfiguration[] columns)

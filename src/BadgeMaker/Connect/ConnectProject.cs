@@ -1604,7 +1604,7 @@ namespace BadgeMaker.Connect
         {
             lock (_dataIndexLock)
             {
-                if (_getDataIndexTask == null)
+                if (_getDataIndexTask == null || _getDataIndexTask.IsFaulted)
                 {
                     _getDataIndexTask = InitializeDataIndexAsync();
                 }
@@ -1671,7 +1671,7 @@ namespace BadgeMaker.Connect
         {
             lock (_dataStoresLock)
             {
-                if (_getDataStoresTask == null)
+                if (_getDataStoresTask == null || _getDataStoresTask.IsFaulted)
                 {
                     _getDataStoresTask = Task.Run(async () =>
                     {
@@ -1705,7 +1705,7 @@ namespace BadgeMaker.Connect
         {
             lock (_imageFileStoresLock)
             {
-                if (_getImageFileStoresTask == null)
+                if (_getImageFileStoresTask == null || _getImageFileStoresTask.IsFaulted)
                 {
                     _getImageFileStoresTask = Task.Run(async () =>
                     {
