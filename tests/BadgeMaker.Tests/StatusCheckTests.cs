@@ -92,6 +92,15 @@ namespace BadgeMaker.Tests
 				Assert.All(failed, job => Assert.Equal(ResultCode.InsufficientBalance, job.ResponseCode));
 				Assert.All(failed, job => Assert.Null(job.StatusCheckUrl));
 				Assert.Null(await GetValueAsync(project, ids[0], "Link"));
+				// A retry whose configuration fails to load leaves its job failed, to be retried once the database is back.
+				projects.Sql("Status", "ALTER TABLE triggers RENAME TO triggers_away");
+				await Assert.ThrowsAsync<ProjectException>(async () => await project.UpdateCardDesignAsync((await project.GetProjectConfigurationAsync()).CardDesigns.Single(), projects.Archive("Badge", Design)["Badge"]));
+				await project.RetryStatusCheckJobsAsync(new[] { failed[0].JobID });
+				for (var i = 0; i < 100 && (await project.GetStatusCheckJobsAsync()).Any(job => job.Status == StatusCheckJobStatus.Enqueued); i++)
+				{
+					await Task.Delay(50);
+				}
+				projects.Sql("Status", "ALTER TABLE triggers_away RENAME TO triggers");
 				var applied = TriggerAppliedAsync(project);
 
 				projects.OnlineService.AddCredits(1);

@@ -311,7 +311,7 @@ namespace BadgeMaker.StatusCheck
 
                 foreach (var job in jobs)
                 {
-                    if (_pauseTCS != null && !await _pauseTCS.Task.ConfigureAwait(false))
+                    if (_pauseTCS is TaskCompletionSource<bool> pauseTCS && !await pauseTCS.Task.ConfigureAwait(false))
                         break;
 
                     try
@@ -401,6 +401,7 @@ namespace BadgeMaker.StatusCheck
             catch (Exception e)
             {
                 _logger.Warning($"An exception occurred while creating Status Checks for [{String.Join(", ", jobs.Select(job => job.RecordID))}]:", e);
+                UpdateJobsStatus(jobs, StatusCheckJobStatus.Failed, job => job.Status == StatusCheckJobStatus.Enqueued);
                 throw;
             }
         }
@@ -409,7 +410,7 @@ namespace BadgeMaker.StatusCheck
         {
             try
             {
-                if (_pauseTCS != null && !await _pauseTCS.Task.ConfigureAwait(false))
+                if (_pauseTCS is TaskCompletionSource<bool> pauseTCS && !await pauseTCS.Task.ConfigureAwait(false))
                     return;
 
                 jobs = UpdateJobsStatus(jobs, StatusCheckJobStatus.WaitingForResponse, job => job.Status != StatusCheckJobStatus.Canceled);
