@@ -138,7 +138,7 @@ namespace BadgeMaker.Tests
 		}
 
 		[Fact]
-		public async Task PrintJobGetsOneStatusCheckUntilUnregistered()
+		public async Task PrintJobGetsOneStatusCheckUntilUnregisteredOrReopened()
 		{
 			using (var projects = new TestProjects())
 			{
@@ -162,6 +162,16 @@ namespace BadgeMaker.Tests
 				var renewed = await project.CreateStatusCheckForPrintJobAsync(printJobID);
 				Assert.NotEqual(job.JobID, renewed.JobID);
 				Assert.Equal(job.StatusCheckUrl, renewed.StatusCheckUrl);
+
+				// Registered without an issuance, a print job gets the default's status check, which a reopen removes with it.
+				var unasked = Guid.NewGuid();
+				await project.RegisterPrintJobAsync(unasked, ids[0], null);
+				var asked = await project.CreateStatusCheckForPrintJobAsync(unasked);
+				await project.CloseAsync();
+				project = await projects.Store.OpenProjectAsync("Status");
+				await project.ResumeDigitalIdJobProcessingAsync();
+				await project.RegisterPrintJobAsync(unasked, ids[0], null);
+				Assert.NotEqual(asked.JobID, (await project.CreateStatusCheckForPrintJobAsync(unasked)).JobID);
 				await project.CloseAsync();
 			}
 		}

@@ -128,7 +128,7 @@ namespace BadgeMaker.Printing
 
             try
             {
-                var printJobsWithStatusCheck = GetPrintJobs().Where(printJobInfo => printJobInfo.StatusCheckIssuance != null);
+                var printJobsWithStatusCheck = GetPrintJobs(transaction: transaction).Where(printJobInfo => printJobInfo.StatusCheckIssuance != null || printJobInfo.StatusCheckJobID != null);
                 foreach (var printJobInfo in printJobsWithStatusCheck)
                 {
                     if (printJobInfo.StatusCheckJobID != null)
