@@ -1173,7 +1173,7 @@ namespace BadgeMaker
 			}
 			catch (Exception ex)
 			{
-				for (int i = 0; i < triggers.Length; ++i)
+				for (int i = 0; uncommittedStates != null && i < triggers.Length; ++i)
 				{
 					triggers[i].State = uncommittedStates[i];
 				}
@@ -1190,12 +1190,13 @@ namespace BadgeMaker
 			{
 				foreach (var recordID in recordIDs)
 				{
+					long state;
+					lock (trigger) trigger.State = (state = trigger.State) + trigger.Value;
 					transaction.UpdateData(new UpdateDataCommand(trigger.Column.Table.TableName, new Dictionary<string, object>
 					{
-						{ trigger.Column.ColumnName, trigger.State }
+						{ trigger.Column.ColumnName, state }
 					}, filter: Operation.Equal(new Identifier(trigger.Column.Table.PrimaryColumn.ColumnName),
 							recordID)));
-					trigger.State += trigger.Value;
 				}
 
 				transaction.UpdateData(new UpdateDataCommand(DB.Triggers_Table, new Dictionary<string, object>
@@ -1207,7 +1208,8 @@ namespace BadgeMaker
 			{
 				foreach (var recordID in recordIDs)
 				{
-					int randomNum = _random.Next(trigger.MinimumRandomValue, trigger.MaximumRandomValue);
+					int randomNum;
+					lock (_random) randomNum = _random.Next(trigger.MinimumRandomValue, (int)Math.Min(trigger.MaximumRandomValue + 1L, int.MaxValue));
 					transaction.UpdateData(new UpdateDataCommand(trigger.Column.Table.TableName, new Dictionary<string, object>
 					{
 						{ trigger.Column.ColumnName, randomNum }

@@ -18,7 +18,7 @@ namespace BadgeMaker.Tests
 			using (var projects = new TestProjects())
 			{
 				var columns = new[] { TestProjects.Column("Name"), TestProjects.Column("Printed", ColumnType.Date), TestProjects.Column("Lucky", ColumnType.Integer), TestProjects.Column("Prints", ColumnType.Integer),
-					TestProjects.Column("Serial", ColumnType.Integer), TestProjects.Column("State"), TestProjects.Column("CSN"), TestProjects.Column("Card number", ColumnType.Integer), TestProjects.Column("URL") };
+					TestProjects.Column("Serial", ColumnType.Integer), TestProjects.Column("State"), TestProjects.Column("CSN"), TestProjects.Column("Card number", ColumnType.Integer), TestProjects.Column("URL"), TestProjects.Column("Coin", ColumnType.Integer) };
 				var triggers = new[]
 				{
 					new Trigger(0, columns[1], TriggerCondition.AfterPrinting, TriggerAction.SetCurrentDate) { DateIncrementUnit = DateUnit.Weeks, DateIncrementValue = 1 },
@@ -28,7 +28,8 @@ namespace BadgeMaker.Tests
 					new Trigger(0, columns[5], TriggerCondition.AfterPrinting, TriggerAction.SetConstantValue) { ConstantValue = "printed" },
 					new Trigger(0, columns[6], TriggerCondition.AfterPrinting, TriggerAction.SetCardSerialNumber) { InvertCardSerialNumber = true, UseDecimalCardSerialNumberFormat = true },
 					new Trigger(0, columns[7], TriggerCondition.AfterPrinting, TriggerAction.SetCardNumberField) { CardNumberFieldName = "Wiegand" },
-					new Trigger(0, columns[8], TriggerCondition.AfterPrinting, TriggerAction.SetStatusCheckUrl)
+					new Trigger(0, columns[8], TriggerCondition.AfterPrinting, TriggerAction.SetStatusCheckUrl),
+					new Trigger(0, columns[9], TriggerCondition.AfterEncoding, TriggerAction.SetRandomNumber) { MinimumRandomValue = 0, MaximumRandomValue = 1 }
 				};
 				var arguments = new Dictionary<string, string> { { "SerialNumber", "0A0B0C" }, { "Wiegand", "4711" }, { "StatusCheckUrl", "https://status.invalid/1" } };
 				var project = await projects.Store.CreateProjectAsync(Project.CreateProjectConfiguration("Triggers", columns, triggers: triggers), TestProjects.NoFiles, TestProjects.NoFiles);
@@ -47,7 +48,7 @@ namespace BadgeMaker.Tests
 				foreach (var id in ids.Take(3))
 				{
 					Assert.Equal(DateTime.Today.AddDays(7), Convert.ToDateTime(records[id]["Printed"]).Date);
-					Assert.InRange(Convert.ToInt64(records[id]["Lucky"]), 10, 19);
+					Assert.InRange(Convert.ToInt64(records[id]["Lucky"]), 10, 20);
 					Assert.Equal("printed", records[id]["State"]);
 					Assert.Equal("658188", records[id]["CSN"]);
 					Assert.Equal(4711L, Convert.ToInt64(records[id]["Card number"]));
@@ -56,6 +57,10 @@ namespace BadgeMaker.Tests
 				Assert.Equal(new object[] { 10L, 5L, 5L, null }, ids.Select(id => records[id]["Prints"] == null ? null : (object)Convert.ToInt64(records[id]["Prints"])));
 				Assert.Equal(new object[] { 110L, 105L, 115L, null }, ids.Select(id => records[id]["Serial"] == null ? null : (object)Convert.ToInt64(records[id]["Serial"])));
 				Assert.All(columns.Skip(1), column => Assert.Null(records[ids[3]][column.ColumnName]));
+				// The maximum is drawn too: forty coins show both sides (all alike once in 2^39 runs).
+				var coins = await AddRecordsAsync(project, Enumerable.Repeat("Coin", 40).ToArray());
+				await project.ApplyTriggersAsync(TriggerCondition.AfterEncoding, coins);
+				Assert.Equal(new[] { 0L, 1L }, (await project.GetPersonRecordsAsync(coins)).Select(record => Convert.ToInt64(record["Coin"])).Distinct().OrderBy(value => value));
 				await project.CloseAsync();
 			}
 		}
@@ -79,6 +84,10 @@ namespace BadgeMaker.Tests
 				await project.ApplyTriggersAsync(TriggerCondition.AfterEncoding, ids.Skip(1), new Dictionary<string, string> { { "Wiegand", "7" } });
 				var bob = (await project.GetPersonRecordsAsync(ids.Skip(1))).Single();
 				Assert.Equal((1L, 7L), (Convert.ToInt64(bob["Serial"]), Convert.ToInt64(bob["Card number"])));
+				// A TriggerApplied handler that throws after the commit: its own exception is reported.
+				project.TriggerApplied += (sender, recordIDs) => throw new InvalidOperationException("handler");
+				var error = await Assert.ThrowsAsync<ProjectException>(() => project.ApplyTriggersAsync(TriggerCondition.AfterEncoding, ids.Skip(1), new Dictionary<string, string> { { "Wiegand", "8" } }));
+				Assert.IsType<InvalidOperationException>(error.InnerException);
 				await project.CloseAsync();
 			}
 		}

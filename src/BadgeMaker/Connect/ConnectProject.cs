@@ -1415,18 +1415,19 @@ namespace BadgeMaker.Connect
             {
                 case TriggerAction.SetCounterValue:
 
-                    trigger.State += trigger.Value;
+                    long state;
+                    lock (trigger) state = trigger.State += trigger.Value;
 
                     localTransaction.UpdateData(new UpdateDataCommand(DB.Triggers_Table, new Dictionary<string, object>()
                     {
-                    { DB.Triggers_Table.State_Column, trigger.State }
+                    { DB.Triggers_Table.State_Column, state }
                     }, Operation.Equal(new Identifier(DB.Triggers_Table.Id_Column), trigger.ID)));
 
-                    return trigger.State;
+                    return state;
 
                 case TriggerAction.SetRandomNumber:
 
-                    return _random.Next(trigger.MinimumRandomValue, trigger.MaximumRandomValue);
+                    lock (_random) return _random.Next(trigger.MinimumRandomValue, (int)Math.Min(trigger.MaximumRandomValue + 1L, int.MaxValue));
 
                 case TriggerAction.SetCurrentDate:
 
