@@ -238,6 +238,7 @@ namespace BadgeMaker
 					var projectConfiguration = await GetProjectConfigurationAsync();
 
 					var recordIDs = new List<long?>();
+					Exception insertError = null;
 					foreach (var record in records)
 					{
 						try
@@ -265,7 +266,6 @@ namespace BadgeMaker
 										});
 								var recordID = transaction.InsertRow(new InsertDataCommand(DB.Person_Table.TableName,
 									changedColumns));
-								recordIDs.Add(recordID);
 
 								if (cardDesignID != null && recordID != null)
 								{
@@ -276,6 +276,7 @@ namespace BadgeMaker
 								}
 
 								transaction.Commit();
+								recordIDs.Add(recordID);
 
 								if (recordID == null)
 								{
@@ -286,7 +287,8 @@ namespace BadgeMaker
 						catch (Exception ex)
 						{
 							Logger.Warning("Failed to insert row for new person record:", ex);
-							throw new ProjectException(ProjectError.Unknown);
+							insertError = ex;
+							break;
 						}
 					}
 
@@ -299,6 +301,10 @@ namespace BadgeMaker
 
 					RaiseRecordsAdded(addedRecordIDs);
 					NotifyDataViewsAboutAddedRecords(addedRecordIDs);
+					if (insertError != null)
+					{
+						throw new ProjectException(GetProjectError(insertError, ProjectError.Unknown), innerException: insertError);
+					}
 
 					Logger.Info("New person records [" + string.Join(", ", recordIDs) + "] were created.");
 					return recordIDs;
@@ -573,7 +579,7 @@ namespace BadgeMaker
 
 				Logger.Info($"Linked {numberOfUpdatedRecords} person records to card design #{cardDesignID}.");
 
-				bool recordsEdited = numberOfUpdatedRecords == recordIDs.Count();
+				bool recordsEdited = (cardDesignID == null ? recordInfos.Count : numberOfUpdatedRecords) == recordIDs.Count();
 				if (recordsEdited)
 				{
 					var modifiedRecordIDs = recordIDs.ToArray();

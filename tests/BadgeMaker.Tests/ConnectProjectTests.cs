@@ -204,7 +204,16 @@ namespace BadgeMaker.Tests
 			Assert.Equal(new long?[] { designID, designID }, (await project.GetDataViewAsync(null, null)).RecordInfos.Select(info => info.CardDesignID));
 			Assert.True(await project.LinkPersonRecordsToCardDesignAsync(ids.Skip(1), null));
 			Assert.Equal(new long?[] { designID, null }, (await project.GetDataViewAsync(null, null)).RecordInfos.Select(info => info.CardDesignID));
-			Assert.Equal(new long?[] { designID, null }, cardsUpdated);
+			// A record without a card design is unlinked as well.
+			Assert.True(await project.LinkPersonRecordsToCardDesignAsync(ids.Skip(1), null));
+			Assert.Equal(new long?[] { designID, null, null }, cardsUpdated);
+
+			// While the configuration fails to load (a local table away for a moment), each call reports the load's error.
+			_projects.Sql("Connect", "ALTER TABLE triggers RENAME TO triggers_away");
+			var design = (await project.GetProjectConfigurationAsync()).CardDesigns.Single();
+			await Assert.ThrowsAsync<ProjectException>(() => project.UpdateCardDesignAsync(design, _projects.Archive("Staff", "<cardDesign name=\"Staff\" width=\"204\" height=\"324\"><front><layer /></front></cardDesign>")["Staff"]));
+			Assert.Equal(ProjectError.DatabaseQueryError, (await Assert.ThrowsAsync<ProjectException>(() => project.LinkPersonRecordsToCardDesignAsync(ids, designID))).Error);
+			_projects.Sql("Connect", "ALTER TABLE triggers_away RENAME TO triggers");
 		}
 
 		[Fact]

@@ -89,6 +89,14 @@ namespace BadgeMaker.Tests
 
 				var next = await project.AddPersonRecordAsync(await NewRecordAsync(project, "Ed", "E1"), null, null);
 				Assert.Equal(12L, (await project.GetPersonRecordsAsync(new[] { next.Value })).Single()[number]);
+
+				// A batch stops at a record it cannot store and reports why; the records added before it are announced.
+				var unstored = await NewRecordAsync(project, "Fay");
+				unstored[number] = "twelve";
+				var error = await Assert.ThrowsAsync<ProjectException>(async () => await project.AddPersonRecordsAsync(new[] { await NewRecordAsync(project, "Gus"), unstored }));
+				Assert.IsType<FormatException>(error.InnerException);
+				Assert.Equal("added " + (next.Value + 1), events.Last());
+				Assert.Equal("Gus", (await project.GetPersonRecordsAsync(new[] { next.Value + 1 })).Single()[name]);
 				await project.CloseAsync();
 			}
 		}
@@ -134,14 +142,15 @@ namespace BadgeMaker.Tests
 				project.CardsUpdated += (sender, recordIDs, cardDesignID) => events.Add("cards " + string.Join(",", recordIDs) + " " + cardDesignID);
 				project.RecordsEdited += (sender, recordIDs) => events.Add("edited " + string.Join(",", recordIDs));
 
-				Assert.True(await project.LinkPersonRecordsToCardDesignAsync(new[] { ids[0] }, null));
+				// Unlinking a record with a card design and one without: both are unlinked.
+				Assert.True(await project.LinkPersonRecordsToCardDesignAsync(new[] { ids[0], ids[2] }, null));
 				Assert.True(await project.LinkPersonRecordsToCardDesignAsync(new[] { ids[2] }, designID));
 
 				using (var view = await project.GetDataViewAsync(ids))
 				{
 					Assert.Equal(new long?[] { null, designID, designID }, view.RecordInfos.Select(info => info.CardDesignID));
 				}
-				Assert.Equal(new[] { "cards " + ids[0] + " ", "edited " + ids[0], "cards " + ids[2] + " " + designID, "edited " + ids[2] }, events);
+				Assert.Equal(new[] { "cards " + ids[0] + "," + ids[2] + " ", "edited " + ids[0] + "," + ids[2], "cards " + ids[2] + " " + designID, "edited " + ids[2] }, events);
 
 				// Linked by the Name column's value: linking by hand is refused.
 				var c = await project.GetProjectConfigurationAsync();

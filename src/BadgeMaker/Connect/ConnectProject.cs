@@ -616,7 +616,7 @@ namespace BadgeMaker.Connect
 
                     Logger.Info("Linked {0} person records to card design #{1}.", recordsProcessed, cardDesignID);
 
-                    var success = recordsProcessed == recordIDs.Count();
+                    var success = cardDesignID == null || recordsProcessed == recordIDs.Count();
                     if (success)
                     {
                         var dataIndex = GetDataIndexAsync().Result;
