@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -226,6 +227,33 @@ namespace BadgeMaker.Tests
 				Assert.Equal(DigitalIdJobStatus.Canceled, watch.Statuses.Last(change => change.Job == failed[1].JobID).Status);
 				// Their failed status checks went with them.
 				Assert.Empty(await project.GetStatusCheckJobsAsync());
+				await project.CloseAsync();
+			}
+		}
+
+		[Fact]
+		public async Task JobsWhoseRenderingOrRecordDataFailsEndFailed()
+		{
+			using (var projects = new TestProjects())
+			{
+				var (project, ids, watch) = await CreateAsync(projects);
+				projects.OnlineService.AddCredits(10);
+				await project.ResumeDigitalIdJobProcessingAsync();
+				// A damaged photo file fails the rendering; the card design unpacked for it is deleted all the same.
+				var unpacked = Directory.GetDirectories(Path.GetTempPath(), "bms_*");
+				Func<bool> deleted = () => !Directory.GetDirectories(Path.GetTempPath(), "bms_*").Except(unpacked).Any();
+				Array.ForEach(Directory.GetFiles(Path.Combine(projects.Folder, "Staff", "images", "photos")), file => File.WriteAllText(file, "not an image"));
+				var unrendered = await project.CreateDigitalIdsAsync(new[] { ids[0] }, DigitalIdType.PDF, StatusCheckIssuance.UpdateExisting);
+				await UntilAsync(() => watch.AllEndIn(unrendered, DigitalIdJobStatus.DocumentGeneratingFailed) && deleted());
+				Assert.True(watch.AllEndIn(unrendered, DigitalIdJobStatus.DocumentGeneratingFailed));
+				Assert.True(deleted());
+
+				// Without an e-mail column, the record data fails to load.
+				var c = await project.GetProjectConfigurationAsync();
+				Assert.True(await project.UpdateProjectConfigurationAsync(With(c, c.CardDesigns.Single(), new DigitalIdConfiguration(true, null, DigitalIdType.All), c.StatusCheckConfiguration), new ColumnModifications[0], TestProjects.NoFiles, TestProjects.NoFiles));
+				var unloaded = await project.CreateDigitalIdsAsync(new[] { ids[1] }, DigitalIdType.PDF, StatusCheckIssuance.UpdateExisting);
+				await UntilAsync(() => watch.AllEndIn(unloaded, DigitalIdJobStatus.RecordDataLoadingFailed));
+				Assert.True(watch.AllEndIn(unloaded, DigitalIdJobStatus.RecordDataLoadingFailed));
 				await project.CloseAsync();
 			}
 		}

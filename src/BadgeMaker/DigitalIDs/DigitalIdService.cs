@@ -456,6 +456,7 @@ namespace BadgeMaker.DigitalIDs
                     catch (Exception ex)
                     {
                         _logger.Warning($"Failed to store record data for record #{job.RecordID}, for digital ID job #{job.JobID}.", ex);
+                        UpdateJobStatus(job, DigitalIdJobStatus.RecordDataLoadingFailed, DigitalIdJobStatus.LoadingRecordData);
                     }
 
                     try
@@ -551,11 +552,12 @@ namespace BadgeMaker.DigitalIDs
                     return Array.Empty<DigitalIdJob>();
                 }
 
+                string temporaryDirectory = null;
                 try
                 {
                     // Download card design file from the server
 
-                    var temporaryDirectory = UnpackArchiveToTemporaryDirectory(await _project.GetCardDesignAsync(job.CardDesignInfo.ID).ConfigureAwait(false));
+                    temporaryDirectory = UnpackArchiveToTemporaryDirectory(await _project.GetCardDesignAsync(job.CardDesignInfo.ID).ConfigureAwait(false));
                     var cardDesignPath = GetCardDesignPath(temporaryDirectory);
                     var cardDesign = CardDesignParser.Parse(cardDesignPath);
 
@@ -578,16 +580,6 @@ namespace BadgeMaker.DigitalIDs
                         job.DigitalIDPackage = CreateDigitalIDPackage(job.DocumentType, content);
                     }
 
-                    // Delete temporary unpacked archive
-                    try
-                    {
-                        Directory.Delete(temporaryDirectory, true);
-                    }
-                    catch (Exception ex)
-                    {
-                        _logger.Warning($"Failed to delete temporary card design folder '{temporaryDirectory}':", ex);
-                    }
-
                     // Update status
                     if (!UpdateJobStatus(job, DigitalIdJobStatus.DocumentGenerated, DigitalIdJobStatus.GeneratingDocument))
                         return Array.Empty<DigitalIdJob>();
@@ -598,8 +590,21 @@ namespace BadgeMaker.DigitalIDs
                         job.RenderError = rex.Error;
 
                     _logger.Warning($"Failed to generate {job.DocumentType} for record #{job.RecordID}, for digital ID job #{job.JobID}:", ex);
-                    if (!UpdateJobStatus(job, DigitalIdJobStatus.DocumentGeneratingFailed, DigitalIdJobStatus.GeneratingDocument))
-                        return Array.Empty<DigitalIdJob>();
+                    UpdateJobStatus(job, DigitalIdJobStatus.DocumentGeneratingFailed, DigitalIdJobStatus.GeneratingDocument);
+                    return Array.Empty<DigitalIdJob>();
+                }
+                finally
+                {
+                    // Delete temporary unpacked archive
+                    try
+                    {
+                        if (temporaryDirectory != null)
+                            Directory.Delete(temporaryDirectory, true);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.Warning($"Failed to delete temporary card design folder '{temporaryDirectory}':", ex);
+                    }
                 }
 
                 _logger.Info($"Generated digital ID {job.DocumentType} for record #{job.RecordID}, job #{job.JobID}.");
@@ -1034,7 +1039,7 @@ namespace BadgeMaker.DigitalIDs
                         {
                             var bmp = new Bitmap(imageStream);
                             var item = bmp.PropertyItems;
-                            loadedBiometricImages[biometricImageType] = new Bitmap(imageStream);
+                            loadedBiometricImages[biometricImageType] = bmp;
                         }
                     }
                     catch (Exception ex)
