@@ -44,15 +44,21 @@ namespace BadgeMaker {
 					CardDesignRenderSettings renderSettings = CardDesignRenderSettings.GetDefaultPreviewSettings(CultureInfo.InvariantCulture);
 					if (digitalID) {
 						Bitmap[] pages = CardDesignRenderer.RenderDigitalIDPages(cardDesign, renderSettings, resourceLoader, 300, front);
-						if (pages.Length < 1 || !front && pages.Length < 2) {
-							return null;
-						}
+						try {
+							if (pages.Length < 1 || !front && pages.Length < 2) {
+								return null;
+							}
 
-						Bitmap bmp = pages[front ? 0 : 1];
-						MemoryStream stream = new MemoryStream();
-						bmp.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-						stream.Seek(0, SeekOrigin.Begin);
-						return stream;
+							Bitmap bmp = pages[front ? 0 : 1];
+							MemoryStream stream = new MemoryStream();
+							bmp.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+							stream.Seek(0, SeekOrigin.Begin);
+							return stream;
+						} finally {
+							foreach (Bitmap page in pages) {
+								page.Dispose();
+							}
+						}
 					}
 
 					using (Bitmap img = new Bitmap(width, height)) {

@@ -252,10 +252,12 @@ namespace BadgeMaker
 			{
 				try
 				{
-					Stream oldContent = fileStoreTransaction.GetFile( fileID );
-					if ( newContentInMemoryStream.IsContentEqual( oldContent ) )
+					using ( Stream oldContent = fileStoreTransaction.GetFile( fileID ) )
 					{
-						return;
+						if ( newContentInMemoryStream.IsContentEqual( oldContent ) )
+						{
+							return;
+						}
 					}
 				}
 				catch ( FileStoreException )
