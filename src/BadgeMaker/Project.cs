@@ -1197,7 +1197,11 @@ namespace BadgeMaker
 				foreach (var recordID in recordIDs)
 				{
 					long state;
-					lock (trigger) trigger.State = (state = trigger.State) + trigger.Value;
+					lock (trigger)
+					{
+						state = trigger.State;
+						trigger.State += trigger.Value;
+					}
 					transaction.UpdateData(new UpdateDataCommand(trigger.Column.Table.TableName, new Dictionary<string, object>
 					{
 						{ trigger.Column.ColumnName, state }
